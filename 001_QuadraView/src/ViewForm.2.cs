@@ -176,6 +176,8 @@ namespace QuadraView
 			changeAxisX = false;
 			
 			//update Zoomed dimensions to new values
+			ZOOM_OLD_Y_MIN = ZoomDimensions.Y_min;
+			ZOOM_OLD_Y_MAX = ZoomDimensions.Y_max;
 			ZoomDimensions.Y_min = e.NewPosition;
 			ZoomDimensions.Y_max = e.NewPosition + e.NewSize;
 			UpdateViewY(true, true);

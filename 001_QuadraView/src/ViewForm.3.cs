@@ -200,9 +200,9 @@ namespace QuadraView
                 Label l;
                 this.tLegend.Controls.Add(l = new Label() { Name = "Selection", Text = "Selection:", ForeColor = Color.White }, 0, insertRow);
                 tLegend.SetColumnSpan(l, 3);
-                // Selection width in points times TIME_PER_POINT gives the time span shown beside
-                // the "Time (us)" label.
-                this.tLegend.Controls.Add(new Label() { Text = ((SelectionDimensions.X_max - SelectionDimensions.X_min) * TIME_PER_POINT).ToString(), ForeColor = Color.White }, 2, insertRow + 1);
+                // Selection width in samples times OG_TIME_PER_POINT gives the time span shown
+                // beside the "Time (us)" label.
+                this.tLegend.Controls.Add(new Label() { Text = ((SelectionDimensions.X_max - SelectionDimensions.X_min) * OG_TIME_PER_POINT).ToString(), ForeColor = Color.White }, 2, insertRow + 1);
                 this.tLegend.Controls.Add(new Label() { Text = "Time (us)", ForeColor = Color.White }, 0, insertRow + 1);
                 this.tLegend.Controls.Add(new Label() { Text = (SelectionDimensions.Y_max - SelectionDimensions.Y_min).ToString("0.00"), ForeColor = Color.White }, 2, insertRow + 2);
                 this.tLegend.Controls.Add(new Label() { Text = "Volts", ForeColor = Color.White }, 0, insertRow + 2);
@@ -433,9 +433,8 @@ namespace QuadraView
                 OpenLog();
 
                 //select first graph
-                if (this.lbGraphNames.Items.Count > 0)
+                if (this.lbGraphNames.Items.Count > 0 && this.lbGraphNames.SelectedIndex < 0)
                 {
-                    // Selecting index 0 overrides any selection made in the loops above.
                     this.lbGraphNames.SelectedIndex = 0;
                 }
 

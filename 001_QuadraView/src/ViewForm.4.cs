@@ -222,8 +222,8 @@ namespace QuadraView
                 max = Math.Round(max);
 
                 // Clamps the requested window to the recorded data before any widening.
-                if (min < GraphDimensions.X_min) min = GraphDimensions.X_min.Value;
-                if (max > GraphDimensions.X_max) max = GraphDimensions.X_max.Value;
+                if (min < GraphDimensions.X_min) min = GraphDimensions.X_min;
+                if (max > GraphDimensions.X_max) max = GraphDimensions.X_max;
 
                 // Windows narrower than MIN_POINTS_SHOWN are widened, forward when room remains
                 // past max, otherwise backward from min.
@@ -383,7 +383,7 @@ namespace QuadraView
             ZoomDimensions.X_min = GraphDimensions.X_min;
             ZoomDimensions.Y_min = GraphDimensions.Y_min;
 
-            AddPointsToChart(GraphDimensions.X_min.Value, GraphDimensions.X_max.Value);
+            AddPointsToChart(GraphDimensions.X_min, GraphDimensions.X_max);
             
             foreach (ChartArea ca in chart1.ChartAreas)
             {
@@ -391,9 +391,9 @@ namespace QuadraView
                 //when resetting the zoom the marks on X-axis was really small
                 ca.AxisX.MajorGrid.Interval = (ca.AxisX.Maximum - ca.AxisX.Minimum) / 5;
 
-                ca.AxisY.ScaleView.Position = GraphDimensions.Y_min.Value;
+                ca.AxisY.ScaleView.Position = GraphDimensions.Y_min;
 
-                ca.AxisY.ScaleView.Size = GraphDimensions.Y_max.Value - GraphDimensions.Y_min.Value;
+                ca.AxisY.ScaleView.Size = GraphDimensions.Y_max - GraphDimensions.Y_min;
                 ca.AxisY.ScaleView.SizeType = DateTimeIntervalType.Auto;
 
                 ca.AxisY.MajorGrid.Interval = (ca.AxisY.ScaleView.ViewMaximum - ca.AxisY.ScaleView.ViewMinimum)/5;
@@ -464,6 +464,7 @@ namespace QuadraView
             // selection. KeyUp turns them back on.
             if (e.KeyCode == Keys.Space)
             {
+                SPACE_DOWN = true;
                 foreach (ChartArea ca in chart1.ChartAreas)
                 {
                     //disable zoom by marking selction - off
@@ -479,6 +480,7 @@ namespace QuadraView
         {
             if (e.KeyCode == Keys.Space)
             {
+                SPACE_DOWN = false;
                 foreach (ChartArea ca in chart1.ChartAreas)
                 {
                     //enable zoom by marking selction - on

@@ -60,7 +60,7 @@ namespace QuadraView
                             if (ca.Name == CA_NAME)
                             {
                                 // Drag click (Left + Ctrl + Space) [ViewY]
-                                if (e.Button.HasFlag(MouseButtons.Left) && Control.ModifierKeys == Keys.Control && Keyboard.IsKeyDown(Key.Space))
+                                if (e.Button.HasFlag(MouseButtons.Left) && Control.ModifierKeys == Keys.Control && SPACE_DOWN)
                                 {
                                     // New minimum is the old minimum minus the cursor travel since
                                     // mouse-down, so the content follows the cursor. The width
@@ -84,11 +84,11 @@ namespace QuadraView
                                         ZoomDimensions.Y_min = delta_MOUSE;
                                         ZoomDimensions.Y_max = ZoomDimensions.Y_min + delta_ZOOM;
                                     }
-                                    UpdateViewY(pYGraph: true, pY2Graph: false);
+                                    UpdateViewY(true, false);
                                 }
 
                                 // Drag click (Left + Shift + Space) [ViewY2]
-                                else if (e.Button.HasFlag(MouseButtons.Left) && Control.ModifierKeys == Keys.Shift && Keyboard.IsKeyDown(Key.Space))
+                                else if (e.Button.HasFlag(MouseButtons.Left) && Control.ModifierKeys == Keys.Shift && SPACE_DOWN)
                                 {
                                     // Y2 zoom bounds must be set before a Shift drag, because
                                     // .Value requires a value here.
@@ -111,11 +111,11 @@ namespace QuadraView
                                         ZoomDimensions.Y2_max = ZoomDimensions.Y2_min + delta_ZOOM2;
                                     }
 
-                                    UpdateViewY2(pY2Graph: true);
+                                    UpdateViewY2(true);
                                 }
 
                                 // Drag click (Left + Space)
-                                else if (e.Button.HasFlag(MouseButtons.Left) && Keyboard.IsKeyDown(Key.Space))
+                                else if (e.Button.HasFlag(MouseButtons.Left) && SPACE_DOWN)
                                 {
                                     // Find delta mouse coordinates
                                     double delta_ZOOM = ZoomDimensions.X_max - ZoomDimensions.X_min;

@@ -1,0 +1,33 @@
+namespace QuadraView.Properties
+{
+    /// <summary>
+    /// User settings (stored per user; defaults in app.config). Both folders default to the
+    /// working folder, which exists on any machine: TestDirectory holds QuadDraw's test folders
+    /// (newest opened by Quick open last report), ExceptionDirectory its debug folders.
+    /// </summary>
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase
+    {
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+
+        public static Settings Default
+        {
+            get { return defaultInstance; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute(".")]
+        public string TestDirectory
+        {
+            get { return ((string)(this["TestDirectory"])); }
+            set { this["TestDirectory"] = value; }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute(".")]
+        public string ExceptionDirectory
+        {
+            get { return ((string)(this["ExceptionDirectory"])); }
+            set { this["ExceptionDirectory"] = value; }
+        }
+    }
+}
