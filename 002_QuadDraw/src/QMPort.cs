@@ -14,11 +14,7 @@ namespace QuadDraw
                 public UInt16 TypeCCurrent { get { return typeCCurrentLevel; } }
                 public Boolean CurrentRole { get { return currentPortPowerRole; } }
                 public Boolean ECableAttached { get { return eCableAttached; } }
-                /// <summary>
-                /// Any assignment sets the contract to true, whatever value is passed in. Clearing
-                /// it happens elsewhere.
-                /// </summary>
-                public Boolean ContractExists { get { return contractState; } set { contractState = true; } }
+                public Boolean ContractExists { get { return contractState; } set { contractState = value; } }
                 public Boolean CCG1Initialized { get { return ccg1Initialized; } }
                 public Boolean PortCalibrated { get { return portCalibrated; } }
                 public AttachedCode AttachState { get { return attachState; } }

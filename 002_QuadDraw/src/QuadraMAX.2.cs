@@ -1,7 +1,5 @@
-using AeroWizard;
 using System;
 using System.Threading.Tasks;
-using WeifenLuo.WinFormsUI.Docking;
 
 namespace QuadDraw
 {
@@ -42,8 +40,8 @@ namespace QuadDraw
                             {
                                 p.UpdateSourceCapabilities(qmct.BytesReturned, qmct.Buffer);
                             }
-                            // The format string prints hours, minutes, seconds and minutes again,
-                            // followed by the literal text after it.
+                            // The format string prints hours, minutes, seconds, milliseconds and
+                            // microseconds.
                             QDView.DisplayResults("Port " + portNum.ToString() + " Source Caps Timestamp:\n " + p.SourceCapsTimestamp.ToString("hh:mm:ss.ms,us"), true, false);
                             int objNum = 1;
                             foreach (QMPort.SourceCapability s in p.SourceCaps)
@@ -161,6 +159,8 @@ namespace QuadDraw
                             }                     
                             if (displayGetStatus) QDView.DisplayResults(pps ? p.PPS_Status.ToString() : (system ? SysStatus.ToString() : p.Status.ToString()) + "\n", true, true);
                         }
+                        // A failed interrupt fetch gives up the mark, so the next ADC packet asks again.
+                        else if (gettingInterrupt && p != null) p.InterruptPending = false;
                     }
                     else
                     {
@@ -247,7 +247,7 @@ namespace QuadDraw
                         {
                             // The last request is recorded only when the device accepts it, so it
                             // reflects what was sent, not what was intended.
-                            p.LastPRequest = new QMPort.PowerRequest(p, powerRequest);
+                            p.LastPRequest = new QMPort.PowerRequest(p, BitConverter.GetBytes(BitConverter.ToUInt32(powerRequest, 6)));
                             QDView.DisplayResults(reinsText, false, true);
                         }
                     }
@@ -529,6 +529,8 @@ namespace QuadDraw
                 ResetControlTransferMessageQueues();
                 ushort ticket = 0;
                 QuadraMAXRequest req = new QuadraMAXRequest(Requests.Initialize,0,"",0,false);
+                // Like MaintenanceMode 0, Initialize restarts token numbering on both sides when it is sent.
+                req.startTokenAtZero = true;
                 QM_ControlTransfer qmct = null;
                 bool stored = Store_CTRequest(req, false, Requests.Initialize,0, 0, calVals, ref qmct);
                 string debugText = "Initialize() ";
@@ -559,6 +561,7 @@ namespace QuadDraw
                                 i++;
                             }
                             await Connect();
+                            isInitialized = true;
                             QDView.DisplayAutoData(QMIndex);
                         }
                         // A NEEDSCALIBRATION status is flagged separately. It can coincide with

@@ -62,6 +62,7 @@ namespace QuadDraw
                     Passive_Cable = 4,
                     Active_Cable = 5,
                     VPD = 6,
+                    Hub = 7,
                 }
 
                 /// <summary>
@@ -303,14 +304,14 @@ namespace QuadDraw
                         if (vdo.Count() >= 4)
                         {
                             chargeThrough = ((vdo[0] & 0x1) > 0);
-                            gndImpedance = (byte)((vdo[0] >> 1) & 0x2F);
+                            gndImpedance = (byte)((vdo[0] >> 1) & 0x3F);
                             // Bit 7 of vdo[0] is the low bit and bits 0-4 of vdo[1] fill bits 1-5.
                             // For example, vdo[0]=0x80 and vdo[1]=0x03 give 1 + 6 = 7, which
                             // ToString doubles to 14 mOhms.
                             vbusImpedance = (byte)(((vdo[0] >> 7) & 0x1) + ((vdo[1] & 0x1F) << 1));
                             // Only reported true when charge-through is set; otherwise ToString
                             // prints "3A".
-                            chargeThroughCurrent = chargeThrough && ((vdo[2] & 0x1) > 0);
+                            chargeThroughCurrent = chargeThrough && ((vdo[1] & 0x40) > 0);
                             // Bit 7 of vdo[1] is the low bit and bit 0 of vdo[2] the high bit,
                             // giving a range of 0-3.
                             maxVbusVoltage = (byte)(((vdo[1] >> 7) & 0x1) + ((vdo[2] & 0x1) << 1));
@@ -379,12 +380,18 @@ namespace QuadDraw
         }
 
         /// <summary>
-        /// Values 64 and 192 differ only in bit 7, 0x40 versus 0xC0.
+        /// Values 64 and 192 differ only in bit 7, 0x40 versus 0xC0. The small values are the
+        /// type byte [0] of the bulk packets the unit sends.
         /// </summary>
         private enum RequestType
         {
             Transmit = 64,
             Receive = 192,
+            GET_ADC_DATA = 1,
+            GET_WATCH_DATA = 2,
+            CONTROL_TRANSFER = 3,
+            CABLE_TEST_RESULTS = 4,
+            SINK_TEST_RESULTS = 5,
         }
 
         public enum Requests

@@ -814,6 +814,7 @@ namespace QuadDraw
                     if (qmct != null)
                     {
                         await GetCTResponse(qmct);
+                        status = qmct.Status;
                         // Mode 2 waits an extra second before reporting.
                         if (value == 2)
                         {

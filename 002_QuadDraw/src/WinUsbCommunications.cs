@@ -409,7 +409,7 @@ namespace QuadDraw
             try
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
-                aPacket.RequestType = 0x21;
+                aPacket.RequestType = 0xA1;
                 aPacket.Request = 3;
                 aPacket.Value = 0;
                 aPacket.Index = @interface;
@@ -468,7 +468,7 @@ namespace QuadDraw
             try
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
-                aPacket.RequestType = 0x21;
+                aPacket.RequestType = 0xA1;
                 aPacket.Request = 5;
                 aPacket.Value = 0;
                 aPacket.Index = @interface;
