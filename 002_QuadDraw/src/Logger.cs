@@ -95,7 +95,7 @@ namespace QuadDraw
                     {
                         smtp.Port = 587;
                         smtp.EnableSsl = true;
-                        smtp.Host = "smtp.gmail.com";
+                        smtp.Host = Settings.Default.ExceptionMailServer;
                         smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
                         smtp.UseDefaultCredentials = false;
                         smtp.Credentials = new NetworkCredential("exceptions@mail.example", "<SMTP_PASSWORD>");

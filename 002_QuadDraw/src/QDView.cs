@@ -246,7 +246,7 @@ namespace QuadDraw
         /// checked. Reins lines reach results and the log only when reins output is shown and
         /// visible, or Verbose is checked.
         /// </summary>
-        public static void DisplayResults(string result, bool debugOnly = false, bool quadrawreins = false, bool isFailure = false)
+        public static void DisplayResults(string result = "", bool debugOnly = false, bool quadrawreins = false, bool isFailure = false)
         {
             try
             {
@@ -377,7 +377,7 @@ namespace QuadDraw
                 String sipaddress = "";
                 try
                 {
-                    String url = "https://ipinfo.io/ip/";
+                    String url = Settings.Default.IPLookupURL;
                     WebRequest req = WebRequest.Create(url);
                     // The 3000 ms timeout bounds how long the error report can block when the
                     // address lookup service is slow.

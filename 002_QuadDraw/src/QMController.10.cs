@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 
 using CsvHelper;
-using QuadDraw.QuadraMAX;
 
 namespace QuadDraw
 {

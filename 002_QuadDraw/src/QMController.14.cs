@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using QuadraMAX;
+using static QuadDraw.QuadraMAX;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,8 +10,6 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.IO;
-using QuadraMAX.USB;
-using WeifenLuo.WinFormsUI.Docking;
 
 namespace QuadDraw
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using QuadraMAX;
+using static QuadDraw.QuadraMAX;
 
 namespace QuadDraw
 {
@@ -228,7 +228,7 @@ namespace QuadDraw
             }
 
             // cleanup after tests are done, reconnects ports under test, resets existing contracts and disconnects them again
-            private static async Task TestTakedown(bool endTests = true)
+            internal static async Task TestTakedown(bool endTests = true)
             {
                 if (endTests)
                 {
@@ -364,8 +364,8 @@ namespace QuadDraw
             {
                 ushort dummy;
                 // This uses the same layout as the resistance dictionary, but the entry is
-                // returned as a whole integer with no scaling. A missing serial or a short list
-                // throws.
+                // returned as a whole integer with no scaling. A serial with no entry reads as 0
+                // on every port; a short list throws.
                 return Convert.ToInt32(((string)Properties.Settings.Default.SrcTestTypeALoadDict[GetQMPortNum(portNum, out dummy).SerialNumber]).Split(',')[dummy - 1]);
             }
 

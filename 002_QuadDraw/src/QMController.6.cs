@@ -1,6 +1,4 @@
-using QuadraMAX;
-using QuadraMAXRecorder.HelperClasses;
-using Quadramax_GUI_Mod;
+using static QuadDraw.QuadraMAX;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
@@ -8,7 +6,6 @@ using System.Linq;
 using System.Management;
 using System.Threading;
 using System.Threading.Tasks;
-using WizardLib;
 
 namespace QuadDraw
 {
@@ -31,17 +28,17 @@ namespace QuadDraw
                 ct.ThrowIfCancellationRequested();
 
                 QDView.DisplayResults("",
-                    newRow: false, resetReadingSpeed: false, displayNextStep: false);
+                    false);
                 QDView.DisplayResults(
                     "--------------------------------------------",
-                    newRow: false, resetReadingSpeed: false, displayNextStep: false);
+                    false);
                 QDView.DisplayResults("TD SPT.1 Load Test",
-                    newRow: false, resetReadingSpeed: false, displayNextStep: false);
+                    false);
                 QDView.DisplayResults(
                     "--------------------------------------------",
-                    newRow: false, resetReadingSpeed: false, displayNextStep: false);
+                    false);
                 QDView.DisplayResults("",
-                    newRow: false, resetReadingSpeed: false, displayNextStep: false);
+                    false);
 
                 bool pd_capable_flag = false;
 

@@ -5,8 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-using InfoObjectsLib;
-using Microsoft.WindowsAPICodePack.Dialogs;
 
 namespace QuadDraw
 {

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading.Tasks;
-using QuadraMAX;
-using static QuadraMAX.QMPort;
+using static QuadDraw.QuadraMAX;
+using static QuadDraw.QuadraMAX.QMPort;
 using System.Threading;
 
 namespace QuadDraw

@@ -4,18 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Threading;
-using QuadraMAX;
-using static QuadraMAX.Decoder;
-using static QuadraMAX.PacketPayloadTools;
-using static QuadraMAX.PartnerStatusTools;
-using static QuadraMAX.PortStatusTools;
-using static QuadraMAX.PowerFaultStatusTools;
-using static QuadraMAX.Calibration;
-using static QuadraMAX.QuadraMAXConstants;
-using static QuadraMAX.Utilities;
-using static QuadraMAX.Utilities.ExtensionMethods;
-using static QuadraMAX.PowerEstimation;
-using GenericConverter;
+using static QuadDraw.QuadraMAX;
 using Newtonsoft.Json;
 
 namespace QuadDraw

@@ -180,7 +180,7 @@ namespace QuadDraw
             /// <param name="step">Step to be verified by power tracker</param>
             /// <param name="verifications">This allows for multiple values to be captured in the powerevent log</param>
             /// <returns></returns>
-            public static bool Start(CancellationToken ct, bool verify = false, string step = "", List<int> verifications = null)
+            public static bool Start(CancellationToken ct = default, bool verify = false, string step = "", List<int> verifications = null)
             {
                 // Without a VIF pairing, nothing is logged and the caller gets false.
                 if (!pairedToVIF) return false;

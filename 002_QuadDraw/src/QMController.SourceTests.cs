@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using QuadraMAX;
-using QuadraMAX.Pdo;
 
 // ReSharper disable AccessToDisposedClosure
 

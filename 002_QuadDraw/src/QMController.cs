@@ -33,8 +33,10 @@ namespace QuadDraw
         private static bool collectPowerData = false;
         private static bool checkSourceCaps = true;
 
-        public static void PrintFailure(int testNum, ushort portNum, int failNum, int messageIndex, double voltage, double current_or_resistance, bool? omf = null, ushort? key = null, bool printKey = false, string misc_message = "", bool isResistance = false)
+        public static void PrintFailure(int testNum, ushort portNum, int failNum, int messageIndex, double voltage = 0, double current_or_resistance = 0, bool? omf = null, ushort? key = null, bool printKey = false, string misc_message = "", bool isResistance = false, bool showOCP = false)
         {
+            // showOCP: the second value is the load resistance at which over-current protection tripped
+            isResistance |= showOCP;
             // Trace & Convert failNum (XXYYZZ)
             string failStep = "Step ";
             for (int i = 0; i < 6; i++)
@@ -336,7 +338,7 @@ namespace QuadDraw
                 return null;
         }
 
-        public static QuadraMAX GetQuadraMAX(ushort devNum)
+        public static QuadraMAX GetQuadraMAX(ushort devNum = 0)
         {
             // Based on QuadraMAX Index
             foreach (var kvp in _QMs.ToArray())

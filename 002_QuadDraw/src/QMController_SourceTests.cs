@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using System.Windows.Forms;
 
-using QuadraMAX;
+using static QuadDraw.QuadraMAX;
 using CsvHelper;
 using static QuadDraw.QDView;
 using static QuadDraw.QMController;
@@ -148,7 +148,7 @@ namespace QuadDraw
                                     await WaitForContract(p, testSourceCaps[p.PortIndex - 1].Max(y => y.Voltage), ct);
                                     voltages[p.PortIndex - 1][0] = voltages[p.PortIndex - 1][1];
                                     voltages[p.PortIndex - 1][1] = Convert.ToDecimal(Math.Round(c.Voltage,3, MidpointRounding.AwayFromZero));
-                                    await RequestPower(p.PortIndex, autoMatch: false, objectPosition: testSourceCaps[p.PortIndex - 1].IndexOf(c) + 1, reqI: c.MaxCurrent, opI: c.MaxCurrent);
+                                    await RequestPower(p.PortIndex, false, testSourceCaps[p.PortIndex - 1].IndexOf(c) + 1, c.MaxCurrent, c.MaxCurrent);
                                     await GetCurrentPDO(p.PortIndex);
                                     // The contract must match the requested voltage and current
                                     // exactly, or this PDO is skipped and the run fails.
@@ -264,7 +264,7 @@ namespace QuadDraw
                                             // 3.00 A gives 5.00 / 3.10 = 1.61 Ω.
                                             target_resistance = Math.Round(voltages[p.PortIndex - 1][0] / (currents[p.PortIndex - 1][0] + 0.1m), 2);
                                         }
-                                        valCheck = await OverCurrentCheck(key.Value, p.PortIndex, setMask: new KeyValuePair<int, List<int>>(5, new List<int>() { 0x241000, 0x242000, 0x243000, 0x244000, 0x245000 }), results: default, current: default, limits: default, nextCurrents: default, trClimb: GetQMPortNum(p.PortIndex, out dummy).LastResponse.Status == StatusCode.TIMEOUT);
+                                        valCheck = await OverCurrentCheck(key.Value, p.PortIndex, testSteps: new KeyValuePair<int, List<int>>(5, new List<int>() { 0x241000, 0x242000, 0x243000, 0x244000, 0x245000 }), timeout: GetQMPortNum(p.PortIndex, out dummy).LastResponse.Status == StatusCode.TIMEOUT);
                                         await GetPortStatus(p.PortIndex);
 
                                         // This helps ensure that we don't fail if the first OC test is very close over the limit.

@@ -10,7 +10,7 @@ namespace QuadDraw
     #endregion
 
     #region External Namespaces
-    using QuadraMAX;
+    using static QuadraMAX;
     using QuadDraw.Properties;
     #endregion
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Windows.Forms;
-using QuadraMAX.PDMessages;
 
 namespace QuadDraw
 {
@@ -68,7 +67,7 @@ namespace QuadDraw
                     // The load rate is raised for this test and restored in the finally block.
                     QuadDraw.Properties.Settings.Default.RateLoad = 45;
 
-                    await QMController.SetupMaxStaticLoads(ct);
+                    await SetupMaxStaticLoads(ct);
 
                     // Port 1 ground isolation is switched on here and always switched off in the
                     // finally block.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using QuadraMAX;
+using static QuadDraw.QuadraMAX;
 
 namespace QuadDraw
 {

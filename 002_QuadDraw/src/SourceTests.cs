@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 using System.Threading;
 using System.Windows.Forms;
 using System.Threading.Tasks;
-using QuadraMAX;
+using static QuadDraw.QuadraMAX;
 using QuadDraw;
 using System.Timers;
 
@@ -21,7 +21,6 @@ namespace QuadDraw
             /// one; paired is keyed by the one-based port number.
             /// </summary>
             private static bool[] underTest;
-            private static bool[] useQuadraMAX;
             private static bool[] prSwapRequired;
             private static decimal[][] voltages;
             public static decimal[][] currents;
@@ -43,10 +42,6 @@ namespace QuadDraw
             private const double hard_reset_us = 240e-6;
             private const double CL_mode_us = 75e-6;
 
-            /// <summary>
-            /// Left unset here, so it stays 0 until assigned.
-            /// </summary>
-            private static double us_between_points;
 
             private const double tSrcSettle = 275e-3;
             private const double tSrcReady = 285e-3;
@@ -100,9 +95,7 @@ namespace QuadDraw
             private const double tPpsCLProgramSettle_min = 125e-3;
             private const double tPpsCLProgramSettle_max = 250e-3;
             #endregion
-			private static Func<ushort, double, double> TimeBetween;
             
-            public static Dictionary<List<int>, List<string>> FailMessages;
             private static ushort? _key;
             private static ushort? last_key;
             /// <summary>
@@ -129,7 +122,6 @@ namespace QuadDraw
             {
                 last_key = _key = null;
             }
-            private static bool skipGetSourceCaps;
             /// <summary>
             /// True when any paired entry carries this Port_Label, whichever port it is paired to.
             /// </summary>
@@ -259,7 +251,7 @@ namespace QuadDraw
                     paired = new Dictionary<int, VIF.Port>();
                     if (vifUsed)
                     {
-                        numNoPDPorts = VIF.Ports.Values.Count(x => x.Connector_Type == VIF.ConnectorType.Type_A
+                        numNoPDPorts = VIF.Ports.Values.Count(x => x.Connector_Type == VIF.ConnectorType.TypeA
                         || (x.Connector_Type == VIF.ConnectorType.TypeC && !x.USB_PD_Support));
                     }
                     // With shared source power, or more than one port without PD, ports are set up
