@@ -1,0 +1,234 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using QuadDraw;
+using Xunit;
+
+/// <summary>
+/// QuadDraw's windows, one test per job, each on the windows it creates itself (a form answers
+/// only on the thread that made it). Run under Xvfb.
+/// </summary>
+[Collection("QuadDraw windows")]
+public class QuadDrawWindowsTests
+{
+    /// <summary>The main window and the results window, as QDView holds them.</summary>
+    private sealed class MainWindows : IDisposable
+    {
+        public readonly ResultsForm Results = new ResultsForm();
+        public readonly TestForm Main = new TestForm();
+
+        public MainWindows()
+        {
+            QDView.FrmResults = Results;
+            QDView.FrmTest = Main;
+            Main.Show();
+        }
+
+        public void Dispose()
+        {
+            Main.Dispose();
+            Results.Dispose();
+        }
+    }
+
+    private static T Find<T>(Control parent, string name) where T : Control
+    {
+        return (T)parent.Controls.Find(name, true).Single();
+    }
+
+    private static void PumpUntil(Func<bool> done, int timeoutMs = 10000)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!done() && watch.ElapsedMilliseconds < timeoutMs)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        Assert.True(done());
+    }
+
+    [Fact]
+    public void ResultsWindowListsEachLineOfAResult()
+    {
+        using (var windows = new MainWindows())
+        {
+            var list = Find<ListBox>(windows.Results, "LstResults");
+            QDView.DisplayResults("Test Result:\nPASS");
+            PumpUntil(() => list.Items.Count == 2);
+            Assert.Equal(new[] { "Test Result:", "PASS" }, list.Items.Cast<string>());
+        }
+    }
+
+    [Fact]
+    public void SettingsWindowSavesTheVIFFileForTheNextRun()
+    {
+        string before = Settings.Default.VIFFile;
+        try
+        {
+            var form = new Settings();
+            form.Show();
+            Find<TextBox>(form, "tbVIFFile").Text = "/tmp/product_vif.xml";
+            Find<Button>(form, "bSave").PerformClick();
+            Assert.True(form.IsDisposed);
+            Assert.Equal("/tmp/product_vif.xml", Settings.Default.VIFFile);
+            Assert.Equal("/tmp/product_vif.xml", new QuadDraw.Properties.Settings().VIFFile);
+        }
+        finally
+        {
+            Settings.Default.VIFFile = before;
+            Settings.Default.Save();
+        }
+    }
+
+    [Fact]
+    public void PortLabelDialogPairsThePortWithTheChosenVIFPort()
+    {
+        string vif = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_vif.xml");
+        File.WriteAllText(vif, "<VIF xmlns=\"http://usb.org/VendorInfoFile.xsd\"><VIF_Product_Type value=\"0\"/><Components>" +
+            "<Component><Port_Label>1</Port_Label><Connector_Type value=\"2\"/><USB_PD_Support value=\"true\"/>" +
+            "<Type_C_State_Machine value=\"0\"/><BC_1_2_Support value=\"0\"/><RP_Value value=\"2\"/>" +
+            "<PD_Spec_Revision_Major value=\"3\"/><PD_Spec_Revision_Minor value=\"1\"/><PD_Spec_Version_Major value=\"1\"/><PD_Spec_Version_Minor value=\"7\"/>" +
+            "<PD_Port_Type value=\"3\"/><PD_Power_As_Source value=\"45000\"/><PD_OC_Protection value=\"true\"/><Master_Port value=\"false\"/><Num_Src_PDOs value=\"2\"/>" +
+            "<Product_Total_Source_Power_mW value=\"65000\"/><Port_Source_Power_Type value=\"1\"/><Port_Source_Power_Gang>G1</Port_Source_Power_Gang>" +
+            "<Port_Source_Power_Gang_Max_Power value=\"60000\"/>" +
+            "<SrcPdoList><SrcPDO><Src_PDO_Supply_Type value=\"0\"/><Src_PDO_Voltage value=\"100\"/><Src_PDO_Max_Current value=\"300\"/></SrcPDO>" +
+            "<SrcPDO><Src_PDO_Supply_Type value=\"3\"/><Src_PDO_APDO_Type value=\"0\"/><Src_PDO_Min_Voltage value=\"33\"/><Src_PDO_Max_Voltage value=\"110\"/><Src_PDO_Max_Current value=\"60\"/></SrcPDO></SrcPdoList></Component>" +
+            "<Component><Port_Label>2</Port_Label><Connector_Type value=\"0\"/><Product_Total_Source_Power_mW value=\"65000\"/><Port_Source_Power_Type value=\"0\"/></Component>" +
+            "</Components></VIF>");
+        string before = Settings.Default.VIFFile;
+        bool ignoreVIF = Settings.Default.noOCVIF;
+        Settings.Default.VIFFile = vif;
+        Settings.Default.noOCVIF = false;
+        try
+        {
+            using (new MainWindows())
+            {
+                // With no QuadraMAX nothing is under test, but the VIF is read and pairing starts.
+                Task<bool> init = QMController.SourceTests.InitializeTests(CancellationToken.None);
+                PumpUntil(() => init.IsCompleted);
+                Assert.False(init.Result);
+
+                Task shown = QDView.ShowPortLabelDialog(1);
+                Find<ComboBox>(QDView.DlgPortLabel, "cbPortLabel").SelectedItem = "2";
+                Find<Button>(QDView.DlgPortLabel, "bOK").PerformClick();
+                PumpUntil(() => shown.IsCompleted);
+                Assert.True(QMController.SourceTests.PortPaired(1));
+                Assert.True(QMController.SourceTests.PortPaired("2"));
+            }
+        }
+        finally
+        {
+            Settings.Default.VIFFile = before;
+            Settings.Default.noOCVIF = ignoreVIF;
+            File.Delete(vif);
+        }
+    }
+
+    [Fact]
+    public void DebugShowSPT8ShowsSPT8InTestControl()
+    {
+        bool before = QuadDraw.Properties.Settings.Default.ShowSPT8;
+        var testControl = new TestControlForm();
+        QDView.FrmTestControl = testControl;
+        try
+        {
+            testControl.Show();
+            var spt8 = Find<CheckBox>(testControl, "cbSPT.8");
+            using (var debug = new DebugForm())
+            {
+                var showSPT8 = Find<CheckBox>(debug, "cbSPT8");
+                showSPT8.Checked = true;
+                Assert.True(spt8.Visible);
+                spt8.Checked = true;
+                showSPT8.Checked = false;
+                Assert.False(spt8.Visible);
+                Assert.False(spt8.Checked);
+            }
+        }
+        finally
+        {
+            testControl.Hide();
+            QuadDraw.Properties.Settings.Default.ShowSPT8 = before;
+        }
+    }
+
+    [Fact]
+    public void StartWritesTheSourceLogAndStopsWhenTheVIFIsMissing()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        string testDirectory = Settings.Default.TestDirectory, vif = Settings.Default.VIFFile;
+        bool ignoreVIF = Settings.Default.noOCVIF;
+        Settings.Default.TestDirectory = dir;
+        Settings.Default.VIFFile = Path.Combine(dir, "missing.xml");
+        Settings.Default.noOCVIF = false;
+        try
+        {
+            using (var windows = new MainWindows())
+            using (var testControl = new TestControlForm())
+            {
+                testControl.Show();
+                Find<CheckBox>(testControl, "cbSPT.1").Checked = true;
+                var start = Find<Button>(testControl, "bStart");
+                start.PerformClick();
+                var error = Find<Label>(windows.Main, "lErrorCode");
+                PumpUntil(() => start.Enabled && error.Text.Contains("VIF is required"));
+                string run = Directory.GetDirectories(dir, "SourceTests_*").Single();
+                Assert.StartsWith("Step,Time,Port,Graph,Message,Is Failure", File.ReadAllText(Path.Combine(run, "testLog.csv")));
+            }
+        }
+        finally
+        {
+            Settings.Default.TestDirectory = testDirectory;
+            Settings.Default.VIFFile = vif;
+            Settings.Default.noOCVIF = ignoreVIF;
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void CalibrationWizardWalksItsSixPages()
+    {
+        string sim = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_sim.txt");
+        File.WriteAllText(sim, "instrument QMWIZ01\n");
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", sim);
+        bool suppress = Settings.Default.SuppressFirmwareAutoUpdate;
+        Settings.Default.SuppressFirmwareAutoUpdate = true;
+        try
+        {
+            using (new MainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                var qm = QMController.AllQMs().Single(x => x.SerialNumber == "QMWIZ01");
+                Task init = QMController.Initialize(qm.QMIndex);
+                PumpUntil(() => init.IsCompleted);
+                var wizard = new CalibrationWizard(qm);
+                wizard.Show();
+                var pages = ((AeroWizard.WizardControl)wizard.Controls[0]).Pages;
+                var next = Find<Button>(wizard, "nextButton");
+                var walked = new List<string>();
+                while (!wizard.IsDisposed && walked.Count < pages.Count)
+                {
+                    // The wizard disables itself while a page's device calls run.
+                    PumpUntil(() => wizard.Enabled, 30000);
+                    walked.Add(pages.Single(x => x.Visible).Text);
+                    next.PerformClick();
+                }
+                PumpUntil(() => wizard.IsDisposed, 30000);
+                Assert.Equal(pages.Select(x => x.Text), walked);
+            }
+        }
+        finally
+        {
+            QMController.RemoveAllQMs();
+            Settings.Default.SuppressFirmwareAutoUpdate = suppress;
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(sim);
+        }
+    }
+}
