@@ -186,13 +186,12 @@ namespace QuadDraw
                         Current9Vto15V = ((v >> 10) & 0x3FF) / 100f;
                         Current15Vto20V = (v & 0x3FF) / 100f;
                         MaxCurrent = Current9Vto15V;
-                        Voltage = 20;
                     }
                     else if (v >> 30 == 3)
                     {
                         Type = PDO_Type.PPS;
                         PowerLimited = (v & 0x08000000) > 0;
-                        MaxVoltage = Voltage = ((v >> 17) & 0xFF) / 10f;
+                        MaxVoltage = ((v >> 17) & 0xFF) / 10f;
                         MinVoltage = ((v >> 8) & 0xFF) / 10f;
                         MaxCurrent = (v & 0x7F) / 20f;
                     }
