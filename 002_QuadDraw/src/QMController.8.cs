@@ -19,7 +19,7 @@ namespace QuadDraw
             /// </remarks>
             public static async Task<bool> Test_2_4(CancellationToken ct) 
             {
-                bool retVal = false;
+                bool retVal = true;
                 ct.ThrowIfCancellationRequested();
 
                 //Print heading for easier report reading

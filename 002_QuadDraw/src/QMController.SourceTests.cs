@@ -109,6 +109,7 @@ namespace QuadDraw
                         // This budget drops by 10 per retry rather than by elapsed time, so it
                         // allows 200 connect attempts before giving up.
                         var timeout = 2000;
+                        p.Status.ContractExists = false;
                         while (!GetPort(portNum).Status.ContractExists)
                         {
                             ct.ThrowIfCancellationRequested();
@@ -119,7 +120,7 @@ namespace QuadDraw
                             var key = await SetPortConnect(portNum, 1, true, 0);
                             await Task.Delay(3000, ct);
                             //Check Positive Transition
-                            retVal = await PosTransitionCheck(key, portNum);
+                            retVal &= await PosTransitionCheck(key, portNum);
                             while (f.InterruptExists()) { await Task.Delay(10, ct); ct.ThrowIfCancellationRequested(); }
                             if (timeout == 0)
                             {
@@ -165,7 +166,7 @@ namespace QuadDraw
                                 var key = await RequestPower(portNum, true, testSourceCaps[p.PortIndex - 1].IndexOf(sourceCap) + 1, current, current);
                                 await Task.Delay(3000, ct);
                                 //Check Positive Voltage Transition
-                                retVal = await PosTransitionCheck(key, portNum);
+                                retVal &= await PosTransitionCheck(key, portNum);
 
                                 ct.ThrowIfCancellationRequested();
                                 //Set Load

@@ -1,0 +1,164 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using QuadDraw;
+using Settings = QuadDraw.Properties.Settings;
+using Xunit;
+
+/// <summary>
+/// The source tests (QMController.SourceTests) run from the test control window against
+/// a compliant or a faulty source the instrument stand-in (stubs/winusb) simulates, and the
+/// shipped VIF they are measured against.
+/// </summary>
+[Collection("QuadDraw windows")]
+public class QuadDrawSourceTests
+{
+    private static readonly string[] options = { "noOCVIF", "TestDirectory", "SuppressFirmwareAutoUpdate", "PpsTestSingleCurrent", "PpsSingleCurrentIndex", "PpsSingleVoltageStep", "PpsSingleVoltageStepIndex" };
+    private static int runs;
+
+    private static void PumpUntil(Func<bool> done, int timeoutMs)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!done() && watch.ElapsedMilliseconds < timeoutMs)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        Assert.True(done());
+    }
+
+    /// <summary>
+    /// Ticks the test's box in the test control window and presses Start, without a VIF, on a new
+    /// instrument with the given ports and with the settings given in pairs; returns the result
+    /// log's text and the number of graphs saved.
+    /// </summary>
+    private static (string log, int graphs) RunFromTestControl(string ports, string box, params object[] settings)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "QuadDrawSourceTests_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        string simFile = Path.Combine(dir, "sim.txt");
+        // a new serial each run: the stand-in sees a new instrument, not a changed one
+        File.WriteAllText(simFile, "instrument QMST" + Interlocked.Increment(ref runs) + "\n" + ports);
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", simFile);
+        var saved = options.ToDictionary(x => x, x => Settings.Default[x]);
+        Settings.Default.noOCVIF = true;
+        Settings.Default.TestDirectory = dir;
+        Settings.Default.SuppressFirmwareAutoUpdate = true;
+        for (int i = 0; i < settings.Length; i += 2) Settings.Default[(string)settings[i]] = settings[i + 1];
+        var results = new ResultsForm();
+        var main = new TestForm();
+        QDView.FrmResults = results;
+        QDView.FrmTest = main;
+        try
+        {
+            using (var testControl = new TestControlForm())
+            {
+                main.Show();
+                testControl.Show();
+                QMController.FindAllQuadraMAX();
+                QuadraMAX qm = QMController.AllQMs().Single();
+                PumpUntil(() => qm.IsInitialized && qm.SysInfo.SystemFirmware != null, 10000);
+                ((CheckBox)testControl.Controls.Find(box, true).Single()).Checked = true;
+                var start = (Button)testControl.Controls.Find("bStart", true).Single();
+                start.PerformClick();
+                PumpUntil(() => start.Enabled, 60000);
+                string run = Directory.GetDirectories(dir, "SourceTests_*").Single();
+                return (File.ReadAllText(Directory.GetFiles(run, "*.txt").Single()).Replace("\r", ""), Directory.GetFiles(run, "*.json").Length);
+            }
+        }
+        finally
+        {
+            QMController.Shutdown();
+            QDView.FrmTest = null;
+            QDView.FrmResults = null;
+            main.Dispose();
+            results.Dispose();
+            foreach (var x in saved) Settings.Default[x.Key] = x.Value;
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public void SPT1LoadTestPassesOnACompliantSource()
+    {
+        var run = RunFromTestControl("port 1 source 5V/3A 9V/3A\n", "cbSPT.1");
+        Assert.EndsWith("Test Result:\nPASS\n", run.log);
+        // the connect, the 9 V request and each load step are captured
+        Assert.True(run.graphs > 10);
+    }
+
+    [Fact]
+    public void SPT1LoadTestFailsOnASourceWhoseVoltageSags()
+    {
+        var run = RunFromTestControl("port 1 source 5V/3A vfault=-0.8\n", "cbSPT.1");
+        // each load step on the 5 V contract finds VBUS below vSrcValid
+        Assert.Contains("FAIL Step 3.b.2.a on Port 1:", run.log);
+        Assert.Contains("Message: The Source voltage droop exceeded vSrcValid min", run.log);
+        Assert.EndsWith("Test Result:\nFAIL\n", run.log);
+    }
+
+    [Fact]
+    public void SPT6PpsVoltageStepPassesOnACompliantApdoAndFailsWhenItMissesTheRequestedVoltage()
+    {
+        // one current (1 A) and one voltage step (0.5 V) keep the run short
+        object[] oneSweep = { "PpsTestSingleCurrent", true, "PpsSingleCurrentIndex", 1m, "PpsSingleVoltageStep", true, "PpsSingleVoltageStepIndex", 3m };
+        var good = RunFromTestControl("port 1 source 5V/3A pps:3.3-5.9V/3A\n", "cbSPT.6", oneSweep);
+        Assert.EndsWith("Test Result:\nPASS\n", good.log);
+        // 3.3 V, up in 0.5 V steps to 5.9 V and back down: each request is captured
+        Assert.True(good.graphs >= 13);
+
+        var bad = RunFromTestControl("port 1 source 5V/3A pps:3.3-5.9V/3A vfault=-0.4\n", "cbSPT.6", oneSweep);
+        Assert.EndsWith("Test Result:\nFAIL\n", bad.log);
+        Assert.Contains("Message: Voltage did not stay within vPpsValid.", bad.log);
+    }
+
+    // where the build puts the shipped VIF, and the VIFFile setting points by default
+    private static readonly string shippedVIF = (string)Settings.Default.Properties["VIFFile"].DefaultValue;
+
+    [Fact]
+    public void DefaultVIFIsTheShippedOneDescribingTheSampleSourceWhosePowerAddsUp()
+    {
+        string before = Settings.Default.VIFFile;
+        Settings.Default.VIFFile = shippedVIF;
+        try
+        {
+            Assert.True(QMController.VIF.Read());
+            Assert.True(QMController.VIF.ValidatePower());
+            var port = QMController.VIF.Ports["1"];
+            Assert.True(port.USB_PD_Support && port.PD_OC_Protection);
+            Assert.Equal(45000, port.PDP);
+            Assert.Equal(new[] { "Fixed 5 3", "Fixed 9 3", "Fixed 15 3", "Fixed 20 2.25", "PPS 5.9 3" },
+                port.SourceCaps.Select(c => FormattableString.Invariant($"{c.Type} {(c.Type == QuadraMAX.QMPort.SourceCapability.PDO_Type.PPS ? c.MaxVoltage : c.Voltage)} {c.MaxCurrent}")));
+            Assert.Equal(3.3f, port.SourceCaps.Last().MinVoltage);
+        }
+        finally
+        {
+            QMController.VIF.Clear();
+            Settings.Default.VIFFile = before;
+        }
+    }
+
+    [Fact]
+    public void VIFWhoseTotalPowerIsBelowItsAssuredPortsPowerIsRejected()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "QuadDrawSourceTests_VIF.xml");
+        File.WriteAllText(file, File.ReadAllText(shippedVIF).Replace("<Product_Total_Source_Power_mW value=\"45000\"/>", "<Product_Total_Source_Power_mW value=\"30000\"/>"));
+        string before = Settings.Default.VIFFile;
+        Settings.Default.VIFFile = file;
+        try
+        {
+            Assert.True(QMController.VIF.Read());
+            Assert.False(QMController.VIF.ValidatePower());
+        }
+        finally
+        {
+            QMController.VIF.Clear();
+            Settings.Default.VIFFile = before;
+            File.Delete(file);
+        }
+    }
+}
