@@ -12,7 +12,7 @@ namespace QuadDraw
         public string Message;
         public bool Failed;
 
-        public FirmwareUpdateProgressEventArgs(float Percentage, string Message, bool Failed)
+        public FirmwareUpdateProgressEventArgs(float Percentage, string Message, bool Failed = false)
         {
             this.Percentage = Percentage;
             this.Message = Message;

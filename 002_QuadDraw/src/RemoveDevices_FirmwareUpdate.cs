@@ -57,7 +57,7 @@ namespace QuadDraw
                         // once negotiation on that port has settled.
                         await QMController.WaitForContract(p.PortIndex);
                         await QMController.GetPortStatus(p.PortIndex, false, false, false);
-                        if (p.Status.AttachState != QuadraMAX.PortAttachState.NoConnection) numDevicesConnected++;
+                        if (p.Status.AttachState != QuadraMAX.QMPort.AttachedCode.Nothing) numDevicesConnected++;
                     }
 
                     // Check Port 4 Source connections
@@ -67,7 +67,7 @@ namespace QuadDraw
                         if (OnFirmwareUpdateProgress != null) OnFirmwareUpdateProgress(this, new FirmwareUpdateProgressEventArgs(10, "Detecting DUTs: Port 4 Source -> Port " + p.PortIndex, false));
                         await QMController.WaitForContract(p.PortIndex);
                         await QMController.GetPortStatus(p.PortIndex, false, false, false);
-                        if (p.Status.AttachState != QuadraMAX.PortAttachState.NoConnection) numDevicesConnected++;
+                        if (p.Status.AttachState != QuadraMAX.QMPort.AttachedCode.Nothing) numDevicesConnected++;
                     }
                     // The port 4 Type-C setting is restored to 0 before the prompt, so Cancel and
                     // the final exit leave it as it was before this pass.
