@@ -16,7 +16,7 @@ using Xunit;
 [Collection("QuadDraw windows")]
 public class QuadDrawSourceTests
 {
-    private static readonly string[] options = { "noOCVIF", "TestDirectory", "SuppressFirmwareAutoUpdate", "PpsTestSingleCurrent", "PpsSingleCurrentIndex", "PpsSingleVoltageStep", "PpsSingleVoltageStepIndex" };
+    private static readonly string[] options = { "noOCVIF", "TestDirectory", "SuppressFirmwareAutoUpdate", "PpsTestSingleCurrent", "PpsSingleCurrentIndex", "PpsSingleVoltageStep", "PpsSingleVoltageStepIndex", "overcurrentContinue", "OCSingleLoad", "OverCurrentUseCC", "PpsTestSingleVoltage", "PpsSingleVoltageIndex", "PpsSingleCurrentStep", "PpsSingleCurrentStepIndex" };
     private static int runs;
 
     private static void PumpUntil(Func<bool> done, int timeoutMs)
@@ -114,6 +114,42 @@ public class QuadDrawSourceTests
         var bad = RunFromTestControl("port 1 source 5V/3A pps:3.3-5.9V/3A vfault=-0.4\n", "cbSPT.6", oneSweep);
         Assert.EndsWith("Test Result:\nFAIL\n", bad.log);
         Assert.Contains("Message: Voltage did not stay within vPpsValid.", bad.log);
+    }
+
+    [Fact]
+    public void SPT3HardResetPassesWhenVBUSGoesToVSafe0VAndFailsWhenItIsNotDischarged()
+    {
+        // each object is loaded, then hard reset: VBUS must reach vSafe0V and come back in time
+        var good = RunFromTestControl("port 1 source 5V/3A 9V/3A\n", "cbSPT.3");
+        Assert.EndsWith("Test Result:\nPASS\n", good.log);
+
+        var bad = RunFromTestControl("port 1 source 5V/3A nodischarge\n", "cbSPT.3");
+        Assert.Contains("Message: The Source voltage did not remain within vSafe0V for tSrcRecover", bad.log);
+        Assert.EndsWith("Test Result:\nFAIL\n", bad.log);
+    }
+
+    [Fact]
+    public void SPT5OverCurrentPassesWhenTheSourceTripsAndFailsWithoutProtection()
+    {
+        // the CC sweep only, and no operator prompt to power-cycle between objects
+        object[] ccOnly = { "overcurrentContinue", true, "OCSingleLoad", true, "OverCurrentUseCC", true };
+        var good = RunFromTestControl("port 1 source 5V/3A\n", "cbSPT.5", ccOnly);
+        Assert.Contains("Port 1 triggered OC condition at 3.4 A", good.log);
+        Assert.EndsWith("Test Result:\nPASS\n", good.log);
+
+        var bad = RunFromTestControl("port 1 source 5V/3A noocp\n", "cbSPT.5", ccOnly);
+        Assert.Contains("FAILURE: Port 1 did not detect OverCurrent", bad.log);
+        Assert.EndsWith("Test Result:\nFAIL\n", bad.log);
+    }
+
+    [Fact]
+    public void SPT7PpsCurrentLimitPassesOnASourceThatLimitsAtTheRequestedCurrent()
+    {
+        // one voltage, current and load step; the stepped load drives the APDO into its current
+        // limit until the source cuts VBUS under the APDO minimum
+        object[] one = { "PpsTestSingleCurrent", true, "PpsSingleCurrentIndex", 1m, "PpsTestSingleVoltage", true, "PpsSingleVoltageIndex", 1m, "PpsSingleCurrentStep", true, "PpsSingleCurrentStepIndex", 1m };
+        var good = RunFromTestControl("port 1 source 5V/3A pps:3.3-5.9V/3A\n", "cbSPT.7", one);
+        Assert.EndsWith("Test Result:\nPASS\n", good.log);
     }
 
     // where the build puts the shipped VIF, and the VIFFile setting points by default

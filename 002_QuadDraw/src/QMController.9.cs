@@ -405,8 +405,7 @@ namespace QuadDraw
 							currents[p.PortIndex - 1][0] = currents[p.PortIndex - 1][1];
 							currents[p.PortIndex - 1][1] = System.Convert.ToDecimal(Math.Round(currI * (0.25m * i), 3, MidpointRounding.AwayFromZero));
 							var key = await SetLoad(p.PortIndex, true, System.Convert.ToUInt16(currI * 25m * i));
-							// This check passes 1 where the other checks pass 8.
-							valCheck = await LoadChangeCheck(key, p.PortIndex, new KeyValuePair<int, List<int>>(1, new List<int>(new int[] { 0xA11000, 0xA12000 })));
+							valCheck = await LoadChangeCheck(key, p.PortIndex, new KeyValuePair<int, List<int>>(8, new List<int>(new int[] { 0xA11000, 0xA12000 })));
 							retVal &= valCheck;
 						}
 						QDView.DisplayResults("Step 10, Port: " + p.PortIndex + " Unload Port");
@@ -424,6 +423,7 @@ namespace QuadDraw
 						// Gives the new contract 3.5 s before CurrentPDO is read for the new
 						// voltage and current.
 						await Task.Delay(3500);
+						await GetCurrentPDO(p.PortIndex);
 
 						voltages[p.PortIndex - 1][0] = voltages[p.PortIndex - 1][1];
 						voltages[p.PortIndex - 1][1] = System.Convert.ToDecimal(p.CurrentPDO.Voltage);
@@ -454,6 +454,7 @@ namespace QuadDraw
 						if (p != null)
 						{
 							QDView.DisplayResults("Step 11, Port: " + p.PortIndex + ", unload port");
+							await GetCurrentPDO(p.PortIndex);
 							currI = System.Convert.ToDecimal(p.CurrentPDO.MaxCurrent);
 							for (int i = 3; i >= 0; i--)
 							{
@@ -600,6 +601,7 @@ namespace QuadDraw
 				QDView.DisplayResults("Step 14 : Load Enable Ports");
 				foreach(var p in AllPorts().Where(x => (underTest[x.PortIndex - 1]) && (paired[x.PortIndex].USB_PD_Support)))
 				{
+					await GetCurrentPDO(p.PortIndex);
 					voltages[p.PortIndex - 1][0] = voltages[p.PortIndex - 1][1];
 					voltages[p.PortIndex - 1][1] = System.Convert.ToDecimal( p.CurrentPDO.Voltage);
 					// currI is overwritten on every pass, so the loop below uses the last port's

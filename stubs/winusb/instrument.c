@@ -16,9 +16,13 @@ enum { DFU_APP_IDLE = 0, DFU_IDLE = 2, DFU_DNLOAD_SYNC = 3, DFU_DNLOAD_IDLE = 5,
        DFU_MANIFEST = 7, DFU_UPLOAD_IDLE = 9, DFU_ERROR = 10 };
 
 #define POINT_US 100         /* watch data: 100 us a point */
-#define POST_POINTS 400      /* watch data: points after the trigger */
+#define POST_POINTS 600      /* watch data: points after the trigger (with the 500 before: over 1000) */
 #define RAMP_POINTS 200      /* watch data: a change takes 20 ms */
 #define ADC_POINT_MS 10      /* ADC data: 10 ms a point */
+#define OFF_POINT_US 1000    /* watch data while a port's VBUS goes off and back: 1 ms a point */
+#define OFF_POST_POINTS 1500 /* ... for 1.5 s after the trigger */
+#define OFF_US 800000        /* VBUS stays off this long after a hard reset or a protection trip */
+#define FALL_US 20000        /* VBUS falls to vSafe0V (rises back to vSafe5V) in 20 ms */
 
 static void put16(uint8_t *b, uint32_t v) { b[0] = (uint8_t)v; b[1] = (uint8_t)(v >> 8); }
 static void put32(uint8_t *b, uint32_t v) { put16(b, v); put16(b + 2, v >> 16); }
@@ -96,7 +100,7 @@ static void notice(struct device *d, int i)
 
 static int pd_source(struct device *d, int i)
 {
-    return d->cfg.port[i].kind == K_SOURCE && d->cfg.port[i].npdo > 0 && d->p[i].attached;
+    return d->cfg.port[i].kind == K_SOURCE && d->cfg.port[i].npdo > 0 && d->p[i].attached && !d->p[i].typec_only;
 }
 
 /* What the port measures: VBUS (mV) and the current its load draws (mA). A source with a current
@@ -107,24 +111,68 @@ static void measure(struct device *d, int i, int *mv, int *ma, int *limited)
     struct port_cfg *pc = &d->cfg.port[i];
     *mv = *ma = *limited = 0;
     if (!ps->connected || !ps->attached) return;
+    if (ps->off_until) {                                 /* VBUS off: discharged (or held at 5 V) */
+        *mv = pc->nodischarge ? 5000 : 0;
+        return;
+    }
     if (pc->kind == K_SOURCE) *mv = ps->vbus_mv + (ps->contract ? pc->vfault_mv : 0);
     else if (pc->kind == K_TYPEC || pc->kind == K_SINK) *mv = 5000;
     if (*mv < 0) *mv = 0;
     if (ps->load_on && (pc->kind == K_SOURCE || pc->kind == K_TYPEC)) *ma = ps->load_ma;
-    if (pc->ilimit_ma && *ma > pc->ilimit_ma) {
-        *mv = (int)((long)*mv * pc->ilimit_ma / *ma);
-        *ma = pc->ilimit_ma;
+    int limit = pc->ilimit_ma;
+    if (pc->kind == K_SOURCE && ps->contract && pdo_kind(pc->pdo[ps->objpos - 1]) == 1 &&
+        (!limit || (int)(ps->rdo & 0x7F) * 50 < limit))
+        limit = (int)(ps->rdo & 0x7F) * 50;              /* PPS: current limit at the requested current */
+    if (limit && *ma > limit) {
+        *mv = (int)((long)*mv * limit / *ma);
+        *ma = limit;
         *limited = 1;
     }
 }
 
+/* VBUS goes off (hard reset, protection): the contract ends, VBUS falls to vSafe0V in FALL_US and
+ * comes back at vSafe5V OFF_US later (tick), with the capabilities and a new contract. */
+static void power_off(struct device *d, int i)
+{
+    struct port_state *ps = &d->p[i];
+    ps->off_from = unit_time(d);
+    ps->off_until = ps->off_from + OFF_US;
+    ps->contract = ps->objpos = 0;
+    ps->rdo = 0;
+}
+
+/* Protection of a PD source: a fixed contract trips (hard reset, VBUS off) when more than 110 % of
+ * its current is drawn; a PPS contract in current limit does when VBUS falls under the APDO's
+ * minimum voltage. */
+static void protect(struct device *d, int i)
+{
+    struct port_state *ps = &d->p[i];
+    struct port_cfg *pc = &d->cfg.port[i];
+    int mv, ma, limited;
+    if (pc->kind != K_SOURCE || pc->noocp || !ps->contract || ps->off_until) return;
+    uint32_t pdo = pc->pdo[ps->objpos - 1];
+    measure(d, i, &mv, &ma, &limited);
+    if (pdo_kind(pdo) == 1 ? limited && mv < pdo_min_mv(pdo) : ma * 10 > pdo_max_ma(pdo, ps->vbus_mv) * 11) {
+        event(d, i, EV_HARD_RESET);
+        power_off(d, i);
+    }
+}
+
 /* The port's sink asks for object objpos at the current of its first sink capability (at most what
- * the object offers, at its lowest voltage for an APDO); the source accepts. */
+ * the object offers, at its lowest voltage for an APDO); the source accepts. Object 0: the sink
+ * chooses the highest fixed object one of its sink capabilities takes, at that one's current. */
 static void negotiate(struct device *d, int i, int objpos)
 {
     struct port_state *ps = &d->p[i];
+    int cap = 0;
+    for (int k = d->cfg.port[i].npdo; k >= 1 && !objpos; k--)
+        for (int c = 0; c < MAX_PDO && !objpos; c++)
+            if (ps->sinkcap[c] && pdo_kind(d->cfg.port[i].pdo[k - 1]) == 0 &&
+                (ps->sinkcap[c] >> 10 & 0x3FF) * 50 == (uint32_t)pdo_min_mv(d->cfg.port[i].pdo[k - 1]))
+                objpos = k, cap = c;
+    if (!objpos) objpos = 1;
     uint32_t pdo = d->cfg.port[i].pdo[objpos - 1];
-    int mv = pdo_min_mv(pdo), ma = (int)(ps->sinkcap[0] & 0x3FF) * 10;
+    int mv = pdo_min_mv(pdo), ma = (int)(ps->sinkcap[cap] & 0x3FF) * 10;
     if (ma > pdo_max_ma(pdo, mv)) ma = pdo_max_ma(pdo, mv);
     if (pdo_kind(pdo) == 0) ps->rdo = (uint32_t)objpos << 28 | (uint32_t)(ma / 10) << 10 | (uint32_t)(ma / 10);
     else ps->rdo = (uint32_t)objpos << 28 | (uint32_t)(mv / 20) << 9 | (uint32_t)(ma / 50);
@@ -147,11 +195,12 @@ static void attach(struct device *d, int i, int objpos, int connect)
     ps->contract = ps->objpos = 0;
     ps->rdo = 0;
     ps->vbus_mv = ps->attached ? 5000 : 0;
+    ps->off_until = 0;
     if (!ps->attached) return;
     if (connect) event(d, i, EV_CONNECT);
-    if (pc->kind == K_SOURCE && pc->npdo) {
+    if (pd_source(d, i)) {
         event(d, i, EV_SOURCE_CAPS);
-        negotiate(d, i, objpos >= 1 && objpos <= pc->npdo ? objpos : 1);
+        negotiate(d, i, objpos >= 1 && objpos <= pc->npdo ? objpos : 0);
     }
     else if (pc->kind == K_SINK) {
         ps->contract = ps->objpos = 1;
@@ -168,6 +217,7 @@ static void detach(struct device *d, int i)
     ps->attached = ps->contract = ps->objpos = 0;
     ps->rdo = 0;
     ps->vbus_mv = 0;
+    ps->off_until = 0;
 }
 
 /* power-up state: port enabled, sink capability 5 V / 0 A, no load, what is plugged in already
@@ -218,6 +268,19 @@ void inst_port_changed(struct device *d, int i)
     notice(d, i);
 }
 
+/* VBUS comes back after its time off; protection looks at every port */
+static void tick(struct device *d)
+{
+    for (int i = 0; i < 4; i++) {
+        struct port_state *ps = &d->p[i];
+        if (ps->off_until && unit_time(d) >= ps->off_until) {
+            ps->off_until = 0;
+            if (ps->attached) attach(d, i, 0, 0);
+        }
+        protect(d, i);
+    }
+}
+
 /* ---- bulk packets ---- */
 
 /* GET_ADC_DATA: [1] ports with pending events, [2..3] temperature x 0.125 C, [4..5] points,
@@ -231,6 +294,7 @@ uint32_t inst_adc(struct device *d, uint8_t *buf, uint32_t len)
     if (n > 50) n = 50;
     if (12 + 16 * n > len) return 0;
     d->last_adc = now;
+    tick(d);
     uint8_t mask = 0;
     for (int i = 0; i < 4; i++)
         if (d->p[i].nev) mask |= (uint8_t)(1 << i);
@@ -277,6 +341,18 @@ static void read_all(struct device *d, struct reading *r)
     for (int i = 0; i < 4; i++) measure(d, i, &r->mv[i], &r->ma[i], &limited);
 }
 
+/* VBUS (mV) at unit time t of a port that went off at off_from, from from_mv */
+static int off_wave(struct device *d, int i, int from_mv, uint64_t t)
+{
+    struct port_state *ps = &d->p[i];
+    int low = d->cfg.port[i].nodischarge ? 5000 : 0;
+    if (t < ps->off_from) return from_mv;
+    if (t < ps->off_from + FALL_US) return from_mv + (int)((low - from_mv) * (long)(t - ps->off_from) / FALL_US);
+    if (t < ps->off_until) return low;
+    if (t < ps->off_until + FALL_US) return low + (int)((5000 - low) * (long)(t - ps->off_until) / FALL_US);
+    return 5000;
+}
+
 /* GET_WATCH_DATA: [1] request, [2] port, [3] piece 1 of 1, [4..5] dataNum, [6] from trigger,
  * [7..16] time of the first point, [17..20] status, [21..24] token, [25] flags, [26..27] points,
  * [28..29] us a point, [30..31] points before the trigger, [32..33] circular start 0, [34..37]
@@ -284,9 +360,11 @@ static void read_all(struct device *d, struct reading *r)
 static void capture(struct device *d, SETUP s, uint32_t token, int triggered, const uint8_t *wb,
                     const struct reading *before, const struct reading *after)
 {
-    uint32_t pre = get16(wb + 2);
+    uint32_t pre = get16(wb + 2), us = POINT_US, post = POST_POINTS;
     if (pre > 4000) pre = 4000;
-    uint32_t n = pre + POST_POINTS, len = 38 + 16 * n;
+    for (int i = 0; i < 4; i++)
+        if (d->p[i].off_until) us = OFF_POINT_US, post = OFF_POST_POINTS;   /* long enough to see VBUS back */
+    uint32_t n = pre + post, len = 38 + 16 * n;
     uint8_t *pkt = calloc(1, len);
     if (!pkt) return;
     uint64_t t = unit_time(d);
@@ -296,22 +374,28 @@ static void capture(struct device *d, SETUP s, uint32_t token, int triggered, co
     pkt[3] = 0x11;
     put16(pkt + 4, get16(wb));
     pkt[6] = (uint8_t)triggered;
-    put_time(pkt + 7, t > pre * POINT_US ? t - pre * POINT_US : 0);
+    put_time(pkt + 7, t > pre * us ? t - pre * us : 0);
     put32(pkt + 21, token);
     pkt[25] = 0x1F;
     put16(pkt + 26, n);
-    put16(pkt + 28, POINT_US);
+    put16(pkt + 28, us);
     put16(pkt + 30, pre);
     put32(pkt + 34, 16 * n);
     /* after the trigger the values ramp from before to after in RAMP_POINTS points */
     for (uint32_t k = 0; k < n; k++) {
         long step = k < pre ? 0 : k - pre >= RAMP_POINTS ? RAMP_POINTS : (long)(k - pre);
         for (int i = 0; i < 4; i++) {
-            put16(pkt + 38 + 16 * k + 2 * i, (uint32_t)(before->mv[i] + (after->mv[i] - before->mv[i]) * step / RAMP_POINTS));
-            put16(pkt + 38 + 16 * k + 8 + 2 * i, (uint32_t)(before->ma[i] + (after->ma[i] - before->ma[i]) * step / RAMP_POINTS));
+            int mv = before->mv[i] + (after->mv[i] - before->mv[i]) * step / RAMP_POINTS;
+            int ma = before->ma[i] + (after->ma[i] - before->ma[i]) * step / RAMP_POINTS;
+            if (k >= pre && d->p[i].off_until) {          /* VBUS off: falls, stays off, comes back */
+                mv = off_wave(d, i, before->mv[i], t + (k - pre) * (uint64_t)us);
+                ma = t + (k - pre) * (uint64_t)us < d->p[i].off_from ? before->ma[i] : 0;
+            }
+            put16(pkt + 38 + 16 * k + 2 * i, (uint32_t)mv);
+            put16(pkt + 38 + 16 * k + 8 + 2 * i, (uint32_t)ma);
         }
     }
-    queue_packet(d, pkt, len, now_us() + POST_POINTS * POINT_US);
+    queue_packet(d, pkt, len, now_us() + post * us);
     free(pkt);
 }
 
@@ -377,11 +461,12 @@ static void test_result(struct device *d, int type, int test)
     put_time(r + 1, unit_time(d));
     int status = OK, fails = 0;
     uint32_t l = 0;
-    if (pc) test_identity(r + 15, pc);
+    if (pc && !pc->noemarker) test_identity(r + 15, pc);
     if (test == 2 && !pc) status = NOPDCONTRACT;
     else if (test != 2 && (!pc || pc->noemarker)) {
-        status = FAIL;                                   /* no Discover Identity answer */
-        r[48] = 4;
+        status = FAIL;                                   /* no Discover Identity answer: */
+        r[48] = test == 1 ? 3 : 4;                       /* step 3.a (VDMs) or 4 (stress) */
+        r[49] = test == 1;
         fails = 1;
     }
     else if (test == 1 && pc->nosvid) {
@@ -390,13 +475,24 @@ static void test_result(struct device *d, int type, int test)
         r[49] = 1;
         fails = 1;
     }
+    uint32_t ma = d->epc_load_ma ? (uint32_t)d->epc_load_ma : 3000;
+    uint32_t vdrop = pc ? (uint32_t)pc->vdrop_mv * ma / 3000 : 0, gdrop = pc ? (uint32_t)pc->gdrop_mv * ma / 3000 : 0;
+    if (test == 2 && type == PKT_CABLE && gdrop > 250) { /* step 5.a: ground drop over 250 mV */
+        r[48 + 5 * fails] = 5;
+        r[49 + 5 * fails++] = 1;
+    }
+    if (test == 2 && type == PKT_CABLE && vdrop > 250) { /* 5.b.i: VBUS over 250 mV, 5.b: over 500 */
+        r[48 + 5 * fails] = 5;
+        r[49 + 5 * fails] = 2;
+        r[50 + 5 * fails++] = vdrop <= 500;
+    }
+    if (fails) status = FAIL;
     l = 5 * (uint32_t)fails;
     if (test == 1) l += 1;                               /* SVID count 0 */
     else if (test == 2 && type == PKT_CABLE) {
         if (pc) {
-            uint32_t ma = d->epc_load_ma ? (uint32_t)d->epc_load_ma : 3000;
-            put32(r + 48 + l, (uint32_t)pc->vdrop_mv * ma / 3000);
-            put32(r + 52 + l, (uint32_t)pc->gdrop_mv * ma / 3000);
+            put32(r + 48 + l, vdrop);
+            put32(r + 52 + l, gdrop);
             put32(r + 56 + l, (uint32_t)pc->vdrop_mv * 1000 / 3);
             put32(r + 60 + l, (uint32_t)pc->gdrop_mv * 1000 / 3);
         }
@@ -469,7 +565,7 @@ static void port_status(struct device *d, int i, uint8_t *b)
     b[20] = (uint8_t)ps->load_mode;
     b[21] = !ps->attached ? 0 : pc->kind == K_SINK ? 1 : 2;
     if (ps->attached && pc->kind == K_TYPEC) b[22] = (uint8_t)pc->typec_level;
-    else if (pd_source(d, i)) b[22] = (pc->pdo[0] & 0x3FF) >= 300 ? 2 : (pc->pdo[0] & 0x3FF) >= 150 ? 1 : 0;
+    else if (ps->attached && pc->kind == K_SOURCE && pc->npdo) b[22] = (pc->pdo[0] & 0x3FF) >= 300 ? 2 : (pc->pdo[0] & 0x3FF) >= 150 ? 1 : 0;
     b[23] = (uint8_t)((ps->connected && ps->attached) | ps->load_on << 1 | ps->contract << 2 |
                       (pc->kind == K_CABLE && !pc->noemarker) << 3 | (ps->power_role != 0) << 4 |
                       ps->calibrated << 6 | 1 << 7);
@@ -558,6 +654,7 @@ int inst_request(struct device *d, SETUP s, uint8_t *buf, uint32_t len, uint32_t
     const uint8_t *wb = NULL;
     const SETUP reply_to = s;
     struct reading before;
+    tick(d);
     read_all(d, &before);
     memset(data, 0, sizeof data);
     if ((s.Request == 0x3A && s.Value >> 4 == 0) || s.Request == 0x4A) d->token = 0;
@@ -608,10 +705,10 @@ int inst_request(struct device *d, SETUP s, uint8_t *buf, uint32_t len, uint32_t
         else if ((status = discover_id(d, i, s.Value == 1, buf)) == OK) *transferred = 28;
         break;
     case 0x40: status = ccg_update(d, s, buf, len); break;
-    case 0x41: /* SetPortConnect: enable | objects mask << 8 (lowest set bit = object asked for) */
+    case 0x41: /* SetPortConnect: enable | objects mask << 8 (lowest set bit = object asked for; 0: the sink chooses) */
         wb = buf;
         if (s.Value & 0xFF) {
-            int mask = s.Value >> 8, objpos = 1;
+            int mask = s.Value >> 8, objpos = mask ? 1 : 0;
             while (mask && !(mask & 1)) { mask >>= 1; objpos++; }
             d->p[i].connected = 1;
             attach(d, i, objpos, 1);
@@ -641,7 +738,7 @@ int inst_request(struct device *d, SETUP s, uint8_t *buf, uint32_t len, uint32_t
         if (!pd_source(d, i)) { status = NOPDCONTRACT; break; }
         event(d, i, EV_HARD_RESET);
         d->p[i].load_on = 0;
-        attach(d, i, 1, 0);
+        power_off(d, i);
         break;
     case 0x44: /* GetStatus: 0 system, 1 port (+ the port's oldest event), 2 PPS */
         if (s.Value == 0 && len >= 7) {
@@ -677,7 +774,7 @@ int inst_request(struct device *d, SETUP s, uint8_t *buf, uint32_t len, uint32_t
     case 0x45: /* RequestPower */
         wb = buf;
         if (len < 10) status = INVALIDVALUE;
-        else if (!pd_source(d, i)) status = NOPDCONTRACT;
+        else if (!pd_source(d, i) || d->p[i].off_until) status = NOPDCONTRACT;
         else request_power(d, i, buf);
         break;
     case 0x46: /* EnableLoad */
@@ -689,8 +786,15 @@ int inst_request(struct device *d, SETUP s, uint8_t *buf, uint32_t len, uint32_t
     case 0x48: /* SetLoad: mode; [6] amps bits 0-7, [7] bits 0-1 amps bits 8-9, x 10 mA */
         wb = buf;
         if (len < 8) { status = INVALIDVALUE; break; }
-        d->p[i].load_mode = s.Value;
-        d->p[i].load_ma = (int)(buf[6] | (buf[7] & 3) << 8) * 10;
+        if (s.Value == 3 || s.Value == 4) {              /* CR adjust: the current steps up or down */
+            d->p[i].load_ma += (s.Value == 3 ? 10 : -10) * (int)(buf[6] | (buf[7] & 3) << 8);
+            if (d->p[i].load_ma < 0) d->p[i].load_ma = 0;
+        }
+        else {
+            d->p[i].load_mode = s.Value;
+            d->p[i].load_ma = (int)(buf[6] | (buf[7] & 3) << 8) * 10;
+        }
+        d->p[i].load_on = d->p[i].load_ma > 0;           /* a load setting turns the load on, 0 off */
         notice(d, i);
         break;
     case 0x49: { /* Calibrate: type<<4 | key; port | 0x8000 for the default values */
@@ -729,7 +833,7 @@ int inst_request(struct device *d, SETUP s, uint8_t *buf, uint32_t len, uint32_t
         notice(d, i);
         break;
     case 0x4E: /* SetTypeCConfig: a new configuration starts the port over (0 on port 4: source) */
-        if (d->p[i].typec_config != s.Value && d->p[i].connected && d->p[i].attached) attach(d, i, 1, 1);
+        if (d->p[i].typec_config != s.Value && d->p[i].connected && d->p[i].attached) attach(d, i, 0, 1);
         d->p[i].typec_config = s.Value;
         d->p[i].power_role = d->cfg.port[i].kind == K_SINK || (i == 3 && s.Value == 0);
         notice(d, i);
@@ -740,7 +844,7 @@ int inst_request(struct device *d, SETUP s, uint8_t *buf, uint32_t len, uint32_t
             for (int p = 3; p >= 0; p--)
                 if (s.Value >> p & 1) {
                     d->p[p].connected = 1;
-                    attach(d, p, 1, 1);
+                    attach(d, p, 0, 1);
                     s.Index = (uint16_t)(p + 1);         /* the watch packet names the lowest port */
                 }
         }
@@ -752,11 +856,13 @@ int inst_request(struct device *d, SETUP s, uint8_t *buf, uint32_t len, uint32_t
                     event(d, p, EV_CONTRACT);
                 }
         }
+        else if (s.Index == 36) d->p[s.Value & 3].typec_only = s.Value >> 2 & 1;   /* TogglePDSupported */
         else if (s.Index == 31) d->epc_load_ma = s.Value * 10;   /* PDCmdEPCLoadCal: cable test load */
         else if (s.Index == 32 && s.Value != 1 && s.Value != 2) status = INVALIDVALUE;
         break;
     }
 
+    if (i >= 0) protect(d, i);
     reply(d, reply_to, token, status, data, n);
     if (status < 0) return 1;
     if (wb && len >= 6 && wb[4]) watch(d, s, token, wb, &before);

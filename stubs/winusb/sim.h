@@ -27,6 +27,7 @@ struct port_cfg {
     int npdo;
     int vfault_mv;           /* source: VBUS off the negotiated voltage by this much */
     int ilimit_ma;           /* source: most current it can give, 0 = no limit */
+    int noocp, nodischarge;  /* source faults: no over-current protection; VBUS not to vSafe0V when off */
     int typec_level;         /* Type-C current: 0 default, 1 1.5 A, 2 3 A */
     int vid, pid;
     int cable_5a, active, noemarker, nosvid;
@@ -53,8 +54,10 @@ struct port_state {
     int load_on, load_ma, load_mode;
     uint32_t sinkcap[MAX_PDO];
     int typec_config, power_role, calibrated;
+    int typec_only;          /* general message 36: the port's PD is off, Type-C only */
     struct event ev[MAX_EVENTS];
     int nev;
+    uint64_t off_from, off_until; /* source: VBUS off (hard reset, protection) until this unit time */
 };
 
 struct packet {

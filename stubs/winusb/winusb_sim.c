@@ -135,6 +135,8 @@ static void parse_port(struct port_cfg *pc, char **w, int n)
         else if (!strcmp(w[i], "active")) pc->active = 1;
         else if (!strcmp(w[i], "noemarker")) pc->noemarker = 1;
         else if (!strcmp(w[i], "nosvid")) pc->nosvid = 1;
+        else if (!strcmp(w[i], "noocp")) pc->noocp = 1;
+        else if (!strcmp(w[i], "nodischarge")) pc->nodischarge = 1;
         else if (pc->npdo < MAX_PDO && parse_pdo(w[i], &pc->pdo[pc->npdo])) pc->npdo++;
     }
 }
