@@ -28,8 +28,8 @@ public class QuadDrawFirmwareTests
         string dir = Path.Combine(Path.GetTempPath(), "QuadDrawFirmwareTests");
         Directory.CreateDirectory(dir);
         string repo = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(repo, "002_QuadDraw", "Firmware"))) repo = Path.GetDirectoryName(repo);
-        foreach (string f in Directory.GetFiles(Path.Combine(repo, "002_QuadDraw", "Firmware"))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
+        while (!Directory.Exists(Path.Combine(repo, "002_QuadDraw", "Data"))) repo = Path.GetDirectoryName(repo);
+        foreach (string f in Directory.GetFiles(Path.Combine(repo, "002_QuadDraw", "Data"))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
         File.WriteAllText(Path.Combine(dir, "sim.txt"), "instrument QMFW0001 fw=2.0 pdfw=1.6\n");
         Environment.SetEnvironmentVariable("QUADRAMAX_SIM", Path.Combine(dir, "sim.txt"));
         // The setting is joined to CommonApplicationData: climb out of it to the test folder.

@@ -126,8 +126,9 @@ namespace QuadDraw.Properties
         [DefaultSettingValue("<SerialPortValues />")]
         public SerialPortValues SrcTestTypeALoadDict { get { return ((SerialPortValues)(this["SrcTestTypeALoadDict"])); } set { this["SrcTestTypeALoadDict"] = value; } }
 
+        // The sample product's VIF shipped in 002_QuadDraw/Data; the build puts it here
         [UserScopedSetting()]
-        [DefaultSettingValue("")]
+        [DefaultSettingValue("/tmp/QuadDraw/Shipped/QuadDraw_VIF.xml")]
         public string VIFFile { get { return ((string)(this["VIFFile"])); } set { this["VIFFile"] = value; } }
 
         [UserScopedSetting()]
@@ -179,7 +180,7 @@ namespace QuadDraw.Properties
         public string ExceptionDirectory { get { return ((string)(this["ExceptionDirectory"])); } set { this["ExceptionDirectory"] = value; } }
 
         [UserScopedSetting()]
-        [DefaultSettingValue("/../../tmp/QuadDraw/FirmwareVersions.xml")]
+        [DefaultSettingValue("/../../tmp/QuadDraw/Shipped/FirmwareVersions.xml")]
         public string FirmwareVersionsPath { get { return ((string)(this["FirmwareVersionsPath"])); } set { this["FirmwareVersionsPath"] = value; } }
 
         [UserScopedSetting()]
@@ -190,8 +191,9 @@ namespace QuadDraw.Properties
         [DefaultSettingValue("/../../tmp/QuadDraw/vendors.json")]
         public string VendorsFile { get { return ((string)(this["VendorsFile"])); } set { this["VendorsFile"] = value; } }
 
+        // The vendor list shipped in 002_QuadDraw/Data; the build puts it here
         [UserScopedSetting()]
-        [DefaultSettingValue("http://127.0.0.1:8000/vendors.json")]
+        [DefaultSettingValue("file:///tmp/QuadDraw/Shipped/vendors.json")]
         public string VendorsFileURL { get { return ((string)(this["VendorsFileURL"])); } set { this["VendorsFileURL"] = value; } }
 
         // Answers this machine's public address for exception reports
