@@ -19,11 +19,13 @@ public class QuadDrawWindowsTests
     /// <summary>The main window and the results window, as QDView holds them.</summary>
     private sealed class MainWindows : IDisposable
     {
-        public readonly ResultsForm Results = new ResultsForm();
-        public readonly TestForm Main = new TestForm();
+        public readonly ResultsForm Results;
+        public readonly TestForm Main;
 
         public MainWindows()
         {
+            Results = Create(() => new ResultsForm());
+            Main = Create(() => new TestForm());
             QDView.FrmResults = Results;
             QDView.FrmTest = Main;
             Main.Show();
@@ -33,6 +35,31 @@ public class QuadDrawWindowsTests
         {
             Main.Dispose();
             Results.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Creates a window keeping the thread's synchronization context: a window installs one that
+    /// posts to the thread that made the first window, which a later test's thread doesn't pump.
+    /// </summary>
+    private static T Create<T>(Func<T> create)
+    {
+        SynchronizationContext context = SynchronizationContext.Current;
+        try { return create(); }
+        finally { SynchronizationContext.SetSynchronizationContext(context); }
+    }
+
+    /// <summary>Posts to a window's thread (Mono's own context posts to the first window's).</summary>
+    private sealed class FormContext : SynchronizationContext
+    {
+        private readonly Control form;
+
+        public FormContext(Control form) { this.form = form; }
+
+        public override void Post(SendOrPostCallback d, object state) 
+        {
+            if (form.IsDisposed) base.Post(d, state);
+            else form.BeginInvoke(d, state);
         }
     }
 
@@ -70,7 +97,7 @@ public class QuadDrawWindowsTests
         string before = Settings.Default.VIFFile;
         try
         {
-            var form = new Settings();
+            var form = Create(() => new Settings());
             form.Show();
             Find<TextBox>(form, "tbVIFFile").Text = "/tmp/product_vif.xml";
             Find<Button>(form, "bSave").PerformClick();
@@ -133,13 +160,13 @@ public class QuadDrawWindowsTests
     public void DebugShowSPT8ShowsSPT8InTestControl()
     {
         bool before = QuadDraw.Properties.Settings.Default.ShowSPT8;
-        var testControl = new TestControlForm();
+        var testControl = Create(() => new TestControlForm());
         QDView.FrmTestControl = testControl;
         try
         {
             testControl.Show();
             var spt8 = Find<CheckBox>(testControl, "cbSPT.8");
-            using (var debug = new DebugForm())
+            using (var debug = Create(() => new DebugForm()))
             {
                 var showSPT8 = Find<CheckBox>(debug, "cbSPT8");
                 showSPT8.Checked = true;
@@ -158,6 +185,34 @@ public class QuadDrawWindowsTests
     }
 
     [Fact]
+    public void DebugGetInfoPrintsTheInstrumentsFirmware()
+    {
+        string sim = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_debug.txt");
+        File.WriteAllText(sim, "instrument QMDBG01 fw=2.1 pdfw=1.7\n");
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", sim);
+        try
+        {
+            using (new MainWindows())
+            using (var debug = Create(() => new DebugForm()))
+            {
+                QDView.FrmDebug = debug;
+                debug.Show();
+                QMController.FindAllQuadraMAX();
+                var list = Find<ListBox>(debug, "LstResults");
+                Find<Button>(debug, "bGetInfo").PerformClick();
+                PumpUntil(() => list.Items.Cast<object>().Any(x => x.ToString().Contains("System Firmware: 2.1")), 60000);
+                debug.Close();
+            }
+        }
+        finally
+        {
+            QMController.RemoveAllQMs();
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(sim);
+        }
+    }
+
+    [Fact]
     public void StartWritesTheSourceLogAndStopsWhenTheVIFIsMissing()
     {
         string dir = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_" + Guid.NewGuid().ToString("N"));
@@ -170,7 +225,7 @@ public class QuadDrawWindowsTests
         try
         {
             using (var windows = new MainWindows())
-            using (var testControl = new TestControlForm())
+            using (var testControl = Create(() => new TestControlForm()))
             {
                 testControl.Show();
                 Find<CheckBox>(testControl, "cbSPT.1").Checked = true;
@@ -197,6 +252,7 @@ public class QuadDrawWindowsTests
         string sim = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_sim.txt");
         File.WriteAllText(sim, "instrument QMWIZ01\n");
         Environment.SetEnvironmentVariable("QUADRAMAX_SIM", sim);
+        SynchronizationContext context = SynchronizationContext.Current;
         bool suppress = Settings.Default.SuppressFirmwareAutoUpdate;
         Settings.Default.SuppressFirmwareAutoUpdate = true;
         try
@@ -206,9 +262,11 @@ public class QuadDrawWindowsTests
                 QMController.FindAllQuadraMAX();
                 var qm = QMController.AllQMs().Single(x => x.SerialNumber == "QMWIZ01");
                 Task init = QMController.Initialize(qm.QMIndex);
-                PumpUntil(() => init.IsCompleted);
-                var wizard = new CalibrationWizard(qm);
+                PumpUntil(() => init.IsCompleted, 60000);
+                var wizard = Create(() => new CalibrationWizard(qm));
                 wizard.Show();
+                // The wizard's handlers go on on its own thread, as in the program.
+                SynchronizationContext.SetSynchronizationContext(new FormContext(wizard));
                 var pages = ((AeroWizard.WizardControl)wizard.Controls[0]).Pages;
                 var next = Find<Button>(wizard, "nextButton");
                 var walked = new List<string>();
@@ -225,6 +283,7 @@ public class QuadDrawWindowsTests
         }
         finally
         {
+            SynchronizationContext.SetSynchronizationContext(context);
             QMController.RemoveAllQMs();
             Settings.Default.SuppressFirmwareAutoUpdate = suppress;
             Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);

@@ -135,14 +135,13 @@ namespace QuadDraw
                         dataCapableUSBHost = (_idHeader[3] & 0x80) == 0x80 ? true : false;
                         vendor = "Not Found";
                         // The vendor is looked up by matching the decimal VID text against
-                        // field_vid in the JSON list. With no match, or more than one, Single
-                        // throws, and the catch clears every field, not just the vendor. With no
-                        // file, the vendor stays "Not Found".
+                        // field_vid in the JSON list. With no match, or no file, the vendor stays
+                        // "Not Found".
                         if (File.Exists(CableTests.VIDS_Path))
                         {
                             string searchVid = vID.ToString();
                             Newtonsoft.Json.Linq.JArray obj = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(CableTests.VIDS_Path));
-                            vendor = obj.Single(x => x["field_vid"].Value<string>() == searchVid)["name"].Value<string>();
+                            vendor = (string)obj.FirstOrDefault(x => x["field_vid"].Value<string>() == searchVid)?["name"] ?? vendor;
                         }
                     }
                     catch (Exception)

@@ -236,7 +236,7 @@ namespace QuadDraw
                 {                    
                     QDView.DisplayResults("");
                     QDView.DisplayResults("--------------------------------------------");
-                    QDView.DisplayResults("EPC.2 IR Drop Test");
+                    QDView.DisplayResults("PDO Check");
                     QDView.DisplayResults("--------------------------------------------");
                     QDView.DisplayResults("");
 
