@@ -129,6 +129,15 @@ public class QuadDrawSourceTests
     }
 
     [Fact]
+    public void SPT4GiveBackPassesWhenTheSharedSourceTakesPowerBackAndGivesItAgain()
+    {
+        // two ports on one 60 W pool, each offering 20 V / 3 A: port 2's full request waits while
+        // port 1 goes to minimum, then its capabilities (the kept 20 V object among them) come back
+        var run = RunFromTestControl("port 1 source 5V/3A 20V/3A shared=60\nport 2 source 5V/3A 20V/3A shared=60\n", "cbSPT.4");
+        Assert.EndsWith("Test Result:\nPASS\n", run.log);
+    }
+
+    [Fact]
     public void SPT5OverCurrentPassesWhenTheSourceTripsAndFailsWithoutProtection()
     {
         // the CC sweep only, and no operator prompt to power-cycle between objects

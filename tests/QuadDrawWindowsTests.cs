@@ -262,7 +262,7 @@ public class QuadDrawWindowsTests
                 QMController.FindAllQuadraMAX();
                 var qm = QMController.AllQMs().Single(x => x.SerialNumber == "QMWIZ01");
                 Task init = QMController.Initialize(qm.QMIndex);
-                PumpUntil(() => init.IsCompleted, 120000);
+                PumpUntil(() => init.IsCompleted, 20000);
                 var wizard = Create(() => new CalibrationWizard(qm));
                 wizard.Show();
                 // The wizard's handlers go on on its own thread, as in the program.

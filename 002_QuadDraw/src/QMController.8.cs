@@ -105,6 +105,8 @@ namespace QuadDraw
                             );
 
                         await WaitForContract(p, MaxCaps[p.PortIndex - 1].Voltage,ct);
+                        // CurrentPDO gives the voltage the failure reports below print.
+                        await GetCurrentPDO(p.PortIndex);
                         await GetSourceCapabilities(p.PortIndex,false);
                         ct.ThrowIfCancellationRequested();
 
@@ -149,7 +151,7 @@ namespace QuadDraw
                             ct.ThrowIfCancellationRequested();
                             await RequestPower(p.PortIndex,
                                 false,
-                                testSourceCaps[p.PortIndex - 1].IndexOf(MaxCaps[p.PortIndex - 1]),
+                                testSourceCaps[p.PortIndex - 1].IndexOf(MaxCaps[p.PortIndex - 1])+1,
                                 MaxCaps[p.PortIndex - 1].MaxCurrent,
                                 MaxCaps[p.PortIndex - 1].MaxCurrent,
                                 false,
@@ -262,7 +264,7 @@ namespace QuadDraw
                         ct.ThrowIfCancellationRequested();
                         await RequestPower(px.PortIndex,
                             false,
-                            testSourceCaps[px.PortIndex - 1].IndexOf(MaxCaps[px.PortIndex - 1]),
+                            testSourceCaps[px.PortIndex - 1].IndexOf(MaxCaps[px.PortIndex - 1])+1,
                             MaxCaps[px.PortIndex - 1].MaxCurrent,
                             MaxCaps[px.PortIndex - 1].MaxCurrent,
                             false,
@@ -316,7 +318,7 @@ namespace QuadDraw
                         // so it can move back to py.
                         await RequestPower(px.PortIndex,
                             false,
-                            testSourceCaps[px.PortIndex - 1].IndexOf(MaxCaps[px.PortIndex - 1]),
+                            testSourceCaps[px.PortIndex - 1].IndexOf(MaxCaps[px.PortIndex - 1])+1,
                             0f,
                             0f,
                             false,

@@ -225,6 +225,18 @@ namespace QuadDraw
                 public bool PowerLimited { get; }
                 public byte[] Raw { get; }
 
+                /// <summary>Two capabilities are the same object when their PDOs are (SPT.4 looks for a
+                /// capability it kept among those read again).</summary>
+                public override bool Equals(object obj)
+                {
+                    return obj is SourceCapability c && BitConverter.ToInt32(c.Raw, 0) == GetHashCode();
+                }
+
+                public override int GetHashCode()
+                {
+                    return BitConverter.ToInt32(Raw, 0);
+                }
+
                 public override string ToString()
                 {
                     CultureInfo c = CultureInfo.InvariantCulture;

@@ -524,12 +524,11 @@ namespace QuadDraw
             if (Ready)
             {
                 byte[] calVals = new byte[ReqLength[Requests.Initialize]];
-                // Pending transfer queues are cleared before initialization so earlier responses
-                // cannot be matched to this request.
-                ResetControlTransferMessageQueues();
                 ushort ticket = 0;
                 QuadraMAXRequest req = new QuadraMAXRequest(Requests.Initialize,0,"",0,false);
-                // Like MaintenanceMode 0, Initialize restarts token numbering on both sides when it is sent.
+                // Pending transfer queues are cleared when Initialize is sent, not when it is queued, so
+                // earlier responses cannot be matched to it and requests served before it keep their
+                // tokens. Like MaintenanceMode 0, it restarts token numbering on both sides.
                 req.startTokenAtZero = true;
                 QM_ControlTransfer qmct = null;
                 bool stored = Store_CTRequest(req, false, Requests.Initialize,0, 0, calVals, ref qmct);

@@ -10,7 +10,7 @@
 
 enum { OK = 0, FAIL = -1, NEEDSCALIBRATION = -2, INVALIDPORT = -3, INVALIDVALUE = -8,
        ACCESSDENIED = -16, NOPDCONTRACT = -22, OVERCURRENT = -7 };
-enum { EV_NONE = 0, EV_CONTRACT = 1, EV_PS_RDY = 2, EV_ACCEPT = 4, EV_REJECT = 5, EV_HARD_RESET = 8,
+enum { EV_NONE = 0, EV_CONTRACT = 1, EV_PS_RDY = 2, EV_GOTOMIN = 3, EV_ACCEPT = 4, EV_REJECT = 5, EV_WAIT = 6, EV_HARD_RESET = 8,
        EV_CONNECT = 9, EV_DISCONNECT = 10, EV_SOURCE_CAPS = 18, EV_PR_SWAP = 20 };
 enum { DFU_APP_IDLE = 0, DFU_IDLE = 2, DFU_DNLOAD_SYNC = 3, DFU_DNLOAD_IDLE = 5, DFU_MANIFEST_SYNC = 6,
        DFU_MANIFEST = 7, DFU_UPLOAD_IDLE = 9, DFU_ERROR = 10 };
@@ -137,7 +137,7 @@ static void power_off(struct device *d, int i)
     struct port_state *ps = &d->p[i];
     ps->off_from = unit_time(d);
     ps->off_until = ps->off_from + OFF_US;
-    ps->contract = ps->objpos = 0;
+    ps->contract = ps->objpos = ps->reserve_mw = 0;
     ps->rdo = 0;
 }
 
@@ -179,6 +179,7 @@ static void negotiate(struct device *d, int i, int objpos)
     ps->contract = 1;
     ps->objpos = objpos;
     ps->vbus_mv = mv;
+    ps->reserve_mw = ps->min_mw = mv * ma / 1000;
     event(d, i, EV_ACCEPT);
     event(d, i, EV_PS_RDY);
     event(d, i, EV_CONTRACT);
@@ -214,7 +215,7 @@ static void detach(struct device *d, int i)
 {
     struct port_state *ps = &d->p[i];
     if (ps->attached) event(d, i, EV_DISCONNECT);
-    ps->attached = ps->contract = ps->objpos = 0;
+    ps->attached = ps->contract = ps->objpos = ps->reserve_mw = 0;
     ps->rdo = 0;
     ps->vbus_mv = 0;
     ps->off_until = 0;
@@ -546,6 +547,16 @@ static int discover_id(struct device *d, int i, int sop_prime, uint8_t *b)
     return OK;
 }
 
+/* the power of a source's largest object (mW) */
+static int largest_mw(const struct port_cfg *pc)
+{
+    int largest = 0;
+    for (int k = 0; k < pc->npdo; k++)
+        if (pdo_max_mv(pc->pdo[k]) * pdo_max_ma(pc->pdo[k], pdo_max_mv(pc->pdo[k])) / 1000 > largest)
+            largest = pdo_max_mv(pc->pdo[k]) * pdo_max_ma(pc->pdo[k], pdo_max_mv(pc->pdo[k])) / 1000;
+    return largest;
+}
+
 /* Port status (40 bytes): [0..9] time, [10..11] status, [12..13] VBUS mV, [14..15] mA, [16..17]
  * load x 10 mA, [18..19] load resistance x 10 mOhm, [20] load mode, [21] attach state, [22] Type-C
  * current, [23] flags (connected, load on, contract, e-cable, source role, CC2, calibrated, PD
@@ -570,45 +581,95 @@ static void port_status(struct device *d, int i, uint8_t *b)
                       (pc->kind == K_CABLE && !pc->noemarker) << 3 | (ps->power_role != 0) << 4 |
                       ps->calibrated << 6 | 1 << 7);
     b[24] = (uint8_t)(!ps->calibrated << 4);
-    if (ps->contract && pc->kind == K_SOURCE)
-        for (int k = 0; k < pc->npdo; k++) {
-            int w = pdo_max_mv(pc->pdo[k]) * pdo_max_ma(pc->pdo[k], pdo_max_mv(pc->pdo[k])) / 1000000;
-            if (w > pdp) pdp = w;
-        }
+    if (ps->contract && pc->kind == K_SOURCE) pdp = largest_mw(pc) / 1000;
     put16(b + 26, (uint32_t)pdp);
+}
+
+/* Shared capacity: the source ports of a unit whose lines give the same shared=<W> draw on one pool
+ * of W watts. A contract reserves its voltage times its maximum operating current; a port told to
+ * go to its minimum (GotoMin) keeps only its operating current's share. */
+static int pool_free_mw(struct device *d, int i)
+{
+    int free_mw = d->cfg.port[i].shared_w * 1000;
+    for (int k = 0; k < 4; k++)
+        if (k != i && d->cfg.port[k].kind == K_SOURCE && d->cfg.port[k].shared_w == d->cfg.port[i].shared_w)
+            free_mw -= d->p[k].reserve_mw;
+    return free_mw;
+}
+
+/* A request the pool cannot cover even at its operating current waits (Wait) while the source
+ * takes the power back from the pool's other ports (GotoMin, PS_RDY); the waiting port is then
+ * sent the capabilities again. */
+static void pool_reclaim(struct device *d, int i, int need_mw)
+{
+    for (int k = 0; k < 4; k++)
+        if (k != i && d->cfg.port[k].kind == K_SOURCE && d->cfg.port[k].shared_w == d->cfg.port[i].shared_w &&
+            d->p[k].contract && d->p[k].reserve_mw > d->p[k].min_mw) {
+            d->p[k].reserve_mw = d->p[k].min_mw;
+            d->p[k].gave_back = 1;
+            event(d, k, EV_GOTOMIN);
+            event(d, k, EV_PS_RDY);
+        }
+    if (pool_free_mw(d, i) >= need_mw) event(d, i, EV_SOURCE_CAPS);
+}
+
+/* Once a request leaves room for a port's largest object, a port that gave its power back is sent
+ * the capabilities again. */
+static void pool_give_back(struct device *d, int i)
+{
+    for (int k = 0; k < 4; k++)
+        if (k != i && d->p[k].gave_back && d->cfg.port[k].shared_w == d->cfg.port[i].shared_w &&
+            pool_free_mw(d, k) >= largest_mw(&d->cfg.port[k])) {
+            d->p[k].gave_back = 0;
+            event(d, k, EV_SOURCE_CAPS);
+        }
 }
 
 /* RequestPower: [6..9] the RDO. Accepted when the object exists and offers the voltage and current
  * asked for (a fixed object's operating current may be above its maximum only with the mismatch
- * bit); else the source rejects it and the contract stays. */
+ * bit); else the source rejects it and the contract stays. On a shared pool a request whose maximum
+ * current the pool cannot cover is accepted at its operating current and the port sent GotoMin. */
 static void request_power(struct device *d, int i, const uint8_t *b)
 {
     struct port_state *ps = &d->p[i];
     struct port_cfg *pc = &d->cfg.port[i];
     uint32_t rdo = get32(b + 6);
-    int objpos = (int)(rdo >> 28 & 7), ok = objpos >= 1 && objpos <= pc->npdo, mv = 0;
+    int objpos = (int)(rdo >> 28 & 7), ok = objpos >= 1 && objpos <= pc->npdo, mv = 0, op_ma = 0, max_ma = 0;
     if (ok) {
         uint32_t pdo = pc->pdo[objpos - 1];
         if (pdo_kind(pdo) == 0) {
             mv = pdo_min_mv(pdo);
-            ok = (int)(rdo >> 10 & 0x3FF) * 10 <= pdo_max_ma(pdo, mv) || (rdo >> 26 & 1);
+            op_ma = (int)(rdo >> 10 & 0x3FF) * 10;
+            max_ma = (int)(rdo & 0x3FF) * 10;
+            ok = op_ma <= pdo_max_ma(pdo, mv) || (rdo >> 26 & 1);
         }
         else {
             mv = (int)(rdo >> 9 & 0x7FF) * 20;
-            ok = mv >= pdo_min_mv(pdo) && mv <= pdo_max_mv(pdo) && (int)(rdo & 0x7F) * 50 <= pdo_max_ma(pdo, mv);
+            op_ma = max_ma = (int)(rdo & 0x7F) * 50;
+            ok = mv >= pdo_min_mv(pdo) && mv <= pdo_max_mv(pdo) && op_ma <= pdo_max_ma(pdo, mv);
         }
     }
     if (!ok) {
         event(d, i, EV_REJECT);
         return;
     }
+    int free_mw = pc->shared_w ? pool_free_mw(d, i) : 1 << 30, min_mw = mv * op_ma / 1000, max_mw = mv * max_ma / 1000;
+    if (min_mw > free_mw) {
+        event(d, i, EV_WAIT);
+        pool_reclaim(d, i, max_mw);
+        return;
+    }
     ps->rdo = rdo;
     ps->objpos = objpos;
     ps->contract = 1;
     ps->vbus_mv = mv;
+    ps->min_mw = min_mw;
+    ps->reserve_mw = max_mw <= free_mw ? max_mw : min_mw;
     event(d, i, EV_ACCEPT);
     event(d, i, EV_PS_RDY);
     event(d, i, EV_CONTRACT);
+    if (max_mw > free_mw) event(d, i, EV_GOTOMIN);
+    if (pc->shared_w) pool_give_back(d, i);
 }
 
 /* UpdatePDControllerFW, key 0xA: state 0 starts (rows forgotten), 1 prepares, 2 takes up to five

@@ -27,6 +27,7 @@ struct port_cfg {
     int npdo;
     int vfault_mv;           /* source: VBUS off the negotiated voltage by this much */
     int ilimit_ma;           /* source: most current it can give, 0 = no limit */
+    int shared_w;            /* source: its power comes from the unit's pool of this many watts, 0 = its own */
     int noocp, nodischarge;  /* source faults: no over-current protection; VBUS not to vSafe0V when off */
     int typec_level;         /* Type-C current: 0 default, 1 1.5 A, 2 3 A */
     int vid, pid;
@@ -51,6 +52,8 @@ struct port_state {
     int contract, objpos;
     uint32_t rdo;
     int vbus_mv;             /* voltage of the contract (5 V before one) */
+    int reserve_mw, min_mw;  /* shared pool: power the contract holds, and at its operating current */
+    int gave_back;           /* shared pool: sent GotoMin, the capabilities follow when power is back */
     int load_on, load_ma, load_mode;
     uint32_t sinkcap[MAX_PDO];
     int typec_config, power_role, calibrated;

@@ -127,6 +127,7 @@ static void parse_port(struct port_cfg *pc, char **w, int n)
         }
         else if (!strncmp(w[i], "vfault=", 7)) pc->vfault_mv = (int)lround(atof(v) * 1000);
         else if (!strncmp(w[i], "ilimit=", 7)) pc->ilimit_ma = (int)lround(atof(v) * 1000);
+        else if (!strncmp(w[i], "shared=", 7)) pc->shared_w = atoi(v);
         else if (!strncmp(w[i], "vid=", 4)) pc->vid = (int)strtol(v, NULL, 16);
         else if (!strncmp(w[i], "pid=", 4)) pc->pid = (int)strtol(v, NULL, 16);
         else if (!strncmp(w[i], "current=", 8)) pc->cable_5a = atof(v) >= 5;
