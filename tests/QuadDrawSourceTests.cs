@@ -16,7 +16,7 @@ using Xunit;
 [Collection("QuadDraw windows")]
 public class QuadDrawSourceTests
 {
-    private static readonly string[] options = { "noOCVIF", "TestDirectory", "SuppressFirmwareAutoUpdate", "PpsTestSingleCurrent", "PpsSingleCurrentIndex", "PpsSingleVoltageStep", "PpsSingleVoltageStepIndex", "overcurrentContinue", "OCSingleLoad", "OverCurrentUseCC", "PpsTestSingleVoltage", "PpsSingleVoltageIndex", "PpsSingleCurrentStep", "PpsSingleCurrentStepIndex" };
+    private static readonly string[] options = { "noOCVIF", "VIFFile", "ShowSPT8", "TestDirectory", "SuppressFirmwareAutoUpdate", "PpsTestSingleCurrent", "PpsSingleCurrentIndex", "PpsSingleVoltageStep", "PpsSingleVoltageStepIndex", "overcurrentContinue", "OCSingleLoad", "OverCurrentUseCC", "PpsTestSingleVoltage", "PpsSingleVoltageIndex", "PpsSingleCurrentStep", "PpsSingleCurrentStepIndex" };
     private static int runs;
 
     private static void PumpUntil(Func<bool> done, int timeoutMs)
@@ -64,7 +64,7 @@ public class QuadDrawSourceTests
                 ((CheckBox)testControl.Controls.Find(box, true).Single()).Checked = true;
                 var start = (Button)testControl.Controls.Find("bStart", true).Single();
                 start.PerformClick();
-                PumpUntil(() => start.Enabled, 60000);
+                PumpUntil(() => start.Enabled, 120000);
                 string run = Directory.GetDirectories(dir, "SourceTests_*").Single();
                 return (File.ReadAllText(Directory.GetFiles(run, "*.txt").Single()).Replace("\r", ""), Directory.GetFiles(run, "*.json").Length);
             }
@@ -159,6 +159,15 @@ public class QuadDrawSourceTests
         object[] one = { "PpsTestSingleCurrent", true, "PpsSingleCurrentIndex", 1m, "PpsTestSingleVoltage", true, "PpsSingleVoltageIndex", 1m, "PpsSingleCurrentStep", true, "PpsSingleCurrentStepIndex", 1m };
         var good = RunFromTestControl("port 1 source 5V/3A pps:3.3-5.9V/3A\n", "cbSPT.7", one);
         Assert.EndsWith("Test Result:\nPASS\n", good.log);
+    }
+
+    [Fact]
+    public void SPT8SharedCapacityPassesOnTheShippedVIFsSourceWithinItsPowerBudget()
+    {
+        // the sample charger the shipped VIF describes; its port is paired with the VIF's by itself
+        var run = RunFromTestControl("port 1 source 5V/3A 9V/3A 15V/3A 20V/2.25A pps:3.3-5.9V/3A\n", "cbSPT.8",
+            "noOCVIF", false, "VIFFile", shippedVIF, "ShowSPT8", true);
+        Assert.EndsWith("Test Result:\nPASS\n", run.log);
     }
 
     // where the build puts the shipped VIF, and the VIFFile setting points by default
