@@ -1,9 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using System.Windows.Forms;
 using QuadDraw;
 using Settings = QuadDraw.Properties.Settings;
 using Xunit;
@@ -16,70 +13,10 @@ using Xunit;
 [Collection("QuadDraw windows")]
 public class QuadDrawSourceTests
 {
-    private static readonly string[] options = { "noOCVIF", "VIFFile", "ShowSPT8", "TestDirectory", "SuppressFirmwareAutoUpdate", "PpsTestSingleCurrent", "PpsSingleCurrentIndex", "PpsSingleVoltageStep", "PpsSingleVoltageStepIndex", "overcurrentContinue", "OCSingleLoad", "OverCurrentUseCC", "PpsTestSingleVoltage", "PpsSingleVoltageIndex", "PpsSingleCurrentStep", "PpsSingleCurrentStepIndex" };
-    private static int runs;
-
-    private static void PumpUntil(Func<bool> done, int timeoutMs)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!done() && watch.ElapsedMilliseconds < timeoutMs)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-        Assert.True(done());
-    }
-
-    /// <summary>
-    /// Ticks the test's box in the test control window and presses Start, without a VIF, on a new
-    /// instrument with the given ports and with the settings given in pairs; returns the result
-    /// log's text and the number of graphs saved.
-    /// </summary>
+    /// <summary>Runs a source test without a VIF unless the settings given in pairs say otherwise.</summary>
     private static (string log, int graphs) RunFromTestControl(string ports, string box, params object[] settings)
     {
-        string dir = Path.Combine(Path.GetTempPath(), "QuadDrawSourceTests_" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        string simFile = Path.Combine(dir, "sim.txt");
-        // a new serial each run: the stand-in sees a new instrument, not a changed one
-        File.WriteAllText(simFile, "instrument QMST" + Interlocked.Increment(ref runs) + "\n" + ports);
-        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", simFile);
-        var saved = options.ToDictionary(x => x, x => Settings.Default[x]);
-        Settings.Default.noOCVIF = true;
-        Settings.Default.TestDirectory = dir;
-        Settings.Default.SuppressFirmwareAutoUpdate = true;
-        for (int i = 0; i < settings.Length; i += 2) Settings.Default[(string)settings[i]] = settings[i + 1];
-        var results = new ResultsForm();
-        var main = new TestForm();
-        QDView.FrmResults = results;
-        QDView.FrmTest = main;
-        try
-        {
-            using (var testControl = new TestControlForm())
-            {
-                main.Show();
-                testControl.Show();
-                QMController.FindAllQuadraMAX();
-                QuadraMAX qm = QMController.AllQMs().Single();
-                PumpUntil(() => qm.IsInitialized && qm.SysInfo.SystemFirmware != null, 10000);
-                ((CheckBox)testControl.Controls.Find(box, true).Single()).Checked = true;
-                var start = (Button)testControl.Controls.Find("bStart", true).Single();
-                start.PerformClick();
-                PumpUntil(() => start.Enabled, 120000);
-                string run = Directory.GetDirectories(dir, "SourceTests_*").Single();
-                return (File.ReadAllText(Directory.GetFiles(run, "*.txt").Single()).Replace("\r", ""), Directory.GetFiles(run, "*.json").Length);
-            }
-        }
-        finally
-        {
-            QMController.Shutdown();
-            QDView.FrmTest = null;
-            QDView.FrmResults = null;
-            main.Dispose();
-            results.Dispose();
-            foreach (var x in saved) Settings.Default[x.Key] = x.Value;
-            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
-            Directory.Delete(dir, true);
-        }
+        return QuadDrawTestRuns.RunFromTestControl(ports, box, "SourceTests", 120000, new object[] { "noOCVIF", true }.Concat(settings).ToArray());
     }
 
     [Fact]

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using QuadDraw;
 using Xunit;
+using static QuadDrawTestRuns;
 
 /// <summary>
 /// QuadDraw's windows, one test per job, each on the windows it creates itself (a form answers
@@ -66,17 +67,6 @@ public class QuadDrawWindowsTests
     private static T Find<T>(Control parent, string name) where T : Control
     {
         return (T)parent.Controls.Find(name, true).Single();
-    }
-
-    private static void PumpUntil(Func<bool> done, int timeoutMs = 10000)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!done() && watch.ElapsedMilliseconds < timeoutMs)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-        Assert.True(done());
     }
 
     [Fact]

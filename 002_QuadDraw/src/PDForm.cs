@@ -1,3 +1,6 @@
+using System;
+using System.Windows.Forms;
+
 namespace QuadDraw
 {
     /// <summary>
@@ -6,5 +9,27 @@ namespace QuadDraw
     public interface PDForm
     {
         string typeForm();
+    }
+
+    /// <summary>
+    /// Marshal as DebugForm does it, for the other windows: the action goes to the window's
+    /// AccessForm on the window's thread, and is dropped once the window is disposed.
+    /// </summary>
+    public static class FormMarshal
+    {
+        public static void Marshal(Form form, DebugForm.MarshalToForm accessForm, string action, string textToDisplay)
+        {
+            try
+            {
+                if (!form.IsDisposed && !form.Disposing)
+                    form.BeginInvoke(accessForm, action, textToDisplay);
+            }
+            catch (ObjectDisposedException) { }
+            catch (Exception e)
+            {
+                QDView.DisplayException(form.Name, e);
+                throw;
+            }
+        }
     }
 }

@@ -72,22 +72,9 @@ namespace QuadDraw
                 lbQuadraMAX.Items.Add("QuadraMAX " + qm.QMIndex + ": " + qm.SerialNumber);
         }
 
-        public delegate void MarshalToForm(string action, string textToAdd);
         public void Marshal(string action, string textToDisplay)
         {
-            try
-            {
-                var args = new object[2] { action, textToDisplay };
-                MarshalToForm marshalForm = AccessForm;
-                if (!this.IsDisposed && !this.Disposing)
-                    this.BeginInvoke(marshalForm, args);
-            }
-            catch (ObjectDisposedException) { }
-            catch (Exception e)
-            {
-                QDView.DisplayException(this.Name, e);
-                throw;
-            }
+            FormMarshal.Marshal(this, AccessForm, action, textToDisplay);
         }
 
         public void AccessForm(string action, string formText)

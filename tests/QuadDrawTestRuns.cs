@@ -1,0 +1,83 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using QuadDraw;
+using Settings = QuadDraw.Properties.Settings;
+using Xunit;
+
+/// <summary>
+/// Runs a test from the test control window, as a user would, on a new instrument of the stand-in
+/// (stubs/winusb); shared by the source, sink and cable tests.
+/// </summary>
+internal static class QuadDrawTestRuns
+{
+    // the settings a run may change, put back after it
+    private static readonly string[] options = { "noOCVIF", "VIFFile", "ShowSPT8", "TestDirectory", "SuppressFirmwareAutoUpdate", "PpsTestSingleCurrent", "PpsSingleCurrentIndex", "PpsSingleVoltageStep", "PpsSingleVoltageStepIndex", "overcurrentContinue", "OCSingleLoad", "OverCurrentUseCC", "PpsTestSingleVoltage", "PpsSingleVoltageIndex", "PpsSingleCurrentStep", "PpsSingleCurrentStepIndex" };
+    private static int runs;
+
+    public static void PumpUntil(Func<bool> done, int timeoutMs = 10000)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!done() && watch.ElapsedMilliseconds < timeoutMs)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+        Assert.True(done());
+    }
+
+    /// <summary>
+    /// Starts an instrument with the given port lines, ticks the test control window's box and
+    /// presses Start, with the settings given in pairs; returns the text of the result log of that
+    /// kind ("SourceTests", "SinkTests", "CableTests") and the number of graphs saved.
+    /// </summary>
+    public static (string log, int graphs) RunFromTestControl(string ports, string box, string logKind, int timeoutMs, params object[] settings)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "QuadDrawTestRuns_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        string simFile = Path.Combine(dir, "sim.txt");
+        // a new serial each run: the stand-in sees a new instrument, not a changed one
+        File.WriteAllText(simFile, "instrument QMRUN" + Interlocked.Increment(ref runs) + "\n" + ports);
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", simFile);
+        var saved = options.ToDictionary(x => x, x => Settings.Default[x]);
+        Settings.Default.TestDirectory = dir;
+        Settings.Default.SuppressFirmwareAutoUpdate = true;
+        for (int i = 0; i < settings.Length; i += 2) Settings.Default[(string)settings[i]] = settings[i + 1];
+        var results = new ResultsForm();
+        var main = new TestForm();
+        // The results window stays QDView's after the run: the instrument's receive thread may
+        // still print (and would raise a message box without one) while it winds down.
+        QDView.FrmResults = results;
+        QDView.FrmTest = main;
+        try
+        {
+            using (var testControl = new TestControlForm())
+            {
+                main.Show();
+                testControl.Show();
+                QMController.FindAllQuadraMAX();
+                QuadraMAX qm = QMController.AllQMs().Single();
+                // as a user would: start once the instrument has been initialized and read
+                PumpUntil(() => qm.IsInitialized && qm.SysInfo.SystemFirmware != null);
+                ((CheckBox)testControl.Controls.Find(box, true).Single()).Checked = true;
+                var start = (Button)testControl.Controls.Find("bStart", true).Single();
+                start.PerformClick();
+                PumpUntil(() => start.Enabled, timeoutMs);
+                string run = Directory.GetDirectories(dir, logKind + "_*").Single();
+                return (File.ReadAllText(Directory.GetFiles(run, "*.txt").Single()).Replace("\r", ""), Directory.GetFiles(run, "*.json").Length);
+            }
+        }
+        finally
+        {
+            QMController.Shutdown();
+            QDView.FrmTest = null;
+            main.Dispose();
+            foreach (var x in saved) Settings.Default[x.Key] = x.Value;
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            Directory.Delete(dir, true);
+        }
+    }
+}
