@@ -19,36 +19,23 @@ public class QuadDrawDeviceTests
         string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests.txt");
         File.WriteAllText(file, "instrument QMDEV001\nport 2 source 5V/3A 9V/3A 20V/2.25A pps:3.3-11V/5A\n");
         Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
-        // The windows take over the thread's synchronization context; nothing pumps their messages
-        // here, so the awaits below keep the test's own context.
-        SynchronizationContext context = SynchronizationContext.Current;
-        var results = new ResultsForm();
-        var main = new TestForm();
-        // Messages are posted to the windows: they need their handles.
-        _ = results.Handle;
-        _ = main.Handle;
-        SynchronizationContext.SetSynchronizationContext(context);
-        QDView.FrmResults = results;
-        QDView.FrmTest = main;
         try
         {
-            QMController.FindAllQuadraMAX();
-            QuadraMAX qm = QMController.AllQMs().Single();
-            Assert.Equal("QMDEV001", qm.SerialNumber);
+            using (new UnpumpedMainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                QuadraMAX qm = QMController.AllQMs().Single();
+                Assert.Equal("QMDEV001", qm.SerialNumber);
 
-            ushort port = (ushort)(4 * qm.QMIndex + 2);
-            await QMController.GetSourceCapabilities(port);
-            Assert.Equal(new[] { "Fixed 5-5V 3A", "Fixed 9-9V 3A", "Fixed 20-20V 2.25A", "PPS 3.3-11V 5A" },
-                QMController.GetPort(port).SourceCaps.Select(c => FormattableString.Invariant(
-                    $"{c.Type} {(c.Type == QuadraMAX.QMPort.SourceCapability.PDO_Type.PPS ? c.MinVoltage : c.Voltage)}-{(c.Type == QuadraMAX.QMPort.SourceCapability.PDO_Type.PPS ? c.MaxVoltage : c.Voltage)}V {c.MaxCurrent}A")));
+                ushort port = (ushort)(4 * qm.QMIndex + 2);
+                await QMController.GetSourceCapabilities(port);
+                Assert.Equal(new[] { "Fixed 5-5V 3A", "Fixed 9-9V 3A", "Fixed 20-20V 2.25A", "PPS 3.3-11V 5A" },
+                    QMController.GetPort(port).SourceCaps.Select(c => FormattableString.Invariant(
+                        $"{c.Type} {(c.Type == QuadraMAX.QMPort.SourceCapability.PDO_Type.PPS ? c.MinVoltage : c.Voltage)}-{(c.Type == QuadraMAX.QMPort.SourceCapability.PDO_Type.PPS ? c.MaxVoltage : c.Voltage)}V {c.MaxCurrent}A")));
+            }
         }
         finally
         {
-            QMController.Shutdown();
-            QDView.FrmTest = null;
-            QDView.FrmResults = null;
-            main.Dispose();
-            results.Dispose();
             Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
             File.Delete(file);
         }

@@ -41,44 +41,32 @@ public class QuadDrawFirmwareTests
         XElement versions = XElement.Load(Path.Combine(dir, "FirmwareVersions.xml"));
         QMController.storedFirmwareST = new Version(versions.Element("FWST").Element("version").Value);
         QMController.storedFirmwareCCG1 = new Version(versions.Element("FWCCG").Element("version").Value);
-        SynchronizationContext context = SynchronizationContext.Current;
-        var results = new ResultsForm();
-        var main = new TestForm();
-        // Messages are posted to the windows (nothing pumps them here): they need their handles,
-        // and awaits must not resume through the windows' context that creating them set.
-        _ = results.Handle;
-        _ = main.Handle;
-        SynchronizationContext.SetSynchronizationContext(context);
-        QDView.FrmResults = results;
-        QDView.FrmTest = main;
         try
         {
-            QMController.FindAllQuadraMAX();
-            QuadraMAX qm = QMController.AllQMs().Single();
-            await QMController.Initialize(qm.QMIndex);
-            await QMController.GetInfo(qm.QMIndex, false);
-            Assert.Equal(new[] { "2.0", "1.6" }, new[] { qm.SysInfo.SystemFirmware.ToVersionString(), qm.SysInfo.P1Firmware.ToVersionString() });
+            using (new UnpumpedMainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                QuadraMAX qm = QMController.AllQMs().Single();
+                await QMController.Initialize(qm.QMIndex);
+                await QMController.GetInfo(qm.QMIndex, false);
+                Assert.Equal(new[] { "2.0", "1.6" }, new[] { qm.SysInfo.SystemFirmware.ToVersionString(), qm.SysInfo.P1Firmware.ToVersionString() });
 
-            AutoUpdateFirmware.StartFirmwareUpdate(qm, new Version("2.0"), new Version("1.6"));
-            var watch = Stopwatch.StartNew();
-            while (AutoUpdateFirmware.IsUpdating() && watch.ElapsedMilliseconds < 120000) await Task.Delay(100);
-            qm = QMController.AllQMs().Single();
-            Assert.Equal(new[] { QMController.storedFirmwareST.ToString(), QMController.storedFirmwareCCG1.ToString() },
-                new[] { qm.SysInfo.SystemFirmware.ToVersionString(), qm.SysInfo.P1Firmware.ToVersionString() });
+                AutoUpdateFirmware.StartFirmwareUpdate(qm, new Version("2.0"), new Version("1.6"));
+                var watch = Stopwatch.StartNew();
+                while (AutoUpdateFirmware.IsUpdating() && watch.ElapsedMilliseconds < 120000) await Task.Delay(100);
+                qm = QMController.AllQMs().Single();
+                Assert.Equal(new[] { QMController.storedFirmwareST.ToString(), QMController.storedFirmwareCCG1.ToString() },
+                    new[] { qm.SysInfo.SystemFirmware.ToVersionString(), qm.SysInfo.P1Firmware.ToVersionString() });
 
-            // Asking would block on the main window; with the versions met nothing is asked or started.
-            QMController.ClearFirmwareUpdateCheckCount();
-            Task check = Task.Run(() => QMController.CheckForFirmwareUpdates(true));
-            Assert.Same(check, await Task.WhenAny(check, Task.Delay(5000)));
-            Assert.False(AutoUpdateFirmware.IsUpdating());
+                // Asking would block on the main window; with the versions met nothing is asked or started.
+                QMController.ClearFirmwareUpdateCheckCount();
+                Task check = Task.Run(() => QMController.CheckForFirmwareUpdates(true));
+                Assert.Same(check, await Task.WhenAny(check, Task.Delay(5000)));
+                Assert.False(AutoUpdateFirmware.IsUpdating());
+            }
         }
         finally
         {
-            QMController.Shutdown();
-            QDView.FrmTest = null;
-            QDView.FrmResults = null;
-            main.Dispose();
-            results.Dispose();
             QMController.storedFirmwareST = stBefore;
             QMController.storedFirmwareCCG1 = ccg1Before;
             QuadDraw.Properties.Settings.Default.FirmwareVersionsPath = pathBefore;

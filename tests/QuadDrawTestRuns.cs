@@ -81,3 +81,35 @@ internal static class QuadDrawTestRuns
         }
     }
 }
+
+/// <summary>
+/// The results and main windows as QDView holds them, for a test that awaits instead of pumping:
+/// messages are posted to the windows, so they get their handles, and the awaits keep the test's
+/// own context rather than the one creating a window sets. Disposing shuts the controller down.
+/// </summary>
+internal sealed class UnpumpedMainWindows : IDisposable
+{
+    private readonly ResultsForm results;
+    private readonly TestForm main;
+
+    public UnpumpedMainWindows()
+    {
+        SynchronizationContext context = SynchronizationContext.Current;
+        results = new ResultsForm();
+        main = new TestForm();
+        _ = results.Handle;
+        _ = main.Handle;
+        SynchronizationContext.SetSynchronizationContext(context);
+        QDView.FrmResults = results;
+        QDView.FrmTest = main;
+    }
+
+    public void Dispose()
+    {
+        QMController.Shutdown();
+        QDView.FrmTest = null;
+        QDView.FrmResults = null;
+        main.Dispose();
+        results.Dispose();
+    }
+}

@@ -551,9 +551,10 @@ static int discover_id(struct device *d, int i, int sop_prime, uint8_t *b)
 static int largest_mw(const struct port_cfg *pc)
 {
     int largest = 0;
-    for (int k = 0; k < pc->npdo; k++)
-        if (pdo_max_mv(pc->pdo[k]) * pdo_max_ma(pc->pdo[k], pdo_max_mv(pc->pdo[k])) / 1000 > largest)
-            largest = pdo_max_mv(pc->pdo[k]) * pdo_max_ma(pc->pdo[k], pdo_max_mv(pc->pdo[k])) / 1000;
+    for (int k = 0; k < pc->npdo; k++) {
+        int mw = pdo_max_mv(pc->pdo[k]) * pdo_max_ma(pc->pdo[k], pdo_max_mv(pc->pdo[k])) / 1000;
+        if (mw > largest) largest = mw;
+    }
     return largest;
 }
 
@@ -588,12 +589,16 @@ static void port_status(struct device *d, int i, uint8_t *b)
 /* Shared capacity: the source ports of a unit whose lines give the same shared=<W> draw on one pool
  * of W watts. A contract reserves its voltage times its maximum operating current; a port told to
  * go to its minimum (GotoMin) keeps only its operating current's share. */
+static int pool_peer(struct device *d, int i, int k)
+{
+    return k != i && d->cfg.port[k].kind == K_SOURCE && d->cfg.port[k].shared_w == d->cfg.port[i].shared_w;
+}
+
 static int pool_free_mw(struct device *d, int i)
 {
     int free_mw = d->cfg.port[i].shared_w * 1000;
     for (int k = 0; k < 4; k++)
-        if (k != i && d->cfg.port[k].kind == K_SOURCE && d->cfg.port[k].shared_w == d->cfg.port[i].shared_w)
-            free_mw -= d->p[k].reserve_mw;
+        if (pool_peer(d, i, k)) free_mw -= d->p[k].reserve_mw;
     return free_mw;
 }
 
@@ -603,8 +608,7 @@ static int pool_free_mw(struct device *d, int i)
 static void pool_reclaim(struct device *d, int i, int need_mw)
 {
     for (int k = 0; k < 4; k++)
-        if (k != i && d->cfg.port[k].kind == K_SOURCE && d->cfg.port[k].shared_w == d->cfg.port[i].shared_w &&
-            d->p[k].contract && d->p[k].reserve_mw > d->p[k].min_mw) {
+        if (pool_peer(d, i, k) && d->p[k].contract && d->p[k].reserve_mw > d->p[k].min_mw) {
             d->p[k].reserve_mw = d->p[k].min_mw;
             d->p[k].gave_back = 1;
             event(d, k, EV_GOTOMIN);
@@ -618,8 +622,7 @@ static void pool_reclaim(struct device *d, int i, int need_mw)
 static void pool_give_back(struct device *d, int i)
 {
     for (int k = 0; k < 4; k++)
-        if (k != i && d->p[k].gave_back && d->cfg.port[k].shared_w == d->cfg.port[i].shared_w &&
-            pool_free_mw(d, k) >= largest_mw(&d->cfg.port[k])) {
+        if (pool_peer(d, i, k) && d->p[k].gave_back && pool_free_mw(d, k) >= largest_mw(&d->cfg.port[k])) {
             d->p[k].gave_back = 0;
             event(d, k, EV_SOURCE_CAPS);
         }
