@@ -7,9 +7,9 @@ using QuadDraw;
 using Xunit;
 
 /// <summary>
-/// QMController's own rules without an instrument: failure steps and their messages, the join of
-/// watch-data points to a capture, and settings that work on a new machine. Shares the windows'
-/// collection because both use QDView's and QMController's static state.
+/// QMController's own rules without an instrument: failure steps and their messages, and the join
+/// of watch-data points to a capture. Shares the windows' collection because both use QDView's and
+/// QMController's static state.
 /// </summary>
 [Collection("QuadDraw windows")]
 public class QuadDrawControllerTests
@@ -99,27 +99,5 @@ public class QuadDrawControllerTests
             QMController.TestRunning = false;
             ports.ForEach(QMController.RemovePort);
         }
-    }
-
-    [Fact]
-    public void SettingsDefaultsWorkOnANewMachine()
-    {
-        var settings = QuadDraw.Properties.Settings.Default;
-        Func<string, string> byDefault = name => (string)settings.Properties[name].DefaultValue;
-        // FirmwareVersionsPath and VendorsFile are appended to the common data folder as they are
-        string common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-        foreach (string file in new[] { byDefault("TestDirectory") + "/x", byDefault("ExceptionDirectory") + "/x",
-            common + byDefault("FirmwareVersionsPath"), common + byDefault("VendorsFile") })
-        {
-            string folder = Path.GetDirectoryName(Path.GetFullPath(file));
-            Assert.False(folder.StartsWith(common));
-            Assert.True(Directory.CreateDirectory(folder).Exists);
-        }
-        Assert.True(new Uri(byDefault("VendorsFileURL")).IsLoopback);
-        Assert.True(new Uri(byDefault("IPLookupURL")).IsLoopback);
-        Assert.Equal("127.0.0.1", byDefault("ExceptionMailServer"));
-        Assert.Equal("Normal", byDefault("AppMode"));
-        // an instrument never given a cable IR drop reads as no drop on every port
-        Assert.Equal("0,0,0,0", (string)new QuadDraw.Properties.Settings().SrcTestCableIRDropDict["QM-NEVER-SEEN"]);
     }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Xml.Linq;
 using QuadDraw;
 using QuadDraw.Source.FWManagement;
 using Xunit;
@@ -28,24 +27,23 @@ public class QuadDrawFirmwareTests
         string dir = Path.Combine(Path.GetTempPath(), "QuadDrawFirmwareTests");
         Directory.CreateDirectory(dir);
         string repo = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(repo, "002_QuadDraw", "Data"))) repo = Path.GetDirectoryName(repo);
-        foreach (string f in Directory.GetFiles(Path.Combine(repo, "002_QuadDraw", "Data"))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
+        while (!Directory.Exists(Path.Combine(repo, "stubs", "firmware"))) repo = Path.GetDirectoryName(repo);
+        foreach (string f in Directory.GetFiles(Path.Combine(repo, "stubs", "firmware"))) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
         File.WriteAllText(Path.Combine(dir, "sim.txt"), "instrument QMFW0001 fw=2.0 pdfw=1.6\n");
         Environment.SetEnvironmentVariable("QUADRAMAX_SIM", Path.Combine(dir, "sim.txt"));
         // The setting is joined to CommonApplicationData: climb out of it to the test folder.
         string common = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         string pathBefore = QuadDraw.Properties.Settings.Default.FirmwareVersionsPath;
         QuadDraw.Properties.Settings.Default.FirmwareVersionsPath = string.Concat(Enumerable.Repeat("/..", common.Count(c => c == '/'))) + dir + "/FirmwareVersions.xml";
-        // The versions QMController reads from that file at start-up
         Version stBefore = QMController.storedFirmwareST, ccg1Before = QMController.storedFirmwareCCG1;
-        XElement versions = XElement.Load(Path.Combine(dir, "FirmwareVersions.xml"));
-        QMController.storedFirmwareST = new Version(versions.Element("FWST").Element("version").Value);
-        QMController.storedFirmwareCCG1 = new Version(versions.Element("FWCCG").Element("version").Value);
+        QMController.storedFirmwareST = QMController.storedFirmwareCCG1 = null;
         try
         {
             using (new UnpumpedMainWindows())
             {
-                QMController.FindAllQuadraMAX();
+                // as the program starts: the versions file is read, then the instruments found
+                QMController.InitializeClass();
+                Assert.Equal(new[] { "2.1", "1.7" }, new[] { QMController.storedFirmwareST.ToString(), QMController.storedFirmwareCCG1.ToString() });
                 QuadraMAX qm = QMController.AllQMs().Single();
                 await QMController.Initialize(qm.QMIndex);
                 await QMController.GetInfo(qm.QMIndex, false);
