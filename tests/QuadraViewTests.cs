@@ -120,6 +120,40 @@ public class QuadraViewTests : IDisposable
     }
 
     [Fact]
+    public void QuickOpensFindQuadDrawsNewestFoldersWithTheDefaultSettings()
+    {
+        object settings = typeof(ViewForm).Assembly.GetType("QuadraView.Properties.Settings").GetProperty("Default", Any).GetValue(null);
+        settings.GetType().GetMethod("Reload").Invoke(settings, null);
+        string working = Directory.GetCurrentDirectory();
+        QuadDraw.Logger.CreateSourceResultLog("QuadraView");
+        QuadDraw.Logger.CreateDebugLog("");
+        string report = QuadDraw.Logger.SourceResultDir(), debug = QuadDraw.Logger.DebugLogDir();
+        try
+        {
+            File.WriteAllText(report + "3_Triggered1_0.json", Graph(20, false));
+            File.WriteAllText(debug + "4_Triggered1_0.json", Graph(20, false));
+            // newer than a folder that a QuadDraw run elsewhere on this machine is still writing
+            Directory.SetLastWriteTime(report, DateTime.Now.AddHours(1));
+            Directory.SetLastWriteTime(debug, DateTime.Now.AddHours(1));
+            Directory.SetCurrentDirectory(root);
+            Open();
+
+            Field<ToolStripMenuItem>("quickOpenLastReportToolStripMenuItem").PerformClick();
+            Assert.Equal(new object[] { "3_Triggered1_0.json" }, Field<ListBox>("lbGraphNames").Items.Cast<object>());
+            Field<ToolStripMenuItem>("quickOpenLastDebugToolStripMenuItem").PerformClick();
+            Assert.Equal(new object[] { "4_Triggered1_0.json" }, Field<ListBox>("lbGraphNames").Items.Cast<object>());
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(working);
+            QuadDraw.Logger.CloseSourceResultLog();
+            QuadDraw.Logger.CloseDebugLog();
+            Directory.Delete(report, true);
+            Directory.Delete(debug, true);
+        }
+    }
+
+    [Fact]
     public void ShowsFourPortsThinnedWithFlaggedPointsColoured()
     {
         Open();

@@ -1,9 +1,9 @@
 namespace QuadraView.Properties
 {
     /// <summary>
-    /// User settings (stored per user; defaults in app.config). Both folders default to the
-    /// working folder, which exists on any machine: TestDirectory holds QuadDraw's test folders
-    /// (newest opened by Quick open last report), ExceptionDirectory its debug folders.
+    /// User settings (stored per user; defaults in app.config). Both folders default to QuadDraw's
+    /// own defaults: TestDirectory holds QuadDraw's test folders (newest opened by Quick open last
+    /// report), ExceptionDirectory its debug folders.
     /// </summary>
     internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase
     {
@@ -15,7 +15,7 @@ namespace QuadraView.Properties
         }
 
         [global::System.Configuration.UserScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute(".")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/tmp/QuadDraw/TestResults")]
         public string TestDirectory
         {
             get { return ((string)(this["TestDirectory"])); }
@@ -23,7 +23,7 @@ namespace QuadraView.Properties
         }
 
         [global::System.Configuration.UserScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute(".")]
+        [global::System.Configuration.DefaultSettingValueAttribute("/tmp/QuadDraw/Logs")]
         public string ExceptionDirectory
         {
             get { return ((string)(this["ExceptionDirectory"])); }
