@@ -171,6 +171,19 @@ public class QuadraViewTests : IDisposable
     }
 
     [Fact]
+    public void DrawsAFlatLineOnTheEdgeOfThePlot()
+    {
+        File.WriteAllText(Path.Combine(folder, "1_Flat1_0.json"), "{\"points_between\":10,\"num_points\":50,\"port1\":["
+            + string.Join(",", Enumerable.Repeat("[5.000,5.000,\"\"]", 50)) + "],\"port2\":[],\"port3\":[],\"port4\":[]}");
+        Open();
+        var bitmap = new Bitmap(chart.Width, chart.Height);
+        chart.DrawToBitmap(bitmap, new Rectangle(0, 0, chart.Width, chart.Height));
+
+        int line = chart.Series["Filtered1"].Color.ToArgb();
+        Assert.Contains(Enumerable.Range(0, chart.Width), x => Enumerable.Range(0, chart.Height).Any(y => bitmap.GetPixel(x, y).ToArgb() == line));
+    }
+
+    [Fact]
     public void JumpsToAGraphByNumber()
     {
         Open();

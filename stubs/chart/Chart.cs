@@ -99,7 +99,9 @@ namespace System.Windows.Forms.DataVisualization.Charting
                     PaintGrid(g, area.AxisY2, plot, null, text, font);
                 g.DrawRectangle(Pens.Gray, plot.X, plot.Y, plot.Width, plot.Height);
             }
-            g.SetClip(plot);
+            // One pixel past the frame, so a series on an edge of the plot (at its axis minimum
+            // or maximum) is drawn over the frame, as the Windows chart draws it.
+            g.SetClip(RectangleF.Inflate(plot, 1, 1));
             foreach (Series series in Series)
                 if (series.Enabled && series.ChartArea == area.Name) PaintSeries(g, area, series);
             PaintCursor(g, area.CursorX, plot, true);
