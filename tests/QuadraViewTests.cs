@@ -292,4 +292,19 @@ public class QuadraViewTests : IDisposable
         LogForm shown = Application.OpenForms.OfType<LogForm>().Single();
         Assert.Contains("Voltage dip", shown.Controls[0].Text);
     }
+
+    [Fact]
+    public void AFolderWithoutALogClosesTheLastFoldersLog()
+    {
+        Open();
+        Assert.Single(Application.OpenForms.OfType<LogForm>());
+        string other = Path.Combine(root, "Src_NoLog_250101_130000");
+        Directory.CreateDirectory(other);
+        File.WriteAllText(Path.Combine(other, "1_Triggered1_0.json"), Graph(20, false));
+        SetProgram("Folder", other);
+
+        Field<ToolStripMenuItem>("reloadToolStripMenuItem").PerformClick();
+
+        Assert.Empty(Application.OpenForms.OfType<LogForm>());
+    }
 }

@@ -91,7 +91,8 @@ namespace QuadraView
 
         /// <summary>
         /// Shows the open folder's test log (QuadDraw's testLog.csv, else its &lt;folder&gt;.txt)
-        /// in a read-only window. A folder without a log shows nothing.
+        /// in a read-only window. A folder without a log closes the window, so it never shows
+        /// another folder's log.
         /// </summary>
         private void OpenLog()
         {
@@ -99,7 +100,10 @@ namespace QuadraView
             if (!File.Exists(log))
                 log = Path.Combine(Program.Folder, Path.GetFileName(Program.Folder) + ".txt");
             if (!File.Exists(log))
+            {
+                logForm?.Close();
                 return;
+            }
 
             if (logForm == null || logForm.IsDisposed)
                 logForm = new LogForm();
