@@ -218,7 +218,7 @@ namespace QuadraView
                     {
                         SmtpServer.Port = 587;
                         SmtpServer.EnableSsl = true;
-                        SmtpServer.Host = "smtp.gmail.com";
+                        SmtpServer.Host = Settings.Default.ExceptionMailServer;
                         SmtpServer.DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.Network;
                         SmtpServer.UseDefaultCredentials = false;
                         SmtpServer.Credentials = new System.Net.NetworkCredential("exceptions@mailer.example", "<SMTP_PASSWORD>");
@@ -256,7 +256,7 @@ namespace QuadraView
                 {
                     // The lookup is capped at 3 seconds so a missing network does not hold up the
                     // message box for long.
-                    var request = WebRequest.Create(@"https://ipinfo.io/ip/");
+                    var request = WebRequest.Create(Settings.Default.IPLookupURL);
                     request.Timeout = 3000;
                     var response = request.GetResponse();
                     var reader = new StreamReader(response.GetResponseStream());

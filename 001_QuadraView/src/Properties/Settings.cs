@@ -29,5 +29,23 @@ namespace QuadraView.Properties
             get { return ((string)(this["ExceptionDirectory"])); }
             set { this["ExceptionDirectory"] = value; }
         }
+
+        // Answers this machine's public address for exception reports
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:8000/ip")]
+        public string IPLookupURL
+        {
+            get { return ((string)(this["IPLookupURL"])); }
+            set { this["IPLookupURL"] = value; }
+        }
+
+        // SMTP server the exception reports are mailed through
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("127.0.0.1")]
+        public string ExceptionMailServer
+        {
+            get { return ((string)(this["ExceptionMailServer"])); }
+            set { this["ExceptionMailServer"] = value; }
+        }
     }
 }
