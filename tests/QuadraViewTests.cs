@@ -120,6 +120,40 @@ public class QuadraViewTests : IDisposable
     }
 
     [Fact]
+    public void QuickOpensFindQuadDrawsNewestFoldersWithTheDefaultSettings()
+    {
+        object settings = typeof(ViewForm).Assembly.GetType("QuadraView.Properties.Settings").GetProperty("Default", Any).GetValue(null);
+        settings.GetType().GetMethod("Reload").Invoke(settings, null);
+        string working = Directory.GetCurrentDirectory();
+        QuadDraw.Logger.CreateSourceResultLog("QuadraView");
+        QuadDraw.Logger.CreateDebugLog("");
+        string report = QuadDraw.Logger.SourceResultDir(), debug = QuadDraw.Logger.DebugLogDir();
+        try
+        {
+            File.WriteAllText(report + "3_Triggered1_0.json", Graph(20, false));
+            File.WriteAllText(debug + "4_Triggered1_0.json", Graph(20, false));
+            // newer than a folder that a QuadDraw run elsewhere on this machine is still writing
+            Directory.SetLastWriteTime(report, DateTime.Now.AddHours(1));
+            Directory.SetLastWriteTime(debug, DateTime.Now.AddHours(1));
+            Directory.SetCurrentDirectory(root);
+            Open();
+
+            Field<ToolStripMenuItem>("quickOpenLastReportToolStripMenuItem").PerformClick();
+            Assert.Equal(new object[] { "3_Triggered1_0.json" }, Field<ListBox>("lbGraphNames").Items.Cast<object>());
+            Field<ToolStripMenuItem>("quickOpenLastDebugToolStripMenuItem").PerformClick();
+            Assert.Equal(new object[] { "4_Triggered1_0.json" }, Field<ListBox>("lbGraphNames").Items.Cast<object>());
+        }
+        finally
+        {
+            Directory.SetCurrentDirectory(working);
+            QuadDraw.Logger.CloseSourceResultLog();
+            QuadDraw.Logger.CloseDebugLog();
+            Directory.Delete(report, true);
+            Directory.Delete(debug, true);
+        }
+    }
+
+    [Fact]
     public void ShowsFourPortsThinnedWithFlaggedPointsColoured()
     {
         Open();
@@ -134,6 +168,19 @@ public class QuadraViewTests : IDisposable
         Assert.Equal(Color.Yellow, chart.Series["Filtered1"].Points[200].Color);
         Assert.Equal("5.15 V", Legend("v_avg1").Text);
         Assert.NotNull(Legend("i_max2"));
+    }
+
+    [Fact]
+    public void DrawsAFlatLineOnTheEdgeOfThePlot()
+    {
+        File.WriteAllText(Path.Combine(folder, "1_Flat1_0.json"), "{\"points_between\":10,\"num_points\":50,\"port1\":["
+            + string.Join(",", Enumerable.Repeat("[5.000,5.000,\"\"]", 50)) + "],\"port2\":[],\"port3\":[],\"port4\":[]}");
+        Open();
+        var bitmap = new Bitmap(chart.Width, chart.Height);
+        chart.DrawToBitmap(bitmap, new Rectangle(0, 0, chart.Width, chart.Height));
+
+        int line = chart.Series["Filtered1"].Color.ToArgb();
+        Assert.Contains(Enumerable.Range(0, chart.Width), x => Enumerable.Range(0, chart.Height).Any(y => bitmap.GetPixel(x, y).ToArgb() == line));
     }
 
     [Fact]
@@ -244,5 +291,20 @@ public class QuadraViewTests : IDisposable
 
         LogForm shown = Application.OpenForms.OfType<LogForm>().Single();
         Assert.Contains("Voltage dip", shown.Controls[0].Text);
+    }
+
+    [Fact]
+    public void AFolderWithoutALogClosesTheLastFoldersLog()
+    {
+        Open();
+        Assert.Single(Application.OpenForms.OfType<LogForm>());
+        string other = Path.Combine(root, "Src_NoLog_250101_130000");
+        Directory.CreateDirectory(other);
+        File.WriteAllText(Path.Combine(other, "1_Triggered1_0.json"), Graph(20, false));
+        SetProgram("Folder", other);
+
+        Field<ToolStripMenuItem>("reloadToolStripMenuItem").PerformClick();
+
+        Assert.Empty(Application.OpenForms.OfType<LogForm>());
     }
 }
