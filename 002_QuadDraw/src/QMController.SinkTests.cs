@@ -392,10 +392,10 @@ namespace QuadDraw
                         // Source Caps
                         if (testNum == 2)
                         {
-                            byte[] sinkCaps = new byte[28];
-                            // Copies at most 28 bytes, which is 7 four-byte PDOs. A short buffer
-                            // leaves the rest zeroed, and those entries still decode as PDOs.
-                            Array.Copy(_result, 48 + (numFails * 5), sinkCaps, 0, Math.Min(_result.Length - (48 + (numFails * 5)), 28));
+                            // svidInfoSize counts the failure records too, as for the SVIDs: the
+                            // PDOs the unit returned follow them.
+                            byte[] sinkCaps = new byte[svidInfoSize - numFails * 5];
+                            Array.Copy(_result, 48 + (numFails * 5), sinkCaps, 0, svidInfoSize - numFails * 5);
                             pdoResult = new PDOResult(sinkCaps);
                         }
                         else

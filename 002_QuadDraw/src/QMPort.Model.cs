@@ -167,8 +167,9 @@ namespace QuadDraw
             /// A source PDO (USB PD, 4 bytes LE). Fixed: bits 19-10 V x 50 mV, 9-0 I x 10 mA.
             /// PPS APDO (bits 31-28 = 1100): bit 27 power limited, 24-17 max V x 100 mV, 15-8 min V
             /// x 100 mV, 6-0 I x 50 mA. SPR AVS APDO (1110): 19-10 I 9-15 V, 9-0 I 15-20 V, x 10 mA.
-            /// Voltages a kind does not carry are -1 (so range checks skip them); Voltage of an APDO
-            /// is its highest voltage.
+            /// MinVoltage and MaxVoltage are a PPS APDO's only, -1 for the other kinds (so range
+            /// checks skip them); Voltage is a fixed PDO's only, 0 for an APDO (so loops over the
+            /// fixed voltages skip it).
             /// </summary>
             public class SourceCapability
             {

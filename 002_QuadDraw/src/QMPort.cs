@@ -393,10 +393,8 @@ namespace QuadDraw
                 public override string ToString()
                 {
                     string str = "";
-                    // The stored values are already in A and V. Multiplying them by 10 and 50
-                    // again here does not give mA or mV.
-                    str += " Max Current: " + (this.maxCurrent * 10).ToString() + " mA \n" +
-                        " Voltage: " + (this.voltage * 50).ToString() + " mV \n" +
+                    str += " Max Current: " + (this.maxCurrent * 1000).ToString() + " mA \n" +
+                        " Voltage: " + (this.voltage * 1000).ToString() + " mV \n" +
                         " Higher Capability: " + (higherCapability ? "Yes" : "No") + "\n" +
                         " Object Position: " + objPos.ToString() + "\n";
                     return str;
