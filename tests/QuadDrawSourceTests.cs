@@ -89,13 +89,19 @@ public class QuadDrawSourceTests
     }
 
     [Fact]
-    public void SPT7PpsCurrentLimitPassesOnASourceThatLimitsAtTheRequestedCurrent()
+    public void SPT7PpsCurrentLimitPassesOnASourceThatLimitsUnderTheApdoMinimumAndFailsWithoutProtection()
     {
-        // one voltage, current and load step; the stepped load drives the APDO into its current
-        // limit until the source cuts VBUS under the APDO minimum
-        object[] one = { "PpsTestSingleCurrent", true, "PpsSingleCurrentIndex", 1m, "PpsTestSingleVoltage", true, "PpsSingleVoltageIndex", 1m, "PpsSingleCurrentStep", true, "PpsSingleCurrentStepIndex", 1m };
+        // the RDO at the APDO's minimum voltage (3.3 V) and its maximum current, one load step:
+        // the source keeps limiting the current while VBUS falls under 3.3 V, then cuts VBUS
+        object[] one = { "PpsTestSingleCurrent", true, "PpsSingleCurrentIndex", 3m, "PpsTestSingleVoltage", true, "PpsSingleVoltageIndex", 1m, "PpsSingleCurrentStep", true, "PpsSingleCurrentStepIndex", 1m };
         var good = RunFromTestControl("port 1 source 5V/3A pps:3.3-5.9V/3A\n", "cbSPT.7", one);
+        Assert.Contains("RDO Voltage: 3.3 V, RDO Current: 3 A, Current Step: 0.5 A\n Last Voltage: 3.14 V, Last Current: 3.00 A", good.log);
         Assert.EndsWith("Test Result:\nPASS\n", good.log);
+
+        var bad = RunFromTestControl("port 1 source 5V/3A pps:3.3-5.9V/3A noocp\n", "cbSPT.7", one);
+        Assert.Contains("FAIL Step 5.l on Port 1:", bad.log);
+        Assert.Contains("Message: Voltage 15% below APDO minimum.", bad.log);
+        Assert.EndsWith("Test Result:\nFAIL\n", bad.log);
     }
 
     [Fact]

@@ -16,7 +16,7 @@ enum { DFU_APP_IDLE = 0, DFU_IDLE = 2, DFU_DNLOAD_SYNC = 3, DFU_DNLOAD_IDLE = 5,
        DFU_MANIFEST = 7, DFU_UPLOAD_IDLE = 9, DFU_ERROR = 10 };
 
 #define POINT_US 100         /* watch data: 100 us a point */
-#define POST_POINTS 600      /* watch data: points after the trigger (with the 500 before: over 1000) */
+#define POST_POINTS 1500     /* watch data: points after the trigger (SPT.7 averages the last 1000) */
 #define RAMP_POINTS 200      /* watch data: a change takes 20 ms */
 #define ADC_POINT_MS 10      /* ADC data: 10 ms a point */
 #define OFF_POINT_US 1000    /* watch data while a port's VBUS goes off and back: 1 ms a point */
@@ -142,8 +142,9 @@ static void power_off(struct device *d, int i)
 }
 
 /* Protection of a PD source: a fixed contract trips (hard reset, VBUS off) when more than 110 % of
- * its current is drawn; a PPS contract in current limit does when VBUS falls under the APDO's
- * minimum voltage. */
+ * its current is drawn; a PPS contract keeps limiting the current while VBUS falls under the APDO's
+ * minimum voltage and trips when it falls under 90 % of it (SPT.7 fails a source still limiting
+ * 15 % under it). */
 static void protect(struct device *d, int i)
 {
     struct port_state *ps = &d->p[i];
@@ -152,7 +153,7 @@ static void protect(struct device *d, int i)
     if (pc->kind != K_SOURCE || pc->noocp || !ps->contract || ps->off_until) return;
     uint32_t pdo = pc->pdo[ps->objpos - 1];
     measure(d, i, &mv, &ma, &limited);
-    if (pdo_kind(pdo) == 1 ? limited && mv < pdo_min_mv(pdo) : ma * 10 > pdo_max_ma(pdo, ps->vbus_mv) * 11) {
+    if (pdo_kind(pdo) == 1 ? limited && mv * 10 < pdo_min_mv(pdo) * 9 : ma * 10 > pdo_max_ma(pdo, ps->vbus_mv) * 11) {
         event(d, i, EV_HARD_RESET);
         power_off(d, i);
     }
