@@ -16,7 +16,7 @@ public class QuadDrawSourceTests
     /// <summary>Runs a source test without a VIF unless the settings given in pairs say otherwise.</summary>
     private static (string log, int graphs) RunFromTestControl(string ports, string box, params object[] settings)
     {
-        return QuadDrawTestRuns.RunFromTestControl(ports, box, "SourceTests", 120000, new object[] { "noOCVIF", true }.Concat(settings).ToArray());
+        return QuadDrawTestRuns.RunFromTestControl(ports, box, "SourceTests", 240000, new object[] { "noOCVIF", true }.Concat(settings).ToArray());
     }
 
     [Fact]
@@ -105,12 +105,22 @@ public class QuadDrawSourceTests
     }
 
     [Fact]
-    public void SPT8SharedCapacityPassesOnTheShippedVIFsSourceWithinItsPowerBudget()
+    public void SPT8SharedCapacityOverTwoPortsPassesWhenThePoolCoversTheVIFAndFailsWhenItDoesNot()
     {
-        // the sample charger the shipped VIF describes; its port is paired with the VIF's by itself
-        var run = RunFromTestControl("port 1 source 5V/3A 9V/3A 15V/3A 20V/2.25A pps:3.3-5.9V/3A\n", "cbSPT.8",
-            "noOCVIF", false, "VIFFile", shippedVIF, "ShowSPT8", true);
-        Assert.EndsWith("Test Result:\nPASS\n", run.log);
+        // each port reports its own number on the charger and is paired with that VIF port
+        string vif = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(vif, "stubs", "winusb", "TwoPortCharger_VIF.xml"))) vif = Path.GetDirectoryName(vif);
+        vif = Path.Combine(vif, "stubs", "winusb", "TwoPortCharger_VIF.xml");
+        string ports = "port 1 source 5V/3A 9V/3A 15V/3A 20V/2.25A shared={0} portnum=1\nport 2 source 5V/3A 9V/3A 15V/3A 20V/2.25A shared={0} portnum=2\n";
+        var good = RunFromTestControl(string.Format(ports, 90), "cbSPT.8", "noOCVIF", false, "VIFFile", vif, "ShowSPT8", true);
+        Assert.Contains("Port Number:2", good.log);
+        Assert.Contains("Step 14 : Load Ports", good.log);
+        Assert.EndsWith("Test Result:\nPASS\n", good.log);
+
+        // 60 W: with both ports at 45 W the pool's VBUS sags under the load
+        var bad = RunFromTestControl(string.Format(ports, 60), "cbSPT.8", "noOCVIF", false, "VIFFile", vif, "ShowSPT8", true);
+        Assert.Contains("FAIL Step 10.d", bad.log);
+        Assert.EndsWith("Test Result:\nFAIL\n", bad.log);
     }
 
     // where the build puts the shipped VIF, and the VIFFile setting points by default

@@ -103,8 +103,23 @@ static int pd_source(struct device *d, int i)
     return d->cfg.port[i].kind == K_SOURCE && d->cfg.port[i].npdo > 0 && d->p[i].attached && !d->p[i].typec_only;
 }
 
+static int pool_peer(struct device *d, int i, int k);
+
+/* the power the loads of a shared pool's ports draw (mW) */
+static int pool_draw_mw(struct device *d, int i)
+{
+    int mw = 0;
+    for (int k = 0; k < 4; k++) {
+        struct port_state *ps = &d->p[k];
+        if ((k == i || pool_peer(d, i, k)) && ps->connected && ps->attached && !ps->off_until && ps->load_on)
+            mw += (ps->vbus_mv + (ps->contract ? d->cfg.port[k].vfault_mv : 0)) * ps->load_ma / 1000;
+    }
+    return mw;
+}
+
 /* What the port measures: VBUS (mV) and the current its load draws (mA). A source with a current
- * limit gives no more than it; the load then pulls VBUS down. */
+ * limit gives no more than it; the load then pulls VBUS down. The ports of a shared pool whose
+ * loads draw more than its watts together get VBUS pulled down in proportion. */
 static void measure(struct device *d, int i, int *mv, int *ma, int *limited)
 {
     struct port_state *ps = &d->p[i];
@@ -119,6 +134,8 @@ static void measure(struct device *d, int i, int *mv, int *ma, int *limited)
     else if (pc->kind == K_TYPEC || pc->kind == K_SINK) *mv = 5000;
     if (*mv < 0) *mv = 0;
     if (ps->load_on && (pc->kind == K_SOURCE || pc->kind == K_TYPEC)) *ma = ps->load_ma;
+    int draw = pc->kind == K_SOURCE && pc->shared_w ? pool_draw_mw(d, i) : 0;
+    if (draw > pc->shared_w * 1000) *mv = (int)((long)*mv * pc->shared_w * 1000 / draw);
     int limit = pc->ilimit_ma;
     if (pc->kind == K_SOURCE && ps->contract && pdo_kind(pc->pdo[ps->objpos - 1]) == 1 &&
         (!limit || (int)(ps->rdo & 0x7F) * 50 < limit))
@@ -541,7 +558,7 @@ static int discover_id(struct device *d, int i, int sop_prime, uint8_t *b)
     }
     else {
         b[7] = 0x80 | 1;                                 /* DFP type 2 (host), USB host */
-        b[16] = 1;                                       /* port 1 */
+        b[16] = (uint8_t)(pc->portnum & 0x1F);           /* its port number on the charger */
         b[18] = 0x80;                                    /* receptacle */
         b[19] = 0x21;                                    /* USB 2.0 capable, VDO version 1 */
     }

@@ -28,6 +28,7 @@ struct port_cfg {
     int vfault_mv;           /* source: VBUS off the negotiated voltage by this much */
     int ilimit_ma;           /* source: most current it can give, 0 = no limit */
     int shared_w;            /* source: its power comes from the unit's pool of this many watts, 0 = its own */
+    int portnum;             /* source: its port number on the charger (Discover Identity's DFP VDO) */
     int noocp, nodischarge;  /* source faults: no over-current protection; VBUS not to vSafe0V when off */
     int typec_level;         /* Type-C current: 0 default, 1 1.5 A, 2 3 A */
     int vid, pid;

@@ -116,6 +116,7 @@ static void parse_port(struct port_cfg *pc, char **w, int n)
     else if (!strcmp(w[0], "sink")) pc->kind = K_SINK;
     pc->vid = pc->kind == K_CABLE ? 0x1234 : 0x2222;
     pc->pid = 0x0001;
+    pc->portnum = 1;
     pc->vdrop_mv = 150;
     pc->gdrop_mv = 90;
     for (int i = 1; i < n; i++) {
@@ -128,6 +129,7 @@ static void parse_port(struct port_cfg *pc, char **w, int n)
         else if (!strncmp(w[i], "vfault=", 7)) pc->vfault_mv = (int)lround(atof(v) * 1000);
         else if (!strncmp(w[i], "ilimit=", 7)) pc->ilimit_ma = (int)lround(atof(v) * 1000);
         else if (!strncmp(w[i], "shared=", 7)) pc->shared_w = atoi(v);
+        else if (!strncmp(w[i], "portnum=", 8)) pc->portnum = atoi(v);
         else if (!strncmp(w[i], "vid=", 4)) pc->vid = (int)strtol(v, NULL, 16);
         else if (!strncmp(w[i], "pid=", 4)) pc->pid = (int)strtol(v, NULL, 16);
         else if (!strncmp(w[i], "current=", 8)) pc->cable_5a = atof(v) >= 5;
