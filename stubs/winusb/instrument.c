@@ -16,7 +16,7 @@ enum { DFU_APP_IDLE = 0, DFU_IDLE = 2, DFU_DNLOAD_SYNC = 3, DFU_DNLOAD_IDLE = 5,
        DFU_MANIFEST = 7, DFU_UPLOAD_IDLE = 9, DFU_ERROR = 10 };
 
 #define POINT_US 100         /* watch data: 100 us a point */
-#define POST_POINTS 600      /* watch data: points after the trigger (with the 500 before: over 1000) */
+#define POST_POINTS 1500     /* watch data: points after the trigger (SPT.7 averages the last 1000) */
 #define RAMP_POINTS 200      /* watch data: a change takes 20 ms */
 #define ADC_POINT_MS 10      /* ADC data: 10 ms a point */
 #define OFF_POINT_US 1000    /* watch data while a port's VBUS goes off and back: 1 ms a point */
@@ -103,8 +103,23 @@ static int pd_source(struct device *d, int i)
     return d->cfg.port[i].kind == K_SOURCE && d->cfg.port[i].npdo > 0 && d->p[i].attached && !d->p[i].typec_only;
 }
 
+static int pool_peer(struct device *d, int i, int k);
+
+/* the power the loads of a shared pool's ports draw (mW) */
+static int pool_draw_mw(struct device *d, int i)
+{
+    int mw = 0;
+    for (int k = 0; k < 4; k++) {
+        struct port_state *ps = &d->p[k];
+        if ((k == i || pool_peer(d, i, k)) && ps->connected && ps->attached && !ps->off_until && ps->load_on)
+            mw += (ps->vbus_mv + (ps->contract ? d->cfg.port[k].vfault_mv : 0)) * ps->load_ma / 1000;
+    }
+    return mw;
+}
+
 /* What the port measures: VBUS (mV) and the current its load draws (mA). A source with a current
- * limit gives no more than it; the load then pulls VBUS down. */
+ * limit gives no more than it; the load then pulls VBUS down. The ports of a shared pool whose
+ * loads draw more than its watts together get VBUS pulled down in proportion. */
 static void measure(struct device *d, int i, int *mv, int *ma, int *limited)
 {
     struct port_state *ps = &d->p[i];
@@ -119,6 +134,8 @@ static void measure(struct device *d, int i, int *mv, int *ma, int *limited)
     else if (pc->kind == K_TYPEC || pc->kind == K_SINK) *mv = 5000;
     if (*mv < 0) *mv = 0;
     if (ps->load_on && (pc->kind == K_SOURCE || pc->kind == K_TYPEC)) *ma = ps->load_ma;
+    int draw = pc->kind == K_SOURCE && pc->shared_w ? pool_draw_mw(d, i) : 0;
+    if (draw > pc->shared_w * 1000) *mv = (int)((long)*mv * pc->shared_w * 1000 / draw);
     int limit = pc->ilimit_ma;
     if (pc->kind == K_SOURCE && ps->contract && pdo_kind(pc->pdo[ps->objpos - 1]) == 1 &&
         (!limit || (int)(ps->rdo & 0x7F) * 50 < limit))
@@ -142,8 +159,9 @@ static void power_off(struct device *d, int i)
 }
 
 /* Protection of a PD source: a fixed contract trips (hard reset, VBUS off) when more than 110 % of
- * its current is drawn; a PPS contract in current limit does when VBUS falls under the APDO's
- * minimum voltage. */
+ * its current is drawn; a PPS contract keeps limiting the current while VBUS falls under the APDO's
+ * minimum voltage and trips when it falls under 90 % of it (SPT.7 fails a source still limiting
+ * 15 % under it). */
 static void protect(struct device *d, int i)
 {
     struct port_state *ps = &d->p[i];
@@ -152,7 +170,7 @@ static void protect(struct device *d, int i)
     if (pc->kind != K_SOURCE || pc->noocp || !ps->contract || ps->off_until) return;
     uint32_t pdo = pc->pdo[ps->objpos - 1];
     measure(d, i, &mv, &ma, &limited);
-    if (pdo_kind(pdo) == 1 ? limited && mv < pdo_min_mv(pdo) : ma * 10 > pdo_max_ma(pdo, ps->vbus_mv) * 11) {
+    if (pdo_kind(pdo) == 1 ? limited && mv * 10 < pdo_min_mv(pdo) * 9 : ma * 10 > pdo_max_ma(pdo, ps->vbus_mv) * 11) {
         event(d, i, EV_HARD_RESET);
         power_off(d, i);
     }
@@ -540,7 +558,7 @@ static int discover_id(struct device *d, int i, int sop_prime, uint8_t *b)
     }
     else {
         b[7] = 0x80 | 1;                                 /* DFP type 2 (host), USB host */
-        b[16] = 1;                                       /* port 1 */
+        b[16] = (uint8_t)(pc->portnum & 0x1F);           /* its port number on the charger */
         b[18] = 0x80;                                    /* receptacle */
         b[19] = 0x21;                                    /* USB 2.0 capable, VDO version 1 */
     }
