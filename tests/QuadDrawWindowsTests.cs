@@ -203,6 +203,35 @@ public class QuadDrawWindowsTests
     }
 
     [Fact]
+    public void MainWindowReadingsFollowAPortChangeWithinASecond()
+    {
+        string sim = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_live.txt");
+        File.WriteAllText(sim, "instrument QMLIVE1 fw=2.1 pdfw=1.7\nport 1 source 5V/3A\n");
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", sim);
+        try
+        {
+            using (var windows = new MainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                QuadraMAX qm = QMController.AllQMs().Single();
+                var ports = Find<ListView>(windows.Main, "lvPorts");
+                PumpUntil(() => qm.IsInitialized && ports.Items.ContainsKey("1") && ports.Items["1"].SubItems[2].Text == "5.00", 60000);
+                // readings arrive faster than one group a tick: a backlog would build up meanwhile
+                var running = Stopwatch.StartNew();
+                PumpUntil(() => running.ElapsedMilliseconds > 8000, 10000);
+                File.WriteAllText(sim, "instrument QMLIVE1 fw=2.1 pdfw=1.7\n");
+                PumpUntil(() => ports.Items["1"].SubItems[2].Text == "0.00", 2000);
+            }
+        }
+        finally
+        {
+            QMController.RemoveAllQMs();
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(sim);
+        }
+    }
+
+    [Fact]
     public void StartWritesTheSourceLogAndStopsWhenTheVIFIsMissing()
     {
         string dir = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_" + Guid.NewGuid().ToString("N"));

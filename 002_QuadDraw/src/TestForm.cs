@@ -26,6 +26,7 @@ namespace QuadDraw
         private Timer tAutoData;
         private System.ComponentModel.IContainer components;
         private HashSet<string> startedQMs = new HashSet<string>();
+        private List<QMController.AutoPoints> takenPoints = new List<QMController.AutoPoints>();
 
         public TestForm()
         {
@@ -151,7 +152,13 @@ namespace QuadDraw
                 startedQMs.Add(qm.SerialNumber);
                 StartQuadraMAX(qm);
             }
-            ShowAutoPoint(QMController.GetAutoPoint());
+            // About 30 groups a second arrive, so one a tick would fall further and further behind:
+            // every waiting group is taken, and shown (latest last) a tick later, as the receive
+            // thread lists a new group before it puts its first reading in.
+            takenPoints.ForEach(ShowAutoPoint);
+            takenPoints.Clear();
+            for (var point = QMController.GetAutoPoint(); point != null; point = QMController.GetAutoPoint())
+                takenPoints.Add(point);
         }
 
         /// <summary>
