@@ -40,4 +40,31 @@ public class QuadDrawDeviceTests
             File.Delete(file);
         }
     }
+
+    [Fact]
+    public async Task InitializeAskedJustAfterAPortInterruptGoesOut()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests2.txt");
+        File.WriteAllText(file, "instrument QMDEV002\nport 1 source 5V/3A\n");
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
+        try
+        {
+            using (new UnpumpedMainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                QuadraMAX qm = QMController.AllQMs().Single();
+                // as an ADC packet marking port 1 just before a test run initializes: Initialize
+                // skips the queued status request of that port
+                qm.SetPortInterrupts(true, false, false, false, false);
+                Task initialize = QMController.Initialize(qm.QMIndex);
+                Assert.Same(initialize, await Task.WhenAny(initialize, Task.Delay(20000)));
+                Assert.True(qm.IsInitialized);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(file);
+        }
+    }
 }

@@ -214,10 +214,15 @@ namespace QuadDraw
 
         /// <summary>
         /// True while an interrupt request waits in the queue or a port has not yet reported None.
+        /// A port's mark does not hold back a next request that clears the marks when it is sent
+        /// (Initialize, MaintenanceMode 0): queuing Initialize drops the queued interrupt requests,
+        /// so the marks of those would otherwise hold it back for good.
         /// </summary>
         public bool InterruptExists()
         {
-            return interruptTicketNumber != interruptTicketService || Ports.Any(p => p.InterruptPending);
+            lock (QueueLock)
+                return interruptTicketNumber != interruptTicketService || Ports.Any(p => p.InterruptPending)
+                    && transferQueue.Find(x => x.Ticket == ticketService)?.QMRequest.startTokenAtZero != true;
         }
 
         /// <summary>
