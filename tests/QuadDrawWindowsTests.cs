@@ -232,6 +232,43 @@ public class QuadDrawWindowsTests
     }
 
     [Fact]
+    public void ReinsPort4SourceViewShowsTheCapabilitiesPort4Holds()
+    {
+        string sim = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_reins.txt");
+        File.WriteAllText(sim, "instrument QMREINS1 fw=2.1 pdfw=1.7\nport 4 source 5V/3A 9V/2A\n");
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", sim);
+        try
+        {
+            using (new MainWindows())
+            using (var reins = Create(() => new QuadDrawReins()))
+            {
+                QDView.FrmReins = reins;
+                reins.Show();
+                Find<CheckBox>(reins, "cbShowOutput").Checked = true;
+                QMController.FindAllQuadraMAX();
+                QuadraMAX qm = QMController.AllQMs().Single();
+                var list = Find<ListBox>(reins, "lbPort4Source");
+                // the main window initializes the instrument, which sets port 4 to configuration 0
+                PumpUntil(() => qm.IsInitialized && qm.SysInfo.SystemFirmware != null && list.Items.Count == 1, 60000);
+                Assert.EndsWith("no source capabilities", list.Items[0].ToString());
+                Task caps = QMController.GetSourceCapabilities(4);
+                PumpUntil(() => caps.IsCompleted, 30000);
+                Task config = QMController.SetTypeCConfig(4, 0);
+                PumpUntil(() => config.IsCompleted && list.Items.Count == 3, 30000);
+                Assert.Equal(new[] { "PDO#1: Fixed PDO, Voltage: 5.00 V, Max Current: 3.00 A", "PDO#2: Fixed PDO, Voltage: 9.00 V, Max Current: 2.00 A" },
+                    list.Items.Cast<object>().Skip(1).Select(x => x.ToString()));
+                reins.Close();
+            }
+        }
+        finally
+        {
+            QMController.RemoveAllQMs();
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(sim);
+        }
+    }
+
+    [Fact]
     public void StartWritesTheSourceLogAndStopsWhenTheVIFIsMissing()
     {
         string dir = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_" + Guid.NewGuid().ToString("N"));

@@ -6,14 +6,15 @@ using System.Windows.Forms;
 namespace QuadDraw
 {
     /// <summary>
-    /// Manual control ("reins"): the QuadraMAX list, a request-power loop that asks a port for a
-    /// PDO every 8 s until stopped, and whether reins output goes to the results window.
+    /// Manual control ("reins"): the QuadraMAX list, the source capabilities each port 4 holds, a
+    /// request-power loop that asks a port for a PDO every 8 s until stopped, and whether reins
+    /// output goes to the results window.
     /// </summary>
     public class QuadDrawReins : Form
     {
         private CheckBox cbShowOutput;
         private ListBox lbQuadraMAX;
-        private Label lPort4Source;
+        private ListBox lbPort4Source;
         private NumericUpDown numPort;
         private NumericUpDown numObjPos;
         private NumericUpDown numOpCurrent;
@@ -32,7 +33,7 @@ namespace QuadDraw
         {
             cbShowOutput = new CheckBox { Name = "cbShowOutput", Text = "Show Reins Output", Location = new Point(12, 12), AutoSize = true };
             lbQuadraMAX = new ListBox { Name = "lbQuadraMAX", Location = new Point(12, 40), Size = new Size(260, 70), IntegralHeight = false };
-            lPort4Source = new Label { Name = "lPort4Source", Location = new Point(12, 116), Size = new Size(260, 18) };
+            lbPort4Source = new ListBox { Name = "lbPort4Source", Location = new Point(284, 12), Size = new Size(300, 267), IntegralHeight = false, HorizontalScrollbar = true };
             numPort = AddNumber("Port", 144, 1, 0, 1, 64);
             numObjPos = AddNumber("PDO Position", 170, 1, 0, 1, 7);
             numOpCurrent = AddNumber("Operating Current (A)", 196, 3, 2, 0, 5);
@@ -41,8 +42,8 @@ namespace QuadDraw
             bStopRequestLoop = new Button { Text = "Stop Request Loop", Location = new Point(147, 254), Size = new Size(125, 25) };
             bStartRequestLoop.Click += bStartRequestLoop_Click;
             bStopRequestLoop.Click += (s, e) => QMController.StopRequestPowerLoop();
-            Controls.AddRange(new Control[] { cbShowOutput, lbQuadraMAX, lPort4Source, bStartRequestLoop, bStopRequestLoop });
-            ClientSize = new Size(284, 292);
+            Controls.AddRange(new Control[] { cbShowOutput, lbQuadraMAX, lbPort4Source, bStartRequestLoop, bStopRequestLoop });
+            ClientSize = new Size(596, 292);
             Name = "QuadDrawReins";
             Text = "QuadDraw Reins";
         }
@@ -87,8 +88,17 @@ namespace QuadDraw
                         RefreshQuadraMAXList();
                         break;
                     case "DisplayPort4Source":
-                        // Sent when a QuadraMAX's port 4 takes Type-C configuration 0 again.
-                        lPort4Source.Text = "Port 4: sink (Type-C config 0) at " + DateTime.Now.ToString("HH:mm:ss");
+                        // Sent when a QuadraMAX's port 4 takes Type-C configuration 0: the source
+                        // capabilities each port 4 holds now, one object a line.
+                        lbPort4Source.Items.Clear();
+                        foreach (var qm in QMController.AllQMs().OrderBy(q => q.QMIndex))
+                        {
+                            var caps = qm.Ports[3].SourceCaps.ToList();
+                            lbPort4Source.Items.Add("QuadraMAX " + qm.QMIndex + " port 4 at " + DateTime.Now.ToString("HH:mm:ss") + ": " +
+                                (caps.Count == 0 ? "no source capabilities" : caps.Count + " source capabilities"));
+                            for (int i = 0; i < caps.Count; i++)
+                                lbPort4Source.Items.Add("PDO#" + (i + 1) + ":" + caps[i].ToString().Replace("\n", ","));
+                        }
                         break;
                 }
             }
