@@ -203,7 +203,7 @@ public class QuadDrawWindowsTests
     }
 
     [Fact]
-    public void MainWindowReadingsFollowAPortChangeWithinASecond()
+    public void MainWindowReadingsFollowALoadChangeWithinASecond()
     {
         string sim = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_live.txt");
         File.WriteAllText(sim, "instrument QMLIVE1 fw=2.1 pdfw=1.7\nport 1 source 5V/3A\n");
@@ -219,8 +219,8 @@ public class QuadDrawWindowsTests
                 // readings arrive faster than one group a tick: a backlog would build up meanwhile
                 var running = Stopwatch.StartNew();
                 PumpUntil(() => running.ElapsedMilliseconds > 8000, 10000);
-                File.WriteAllText(sim, "instrument QMLIVE1 fw=2.1 pdfw=1.7\n");
-                PumpUntil(() => ports.Items["1"].SubItems[2].Text == "0.00", 2000);
+                Task load = QMController.SetLoad(1, false, 150);
+                PumpUntil(() => load.IsCompleted && ports.Items["1"].SubItems[3].Text == "1.50", 2000);
             }
         }
         finally
@@ -243,7 +243,7 @@ public class QuadDrawWindowsTests
             using (var reins = Create(() => new QuadDrawReins()))
             {
                 QDView.FrmReins = reins;
-                reins.Show();
+                _ = reins.Handle;
                 Find<CheckBox>(reins, "cbShowOutput").Checked = true;
                 QMController.FindAllQuadraMAX();
                 QuadraMAX qm = QMController.AllQMs().Single();
@@ -257,7 +257,8 @@ public class QuadDrawWindowsTests
                 PumpUntil(() => config.IsCompleted && list.Items.Count == 3, 30000);
                 Assert.Equal(new[] { "PDO#1: Fixed PDO, Voltage: 5.00 V, Max Current: 3.00 A", "PDO#2: Fixed PDO, Voltage: 9.00 V, Max Current: 2.00 A" },
                     list.Items.Cast<object>().Skip(1).Select(x => x.ToString()));
-                reins.Close();
+                // unticked rather than closed: closing hands QDView's focus to the main window
+                Find<CheckBox>(reins, "cbShowOutput").Checked = false;
             }
         }
         finally

@@ -33,7 +33,7 @@ namespace QuadDraw
         {
             cbShowOutput = new CheckBox { Name = "cbShowOutput", Text = "Show Reins Output", Location = new Point(12, 12), AutoSize = true };
             lbQuadraMAX = new ListBox { Name = "lbQuadraMAX", Location = new Point(12, 40), Size = new Size(260, 70), IntegralHeight = false };
-            lbPort4Source = new ListBox { Name = "lbPort4Source", Location = new Point(284, 12), Size = new Size(300, 267), IntegralHeight = false, HorizontalScrollbar = true };
+            lbPort4Source = new ListBox { Name = "lbPort4Source", Location = new Point(284, 12), Size = new Size(380, 267), IntegralHeight = false, HorizontalScrollbar = true };
             numPort = AddNumber("Port", 144, 1, 0, 1, 64);
             numObjPos = AddNumber("PDO Position", 170, 1, 0, 1, 7);
             numOpCurrent = AddNumber("Operating Current (A)", 196, 3, 2, 0, 5);
@@ -43,7 +43,7 @@ namespace QuadDraw
             bStartRequestLoop.Click += bStartRequestLoop_Click;
             bStopRequestLoop.Click += (s, e) => QMController.StopRequestPowerLoop();
             Controls.AddRange(new Control[] { cbShowOutput, lbQuadraMAX, lbPort4Source, bStartRequestLoop, bStopRequestLoop });
-            ClientSize = new Size(596, 292);
+            ClientSize = new Size(676, 292);
             Name = "QuadDrawReins";
             Text = "QuadDraw Reins";
         }
