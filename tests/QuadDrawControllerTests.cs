@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Threading;
 using QuadDraw;
 using Xunit;
@@ -99,5 +101,47 @@ public class QuadDrawControllerTests
             QMController.TestRunning = false;
             ports.ForEach(QMController.RemovePort);
         }
+    }
+
+    [Fact]
+    public void ReadingsOfOneMomentFromTwoInstrumentsMakeOneWholeGroup()
+    {
+        // two receive threads add a reading of the same moment at once, round after round; between
+        // rounds, while both wait, the round's groups are taken as the main window takes them
+        var qms = new[] { (ushort)0, (ushort)1 }.Select(i =>
+        {
+            var q = (QuadraMAX)FormatterServices.GetUninitializedObject(typeof(QuadraMAX));
+            q.QMIndex = i;
+            return q;
+        }).ToArray();
+        var faults = new List<string>();
+        int round = 0;
+        QMController.ClearAutoPoints();
+        using (var barrier = new Barrier(2, b =>
+        {
+            var groups = new List<QMController.AutoPoints>();
+            for (var g = QMController.GetAutoPoint(); g != null; g = QMController.GetAutoPoint()) groups.Add(g);
+            string seen = string.Join(" | ", groups.Select(g => string.Join(",", g.points.Select(kv => kv.Key + (kv.Value == null ? "=null" : "")))));
+            if (round > 0 && seen != "0,1" && seen != "1,0")
+                faults.Add("round " + (round - 1) + ": " + seen);
+            round++;
+        }))
+        {
+            var threads = qms.Select(qm => new Thread(() =>
+            {
+                for (int r = 0; r < 5000; r++)
+                {
+                    barrier.SignalAndWait();
+                    var point = new QuadraMAX.ADCPoint(qm, new ushort[8], new QuadraMAX.TimeStamp(0, 0, r / 1000, r % 1000, 0), 0);
+                    try { QMController.AddAutoData(point); }
+                    catch (Exception e) { lock (faults) faults.Add("round " + r + ": " + e.GetType().Name); }
+                }
+                barrier.SignalAndWait();
+            })).ToList();
+            threads.ForEach(t => { t.IsBackground = true; t.Start(); });
+            // a broken dictionary can also leave a thread looping for good
+            Assert.True(threads.TrueForAll(t => t.Join(30000)), "adding readings hangs after round " + round);
+        }
+        Assert.Equal(new string[0], faults.Take(5));
     }
 }

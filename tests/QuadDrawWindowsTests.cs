@@ -206,21 +206,25 @@ public class QuadDrawWindowsTests
     public void MainWindowReadingsFollowALoadChangeWithinASecond()
     {
         string sim = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_live.txt");
-        File.WriteAllText(sim, "instrument QMLIVE1 fw=2.1 pdfw=1.7\nport 1 source 5V/3A\n");
+        // two instruments: both receive threads add their readings to the same groups
+        File.WriteAllText(sim, "instrument QMLIVE1 fw=2.1 pdfw=1.7\nport 1 source 5V/3A\ninstrument QMLIVE2 fw=2.1 pdfw=1.7\nport 2 typec 1.5\n");
         Environment.SetEnvironmentVariable("QUADRAMAX_SIM", sim);
         try
         {
             using (var windows = new MainWindows())
             {
                 QMController.FindAllQuadraMAX();
-                QuadraMAX qm = QMController.AllQMs().Single();
                 var ports = Find<ListView>(windows.Main, "lvPorts");
-                PumpUntil(() => qm.IsInitialized && ports.Items.ContainsKey("1") && ports.Items["1"].SubItems[2].Text == "5.00", 60000);
+                Func<string, int, string> cell = (row, column) => ports.Items.ContainsKey(row) ? ports.Items[row].SubItems[column].Text : null;
+                string port1 = QMController.AllQMs().Single(q => q.SerialNumber == "QMLIVE1").QMIndex * 4 + 1 + "";
+                string port2 = QMController.AllQMs().Single(q => q.SerialNumber == "QMLIVE2").QMIndex * 4 + 2 + "";
+                PumpUntil(() => QMController.AllQMs().All(q => q.IsInitialized) && cell(port1, 2) == "5.00" && cell(port2, 2) == "5.00", 60000);
                 // readings arrive faster than one group a tick: a backlog would build up meanwhile
                 var running = Stopwatch.StartNew();
                 PumpUntil(() => running.ElapsedMilliseconds > 8000, 10000);
-                Task load = QMController.SetLoad(1, false, 150);
-                PumpUntil(() => load.IsCompleted && ports.Items["1"].SubItems[3].Text == "1.50", 2000);
+                Task load1 = QMController.SetLoad(ushort.Parse(port1), false, 150);
+                Task load2 = QMController.SetLoad(ushort.Parse(port2), false, 100);
+                PumpUntil(() => load1.IsCompleted && load2.IsCompleted && cell(port1, 3) == "1.50" && cell(port2, 3) == "1.00", 2000);
             }
         }
         finally

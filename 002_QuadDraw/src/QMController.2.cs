@@ -707,19 +707,20 @@ namespace QuadDraw
         /// <param name="p">ADC Point reported by device</param>
         public static void AddAutoData(QuadraMAX.ADCPoint p)
         {
-            // Any reading within 0.03 s of an existing group is added to that group. The Find runs
-            // without taking AutoDataLock.
-            AutoPoints t = _AutoPoints.Find(x => x != null && x.time != null && Math.Abs(p.Time.ToDouble() - x.time.ToDouble()) < 0.03);
-            if (t != null)
-                t.AddData(p);
-            else
+            // Any reading within 0.03 s of an existing group is added to that group. Each
+            // instrument's receive thread adds here, so the find, the list and the group's
+            // readings are all under AutoDataLock.
+            lock (AutoDataLock)
             {
-                t = new AutoPoints(p.Time);
-                // Only the list change is locked. Two threads can both miss in Find and each
-                // create a group for the same moment.
-                lock (AutoDataLock)
+                AutoPoints t = _AutoPoints.Find(x => x != null && x.time != null && Math.Abs(p.Time.ToDouble() - x.time.ToDouble()) < 0.03);
+                if (t != null)
+                    t.AddData(p);
+                else
+                {
+                    t = new AutoPoints(p.Time);
                     _AutoPoints.Add(t);
-                t.AddData(p);
+                    t.AddData(p);
+                }
             }
         }
 
@@ -757,8 +758,8 @@ namespace QuadDraw
         /// </summary>
         public static void ClearAutoPoints()
         {
-            // This clears without AutoDataLock.
-            _AutoPoints.Clear();
+            lock (AutoDataLock)
+                _AutoPoints.Clear();
         }
 
         #region PowerCalc

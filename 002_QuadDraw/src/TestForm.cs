@@ -26,7 +26,6 @@ namespace QuadDraw
         private Timer tAutoData;
         private System.ComponentModel.IContainer components;
         private HashSet<string> startedQMs = new HashSet<string>();
-        private List<QMController.AutoPoints> takenPoints = new List<QMController.AutoPoints>();
 
         public TestForm()
         {
@@ -153,12 +152,9 @@ namespace QuadDraw
                 StartQuadraMAX(qm);
             }
             // About 30 groups a second arrive, so one a tick would fall further and further behind:
-            // every waiting group is taken, and shown (latest last) a tick later, as the receive
-            // thread lists a new group before it puts its first reading in.
-            takenPoints.ForEach(ShowAutoPoint);
-            takenPoints.Clear();
+            // every waiting group is taken and shown, latest last.
             for (var point = QMController.GetAutoPoint(); point != null; point = QMController.GetAutoPoint())
-                takenPoints.Add(point);
+                ShowAutoPoint(point);
         }
 
         /// <summary>
