@@ -514,8 +514,8 @@ namespace QuadDraw
                                 valCheck = await LoadChangeCheck(key, px.PortIndex,
                                     new KeyValuePair<int, List<int>>(1, new List<int>()
                                     {
-                                        ((49 << 16) | (65 << 8)),
-                                        ((49 << 16) | (66 << 8))
+                                        ((65 << 16) | (65 << 8)),
+                                        ((65 << 16) | (66 << 8))
                                     }));
 
                                 retVal &= valCheck;
@@ -630,8 +630,8 @@ namespace QuadDraw
                                         valCheck = await LoadChangeCheck(key, py.PortIndex,
                                             new KeyValuePair<int, List<int>>(1, new List<int>()
                                             {
-                                                ((50 << 16) | (33 << 8) | (16)),
-                                                ((3 << 16) | (34 << 8) | (18))
+                                                ((66 << 16) | (33 << 8) | (16)),
+                                                ((66 << 16) | (33 << 8) | (32))
                                             }));
 
                                         retVal &= valCheck;
@@ -657,8 +657,8 @@ namespace QuadDraw
                                     valCheck = await LoadChangeCheck(key, py.PortIndex,
                                         new KeyValuePair<int, List<int>>(1, new List<int>()
                                         {
-                                            ((51 << 16) | (33 << 8)),
-                                            ((51 << 16) | (34 << 8)),
+                                            ((67 << 16) | (33 << 8)),
+                                            ((67 << 16) | (34 << 8)),
                                         }));
 
                                     retVal &= valCheck;
