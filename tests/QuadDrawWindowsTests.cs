@@ -188,6 +188,8 @@ public class QuadDrawWindowsTests
                 QDView.FrmDebug = debug;
                 debug.Show();
                 QMController.FindAllQuadraMAX();
+                // as a user would, once the main window has initialized it (which skips requests queued before)
+                PumpUntil(() => QMController.AllQMs().Single().IsInitialized, 20000);
                 var list = Find<ListBox>(debug, "LstResults");
                 Find<Button>(debug, "bGetInfo").PerformClick();
                 PumpUntil(() => list.Items.Cast<object>().Any(x => x.ToString().Contains("System Firmware: 2.1")), 60000);
@@ -322,8 +324,9 @@ public class QuadDrawWindowsTests
             {
                 QMController.FindAllQuadraMAX();
                 var qm = QMController.AllQMs().Single(x => x.SerialNumber == "QMWIZ01");
-                Task init = QMController.Initialize(qm.QMIndex);
-                PumpUntil(() => init.IsCompleted, 20000);
+                // the main window initializes the instrument; an Initialize of the test's own would
+                // race it, and the later one skips the one still queued, which then never completes
+                PumpUntil(() => qm.IsInitialized, 20000);
                 var wizard = Create(() => new CalibrationWizard(qm));
                 wizard.Show();
                 // The wizard's handlers go on on its own thread, as in the program.
