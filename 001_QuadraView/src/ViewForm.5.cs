@@ -221,7 +221,7 @@ namespace QuadraView
                         SmtpServer.Host = Settings.Default.ExceptionMailServer;
                         SmtpServer.DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.Network;
                         SmtpServer.UseDefaultCredentials = false;
-                        SmtpServer.Credentials = new System.Net.NetworkCredential("exceptions@mailer.example", "<SMTP_PASSWORD>");
+                        SmtpServer.Credentials = new System.Net.NetworkCredential(Settings.Default.ExceptionMailUser, Settings.Default.ExceptionMailPassword);
 
                         mail.Subject = "QuadraView Exception";
                         mail.Body = "Unexpected Exception: " + Environment.NewLine + MessageBody;
@@ -243,13 +243,12 @@ namespace QuadraView
         {
             try
             {
-                // Each detail is gathered separately. An IP lookup failure leaves the address
-                // empty and the report is still sent.
+                // Each detail is gathered separately. A host name or IP lookup failure leaves that
+                // detail empty and the report is still sent.
                 string version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
                 string hostName = string.Empty;
-                hostName = System.Net.          
-                    Dns.GetHostName();
+                try { hostName = System.Net.Dns.GetHostName(); } catch (Exception) { }
 
                 string ipAddress = "";
                 try
@@ -258,11 +257,11 @@ namespace QuadraView
                     // message box for long.
                     var request = WebRequest.Create(Settings.Default.IPLookupURL);
                     request.Timeout = 3000;
-                    var response = request.GetResponse();
-                    var reader = new StreamReader(response.GetResponseStream());
                     // Only the text before the first '<' is kept, and the result is cut to at most
                     // 45 characters.
-                    ipAddress = reader.ReadToEnd().Trim().Split('<')[0];
+                    using (var response = request.GetResponse())
+                    using (var reader = new StreamReader(response.GetResponseStream()))
+                        ipAddress = reader.ReadToEnd().Trim().Split('<')[0];
 
                     if (ipAddress.Length > 45) ipAddress = ipAddress.Substring(0, 45);
                 }
@@ -275,11 +274,10 @@ namespace QuadraView
                 int lineIndex = e.StackTrace == null ? -1 : e.StackTrace.LastIndexOf(":line");
                 if (lineIndex >= 0) int.TryParse(e.StackTrace.Substring(lineIndex + 5), out errorLineNo);
 
-                // If e.TargetSite is null, this throws, and the outer catch ends the method with
-                // no mail and no message box.
-                LogException(e.Message, e.ToString(), errorLineNo, e.StackTrace, Name, e.TargetSite.Name, version, ipAddress, hostName);
+                // An exception without a known method (null TargetSite) reports an empty method.
+                LogException(e.Message, e.ToString(), errorLineNo, e.StackTrace, Name, e.TargetSite?.Name, version, ipAddress, hostName);
 
-                MessageBox.Show("Exception: " + e.Message + Environment.NewLine + "Module: " + Name + Environment.NewLine + "Method: " + e.TargetSite.Name, "Unexpected Exception", MessageBoxButtons.OK);
+                MessageBox.Show("Exception: " + e.Message + Environment.NewLine + "Module: " + Name + Environment.NewLine + "Method: " + e.TargetSite?.Name, "Unexpected Exception", MessageBoxButtons.OK);
             }
             catch (Exception)
             {

@@ -47,5 +47,23 @@ namespace QuadraView.Properties
             get { return ((string)(this["ExceptionMailServer"])); }
             set { this["ExceptionMailServer"] = value; }
         }
+
+        // Account the exception reports are mailed from
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("exceptions@mailer.example")]
+        public string ExceptionMailUser
+        {
+            get { return ((string)(this["ExceptionMailUser"])); }
+            set { this["ExceptionMailUser"] = value; }
+        }
+
+        // Password of that account: not shipped, set where the program is deployed
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string ExceptionMailPassword
+        {
+            get { return ((string)(this["ExceptionMailPassword"])); }
+            set { this["ExceptionMailPassword"] = value; }
+        }
     }
 }
