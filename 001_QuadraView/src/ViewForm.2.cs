@@ -61,9 +61,9 @@ namespace QuadraView
 				this.tLegend.RowCount += extended;
 				for (int x = rowsSpan; x < rowsSpan+extended; x++)
 				{
-					// Every style is inserted at rowsSpan, so earlier inserts move down, and the
-					// 21-pixel header style ends up as the last of the inserted rows.
-					this.tLegend.RowStyles.Insert(rowsSpan, new RowStyle(SizeType.Absolute, ((!exists && x == rowsSpan)? 21f : 20f)));
+					// Every style is inserted at rowsSpan, so earlier inserts move down; the
+					// 21-pixel header style is inserted last and so lands on the header row.
+					this.tLegend.RowStyles.Insert(rowsSpan, new RowStyle(SizeType.Absolute, ((!exists && x == rowsSpan+extended-1)? 21f : 20f)));
 				}
 				
 				// Controls at or below the insertion point are moved down by the inserted count.

@@ -37,10 +37,11 @@ namespace QuadraView
         if (chartArea.AxisY2.Enabled == AxisEnabled.True)
           hasCurrentAxis = true;
       }
-      // Controls beyond the first six are removed from the end, so the six fixed legend controls
-      // added earlier always survive a rebuild; the fixed header must stay at indices 0 to 5.
+      // Controls beyond the first six are disposed (which removes them) from the end, so the six
+      // fixed legend controls added earlier always survive a rebuild; the fixed header must stay
+      // at indices 0 to 5.
       for (int index = this.tLegend.Controls.Count; index > 6; --index)
-        this.tLegend.Controls.RemoveAt(index - 1);
+        this.tLegend.Controls[index - 1].Dispose();
       // Rows are trimmed down to the two fixed header rows and their RowStyles removed in step, so
       // RowStyles stays aligned with RowCount before rows are appended again.
       for (int count = this.tLegend.RowCount; count > 2; --count)
