@@ -85,6 +85,24 @@ public class QuadraViewTests : IDisposable
 
     Control Legend(string name) { return Field<TableLayoutPanel>("tLegend").Controls.Find(name, true).SingleOrDefault(); }
 
+    // Runs a step, closing each error box (DisplayException's message box) it shows; answers how many it showed.
+    static int ErrorBoxes(Action step)
+    {
+        int shown = 0;
+        var timer = new Timer { Interval = 100 };
+        timer.Tick += (s, e) =>
+        {
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Text == "Unexpected Exception").ToList())
+            {
+                shown++;
+                box.Close();
+            }
+        };
+        timer.Start();
+        try { step(); } finally { timer.Dispose(); }
+        return shown;
+    }
+
     Point AreaCentre(int area)
     {
         ElementPosition p = chart.ChartAreas[area].Position;
@@ -98,6 +116,15 @@ public class QuadraViewTests : IDisposable
         Open();
         Assert.Equal("10_Triggered1_0.json", Field<ListBox>("lbGraphNames").SelectedItem);
         Assert.Equal(300, chart.Series["Volts1"].Points.Count);
+    }
+
+    [Fact]
+    public void ListsTheGraphsBesideAFileWithoutAGraphNumber()
+    {
+        File.WriteAllText(Path.Combine(folder, "3.json"), Graph(20, false));
+        Assert.Equal(0, ErrorBoxes(Open));
+        Assert.Equal(new object[] { "2_Triggered1_0.json", "10_Triggered1_0.json", "3.json" }, Field<ListBox>("lbGraphNames").Items.Cast<object>());
+        Assert.Equal(834, chart.Series["Volts1"].Points.Count);
     }
 
     [Fact]
@@ -171,6 +198,18 @@ public class QuadraViewTests : IDisposable
     }
 
     [Fact]
+    public void ColoursACurrentFlagAfterSamplesWithoutCurrent()
+    {
+        File.WriteAllText(Path.Combine(folder, "1_Partial1_0.json"), "{\"points_between\":10,\"num_points\":20,\"port1\":["
+            + string.Join(",", Enumerable.Range(0, 20).Select(i => i < 5 ? "[5.000,5.000,\"\"]" : i == 8 ? "[5.000,5.000,\"\",1.500,\"fail\"]" : "[5.000,5.000,\"\",1.000,\"\"]"))
+            + "],\"port2\":[],\"port3\":[],\"port4\":[]}");
+        Assert.Equal(0, ErrorBoxes(Open));
+        DataPoint flagged = chart.Series["Amps1"].Points.Single(p => p.XValue == 8);
+        Assert.Equal(Color.Red, flagged.Color);
+        Assert.Single(chart.Series["Amps1"].Points, p => p.Color == Color.Red);
+    }
+
+    [Fact]
     public void DrawsAFlatLineOnTheEdgeOfThePlot()
     {
         File.WriteAllText(Path.Combine(folder, "1_Flat1_0.json"), "{\"points_between\":10,\"num_points\":50,\"port1\":["
@@ -218,6 +257,15 @@ public class QuadraViewTests : IDisposable
     }
 
     [Fact]
+    public void AZoomedWindowColoursOnlyTheFlagsInsideIt()
+    {
+        Open();
+        Select(chart.ChartAreas[0].AxisX, 450, 500, true);
+        Assert.Equal(1350, ViewForm.ZoomDimensions.X_min);
+        Assert.DoesNotContain(chart.Series["Filtered1"].Points, p => p.Color == Color.Red || p.Color == Color.Yellow);
+    }
+
+    [Fact]
     public void WheelZoomsTimeAndSpaceDragPansIt()
     {
         Open();
@@ -251,6 +299,24 @@ public class QuadraViewTests : IDisposable
     }
 
     [Fact]
+    public void LeavingMeasureWithEveryPortHiddenRemovesTheSelection()
+    {
+        Open();
+        foreach (string box in new[] { "checkBox3", "checkBox4", "checkBox5", "checkBox6" })
+            Field<CheckBox>(box).Checked = false;
+        var legend = Field<TableLayoutPanel>("tLegend");
+        int rows = legend.RowCount;
+
+        Field<CheckBox>("cbMeasure").Checked = true;
+        Assert.NotNull(Legend("Selection"));
+        Field<CheckBox>("cbMeasure").Checked = false;
+
+        Assert.Null(Legend("Selection"));
+        Assert.Equal(rows, legend.RowCount);
+        Assert.Equal(rows, legend.RowStyles.Count);
+    }
+
+    [Fact]
     public void CursorReadOutShowsTimeVoltsAndSample()
     {
         Open();
@@ -279,6 +345,28 @@ public class QuadraViewTests : IDisposable
         Assert.False(chart.Series["Filtered3"].Enabled);
         Field<CheckBox>("checkBox1").Checked = false;
         Assert.False(chart.Series["Volts3"].Enabled);
+    }
+
+    [Fact]
+    public void TurningCurrentOffWithAPortHiddenKeepsTheOtherPorts()
+    {
+        Open();
+        Field<CheckBox>("checkBox4").Checked = false;
+        ((CheckBox)Legend("cbI")).Checked = false;
+        Assert.False(chart.Series["Amps1"].Enabled);
+        Assert.Null(Legend("i_max1"));
+        Assert.NotNull(Legend("v_max1"));
+        Assert.NotNull(Legend("v_max3"));
+    }
+
+    [Fact]
+    public void TurningCurrentBackOnShowsAmpsPerDivision()
+    {
+        Open();
+        string perDivision = Legend("IDiv").Text;
+        ((CheckBox)Legend("cbI")).Checked = false;
+        ((CheckBox)Legend("cbI")).Checked = true;
+        Assert.Equal(perDivision, Legend("IDiv").Text);
     }
 
     [Fact]

@@ -183,7 +183,7 @@ namespace QuadraView
                 tLegend.RowCount += rowsToAdd;
                 for (int i = insertRow; i < insertRow + rowsToAdd; i++)
                 {
-                    tLegend.RowStyles.Add(new RowStyle(SizeType.Absolute, 20));
+                    tLegend.RowStyles.Insert(i, new RowStyle(SizeType.Absolute, 20));
 
                 }
                 // Every control at or below the insert row moves down so that the new rows are
@@ -260,11 +260,11 @@ namespace QuadraView
                     }
                     count = 0;
                     // RowCount and RowStyles both shrink by the block height so they stay the same
-                    // length.
+                    // length; the block's styles are the ones from sRow on.
                     while (count < nRows)
                     {
                         this.tLegend.RowCount--;
-                        this.tLegend.RowStyles.RemoveAt(sRow+1);
+                        this.tLegend.RowStyles.RemoveAt(sRow);
                         count++;
                     }
                     this.tLegend.ResumeLayout();
@@ -399,17 +399,17 @@ namespace QuadraView
                 String[] OldNames = Directory.GetFiles(Program.Folder, "*.json");
 
                 //omit full path
-                List<string> NamesNoPath = Names.ToList().ConvertAll(s => s.Remove(0, Program.Folder.Length + 1));
-                List<string> OldNamesNoPath = OldNames.ToList().ConvertAll(s => s.Remove(0, Program.Folder.Length + 1));
+                List<string> NamesNoPath = Names.ToList().ConvertAll(s => Path.GetFileName(s));
+                List<string> OldNamesNoPath = OldNames.ToList().ConvertAll(s => Path.GetFileName(s));
 
 
 
 
                 // Files with a number before the first '_' are sorted by that number, so
-                // "12_a.xml" has the key 12. Names that do not start with a digit get the key
-                // 65535 and so sort after them. A name such as "12a_b" starts with a digit, but
-                // its prefix is not a number, so Convert throws and the handler below catches it.
-                foreach (string Name in NamesNoPath.OrderBy(s => (s[0] >= '0' && s[0] <= '9') ? Convert.ToInt32(new string(s.TakeWhile(c => c != '_').ToArray())) : 65535))
+                // "12_a.xml" has the key 12. Names that do not start with a digit, or whose part
+                // before the first '_' is not a number (such as "12a_b" or "3.json"), get the key
+                // 65535 and so sort after them.
+                foreach (string Name in NamesNoPath.OrderBy(s => (s[0] >= '0' && s[0] <= '9') && int.TryParse(new string(s.TakeWhile(c => c != '_').ToArray()), out int n) ? n : 65535))
                 {
                     this.lbGraphNames.Items.Add(Name);
                     if (Name.Equals(Program.Graph))
@@ -420,7 +420,7 @@ namespace QuadraView
                 }
 
                 // The .json files are listed after all the .xml files, sorted by the same rule.
-                foreach (string Name in OldNamesNoPath.OrderBy(s => (s[0] >= '0' && s[0] <= '9') ? Convert.ToInt32(new string(s.TakeWhile(c => c != '_').ToArray())) : 65535))
+                foreach (string Name in OldNamesNoPath.OrderBy(s => (s[0] >= '0' && s[0] <= '9') && int.TryParse(new string(s.TakeWhile(c => c != '_').ToArray()), out int n) ? n : 65535))
                 {
                     this.lbGraphNames.Items.Add(Name);
                     if (Name.Equals(Program.Graph))

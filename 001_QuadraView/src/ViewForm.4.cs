@@ -53,8 +53,8 @@ namespace QuadraView
                     tLegend.SetRow(c, pos + moveDown);
 				}
 				// The IDiv label is found by name when the current readings are turned off, so its
-				// Name must stay "IDiv".
-				tLegend.Controls.Add(new Label() { Name = "IDiv", Text = "" + (ZoomDimensions.Y2_max - ZoomDimensions.Y2_min).Value.ToString("0.000") + " A", ForeColor = Color.White }, 2, refLoc);
+				// Name must stay "IDiv". Its amps per division follow setupLegend's formula.
+				tLegend.Controls.Add(new Label() { Name = "IDiv", Text = "" + ((ZoomDimensions.Y2_max - ZoomDimensions.Y2_min).Value < 0.05 ? 0.01 : (ZoomDimensions.Y2_max - ZoomDimensions.Y2_min).Value / 5.0).ToString("0.000") + " A", ForeColor = Color.White }, 2, refLoc);
 				tLegend.Controls.Add(new Label() { Text = "A/Div", ForeColor = Color.White }, 0, refLoc);
                 if (refLoc2 > -1)
                 {
@@ -79,14 +79,15 @@ namespace QuadraView
                 Control[] res;
                 int[] amLoc = new int[2] { -1, -1 };
                 bool pwr1 = false, pwr2 = false;
-                // Reads each port label's row and whether the checkbox that follows it is ticked.
-                // A port's Amps rows only exist when its measurements are shown.
+                // Reads each port label's row and whether the checkbox that follows it is ticked;
+                // an absent port counts as unticked. A port's Amps rows only exist when its
+                // measurements are shown.
                 for (int i = 0; i < 4; i++)
                 {
                     res = tLegend.Controls.Find("Port" + (i + 1), true);                    //Check if there is only ONE port defined, saved its .Row (else its -1)
                     ir[i] = res.Count() == 1 ? tLegend.GetRow(res[0]) : -1;
                     ip[i] = res.Count() == 1 ? tLegend.Controls.IndexOf(res[0]) : -1;   //Port exist in controls collection
-                    c[i] = ((CheckBox)tLegend.Controls[ip[i] + 1]).Checked;
+                    c[i] = ip[i] > -1 && ((CheckBox)tLegend.Controls[ip[i] + 1]).Checked;
                 }
                 // A port's current rows start 4 rows below its label and span 3 rows.
                 if (ir[0] > -1 && c[0] == true) { pwr1 = true; amLoc[0] = ir[0] + 4; }
@@ -252,7 +253,7 @@ namespace QuadraView
                     // keeps chart point indices aligned with ydex_series_location for the
                     // colouring below.
                     int ydex_series_location = 0;
-                    int[] startofblock = new int[2];
+                    int[] startofblock = new int[] { 0, (int)min };
                     // Keeps only indices in [min, max] that land on the stride counted from min,
                     // so the first plotted point is always sample min.
                     foreach (var p in CurrGraphPoints[port].Where((GraphPoints.Point p, int index) => { return (index >= min && index <= max && ((index - min) % (divisor + 1)) == 0); }))
@@ -264,10 +265,11 @@ namespace QuadraView
                         startofblock[1] = CurrGraphPoints[port].IndexOf(p);
                         chart1.Series["Volts" + (port + 1)].Points.AddXY(ydex_series_location, p.OGVoltage);
                         chart1.Series["Filtered" + (port + 1)].Points.AddXY(ydex_series_location, p.FVoltage.Value);
-                        // Samples without a current reading add no Amps point, so an Amps point
-                        // index can fall behind ydex_series_location.
+                        // Samples without a current reading add no Amps point, so the Amps point
+                        // of this sample is the last one added, not the one at ydex_series_location.
                         if (p.Current != null)
                             chart1.Series["Amps" + (port + 1)].Points.AddXY(ydex_series_location, p.Current.Value);
+                        int ydex_amps_location = chart1.Series["Amps" + (port + 1)].Points.Count - 1;
 
 
                         if (p.VMessage == PointMessage.Failure)
@@ -288,17 +290,17 @@ namespace QuadraView
                         {
                             if (p.IMessage == PointMessage.Failure)
                             {
-                                chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].Color = Color.Red;
-                                chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].BorderColor = Color.Red;
-                                chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].BorderDashStyle = ChartDashStyle.Solid;
-                                chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].BorderWidth = 5;
+                                chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].Color = Color.Red;
+                                chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].BorderColor = Color.Red;
+                                chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].BorderDashStyle = ChartDashStyle.Solid;
+                                chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].BorderWidth = 5;
                             }
                             if (p.IMessage == PointMessage.Warning)
                             {
-                                chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].Color = Color.Yellow;
-                                chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].BorderColor = Color.Yellow;
-                                chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].BorderDashStyle = ChartDashStyle.Solid;
-                                chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].BorderWidth = 2;
+                                chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].Color = Color.Yellow;
+                                chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].BorderColor = Color.Yellow;
+                                chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].BorderDashStyle = ChartDashStyle.Solid;
+                                chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].BorderWidth = 2;
                             }
                         }
                         // Carries the worst flag of the skipped samples onto the plotted point, so
@@ -326,23 +328,23 @@ namespace QuadraView
                                     chart1.Series["Filtered" + (port + 1)].Points[ydex_series_location].BorderWidth = 2;
                                 }
                             }
-                            if(pnt.IMessage != null)
+                            if(pnt.IMessage != null && p.Current != null)
                             {
-                                if(chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].Color != Color.Red)
+                                if(chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].Color != Color.Red)
                                 {
                                     if(pnt.IMessage == PointMessage.Failure)
                                     {
-                                        chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].Color = Color.Red;
-                                        chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].BorderColor = Color.Red;
-                                        chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].BorderDashStyle = ChartDashStyle.Solid;
-                                        chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].BorderWidth = 5;
+                                        chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].Color = Color.Red;
+                                        chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].BorderColor = Color.Red;
+                                        chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].BorderDashStyle = ChartDashStyle.Solid;
+                                        chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].BorderWidth = 5;
                                     }
                                     if (pnt.IMessage == PointMessage.Warning)
                                     {
-                                        chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].Color = Color.Yellow;
-                                        chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].BorderColor = Color.Yellow;
-                                        chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].BorderDashStyle = ChartDashStyle.Solid;
-                                        chart1.Series["Amps" + (port + 1)].Points[ydex_series_location].BorderWidth = 2;
+                                        chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].Color = Color.Yellow;
+                                        chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].BorderColor = Color.Yellow;
+                                        chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].BorderDashStyle = ChartDashStyle.Solid;
+                                        chart1.Series["Amps" + (port + 1)].Points[ydex_amps_location].BorderWidth = 2;
                                     }
                                 }
                             }
