@@ -252,8 +252,8 @@ namespace QuadDraw
                         // A VCONN power code of 7 is not listed in VconnPowerString and prints as
                         // empty text.
                         vconnPower = (byte)((_cableVDO[0] & 0xe0) >> 5);
-                        vconnRequired = (((_cableVDO[0] & 0x8) == 0x8) ? true : false);
-                        vbusRequired = (((_cableVDO[0] & 0x4) == 0x4) ? true : false);
+                        vconnRequired = (((_cableVDO[0] & 0x10) == 0x10) ? true : false);
+                        vbusRequired = (((_cableVDO[0] & 0x8) == 0x8) ? true : false);
                         usbSSSupport = (byte)(_cableVDO[0] & 0x7);
                     }
                     catch
@@ -441,6 +441,8 @@ namespace QuadDraw
         {
             private static object CableTestLock = new object();
             private static bool WaitTestResponse = false;
+            // The test number of the reply awaited, as sent to TestCable
+            private static byte WaitTestNum = 0;
             private static EPCResult TestResult = new EPCResult(new byte[0]);
             private static string vids_file = "";
             private static bool TestLockOn = false;
@@ -515,13 +517,14 @@ namespace QuadDraw
                 }
                 try
                 {
-                    WebClient webCli = new WebClient();
-                    Directory.CreateDirectory(Path.GetDirectoryName(vids_file));
-                    webCli.DownloadFile(new Uri(Properties.Settings.Default.VendorsFileURL), vids_file);
-                    // Deleting the backup only after the download succeeds means a good list is
-                    // never lost to a failed fetch.
-                    File.Delete(old_file);
-                    webCli.Dispose();
+                    using (WebClient webCli = new WebClient())
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(vids_file));
+                        webCli.DownloadFile(new Uri(Properties.Settings.Default.VendorsFileURL), vids_file);
+                        // Deleting the backup only after the download succeeds means a good list
+                        // is never lost to a failed fetch.
+                        File.Delete(old_file);
+                    }
                 }
                 catch
                 {
@@ -581,6 +584,7 @@ namespace QuadDraw
 
                     // This is set before TestCable so that a reply arriving through SaveResult
                     // during the send is not lost.
+                    WaitTestNum = 1;
                     WaitTestResponse = true;
                     await TestCable(qmNum, 1);
 
@@ -667,6 +671,7 @@ namespace QuadDraw
                         }
                     }
 
+                    WaitTestNum = 2;
                     WaitTestResponse = true;
                     await TestCable(qmNum, 2, calibration);
 
@@ -745,6 +750,7 @@ namespace QuadDraw
                         }
                     }
 
+                    WaitTestNum = 4;
                     WaitTestResponse = true;
                     // Test code 4 is sent for the stress test, not 3.
                     await TestCable(qmNum, 4);
@@ -795,10 +801,12 @@ namespace QuadDraw
 
             /// <summary>
             /// Called when the device report arrives; clearing WaitTestResponse ends the polling
-            /// loop in the running EPC method.
+            /// loop in the running EPC method. Only a report of the test awaited is taken: a late
+            /// report of a test that timed out would otherwise stand for the next test's result.
             /// </summary>
             public static void SaveResult(byte[] epcResult)
             {
+                if (epcResult[0] != WaitTestNum) return;
                 TestResult = new EPCResult(epcResult);
                 WaitTestResponse = false;
             }
@@ -813,8 +821,11 @@ namespace QuadDraw
                          (failNum == 0x601000000) || //no disc SVIDs
                          (failNum == 0x703000000) || //no disc SVID Ack
                          (failNum == 0x802020000) || //no disc modes
-                         (failNum == 0x802030301)    //no enter mode
+                         (failNum == 0x802030301) || //no enter mode
+                         (failNum == 0x802030401)    //no exit mode
                          || (failNum == 0x400000000)  //no disc ID
+                         || (failNum == 0x701000001) || (failNum == 0x701000101) //no later disc IDs
+                         || (failNum == 0x701000201) || (failNum == 0x701000301)
                          ;
 
                 return isFail;
@@ -851,11 +862,10 @@ namespace QuadDraw
                 {
                     try
                     {
-                        testNum = BitConverter.ToUInt16(_result, 0);
+                        // The test number is byte 0 alone; the timestamp follows in bytes 1-10.
+                        testNum = _result[0];
                         byte[] timestampData = new byte[10];
                         Array.Copy(_result, 1, timestampData, 0, 10);
-                        // The timestamp is read from bytes 1-10, which overlap the high byte of
-                        // the 16-bit test number read at offset 0.
                         timestamp = new QuadraMAX.TimeStamp(timestampData);
                         // Status is a little-endian Int32 at bytes 11-14; negative values count as
                         // failures in the EPC runners and in ToString.

@@ -68,7 +68,7 @@ namespace QuadDraw
             /// <summary>
             /// Reads a 4-byte little-endian VDM header: the SVID is in the upper 16 bits, and the
             /// type, version and object position sit in byte 1. The command type is in bits 7-6 of
-            /// byte 0 and the command in bits 3-0. A short array sets every field to 0.
+            /// byte 0 and the command in bits 4-0. A short array sets every field to 0.
             /// </summary>
             public struct VDMHeader
             {
@@ -87,7 +87,7 @@ namespace QuadDraw
                         vDMType = (byte)((_vdmHeader[1] & 0x80) >> 7);
                         structuredVDMVer = (byte)((_vdmHeader[1] & 0x60) >> 5);
                         objPos = (byte)(_vdmHeader[1] & 0x07);
-                        command = (byte)(_vdmHeader[0] & 0x0F);
+                        command = (byte)(_vdmHeader[0] & 0x1F);
                         commandType = (byte)((_vdmHeader[0] & 0xC0) >> 6);
                     }
                     catch

@@ -90,6 +90,11 @@ namespace QuadDraw
             /// </summary>
             private static bool WaitTestResponse = false;
             /// <summary>
+            /// The test number of the reply awaited: 1 for the Standard VDMs Check, 2 for the PDO
+            /// Check.
+            /// </summary>
+            private static byte WaitTestNum = 0;
+            /// <summary>
             /// Starts as an empty-input result, which is FAIL status with no failures.
             /// </summary>
             private static SNKResult TestResult = new SNKResult(new byte[0]);
@@ -176,6 +181,7 @@ namespace QuadDraw
                         }
                     }
 
+                    WaitTestNum = 1;
                     WaitTestResponse = true;
                     // The reply is delivered asynchronously through SaveResult, which clears
                     // WaitTestResponse.
@@ -254,6 +260,7 @@ namespace QuadDraw
                         }
                     }
 
+                    WaitTestNum = 2;
                     WaitTestResponse = true;
                     await QMController.SendGeneralMessage(qmNum, (ushort)MessageType.DevelopmentTestCommands, (ushort)TestCommands.CableCurrentLimit);                    
                     // Allows 10000 ms, twice the VDM timeout.
@@ -299,6 +306,9 @@ namespace QuadDraw
             }
             public static void SaveResult(byte[] snkResult)
             {                        
+                // Only a reply of the test awaited is taken: a late reply of a check that timed
+                // out would otherwise stand for the next check's result.
+                if (snkResult[0] != WaitTestNum) return;
                 TestResult = new SNKResult(snkResult);
                 WaitTestResponse = false;
             }
@@ -316,7 +326,12 @@ namespace QuadDraw
                     || failNum == 0x703000000L
                     || failNum == 0x802020000L
                     || failNum == 0x802030301L
-                    || failNum == 0x400000000L) retVal = true;
+                    || failNum == 0x802030401L
+                    || failNum == 0x400000000L
+                    || failNum == 0x701000001L
+                    || failNum == 0x701000101L
+                    || failNum == 0x701000201L
+                    || failNum == 0x701000301L) retVal = true;
 
                 return retVal;
             }
@@ -348,12 +363,12 @@ namespace QuadDraw
                     try
                     {
                         // Test Number Stuff
-                        testNum = BitConverter.ToUInt16(_result, 0);
+                        testNum = _result[0];
 
                         // Add a timestamp
                         byte[] byte_ts = new byte[sizeof(Int64) + 2];
-                        // The timestamp starts at byte 1, so it overlaps the second byte of the
-                        // test number. It spans 10 bytes, ending before the status at offset 11.
+                        // The timestamp follows the one-byte test number. It spans 10 bytes,
+                        // ending before the status at offset 11.
                         Array.Copy(_result, 1, byte_ts, 0, sizeof(Int64) + 2);
                         timestamp = new QuadraMAX.TimeStamp(byte_ts);
 
@@ -626,7 +641,7 @@ namespace QuadDraw
                         // The version is bits 5 and 6 of byte 1.
                         structuredVDMVer = (byte)((_vdmHeader[1] & (3 << 5)) >> 5);
                         objPos = (byte)(_vdmHeader[1] & 0x7);
-                        command = (byte)(_vdmHeader[0] & 0xF);
+                        command = (byte)(_vdmHeader[0] & 0x1F);
                         commandType = (byte)((_vdmHeader[0] & (3 << 6)) >> 6);
                     }
                     catch
