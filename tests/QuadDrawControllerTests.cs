@@ -7,6 +7,7 @@ using System.Runtime.Serialization;
 using System.Threading;
 using QuadDraw;
 using Xunit;
+using Settings = QuadDraw.Properties.Settings;
 
 /// <summary>
 /// QMController's own rules without an instrument: failure steps and their messages, and the join
@@ -55,6 +56,68 @@ public class QuadDrawControllerTests
         // nibbles 4, 2, 1, 1, 3, 1: number, letter, number, letter, Level5 name, number
         var row = SourceLogRows("CtrlSteps", () => QMController.PrintFailure(1, 2, 0x421131, 0, 9.0, 2.0, null, 7)).Single();
         Assert.Equal(new[] { "4.b.1.a.iii.1", "2", "7", "The Source voltage droop exceeded vSave5VTransition" }, new[] { row[0], row[2], row[3], row[4] });
+    }
+
+    [Fact]
+    public void PowerTrackerStartedAgainWithTheSameStepsPrintsItsFailure()
+    {
+        // the two-port charger's VIF, its port 1 paired with the instrument's port 1
+        string vif = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(vif, "stubs", "winusb", "TwoPortCharger_VIF.xml"))) vif = Path.GetDirectoryName(vif);
+        string before = Settings.Default.VIFFile;
+        Settings.Default.VIFFile = Path.Combine(vif, "stubs", "winusb", "TwoPortCharger_VIF.xml");
+        var port = new QuadraMAX.QMPort(null);
+        typeof(QuadraMAX.QMPort).GetProperty("PortIndex").SetValue(port, (ushort)1);
+        QMController.AddPort(port);
+        try
+        {
+            Assert.True(QMController.VIF.Read() && QMController.VIF.ValidatePower());
+            QMController.VIF.Ports["1"].PairedQMPort = port;
+            QMController.PowerTracker.Clean();
+            Assert.True(QMController.PowerTracker.Pair());
+            var steps = new List<int> { 0x422100, 0x422200, 0x422300 };
+            var rows = SourceLogRows("CtrlTracker", () =>
+            {
+                QMController.PowerTracker.Start(default, true, "First", steps);
+                Assert.True(QMController.PowerTracker.Verify());
+                QMController.PowerTracker.Start(default, true, "Second", steps);
+                // source capabilities under 7.5 W fail the first step
+                QMController.PowerTracker.Update(new QMController.PowerEvent(QMController.PowerEventType.SourceCaps, 1, 1, 5000, new QuadraMAX.TimeStamp(0, 0, 1, 0, 0)));
+                Assert.False(QMController.PowerTracker.Verify());
+            });
+            Assert.Equal(3, steps.Count);
+            Assert.Equal("4.b.2.a", rows.Single()[0]);
+        }
+        finally
+        {
+            QMController.PowerTracker.Clean();
+            QMController.VIF.Clear();
+            QMController.PowerTracker.Pair();
+            QMController.RemovePort(port);
+            Settings.Default.VIFFile = before;
+        }
+    }
+
+    [Fact]
+    public void VIFWhosePortsAreAllSinksIsInvalid()
+    {
+        // the shipped VIF's one port made a USB PD sink
+        string shipped = (string)Settings.Default.Properties["VIFFile"].DefaultValue;
+        string file = Path.Combine(Path.GetTempPath(), "QuadDrawControllerTests_VIF.xml");
+        File.WriteAllText(file, File.ReadAllText(shipped).Replace("<Type_C_State_Machine value=\"0\"/>", "<Type_C_State_Machine value=\"1\"/>").Replace("<PD_Port_Type value=\"3\"/>", "<PD_Port_Type value=\"0\"/>"));
+        string before = Settings.Default.VIFFile;
+        Settings.Default.VIFFile = file;
+        try
+        {
+            Assert.False(QMController.VIF.Read());
+            Assert.Empty(QMController.VIF.Ports);
+        }
+        finally
+        {
+            QMController.VIF.Clear();
+            Settings.Default.VIFFile = before;
+            File.Delete(file);
+        }
     }
 
     [Fact]

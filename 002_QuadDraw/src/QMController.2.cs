@@ -238,6 +238,13 @@ namespace QuadDraw
                         if (!Ports.Last().Value.IsSource) Ports.Remove(Ports.Last().Value.Port_Label);
                     }
 
+                    // a product without a source port has nothing to test
+                    if (Ports.Count == 0)
+                    {
+                        QDView.DisplayErrorCode("VIF has no source port");
+                        return false;
+                    }
+
                     //take the product total power from the last source port
                     ProductPower = Ports.Last().Value.Product_Total_Source_Power;
 

@@ -187,8 +187,9 @@ namespace QuadDraw
 
                 if (verify) CleanVerify();
                 // When no list is given, the previous step list is kept. An empty list leaves
-                // failSteps empty, and the first failure print will then throw.
-                if (verifications != null && verifications.Count > 0) failSteps = verifications;
+                // failSteps empty, and the first failure print will then throw. The steps are
+                // copied, as CleanVerify empties failSteps and the caller may give its list again.
+                if (verifications != null && verifications.Count > 0) failSteps = new List<int>(verifications);
                 Index = Logger.CreatePowerEventLog(step);
                 // EventIndex is reset only when a log was actually created.
                 if (Index != -1) EventIndex = 0;                
@@ -347,7 +348,7 @@ namespace QuadDraw
                         {
                             // No failure if the gang had no spare power before the event, or if
                             // the port was already at its cap.
-                            if (oldGangPower != 0 && oldPower != maxPDO)
+                            if (oldGangPower > 0 && oldPower != maxPDO)
                             {
                                 
                                 // The failure type is chosen by window length. The assured 2.0 s
