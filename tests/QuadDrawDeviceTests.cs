@@ -67,4 +67,29 @@ public class QuadDrawDeviceTests
             File.Delete(file);
         }
     }
+
+    [Fact]
+    public async Task RequestsStillQueuedWhenInitializeIsAskedReturn()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests3.txt");
+        File.WriteAllText(file, "instrument QMDEV003\n");
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
+        try
+        {
+            using (new UnpumpedMainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                QuadraMAX qm = QMController.AllQMs().Single();
+                // a window's requests, the second still queued when a test run initializes
+                Task all = Task.WhenAll(qm.GetInfo(false), qm.GetInfo(false), QMController.Initialize(qm.QMIndex));
+                Assert.Same(all, await Task.WhenAny(all, Task.Delay(20000)));
+                Assert.True(qm.IsInitialized);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(file);
+        }
+    }
 }

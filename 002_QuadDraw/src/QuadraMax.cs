@@ -616,13 +616,17 @@ namespace QuadDraw
 
             lock (ticketLock)
             {
-                // Marking every issued ticket as served leaves the old entries in the lists, but
-                // they are never looked up again.
+                // Every issued ticket is marked as served; its transfer ends unsent, so its caller
+                // returns, and leaves the list, so no old entry is found once the tickets wrap.
+                transferQueue.ForEach(x => x.Status = StatusCode.INCOMPLETECT);
+                transferQueue.Clear();
                 ticketService = ticketNumber;
             }
 
             lock (interruptTicketLock)
             {
+                getInterruptQueue.ForEach(x => x.Status = StatusCode.INCOMPLETECT);
+                getInterruptQueue.Clear();
                 interruptTicketService = interruptTicketNumber;
             }
         }
