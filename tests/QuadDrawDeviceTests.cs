@@ -92,4 +92,30 @@ public class QuadDrawDeviceTests
             File.Delete(file);
         }
     }
+
+    [Fact]
+    public async Task SetSinkCapListsTheCapabilitySentOnce()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests4.txt");
+        File.WriteAllText(file, "instrument QMDEV004\n");
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
+        try
+        {
+            using (new UnpumpedMainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                ushort port = (ushort)(4 * QMController.AllQMs().Single().QMIndex + 1);
+                // as Debug's Shared Sink Caps sends port 1's second object
+                await QMController.SetSinkCap(port, 2, false, 9.0f, 0.83f);
+                QuadraMAX.QMPort.SinkCapabilities cap = Assert.Single(QMController.GetPort(port).SinkCaps);
+                Assert.Equal(9.0, cap.Voltage, 3);
+                Assert.Equal(0.83, cap.MaxCurrent, 3);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(file);
+        }
+    }
 }

@@ -589,10 +589,10 @@ namespace QuadDraw
                 byte higherCap = (byte)((_higherCap ? 1 : 0) << 4);
                 // A sink capability word holds voltage in 50 mV units shifted left by 10, plus
                 // maximum current in 10 mA units. For example, 5 V at 0 A gives 100<<10 = 102400.
-                // Byte 3 carries the higher-capability flag in bit 4. The casts truncate rather
-                // than round, so 4.99 V / .05 can fall one unit short.
-                int capVoltage = ((int)((_capVoltage / .05))) << 10;
-                int maxCurrent = ((int)((_maxCurrent / .01)));
+                // Byte 3 carries the higher-capability flag in bit 4. The values are rounded to
+                // whole units, so 0.83 A (0.8299999 as a float) gives 83.
+                int capVoltage = ((int)Math.Round(_capVoltage / .05)) << 10;
+                int maxCurrent = ((int)Math.Round(_maxCurrent / .01));
                 int caps = capVoltage + maxCurrent;
                 sinkCapRequest[0] = (byte)(caps & 0xFF);
                 sinkCapRequest[1] = (byte)((caps >> 8) & 0xFF);
@@ -611,9 +611,7 @@ namespace QuadDraw
                         DisplayStatus(qmct, debugText);
                         if (qmct.Status >= 0)
                         {
-                            // A successful response adds the capability here. The add after this
-                            // block also runs for every stored request, so a success appends the
-                            // entry twice.
+                            // A successful response adds the capability, once.
                             p.SinkCaps.Add(new QMPort.SinkCapabilities(sinkCapRequest, objPos));
                             
                         }
@@ -622,7 +620,6 @@ namespace QuadDraw
                     {
                         System.Console.Out.WriteLine("QM_ControlTransfer is null after storing.");
                     }
-                    p.SinkCaps.Add(new QMPort.SinkCapabilities(sinkCapRequest, objPos));
                 }
             }
         }
