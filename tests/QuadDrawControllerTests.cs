@@ -104,6 +104,52 @@ public class QuadDrawControllerTests
     }
 
     [Fact]
+    public void AGraphWhoseLastResponseComesTwiceIsLoggedOnce()
+    {
+        var ports = Enumerable.Range(1, 4).Select(n =>
+        {
+            var p = new QuadraMAX.QMPort(null);
+            typeof(QuadraMAX.QMPort).GetProperty("PortIndex").SetValue(p, (ushort)n);
+            return p;
+        }).ToList();
+        ushort key = 32001;
+        ports.ForEach(QMController.AddPort);
+        QMController.StartQuadraMAXTasks();
+        QMController.TestRunning = true;
+        Logger.CreateSourceResultLog("CtrlWatchTwice");
+        try
+        {
+            var points = Enumerable.Range(0, 8).Select(i => new QuadraMAX.ADCPoint(null, new ushort[] { 5000, 0, 0, 0, 1500, 0, 0, 0 },
+                new QuadraMAX.TimeStamp(0, 0, 0, 0, i * 10), 0x1F)).ToArray();
+            // the last response, and the same one again half a check of the waiting log later
+            QMController.AddWatchData(key, 0, 1, points, 10, 0x1F);
+            Thread.Sleep(50);
+            QMController.AddWatchData(key, 0, 1, points, 10, 0x1F);
+            QMController.SetVerified(key);
+            for (int t = 0; t < 500 && QMController.Ready(key); t++) Thread.Sleep(10);
+            Assert.False(QMController.Ready(key));
+            // once logged and released, no second log writes the graph again
+            string graph = Logger.SourceResultDir() + key + "_0_0.json";
+            Assert.True(File.Exists(graph));
+            File.Delete(graph);
+            Thread.Sleep(500);
+            Assert.False(File.Exists(graph));
+        }
+        finally
+        {
+            Logger.CloseSourceResultLog();
+            QMController.TestRunning = false;
+            ports.ForEach(QMController.RemovePort);
+        }
+    }
+
+    [Fact]
+    public void PortDataOfACaptureNoPointsHaveReachedIsNull()
+    {
+        Assert.Null(new QMController.WatchDataInstance(32002).GetPortData(0));
+    }
+
+    [Fact]
     public void ReadingsOfOneMomentFromTwoInstrumentsMakeOneWholeGroup()
     {
         // two receive threads add a reading of the same moment at once, round after round; between

@@ -170,15 +170,18 @@ namespace QuadDraw
                 }
                 
 
-                // Transfer is updated outside the data lock, so its response flags can be set
-                // while another response is still inserting points.
+                // Transfer is updated under the data lock, so only the response that completes it
+                // sees it complete; two last responses at once, or a repeated one, start no
+                // second log.
                 if (Transfer != null)
+                lock (AddWatchDataLock)
                 {
+                    bool wasCompleted = Transfer.Completed;
                     Transfer.AddResponse(qmNum, rNum);
 
                     // Logging is started on a background task as soon as every response is in; the
                     // token also stops it before it starts.
-                    if (Transfer.Completed)
+                    if (!wasCompleted && Transfer.Completed)
                         Task.Run(async () => await LogWatchData(cancelBulkData.Token, waitForVerify), cancelBulkData.Token).ConfigureAwait(false);
                         
                 }
@@ -193,7 +196,7 @@ namespace QuadDraw
             {
                 // Data is handed out only once the matching transfer has received every response;
                 // otherwise the result is null.
-                if (portPoints.ContainsKey(pNum) && Transfer != null && Transfer.Completed)
+                if (portPoints != null && portPoints.ContainsKey(pNum) && Transfer != null && Transfer.Completed)
                     return portPoints[pNum];
                 else
                     return null;
