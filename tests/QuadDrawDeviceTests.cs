@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using QuadDraw;
@@ -110,6 +111,32 @@ public class QuadDrawDeviceTests
                 QuadraMAX.QMPort.SinkCapabilities cap = Assert.Single(QMController.GetPort(port).SinkCaps);
                 Assert.Equal(9.0, cap.Voltage, 3);
                 Assert.Equal(0.83, cap.MaxCurrent, 3);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public async Task WaitingForAHardResetThatDoesNotComeTakesItsTimeout()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests5.txt");
+        File.WriteAllText(file, "instrument QMDEV005\nport 1 source 5V/3A\n");
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
+        try
+        {
+            using (new UnpumpedMainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                QuadraMAX.QMPort port = QMController.GetPort((ushort)(4 * QMController.AllQMs().Single().QMIndex + 1));
+                // the source tests' wait (SPT.6, SPT.7) on a port that sees no hard reset
+                var wait = typeof(QMController.SourceTests).GetMethod("WaitForHardReset", BindingFlags.NonPublic | BindingFlags.Static);
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                Assert.False(await (Task<bool>)wait.Invoke(null, new object[] { port, CancellationToken.None, 1000 }));
+                Assert.InRange(watch.ElapsedMilliseconds, 950, 10000);
             }
         }
         finally

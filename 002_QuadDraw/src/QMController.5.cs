@@ -334,15 +334,16 @@ namespace QuadDraw
                 int wait = 20;
                 int loop = 0;
 
-                // Every pass counts as 100 ms against the timeout even though the delays are 10
-                // ms. With the default 3500 there are at most 35 passes, and a pass with no
-                // pending interrupt returns at once.
+                // Every pass counts as 100 ms against the timeout and waits 100 ms, besides the
+                // 10 ms steps while interrupts are pending. With the default 3500 there are at
+                // most 35 passes.
                 while ((loop++ * 100) < timeout)
                 {
                     while (GetQMPortNum(qmPort.PortIndex, out ushort dummy).InterruptExists())
                         await Task.Delay(10, ct);
 
                     if (qmPort.HardResetReceived) return true;
+                    await Task.Delay(100, ct);
                 }
                 return false;
             }
