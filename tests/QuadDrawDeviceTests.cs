@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using QuadDraw;
@@ -144,5 +145,46 @@ public class QuadDrawDeviceTests
             Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
             File.Delete(file);
         }
+    }
+
+    [Fact]
+    public void AnInstrumentASearchNoLongerFindsIsLetGo()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests6.txt");
+        File.WriteAllText(file, "instrument QMDEV006\ninstrument QMDEV007\n");
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
+        try
+        {
+            using (new UnpumpedMainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                WeakReference removed = Listed("QMDEV007");
+                // QMDEV007 is unplugged and a search (as after a maintenance mode change) removes
+                // it while QMDEV006 stays listed
+                File.WriteAllText(file, "instrument QMDEV006\n");
+                QMController.FindAllQuadraMAX();
+                Assert.Equal("QMDEV006", QMController.AllQMs().Single().SerialNumber);
+                // its transfer loops end, so nothing holds it any more
+                for (int t = 0; t < 50 && removed.IsAlive; t++)
+                {
+                    Thread.Sleep(100);
+                    QMController.ClearAutoPoints();
+                    GC.Collect();
+                    GC.WaitForPendingFinalizers();
+                }
+                Assert.False(removed.IsAlive);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(file);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static WeakReference Listed(string serial)
+    {
+        return new WeakReference(QMController.AllQMs().Single(q => q.SerialNumber == serial));
     }
 }

@@ -182,9 +182,9 @@ namespace QuadDraw
             {
                 try
                 {
-                    // q is a captured parameter that never changes, so the loop ends only through
-                    // cancellation.
-                    while (q != null)
+                    // The loop ends through cancellation or once q is no longer the device listed
+                    // under its serial number (a search removed it while others stay listed).
+                    while (_QMs.TryGetValue(q.SerialNumber, out QuadraMAX listed) && listed == q)
                     {
                         ct.ThrowIfCancellationRequested();
                         // The short delay between control requests keeps the loop from spinning a
@@ -206,7 +206,7 @@ namespace QuadDraw
             {
                 try
                 {
-                    while (q != null)
+                    while (_QMs.TryGetValue(q.SerialNumber, out QuadraMAX listed) && listed == q)
                     {
                         ct.ThrowIfCancellationRequested();
                         // Bulk endpoint 1 is polled about every 30 ms, and the read itself is
