@@ -139,7 +139,7 @@ namespace QuadDraw
                 firmwareDoc.XmlResolver = null;
                 // The path is built by plain concatenation, so the setting has to start with a
                 // path separator.
-                StreamReader firmwareSr = new StreamReader(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + Settings.Default.FirmwareVersionsPath);
+                using (StreamReader firmwareSr = new StreamReader(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + Settings.Default.FirmwareVersionsPath))
                 if (firmwareSr != null)
                 {
                     firmwareDoc.Load(firmwareSr);
@@ -277,6 +277,12 @@ namespace QuadDraw
                 catch (OperationCanceledException)
                 {
                     return;
+                }
+                finally
+                {
+                    // Disposing the linked source ends its registration on the session token,
+                    // which would otherwise stay until the session ends.
+                    linkedCts.Dispose();
                 }
             }, linkedCts.Token).ConfigureAwait(false);
         }

@@ -749,9 +749,8 @@ namespace QuadDraw
         private static String BitString(byte wflags)
         {
             string s = "";
-            // The string is built from 256 down to 1, so a byte always gives nine characters and
-            // the first is always "0".
-            int place = 256;
+            // The string is built from 128 down to 1, so a byte gives its eight bits.
+            int place = 128;
             int test = (int)wflags;
             while (Math.Floor((decimal)place) > 0)
             {
