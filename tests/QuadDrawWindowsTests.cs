@@ -325,7 +325,7 @@ public class QuadDrawWindowsTests
                 QMController.FindAllQuadraMAX();
                 var qm = QMController.AllQMs().Single(x => x.SerialNumber == "QMWIZ01");
                 // the main window initializes the instrument; an Initialize of the test's own would
-                // race it, and the later one skips the one still queued, which then never completes
+                // race it, and the later one skips the one still queued, which then fails
                 PumpUntil(() => qm.IsInitialized, 20000);
                 var wizard = Create(() => new CalibrationWizard(qm));
                 wizard.Show();
