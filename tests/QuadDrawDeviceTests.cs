@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using QuadDraw;
@@ -66,5 +68,123 @@ public class QuadDrawDeviceTests
             Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
             File.Delete(file);
         }
+    }
+
+    [Fact]
+    public async Task RequestsStillQueuedWhenInitializeIsAskedReturn()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests3.txt");
+        File.WriteAllText(file, "instrument QMDEV003\n");
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
+        try
+        {
+            using (new UnpumpedMainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                QuadraMAX qm = QMController.AllQMs().Single();
+                // a window's requests, the second still queued when a test run initializes
+                Task all = Task.WhenAll(qm.GetInfo(false), qm.GetInfo(false), QMController.Initialize(qm.QMIndex));
+                Assert.Same(all, await Task.WhenAny(all, Task.Delay(20000)));
+                Assert.True(qm.IsInitialized);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public async Task SetSinkCapListsTheCapabilitySentOnce()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests4.txt");
+        File.WriteAllText(file, "instrument QMDEV004\n");
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
+        try
+        {
+            using (new UnpumpedMainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                ushort port = (ushort)(4 * QMController.AllQMs().Single().QMIndex + 1);
+                // as Debug's Shared Sink Caps sends port 1's second object
+                await QMController.SetSinkCap(port, 2, false, 9.0f, 0.83f);
+                QuadraMAX.QMPort.SinkCapabilities cap = Assert.Single(QMController.GetPort(port).SinkCaps);
+                Assert.Equal(9.0, cap.Voltage, 3);
+                Assert.Equal(0.83, cap.MaxCurrent, 3);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public async Task WaitingForAHardResetThatDoesNotComeTakesItsTimeout()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests5.txt");
+        File.WriteAllText(file, "instrument QMDEV005\nport 1 source 5V/3A\n");
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
+        try
+        {
+            using (new UnpumpedMainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                QuadraMAX.QMPort port = QMController.GetPort((ushort)(4 * QMController.AllQMs().Single().QMIndex + 1));
+                // the source tests' wait (SPT.6, SPT.7) on a port that sees no hard reset
+                var wait = typeof(QMController.SourceTests).GetMethod("WaitForHardReset", BindingFlags.NonPublic | BindingFlags.Static);
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                Assert.False(await (Task<bool>)wait.Invoke(null, new object[] { port, CancellationToken.None, 1000 }));
+                Assert.InRange(watch.ElapsedMilliseconds, 950, 10000);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public void AnInstrumentASearchNoLongerFindsIsLetGo()
+    {
+        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests6.txt");
+        File.WriteAllText(file, "instrument QMDEV006\ninstrument QMDEV007\n");
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
+        try
+        {
+            using (new UnpumpedMainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                WeakReference removed = Listed("QMDEV007");
+                // QMDEV007 is unplugged and a search (as after a maintenance mode change) removes
+                // it while QMDEV006 stays listed
+                File.WriteAllText(file, "instrument QMDEV006\n");
+                QMController.FindAllQuadraMAX();
+                Assert.Equal("QMDEV006", QMController.AllQMs().Single().SerialNumber);
+                // its transfer loops end, so nothing holds it any more
+                for (int t = 0; t < 50 && removed.IsAlive; t++)
+                {
+                    Thread.Sleep(100);
+                    QMController.ClearAutoPoints();
+                    GC.Collect();
+                    GC.WaitForPendingFinalizers();
+                }
+                Assert.False(removed.IsAlive);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(file);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static WeakReference Listed(string serial)
+    {
+        return new WeakReference(QMController.AllQMs().Single(q => q.SerialNumber == serial));
     }
 }

@@ -139,7 +139,7 @@ namespace QuadDraw
                 firmwareDoc.XmlResolver = null;
                 // The path is built by plain concatenation, so the setting has to start with a
                 // path separator.
-                StreamReader firmwareSr = new StreamReader(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + Settings.Default.FirmwareVersionsPath);
+                using (StreamReader firmwareSr = new StreamReader(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + Settings.Default.FirmwareVersionsPath))
                 if (firmwareSr != null)
                 {
                     firmwareDoc.Load(firmwareSr);
@@ -182,9 +182,9 @@ namespace QuadDraw
             {
                 try
                 {
-                    // q is a captured parameter that never changes, so the loop ends only through
-                    // cancellation.
-                    while (q != null)
+                    // The loop ends through cancellation or once q is no longer the device listed
+                    // under its serial number (a search removed it while others stay listed).
+                    while (_QMs.TryGetValue(q.SerialNumber, out QuadraMAX listed) && listed == q)
                     {
                         ct.ThrowIfCancellationRequested();
                         // The short delay between control requests keeps the loop from spinning a
@@ -206,7 +206,7 @@ namespace QuadDraw
             {
                 try
                 {
-                    while (q != null)
+                    while (_QMs.TryGetValue(q.SerialNumber, out QuadraMAX listed) && listed == q)
                     {
                         ct.ThrowIfCancellationRequested();
                         // Bulk endpoint 1 is polled about every 30 ms, and the read itself is
@@ -277,6 +277,12 @@ namespace QuadDraw
                 catch (OperationCanceledException)
                 {
                     return;
+                }
+                finally
+                {
+                    // Disposing the linked source ends its registration on the session token,
+                    // which would otherwise stay until the session ends.
+                    linkedCts.Dispose();
                 }
             }, linkedCts.Token).ConfigureAwait(false);
         }

@@ -616,13 +616,17 @@ namespace QuadDraw
 
             lock (ticketLock)
             {
-                // Marking every issued ticket as served leaves the old entries in the lists, but
-                // they are never looked up again.
+                // Every issued ticket is marked as served; its transfer ends unsent, so its caller
+                // returns, and leaves the list, so no old entry is found once the tickets wrap.
+                transferQueue.ForEach(x => x.Status = StatusCode.INCOMPLETECT);
+                transferQueue.Clear();
                 ticketService = ticketNumber;
             }
 
             lock (interruptTicketLock)
             {
+                getInterruptQueue.ForEach(x => x.Status = StatusCode.INCOMPLETECT);
+                getInterruptQueue.Clear();
                 interruptTicketService = interruptTicketNumber;
             }
         }
@@ -745,9 +749,8 @@ namespace QuadDraw
         private static String BitString(byte wflags)
         {
             string s = "";
-            // The string is built from 256 down to 1, so a byte always gives nine characters and
-            // the first is always "0".
-            int place = 256;
+            // The string is built from 128 down to 1, so a byte gives its eight bits.
+            int place = 128;
             int test = (int)wflags;
             while (Math.Floor((decimal)place) > 0)
             {
