@@ -669,8 +669,8 @@ namespace QuadDraw
         {
             try
             {
-                if (_QMArrivedWatcher != null) _QMArrivedWatcher.Stop();
-                if (_QMRemovedWatcher != null) _QMRemovedWatcher.Stop();
+                if (_QMArrivedWatcher != null) { _QMArrivedWatcher.Stop(); _QMArrivedWatcher.Dispose(); }
+                if (_QMRemovedWatcher != null) { _QMRemovedWatcher.Stop(); _QMRemovedWatcher.Dispose(); }
             }
             catch (Exception ex)
             {

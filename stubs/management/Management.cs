@@ -202,6 +202,12 @@ namespace System.Management
             Interlocked.Increment(ref generation);
         }
 
+        /// <summary>Lets the watcher go: its thread ends, as on Stop.</summary>
+        public void Dispose()
+        {
+            Stop();
+        }
+
         private void Watch(int started, List<string> known)
         {
             bool creation = query.EventClassName == "__InstanceCreationEvent";
