@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading;
+using System.Threading.Tasks;
 using QuadDraw;
 using Xunit;
 
@@ -101,6 +103,95 @@ public class QuadDrawControllerTests
             QMController.TestRunning = false;
             ports.ForEach(QMController.RemovePort);
         }
+    }
+
+    private static ushort checkKey = 32100;
+
+    /// <summary>
+    /// Hands samples (ports 1-4 in mV, then in mA, 10 us apart) in as the capture of an instrument of
+    /// the stand-in and runs a check of the source tests on it (a private QMController.SourceTests
+    /// method taking the capture's key, then args), as a test run does with its ports 1 to
+    /// portsUnderTest under test at 5 V; returns the check's result.
+    /// </summary>
+    private static async Task<object> CheckCapture(string check, int portsUnderTest, ushort[][] samples, params object[] args)
+    {
+        string file = Path.Combine(Path.GetTempPath(), "QuadDrawControllerTests_" + check + ".txt");
+        File.WriteAllText(file, "instrument QMCHECK1\n");
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
+        var fields = new[] { "underTest", "voltages", "currents" }.Select(f => typeof(QMController.SourceTests).GetField(f, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)).ToList();
+        var saved = fields.Select(f => f.GetValue(null)).ToList();
+        try
+        {
+            using (new UnpumpedMainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                QuadraMAX qm = QMController.AllQMs().Single();
+                int ports = 4 * (qm.QMIndex + 1);
+                fields[0].SetValue(null, Enumerable.Range(0, ports).Select(i => i >= 4 * qm.QMIndex && i < 4 * qm.QMIndex + portsUnderTest).ToArray());
+                fields[1].SetValue(null, Enumerable.Range(0, ports).Select(i => new decimal[] { 5, 5 }).ToArray());
+                fields[2].SetValue(null, Enumerable.Range(0, ports).Select(i => new decimal[] { 0, 0 }).ToArray());
+                QMController.TestRunning = true;    // the capture stays until the check has verified it
+                Logger.CreateSourceResultLog("CtrlCheck");
+                try
+                {
+                    ushort key = checkKey++;
+                    QMController.AddWatchData(key, qm.QMIndex, 1, samples.Select((x, i) => new QuadraMAX.ADCPoint(qm, x, new QuadraMAX.TimeStamp(0, 0, 0, 0, i * 10), 0x1F)).ToArray(), 10, 0x1F);
+                    var task = (Task)typeof(QMController.SourceTests).GetMethod(check, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { key }.Concat(args).ToArray());
+                    await task;
+                    return task.GetType().GetProperty("Result").GetValue(task);
+                }
+                finally
+                {
+                    Logger.CloseSourceResultLog();
+                    QMController.TestRunning = false;
+                }
+            }
+        }
+        finally
+        {
+            for (int i = 0; i < fields.Count; i++) fields[i].SetValue(null, saved[i]);
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(file);
+        }
+    }
+
+    /// <summary>
+    /// 15 ms of samples: ports 1-3 at 5 V and 1 A, but port 2 at 4.6 V (under vSafe5V's 4.75 V)
+    /// from 3 ms to 6 ms and port 3 from 9 ms to 12 ms.
+    /// </summary>
+    private static ushort[][] TwoNeighboursEachDipping3ms()
+    {
+        return Enumerable.Range(0, 1500).Select(i => new ushort[] { 5000, (ushort)(i >= 300 && i < 600 ? 4600 : 5000), (ushort)(i >= 900 && i < 1200 ? 4600 : 5000), 0, 1000, 1000, 1000, 0 }).ToArray();
+    }
+
+    [Fact]
+    public async Task LoadChangeCheckGivesEachNeighbourItsOwnTimeOutsideItsRange()
+    {
+        // 3 ms each is inside tSrcTransient's 5 ms; together they are not
+        Assert.Equal(true, await CheckCapture("LoadChangeCheck", 3, TwoNeighboursEachDipping3ms(), (ushort)1, null));
+    }
+
+    [Fact]
+    public async Task LoadChangeCheckPassesACaptureTooShortToSmoothItsVoltages()
+    {
+        // five samples: the voltages stay unsmoothed (no value), the currents are there
+        var samples = Enumerable.Range(0, 5).Select(i => new ushort[] { 5000, 5000, 0, 0, 1000, 1000, 0, 0 }).ToArray();
+        Assert.Equal(true, await CheckCapture("LoadChangeCheck", 2, samples, (ushort)1, null));
+    }
+
+    [Fact]
+    public async Task PosTransitionCheckGivesEachNeighbourItsOwnTimeBelowItsRange()
+    {
+        Assert.Equal(true, await CheckCapture("PosTransitionCheck", 3, TwoNeighboursEachDipping3ms(), (ushort)1, null));
+    }
+
+    [Fact]
+    public async Task UnderVoltageCheckSeesNoTripInACaptureWithoutVoltages()
+    {
+        // an under-voltage trigger at 4 V after 20 us, on five samples whose voltages stay unsmoothed
+        var samples = Enumerable.Range(0, 5).Select(i => new ushort[] { 5000, 0, 0, 0, 1000, 0, 0, 0 }).ToArray();
+        var result = (bool?[])await CheckCapture("OverCurrentCheck", 1, samples, (ushort)1, null, null, null, (decimal?)4m, (double?)20e-6, null);
+        Assert.Equal(new bool?[] { null, null, null }, result);
     }
 
     [Fact]

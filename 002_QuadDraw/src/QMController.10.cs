@@ -128,6 +128,8 @@ namespace QuadDraw
                         is5V = vPort == 5;
                         isX = vPort != 0 && vPort != 5;
                         cableResistance = GetCableResistanceForPort(p.PortIndex);
+                        vNeighborLow_passed = false;
+                        tNeighborDroop_time = 0;
 
                         // Exactly one of the three branches runs, because is0V, is5V and isX
                         // partition every value of vPort.
@@ -158,16 +160,15 @@ namespace QuadDraw
 
                             if (nPD.IValue != null)
                             {
-                                voltage = voltage.Value + (cableResistance * nPD.IValue);
+                                voltage = voltage + (cableResistance * nPD.IValue);
                             }
 
                             //Precondition
                             if (voltage < vMin || voltage > vMax)
                             { vNeighborLow_passed = true; }
 
-                            // vNeighborLow_passed and tNeighborDroop_time are declared outside the
-                            // neighbour loop, so the latch and the time carry over from one
-                            // neighbour port to the next.
+                            // vNeighborLow_passed and tNeighborDroop_time start again for each
+                            // neighbour port, so each port is judged on its own time.
                             if (vNeighborLow_passed && (voltage < vMin || voltage > vMax))
                                 tNeighborDroop_time += TimeBetween(us_between, curr_trans_us);
                             //SHORT TEST: Verify Neighbor Voltage has not dropped below Valid Load Step Range
@@ -221,9 +222,9 @@ namespace QuadDraw
                         QMController.PrintFailure(testSteps.Value.Key, portNum, testSteps.Value.Value[0], 1, Convert.ToDouble(voltages[portNum - 1][1]), Convert.ToDouble(currents[portNum - 1][1]), null, key);
 
                     if (!vNeighborDroop_observed)
-                        nVDroop_failed.ForEach(x => QMController.PrintFailure(testSteps.Value.Key, x, testSteps.Value.Value[1], 0, Convert.ToDouble(voltages[portNum - 1][1]), Convert.ToDouble(currents[portNum - 1][1]), null, key));
+                        nVDroop_failed.ForEach(x => QMController.PrintFailure(testSteps.Value.Key, x, testSteps.Value.Value[1], 0, Convert.ToDouble(voltages[x - 1][1]), Convert.ToDouble(currents[x - 1][1]), null, key));
                     if (!tNeighborDroop_observed)
-                        nTDroop_failed.ForEach(x => QMController.PrintFailure(testSteps.Value.Key, x, testSteps.Value.Value[1], 1, Convert.ToDouble(voltages[portNum - 1][1]), Convert.ToDouble(currents[portNum - 1][1]), null, key));
+                        nTDroop_failed.ForEach(x => QMController.PrintFailure(testSteps.Value.Key, x, testSteps.Value.Value[1], 1, Convert.ToDouble(voltages[x - 1][1]), Convert.ToDouble(currents[x - 1][1]), null, key));
                 }
                 else
                 {
@@ -505,7 +506,7 @@ namespace QuadDraw
                             if (Convert.ToDecimal(current) > oc_curr_threshold - 0.03m)
                                 dropRange_entered = true;
                         }
-                        if (uvVIF)
+                        if (uvVIF && voltage != null)
                         {
                             // If a Voltage based VIF is to be tested and fulfilled
                             if (Convert.ToDecimal(voltage) < oc_volt_threshold - 0.03m)

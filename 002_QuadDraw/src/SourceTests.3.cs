@@ -27,7 +27,7 @@ namespace QuadDraw
                 }
 
                 // Each of these latches true the first time its threshold is crossed and never
-                // resets within one call.
+                // resets within one call; vNeighborLow_passed resets for each neighbour port.
                 bool v0Low_passed = false, v0High_passed = false, v1Low_passed = false;
                 bool vNeighborLow_passed = false;
 
@@ -35,8 +35,7 @@ namespace QuadDraw
                 // tSrcSettle.
                 double v0Low_pass_time = 0;
                 double v0High_pass_time = 0;
-                // Shared by all neighbour ports and never reset between them, so time below range
-                // on one port carries into the next port's check.
+                // Time below range on the neighbour port being checked; reset for each neighbour.
                 double tNeighborDroop_time = 0;
 
                 double cableResistance = GetCableResistanceForPort(portNum);
@@ -207,9 +206,9 @@ namespace QuadDraw
                             }
                             pd.IsFailure = true;
                         }
-                        // Once the low time passes tSrcTransient, every later sample is marked
-                        // failed, whatever its voltage.
-                        if (v0Low_passed && v0Low_pass_time > tSrcTransient) 
+                        // Once the low time passes tSrcTransient, every later sample below v0Min is
+                        // marked failed.
+                        if (v0Low_passed && v0Low_pass_time > tSrcTransient && voltage < v0Min) 
                         { 
                             tSrcTransient_observed = false;
                             if (message_count < message_max)
@@ -298,8 +297,11 @@ namespace QuadDraw
 
                         double? nVoltage = 0;
                         double ncableResistance = GetCableResistanceForPort(p.PortIndex);
-                        // The message cap starts fresh for each neighbour port.
+                        // The message cap, the latch and the time below range start fresh for each
+                        // neighbour port.
                         message_count = 0;
+                        vNeighborLow_passed = false;
+                        tNeighborDroop_time = 0;
 
                         foreach (PointData nPD in PortDataList(key, p.PortIndex))
                         {
@@ -343,8 +345,7 @@ namespace QuadDraw
                                 }
                                 nPD.IsFailure = true;
                             }
-                            // Because the timer is shared, a neighbour can be flagged for time
-                            // accumulated on earlier ports.
+                            // Only this port's own time below range counts.
                             if ((tNeighborDroop_time > tSrcTransient))
                             {
                                 if (nVoltage < v0Min)
@@ -408,15 +409,15 @@ namespace QuadDraw
                         PrintFailure(testSteps.Value.Key, portNum, testSteps.Value.Value[3], 0, 
                         Convert.ToDouble(voltages[portNum - 1][1]), Convert.ToDouble(currents[portNum - 1][1]), key: key);
 
-                    // Neighbour failures are reported per port, but with the source port's voltage
-                    // and current.
+                    // Neighbour failures are reported per port, with that port's voltage and
+                    // current.
                     if (!vNeighborDroop_observed) 
                         nVDroop_failed.ForEach(x => PrintFailure(testSteps.Value.Key, x, testSteps.Value.Value[4], 0,
-                        Convert.ToDouble(voltages[portNum - 1][1]), Convert.ToDouble(currents[portNum - 1][1]), key: key));
+                        Convert.ToDouble(voltages[x - 1][1]), Convert.ToDouble(currents[x - 1][1]), key: key));
 
                     if (!tNeighborDroop_observed) 
                         nTDroop_failed.ForEach(x => PrintFailure(testSteps.Value.Key, x, testSteps.Value.Value[4], 1,
-                        Convert.ToDouble(voltages[portNum - 1][1]), Convert.ToDouble(currents[portNum - 1][1]), key: key));
+                        Convert.ToDouble(voltages[x - 1][1]), Convert.ToDouble(currents[x - 1][1]), key: key));
                 }
                 else
                 {
