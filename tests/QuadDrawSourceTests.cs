@@ -89,6 +89,18 @@ public class QuadDrawSourceTests
     }
 
     [Fact]
+    public void SPT5TakesTheLoadOffAnObjectWhoseVoltageSagsBeforeRequestingTheNext()
+    {
+        // 3 A at 5 V pulls VBUS under the 15 % band of a source giving 2.5 A at most; 9 V / 2 A is
+        // then requested unloaded (a 3 A load left on would trip it at once) and trips at 2.3 A
+        object[] ccOnly = { "overcurrentContinue", true, "OCSingleLoad", true, "OverCurrentUseCC", true };
+        var run = RunFromTestControl("port 1 source 5V/3A 9V/2A ilimit=2.5\n", "cbSPT.5", ccOnly);
+        Assert.Contains("FAILURE: Port 1 Device failed to deliver requested PDO voltage\n    Target PDO: 5V 3A", run.log);
+        Assert.DoesNotContain("Target PDO: 9V 2A", run.log);
+        Assert.Contains("Port 1 triggered OC condition at 2.3 A", run.log);
+    }
+
+    [Fact]
     public void SPT7PpsCurrentLimitPassesOnASourceThatLimitsUnderTheApdoMinimumAndFailsWithoutProtection()
     {
         // the RDO at the APDO's minimum voltage (3.3 V) and its maximum current, one load step:

@@ -197,6 +197,7 @@ namespace QuadDraw
                                         DisplayResults($"    Target PDO: {c.Voltage}V {c.MaxCurrent}A ");
                                         DisplayResults($"    Actual PDO: {p.Status.Voltage.ToString("0.00")}V {p.Status.Current.ToString("0.00")}A ");
                                         retVal = false;
+                                        await SetLoad(p.PortIndex, false, 0, 0, 0, mode: SetLoadModes.CC);
                                         continue;
                                     }
 
