@@ -54,6 +54,19 @@ public class QuadDrawSourceTests
     }
 
     [Fact]
+    public void SPT6EndsOnAnApdoThatNeverSettlesNearItsMinimum()
+    {
+        // VBUS 0.7 V over every request: each setup retry raises the minimum by 0.1 V, up to the
+        // APDO's maximum, and no further
+        object[] oneSweep = { "PpsTestSingleCurrent", true, "PpsSingleCurrentIndex", 1m, "PpsSingleVoltageStep", true, "PpsSingleVoltageStepIndex", 3m };
+        var run = RunFromTestControl("port 1 source 5V/3A pps:3.3-3.6V/3A vfault=0.7\n", "cbSPT.6", oneSweep);
+        Assert.Contains("RDO Voltage: 3.60 V   Current: 0.15 A\nTime:", run.log);
+        Assert.Contains("Message: PUT did not maintain voltage under tester load.", run.log);
+        Assert.DoesNotContain("RDO Voltage: 3.70 V", run.log);
+        Assert.EndsWith("Test Result:\nFAIL\n", run.log);
+    }
+
+    [Fact]
     public void SPT3HardResetPassesWhenVBUSGoesToVSafe0VAndFailsWhenItIsNotDischarged()
     {
         // each object is loaded, then hard reset: VBUS must reach vSafe0V and come back in time

@@ -238,8 +238,9 @@ namespace QuadDraw
                                     int setup_count = 0;
                                     // The body always runs at least once. It repeats until the
                                     // port holds a PPS contract whose measured voltage is in range
-                                    // of the contract's minimum. Each repeat is counted as a
-                                    // failure.
+                                    // of the contract's minimum, or until min_voltage, raised on
+                                    // each repeat, would pass the APDO's maximum. Each repeat is
+                                    // counted as a failure.
                                     while (setup_count == 0 ||
                                         !((p.Status.ContractExists && p.CurrentPDO.Type == QMPort.SourceCapability.PDO_Type.PPS)
                                         && VoltageRange(p.Status.Voltage, p.CurrentPDO.MinVoltage)))
@@ -287,6 +288,8 @@ namespace QuadDraw
                                             }
 
                                             // increment the min voltage so the test only runs once for this APDO
+                                            if (min_voltage + 0.1f > apdo.MaxVoltage)
+                                                break;
                                             min_voltage = min_voltage+0.1f;
                                         }
 
@@ -805,6 +808,11 @@ namespace QuadDraw
                     // block still reports it.
                     retVal = false;
                     throw oce;
+                }
+                catch (Exception)
+                {
+                    retVal = false;
+                    throw;
                 }
                 finally
                 {

@@ -326,9 +326,10 @@ namespace QuadDraw
                                         // Setup repeats while the port reads near-zero voltage or
                                         // current, meaning the contract or the load did not take.
                                         // Every retry after the first is reported as a failure and
-                                        // raises min_voltage by 100 mV. The raised value also
-                                        // moves the 85 % and 105 % thresholds used later for this
-                                        // APDO.
+                                        // raises min_voltage by 100 mV (and the requested voltage
+                                        // with it in the minimum-voltage check), until it would
+                                        // pass the APDO's maximum. The raised value also moves the
+                                        // 85 % and 105 % thresholds used later for this APDO.
                                         while (VoltageRange(port.Status.Voltage, 0) || VoltageRange(port.Status.Current, 0))
                                         {
                                             voltages[port.PortIndex - 1][0] = Convert.ToDecimal(Math.Round(port.Status.Voltage, 3, MidpointRounding.AwayFromZero));
@@ -338,8 +339,11 @@ namespace QuadDraw
                                             {
                                                 QDView.DisplayResults("Result Graph #" + Key + "\nFAILURE: Port " + port.PortIndex + " device can not support PDO " +
                                                     (testSourceCaps[port.PortIndex - 1].IndexOf(apdo) + 1) + " when\n Voltage = " + voltages[port.PortIndex - 1][1] + " V, Current = " + currents[port.PortIndex - 1][1] + " A");
+                                                if (min_voltage + (float)0.100 > apdo.MaxVoltage)
+                                                    break;
                                                 min_voltage += (float)0.100;
-                                                v_curr = min_voltage;
+                                                if (v_index == 0)
+                                                    v_curr = min_voltage;
                                             }
 
                                             // With no contract, the port is reconnected at the
@@ -754,7 +758,7 @@ namespace QuadDraw
                                             if (port.Status.Voltage < 0.800 || v_min < vSafe0V_max)
                                             {
                                                 QMController.SetVerified(Key);
-                                                QDView.DisplayResults("Result Graph #" + Key + ":\nINCONSISTENT: Port " + port.PortIndex + " disconnected after tester stepped load in " + (iLoadStep * 100).ToString() +
+                                                QDView.DisplayResults("Result Graph #" + Key + ":\nINCONSISTENT: Port " + port.PortIndex + " disconnected after tester stepped load in " + (iLoadStep * 1000).ToString() +
                                                         " mA until voltage reached " + (v_avg[0]).ToString("0.00") + " V.\nLast time " + v_low[i].ToString("0.00") +
                                                         " V was recorded.\n RDO Voltage: " + v_curr + " V, Current: " + op_current + " A.\nCould not step around knee and back.\n");
                                                 retVal = false;
@@ -1199,7 +1203,7 @@ namespace QuadDraw
                                             if (port.Status.Voltage < 0.800 || v_avg[1] < vSafe0V_max)
                                             {
                                                 QMController.SetVerified(Key);
-                                                QDView.DisplayResults("Result Graph #" + Key + ":\nINCONSISTENT: Port " + port.PortIndex + " disconnected after tester stepped voltage in " + (iLoadStep * 100).ToString() +
+                                                QDView.DisplayResults("Result Graph #" + Key + ":\nINCONSISTENT: Port " + port.PortIndex + " disconnected after tester stepped voltage in " + (iLoadStep * 1000).ToString() +
                                                         " mV until voltage reached " + (v_avg[0]).ToString("0.00") + " V.\nLast time " + v_low[step_index].ToString("0.00") +
                                                         " V was recorded.\n RDO Voltage: " + v_curr + " V, Current: " + op_current + " A.\nCould not step around knee and back.\n");
                                                 retVal = false;
@@ -1768,6 +1772,11 @@ namespace QuadDraw
                         // Cancellation counts as a failure and is passed on to the caller.
                         retVal = false;
                         throw oce;
+                    }
+                    catch (Exception)
+                    {
+                        retVal = false;
+                        throw;
                     }
                 }
                 finally
