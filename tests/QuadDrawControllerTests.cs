@@ -186,6 +186,13 @@ public class QuadDrawControllerTests
     }
 
     [Fact]
+    public async Task PosTransitionCheckPassesACaptureTooShortToSmoothItsVoltages()
+    {
+        var samples = Enumerable.Range(0, 5).Select(i => new ushort[] { 5000, 5000, 0, 0, 1000, 1000, 0, 0 }).ToArray();
+        Assert.Equal(true, await CheckCapture("PosTransitionCheck", 2, samples, (ushort)1, null));
+    }
+
+    [Fact]
     public async Task UnderVoltageCheckSeesNoTripInACaptureWithoutVoltages()
     {
         // an under-voltage trigger at 4 V after 20 us, on five samples whose voltages stay unsmoothed

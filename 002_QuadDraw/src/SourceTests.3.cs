@@ -126,7 +126,7 @@ namespace QuadDraw
 
                 // v1ms and n1ms, the one millisecond window in samples, are not read by the checks
                 // below.
-                List<double> v1ms = PortDataList(key, portNum).ToList().Select(x => x.Value.Value).ToList();
+                List<double?> v1ms = PortDataList(key, portNum).ToList().Select(x => x.Value).ToList();
 
                 // Example: at 10 us per sample, 1e-3 / 1e-5 gives 100 samples per millisecond.
                 int n1ms = Convert.ToInt32(Math.Ceiling(1.0e-3 / TimeBetween(us_between, volt_trans_us)));
