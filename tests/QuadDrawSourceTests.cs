@@ -54,6 +54,19 @@ public class QuadDrawSourceTests
     }
 
     [Fact]
+    public void SPT6EndsOnAnApdoThatNeverSettlesNearItsMinimum()
+    {
+        // VBUS 0.7 V over every request: each setup retry raises the minimum by 0.1 V, up to the
+        // APDO's maximum, and no further
+        object[] oneSweep = { "PpsTestSingleCurrent", true, "PpsSingleCurrentIndex", 1m, "PpsSingleVoltageStep", true, "PpsSingleVoltageStepIndex", 3m };
+        var run = RunFromTestControl("port 1 source 5V/3A pps:3.3-3.6V/3A vfault=0.7\n", "cbSPT.6", oneSweep);
+        Assert.Contains("RDO Voltage: 3.60 V   Current: 0.15 A\nTime:", run.log);
+        Assert.Contains("Message: PUT did not maintain voltage under tester load.", run.log);
+        Assert.DoesNotContain("RDO Voltage: 3.70 V", run.log);
+        Assert.EndsWith("Test Result:\nFAIL\n", run.log);
+    }
+
+    [Fact]
     public void SPT3HardResetPassesWhenVBUSGoesToVSafe0VAndFailsWhenItIsNotDischarged()
     {
         // each object is loaded, then hard reset: VBUS must reach vSafe0V and come back in time
@@ -86,6 +99,18 @@ public class QuadDrawSourceTests
         var bad = RunFromTestControl("port 1 source 5V/3A noocp\n", "cbSPT.5", ccOnly);
         Assert.Contains("FAILURE: Port 1 did not detect OverCurrent", bad.log);
         Assert.EndsWith("Test Result:\nFAIL\n", bad.log);
+    }
+
+    [Fact]
+    public void SPT5TakesTheLoadOffAnObjectWhoseVoltageSagsBeforeRequestingTheNext()
+    {
+        // 3 A at 5 V pulls VBUS under the 15 % band of a source giving 2.5 A at most; 9 V / 2 A is
+        // then requested unloaded (a 3 A load left on would trip it at once) and trips at 2.3 A
+        object[] ccOnly = { "overcurrentContinue", true, "OCSingleLoad", true, "OverCurrentUseCC", true };
+        var run = RunFromTestControl("port 1 source 5V/3A 9V/2A ilimit=2.5\n", "cbSPT.5", ccOnly);
+        Assert.Contains("FAILURE: Port 1 Device failed to deliver requested PDO voltage\n    Target PDO: 5V 3A", run.log);
+        Assert.DoesNotContain("Target PDO: 9V 2A", run.log);
+        Assert.Contains("Port 1 triggered OC condition at 2.3 A", run.log);
     }
 
     [Fact]
