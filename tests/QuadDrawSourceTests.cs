@@ -22,7 +22,9 @@ public class QuadDrawSourceTests
     [Fact]
     public void SPT1LoadTestPassesOnACompliantSource()
     {
-        var run = RunFromTestControl("port 1 source 5V/3A 9V/3A\n", "cbSPT.1");
+        // beside it a Type-C source on port 1 that gives no more than the 1.5 A it advertises:
+        // each port is loaded at its own Type-C current when the voltage departs
+        var run = RunFromTestControl("port 1 typec 1.5 ilimit=1.5\nport 2 source 5V/3A 9V/3A\n", "cbSPT.1");
         Assert.EndsWith("Test Result:\nPASS\n", run.log);
         // the connect, the 9 V request and each load step are captured
         Assert.True(run.graphs > 10);

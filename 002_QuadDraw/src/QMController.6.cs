@@ -120,8 +120,8 @@ namespace QuadDraw
 
                     //Check Port Assginments shared over VIF pair
                     QMPort px = null;
-                    // This is the highest voltage offered by any port that has a contract,
-                    // including Shared ports. It is used below to choose the favoured port.
+                    // This is the highest voltage offered by any port that has a contract and is
+                    // not Shared. It is used below to choose the favoured port.
                     float maxVoltage = 0;
 
                     foreach (QMPort port in AllPorts())
@@ -168,7 +168,8 @@ namespace QuadDraw
 
                         // The Count check is needed because Max throws on an empty capability
                         // list.
-                        if (underTest[port.PortIndex - 1] && port.Status.ContractExists && testSourceCaps[port.PortIndex - 1].Count > 0)
+                        if (underTest[port.PortIndex - 1] && port.Status.ContractExists && testSourceCaps[port.PortIndex - 1].Count > 0
+                            && (vifUsed ? paired.ContainsKey(port.PortIndex) && paired[port.PortIndex].Port_Source_Power_Type != VIF.PowerType.Shared : true))
                         {
                             float tempMax = testSourceCaps[port.PortIndex - 1].Max(y => y.Voltage);
                             if (maxVoltage < tempMax)
@@ -744,12 +745,6 @@ namespace QuadDraw
                         // current.
                         await Task.Delay(1000);
                         await GetPortStatus(p.PortIndex, false, false, false);
-
-                        // maxCurrent is shared by every port. After this loop it holds the value
-                        // from the last port processed, and that value is then used for every port
-                        // below.
-                        maxCurrent = (p.Status.TypeCCurrent == 2) ? 3.0f : (p.Status.TypeCCurrent == 1) ? 1.5f : 0.9f;
-
                     }
 
                     foreach (var p in AllPorts().Where(x => underTest[x.PortIndex - 1] && (vifPaired ? paired.ContainsKey(x.PortIndex) && paired[x.PortIndex].Port_Source_Power_Type == VIF.PowerType.Assured : true)))
@@ -757,6 +752,10 @@ namespace QuadDraw
                         ct.ThrowIfCancellationRequested();
 
                         await EnableLoad(p.PortIndex, false);
+
+                        // Each port is loaded at the Type-C current it advertised after the
+                        // reconnect above.
+                        maxCurrent = (p.Status.TypeCCurrent == 2) ? 3.0f : (p.Status.TypeCCurrent == 1) ? 1.5f : 0.9f;
 
                         // The exact float comparison works because 0.9f is only ever assigned as
                         // the same literal. Only this default is replaced by the Type-A setting.
@@ -829,12 +828,10 @@ namespace QuadDraw
                         SetVerified(key);
 
 
-                        // The flag is cleared on first use, so only the first port reached in this
-                        // loop sends the closing hard reset.
+                        // The flag is set when any port was hard reset above, so every port in
+                        // this loop sends the closing hard reset.
                         if (pd_capable_flag)
                         {
-                            pd_capable_flag = false;
-
                             // send hardreset to port
 
                             // need to be able to set the power role again, but QM60's do not have the interrupts to handle the TRY.SNK state, so we need to hard reset
