@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using QuadDraw;
 using Settings = QuadDraw.Properties.Settings;
 using Xunit;
@@ -13,10 +14,29 @@ using Xunit;
 [Collection("QuadDraw windows")]
 public class QuadDrawSourceTests
 {
-    /// <summary>Runs a source test without a VIF unless the settings given in pairs say otherwise.</summary>
+    /// <summary>
+    /// Runs a source test without a VIF unless the settings given in pairs say otherwise. An
+    /// exception the test shows in a message box fails the run: the box is closed rather than left
+    /// to hold the run up.
+    /// </summary>
     private static (string log, int graphs) RunFromTestControl(string ports, string box, params object[] settings)
     {
-        return QuadDrawTestRuns.RunFromTestControl(ports, box, "SourceTests", 240000, new object[] { "noOCVIF", true }.Concat(settings).ToArray());
+        bool shown = false;
+        using (var closer = new Timer { Interval = 500 })
+        {
+            closer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Text == "Unexpected Exception").ToList())
+                {
+                    shown = true;
+                    f.Close();
+                }
+            };
+            closer.Start();
+            var run = QuadDrawTestRuns.RunFromTestControl(ports, box, "SourceTests", 240000, new object[] { "noOCVIF", true }.Concat(settings).ToArray());
+            Assert.False(shown, "The test showed an unexpected exception (its details are in DevLog.txt).");
+            return run;
+        }
     }
 
     [Fact]
@@ -70,10 +90,20 @@ public class QuadDrawSourceTests
     [Fact]
     public void SPT4GiveBackPassesWhenTheSharedSourceTakesPowerBackAndGivesItAgain()
     {
-        // two ports on one 60 W pool, each offering 20 V / 3 A: port 2's full request waits while
-        // port 1 goes to minimum, then its capabilities (the kept 20 V object among them) come back
-        var run = RunFromTestControl("port 1 source 5V/3A 20V/3A shared=60\nport 2 source 5V/3A 20V/3A shared=60\n", "cbSPT.4");
+        // two ports on one 60 W pool, each offering 20 V / 3 A, on ports 2 and 3 of the unit: port
+        // 3's full request waits while port 2 goes to minimum, then its capabilities (the kept 20 V
+        // object among them) come back
+        var run = RunFromTestControl("port 2 source 5V/3A 20V/3A shared=60\nport 3 source 5V/3A 20V/3A shared=60\n", "cbSPT.4");
         Assert.EndsWith("Test Result:\nPASS\n", run.log);
+    }
+
+    [Fact]
+    public void SPT4GiveBackFailsWhenNoPortIsSentToMinimumPower()
+    {
+        // two ports with power of their own: both get 20 V / 3 A, so nothing is given back
+        var run = RunFromTestControl("port 1 source 5V/3A 20V/3A\nport 2 source 5V/3A 20V/3A\n", "cbSPT.4");
+        Assert.Contains("Message: No GoToMin message received on port Py", run.log);
+        Assert.EndsWith("Test Result:\nFAIL\n", run.log);
     }
 
     [Fact]

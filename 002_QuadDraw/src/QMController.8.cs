@@ -68,10 +68,8 @@ namespace QuadDraw
                         px = null, 
                         py = null;
 
-                    // Filled in port order but read by PortIndex - 1, so the ports tested here
-                    // must start at port 1 with no gaps, or the lookups land on the wrong entry or
-                    // run out of range.
-                    var MaxCaps = new List<SourceCapability>(numPorts);
+                    // Indexed by PortIndex - 1, like testSourceCaps; ports not tested here keep null.
+                    var MaxCaps = new SourceCapability[numPorts];
                     //4) Update PDO on QMs to transition P2 Source from 5V to Max voltage
                     foreach (var p in AllPorts().Where(x => underTest[x.PortIndex-1] && x.Status.ContractExists))
                     {
@@ -84,7 +82,7 @@ namespace QuadDraw
                         ct.ThrowIfCancellationRequested();
 
                         //QM0.1 Receives: Max Source Cap
-                        MaxCaps.Add(testSourceCaps[p.PortIndex - 1].Last(x => x.Voltage > 5 && x.Voltage <= 20));
+                        MaxCaps[p.PortIndex - 1] = testSourceCaps[p.PortIndex - 1].Last(x => x.Voltage > 5 && x.Voltage <= 20);
 
                         // Both flags are set by incoming events, so they are cleared before the
                         // request. Only events that arrive after it count toward the checks below.
@@ -111,7 +109,7 @@ namespace QuadDraw
                         ct.ThrowIfCancellationRequested();
 
                         //QM0.1 Sends: Max Voltage
-                        if (testSourceCaps[p.PortIndex - 1].Last(x => x.Voltage > 5 && x.Voltage <= 20).Voltage != 
+                        if (p.SourceCaps.LastOrDefault(x => x.Voltage > 5 && x.Voltage <= 20)?.Voltage != 
                             MaxCaps[p.PortIndex - 1].Voltage)
                         {
                             retVal = false;
@@ -202,7 +200,14 @@ namespace QuadDraw
                     }
 
                     //"9) Wait for QM0.2 and QM1 to transition"
-                    if (pdPortFound)
+                    // Without a port sent to minimum power in step 4 (px) there is no power to
+                    // give back, so none of the steps below can run.
+                    if (pdPortFound && px == null)
+                    {
+                        retVal = false;
+                        QMController.PrintFailure(4, 0, (int)Log.Failures.SPT_4.GiveBack_GotoNXReceiveProblem, 0);
+                    }
+                    else if (pdPortFound)
                     {
                         int wait = 40;
                         // Polls for at least 40 × 50 ms = 2 s. Each pass also waits while any QM
@@ -312,7 +317,8 @@ namespace QuadDraw
 
                         //"11) QM0.1 sends 5V source"
                         px.ContractEstablished = false;
-                        py.SourceCapsReceived = false;
+                        if (py != null)
+                            py.SourceCapsReceived = false;
                         ct.ThrowIfCancellationRequested();
                         // Requests zero operating and maximum current on px, releasing its power
                         // so it can move back to py.
@@ -336,12 +342,12 @@ namespace QuadDraw
                             QMController.PrintFailure(4, px.PortIndex, (int)Log.Failures.SPT_4.GiveBack_ReturnTPTRxAccept, 0, px.CurrentPDO.Voltage, (double)currents[px.PortIndex-1][1]);
                         }
 
-                        if (!py.SourceCapsReceived)
+                        if (py != null && !py.SourceCapsReceived)
                         {
                             retVal = false;
                             QMController.PrintFailure(4, py.PortIndex, (int)Log.Failures.SPT_4.GiveBack_ReqSourceCapsNotReceived, 0, py.CurrentPDO.Voltage, (double)currents[py.PortIndex - 1][1]);
                         }
-                        else
+                        else if (py != null)
                         {
                             ct.ThrowIfCancellationRequested();
                             await GetSourceCapabilities(py.PortIndex,false);
@@ -355,7 +361,7 @@ namespace QuadDraw
                     }
 
                     //12) Disconnect P2 from REQ
-                    _Ports.ForEach(async x => await DisableLoad(x.PortIndex, false));
+                    await Task.WhenAll(_Ports.Select(x => DisableLoad(x.PortIndex, false)));
                     // Leaves the hardware detached before the final check. The finally block
                     // disconnects again, so this also holds on error or cancellation.
                     await DisconnectAllPorts();
