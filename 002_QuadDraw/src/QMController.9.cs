@@ -116,10 +116,10 @@ namespace QuadDraw
 								await Task.Delay(4000);
 								await QMController.WaitForContract(p, 5f, ct, 3500);
 							}
-							// Only reports the missing contract. retVal is not cleared here, so
-							// the loads below still run.
+							// A missing contract fails the test; the loads below still run.
 							if (!p.Status.ContractExists)
 							{
+								retVal = false;
 								QDView.DisplayResults("Failure: Port " + p.PortIndex + " PUT Largest Fixed PDO is not found.");
 							}
 						}
@@ -468,12 +468,12 @@ namespace QuadDraw
 							await DisableLoad(p.PortIndex);
 							// Requests position 1 at half the first source capability's max
 							// current, rounded to 3 places. For example, 3 A gives 1.5 A. The load
-							// that follows is fixed at 1.5 A at 5 V.
+							// that follows ramps to that current at 5 V.
 							SetVerified(await RequestPower(p.PortIndex, true, 1,
 								 Convert.ToSingle(Math.Round(p.SourceCaps[0].MaxCurrent / 2f, 3, MidpointRounding.AwayFromZero)),
 								 Convert.ToSingle(Math.Round(p.SourceCaps[0].MaxCurrent / 2f, 3, MidpointRounding.AwayFromZero))));
 							await Task.Delay(3500);
-							currI = 1.5m;
+							currI = System.Convert.ToDecimal(Math.Round(p.SourceCaps[0].MaxCurrent / 2f, 3, MidpointRounding.AwayFromZero));
 							voltages[p.PortIndex - 1][0] = voltages[p.PortIndex - 1][1];
 							voltages[p.PortIndex - 1][1] = 5m;
 							await EnableLoad(p.PortIndex);
@@ -587,9 +587,8 @@ namespace QuadDraw
 					voltages[p.PortIndex - 1][0] = 0m;
 					voltages[p.PortIndex - 1][1] = 0m;
 					p.Status.ContractExists = false;
-					// Rebuilt mask for the PD reconnect. Each bit must fit Convert.ToByte,
-					// otherwise an OverflowException ends the test through the general catch.
-					portsToConnect += Convert.ToByte(Math.Pow(2, p.PortIndex - 1));
+					// Rebuilt mask for the PD reconnect, as in step 13.
+					portsToConnect += Convert.ToUInt16(Math.Pow(2, p.PortIndex - 1));
 				}
 
 				QDView.DisplayResults("Step 14: Connect Ports");
@@ -604,15 +603,14 @@ namespace QuadDraw
 					await GetCurrentPDO(p.PortIndex);
 					voltages[p.PortIndex - 1][0] = voltages[p.PortIndex - 1][1];
 					voltages[p.PortIndex - 1][1] = System.Convert.ToDecimal( p.CurrentPDO.Voltage);
-					// currI is overwritten on every pass, so the loop below uses the last port's
-					// current for every port.
-					currI = System.Convert.ToDecimal(Math.Round(p.CurrentPDO.MaxCurrent, 3, MidpointRounding.AwayFromZero));
 					await EnableLoad(p.PortIndex);
 				}
 
 				QDView.DisplayResults("Step 14 : Load Ports");
 				foreach (var p in AllPorts().Where(x => (underTest[x.PortIndex - 1]) && (paired[x.PortIndex].USB_PD_Support)))
 				{
+					// Each port is loaded up to the maximum current of its own contract.
+					currI = System.Convert.ToDecimal(Math.Round(p.CurrentPDO.MaxCurrent, 3, MidpointRounding.AwayFromZero));
 					for (int i = 1; i <= 4; i++)
 					{
 						ct.ThrowIfCancellationRequested();
