@@ -58,6 +58,27 @@ public class QuadDrawControllerTests
     }
 
     [Fact]
+    public void PowerEventOfAnUnpairedPortIsLoggedWithItsNumber()
+    {
+        string row = null;
+        SourceLogRows("CtrlPower", () =>
+        {
+            Logger.CreatePowerEventLog();
+            try
+            {
+                Logger.LogToPowerEventCSV(new QMController.PowerEvent(QMController.PowerEventType.Contract, 9, 1, 15000, new QuadraMAX.TimeStamp(0, 0, 1, 2, 3)));
+                row = File.ReadAllLines(Directory.GetFiles(Logger.SourceResultDir(), "SPT8_PowerEvents*.csv").Single())[1];
+            }
+            finally
+            {
+                Logger.ClosePowerLog();
+            }
+        });
+        // no VIF port is paired with port 9: its number stands for the label, the VIF fields are blank
+        Assert.Equal("1,Contract,9,1,,\"00:00:01.002,003\",15000,,,,,,,", row);
+    }
+
+    [Fact]
     public void WatchDataPointsReachTheirPortsAndTheGraphIsLoggedOnceVerified()
     {
         var ports = Enumerable.Range(1, 4).Select(n =>

@@ -206,6 +206,16 @@ namespace QuadDraw.Properties
         [DefaultSettingValue("127.0.0.1")]
         public string ExceptionMailServer { get { return ((string)(this["ExceptionMailServer"])); } set { this["ExceptionMailServer"] = value; } }
 
+        // Account the exception reports are mailed from
+        [UserScopedSetting()]
+        [DefaultSettingValue("exceptions@mail.example")]
+        public string ExceptionMailUser { get { return ((string)(this["ExceptionMailUser"])); } set { this["ExceptionMailUser"] = value; } }
+
+        // That account's password: not shipped; whoever deploys sets it in QuadDraw.exe.config
+        [UserScopedSetting()]
+        [DefaultSettingValue("")]
+        public string ExceptionMailPassword { get { return ((string)(this["ExceptionMailPassword"])); } set { this["ExceptionMailPassword"] = value; } }
+
         #endregion
     }
 

@@ -98,11 +98,11 @@ namespace QuadDraw
                         smtp.Host = Settings.Default.ExceptionMailServer;
                         smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
                         smtp.UseDefaultCredentials = false;
-                        smtp.Credentials = new NetworkCredential("exceptions@mail.example", "<SMTP_PASSWORD>");
+                        smtp.Credentials = new NetworkCredential(Settings.Default.ExceptionMailUser, Settings.Default.ExceptionMailPassword);
                         message.Subject = "QuadDraw Exception";
                         message.Body = "Unexpected Exception: " + Environment.NewLine + body;
                         message.BodyEncoding = Encoding.UTF8;
-                        message.From = new MailAddress("exceptions@mail.example");
+                        message.From = new MailAddress(Settings.Default.ExceptionMailUser);
                         message.To.Add("developer1@mail.example");
                         message.To.Add("developer2@mail.example");
                         smtp.Send(message);
@@ -364,9 +364,9 @@ namespace QuadDraw
         {
             if (powEvent != null)
             {
-                // First() throws when no VIF port is paired with the event's port. This lookup
-                // sits outside the try, so that exception reaches the caller.
-                QMController.VIF.Port port = QMController.VIF.Ports.Where(x => x.Value.PairedQMPort != null && x.Value.PairedQMPort.PortIndex == powEvent.PortNumber).First().Value;
+                // port is null when no VIF port is paired with the event's port, which writes the
+                // port number and leaves the VIF fields blank.
+                QMController.VIF.Port port = QMController.VIF.Ports.Where(x => x.Value.PairedQMPort != null && x.Value.PairedQMPort.PortIndex == powEvent.PortNumber).FirstOrDefault().Value;
                 // gang is null when the port belongs to no gang, which leaves the "Gang ASC" field
                 // blank.
                 QMController.PowerTracker.Gang gang = QMController.PowerTracker.Gangs.Any(x => x.Ports.ContainsKey(Convert.ToInt32(powEvent.PortNumber))) ?
