@@ -320,7 +320,7 @@ public class QuadDrawWindowsTests
         Settings.Default.SuppressFirmwareAutoUpdate = true;
         try
         {
-            using (new MainWindows())
+            using (var windows = new MainWindows())
             {
                 QMController.FindAllQuadraMAX();
                 var qm = QMController.AllQMs().Single(x => x.SerialNumber == "QMWIZ01");
@@ -336,9 +336,20 @@ public class QuadDrawWindowsTests
                 var walked = new List<string>();
                 while (!wizard.IsDisposed && walked.Count < pages.Count)
                 {
-                    // The wizard disables itself while a page's device calls run.
-                    PumpUntil(() => wizard.Enabled, 30000);
+                    // The wizard disables its buttons while a page's device calls run.
+                    PumpUntil(() => next.Enabled, 30000);
                     walked.Add(pages.Single(x => x.Visible).Text);
+                    if (pages.Single(x => x.Visible).Name == "wizardPageCurrentSetup")
+                    {
+                        // the largest decrease from the starting 300 stops at no load
+                        windows.Results.Verbose.Checked = true;
+                        var list = Find<ListBox>(windows.Results, "LstResults");
+                        Func<string[]> loads = () => list.Items.Cast<string>().Where(x => x.StartsWith("SetRawLoad(")).Select(x => x.Split('(', ',')[1]).ToArray();
+                        for (int i = 0; i < 4; i++) Find<Button>(wizard, "ampDown3").PerformClick();
+                        PumpUntil(() => loads().Length == 4, 30000);
+                        Assert.Equal(new[] { "200", "100", "0", "0" }, loads());
+                        windows.Results.Verbose.Checked = false;
+                    }
                     next.PerformClick();
                 }
                 PumpUntil(() => wizard.IsDisposed, 30000);
@@ -347,6 +358,64 @@ public class QuadDrawWindowsTests
         }
         finally
         {
+            SynchronizationContext.SetSynchronizationContext(context);
+            QMController.RemoveAllQMs();
+            Settings.Default.SuppressFirmwareAutoUpdate = suppress;
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(sim);
+        }
+    }
+
+    [Fact]
+    public void CalibrationWizardStaysOnItsStartPageWithoutMaintenanceMode()
+    {
+        string sim = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_unplug.txt");
+        // an instrument to calibrate
+        File.WriteAllText(sim, "instrument QMWIZ02 uncalibrated\n");
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", sim);
+        SynchronizationContext context = SynchronizationContext.Current;
+        bool suppress = Settings.Default.SuppressFirmwareAutoUpdate;
+        Settings.Default.SuppressFirmwareAutoUpdate = true;
+        // answers the wizard's message box as a user would
+        int answered = 0;
+        var answer = new System.Windows.Forms.Timer { Interval = 100 };
+        answer.Tick += (s, e) =>
+        {
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(x => x.GetType().Name == "MessageBoxForm").ToList())
+            {
+                box.Controls.OfType<Button>().First().PerformClick();
+                answered++;
+            }
+        };
+        try
+        {
+            using (new MainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                var qm = QMController.AllQMs().Single();
+                PumpUntil(() => qm.NeedsCalibration, 20000);
+                using (var wizard = Create(() => new CalibrationWizard(qm)))
+                {
+                    wizard.Show();
+                    SynchronizationContext.SetSynchronizationContext(new FormContext(wizard));
+                    var pages = ((AeroWizard.WizardControl)wizard.Controls[0]).Pages;
+                    var start = pages.Single(x => x.Visible);
+                    // the instrument is unplugged before Next (the stand-in sees it within a second),
+                    // still listed: its calls fail, maintenance mode isn't entered
+                    File.WriteAllText(sim, "");
+                    var unplugged = Stopwatch.StartNew();
+                    PumpUntil(() => unplugged.ElapsedMilliseconds > 1000);
+                    answer.Start();
+                    var next = Find<Button>(wizard, "nextButton");
+                    next.PerformClick();
+                    PumpUntil(() => answered == 1 && next.Enabled, 30000);
+                    Assert.Same(start, pages.Single(x => x.Visible));
+                }
+            }
+        }
+        finally
+        {
+            answer.Dispose();
             SynchronizationContext.SetSynchronizationContext(context);
             QMController.RemoveAllQMs();
             Settings.Default.SuppressFirmwareAutoUpdate = suppress;

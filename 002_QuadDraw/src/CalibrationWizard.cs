@@ -123,8 +123,10 @@ namespace QuadDraw
                 return;
             }
 
-            // Buttons stay disabled while the device calls run, so no second call can start until
-            // these finish.
+            // The page is held before the first await, which returns to the wizard; it moves on
+            // below once maintenance mode is entered. Buttons stay disabled while the device
+            // calls run, so no second call can start until these finish.
+            e.Cancel = true;
             SetAllButtonsEnabled(false);
             await QMController.Initialize(currentQM.QMIndex);
             // This enters maintenance mode (mode 1). Finished and Cancelling later leave it with
@@ -143,7 +145,10 @@ namespace QuadDraw
             AcceptButton = null; //prevent button press during voltage calibration
 
             portBox.Text = CurrentPort.ToString();
-            
+            // Moves on without committing this page a second time.
+            wizardPageStart.Commit -= wizardPageStart_Commit;
+            wizardControl1.NextPage();
+            wizardPageStart.Commit += wizardPageStart_Commit;
         }
 
         private async void wizardPageCableTest_Enter(object sender, EventArgs e)
@@ -190,11 +195,11 @@ namespace QuadDraw
             List<System.Windows.Forms.Control> controlList = new List<System.Windows.Forms.Control>();
             foreach (System.Windows.Forms.Control childControl in parent.Controls)
             {
-                if (childControl.GetType() == typeof(T))
-                    controlList.AddRange(GetSelfAndChildrenRecursive<T>(childControl));
+                controlList.AddRange(GetSelfAndChildrenRecursive<T>(childControl));
             }
            
-            controlList.Add(parent);
+            if (parent.GetType() == typeof(T))
+                controlList.Add(parent);
 
             return controlList;
         }
@@ -233,9 +238,9 @@ namespace QuadDraw
                 MessageBoxButtons.YesNo);  
             if (message == System.Windows.Forms.DialogResult.Yes)
             {
-                // The flag is only seen by reads made before the handler first yields. The
-                // handler's first Calibrate call evaluates its arguments synchronously, so it
-                // receives true even though the flag is reset right after the call returns here.
+                // The handler copies the flag before it first yields, so both of its Calibrate
+                // calls receive true even though the flag is reset right after the call returns
+                // here.
                 useDefault = true;
                 CalibrateVoltageButton_Click(sender, e);
                 useDefault = false;
@@ -244,6 +249,7 @@ namespace QuadDraw
 
         private async void CalibrateVoltageButton_Click(object sender, EventArgs e)
         {
+            bool useDefault = this.useDefault;
             QuadraMAX.StatusCode calibrateStatus = await QMController.Calibrate((ushort)GetOverallCurrentPort(), CurrentCalType, (byte)QMController.MessageKeys.CableCal, useDefault);
             // After the type 2 step succeeds, an mA0 calibration runs on the same port. The port
             // only advances if that second call also succeeds.
@@ -470,21 +476,21 @@ namespace QuadDraw
 
         private async void ampDown1_Click(object sender, EventArgs e)
         {
-            rawCurrentDraw -= 1;
+            rawCurrentDraw = (ushort)Math.Max(rawCurrentDraw - 1, 0);
             await UpdateCurrent();
         }
 
         private async void ampDown2_Click(object sender, EventArgs e)
         {
-            rawCurrentDraw -= 25;
+            rawCurrentDraw = (ushort)Math.Max(rawCurrentDraw - 25, 0);
             await UpdateCurrent();
         }
 
         private async void ampDown3_Click(object sender, EventArgs e)
         {
-            // rawCurrentDraw is a ushort, so stepping below zero wraps around. For example, 50
-            // minus 100 gives 65486.
-            rawCurrentDraw -= 100;
+            // rawCurrentDraw is a ushort: a step below zero stops at zero rather than wrapping
+            // around. For example, 50 minus 100 gives 0.
+            rawCurrentDraw = (ushort)Math.Max(rawCurrentDraw - 100, 0);
             await UpdateCurrent();
         }
 

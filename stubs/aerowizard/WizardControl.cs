@@ -1,8 +1,8 @@
 // Stands in for the AeroWizard library's WizardControl, which no package registry serves. It holds
 // only what QuadDraw's CalibrationWizard uses: the pages, a header with Title and the page's text,
-// and Back, Next/Finish and Cancel buttons. Next raises the page's Commit and, unless cancelled,
-// shows the next page (raising its Enter) or, on the finish page, raises Finished; Cancel raises
-// Cancelling.
+// and Back, Next/Finish and Cancel buttons. Next (or NextPage) raises the page's Commit and, unless
+// cancelled, shows the next page (raising its Enter) or, on the finish page, raises Finished; Cancel
+// raises Cancelling.
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -35,7 +35,7 @@ namespace AeroWizard
             Controls.Add(pageLabel);
             Controls.Add(titleLabel);
             backButton.Click += (s, e) => { if (current > 0) ShowPage(current - 1); };
-            nextButton.Click += (s, e) => Next();
+            nextButton.Click += (s, e) => NextPage();
             cancelButton.Click += (s, e) => Cancelling?.Invoke(this, new CancelEventArgs());
         }
 
@@ -67,7 +67,8 @@ namespace AeroWizard
             if (current < 0 && Pages.Count > 0) ShowPage(0);
         }
 
-        private void Next()
+        /// <summary>What Next does: commits the page, then moves on unless the commit was cancelled.</summary>
+        public void NextPage()
         {
             WizardPage page = Pages[current];
             var confirm = new WizardPageConfirmEventArgs();
