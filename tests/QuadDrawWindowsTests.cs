@@ -175,6 +175,33 @@ public class QuadDrawWindowsTests
     }
 
     [Fact]
+    public void DebugSendRefusesTriggerWatchDataBoxesWithoutNumbers()
+    {
+        SynchronizationContext context = SynchronizationContext.Current;
+        try
+        {
+            using (var windows = new MainWindows())
+            using (var debug = Create(() => new DebugForm()))
+            {
+                debug.Show();
+                SynchronizationContext.SetSynchronizationContext(new FormContext(debug));
+                var list = Find<ListBox>(windows.Results, "LstResults");
+                Find<TextBox>(debug, "generalMessageIndex").Text = "15";
+                Find<TextBox>(debug, "generalMessageParam").Text = "0";
+                // the data rate box is left empty
+                foreach (string box in new[] { "tbBmRequest", "tbPortNumber", "tbCurrentStage", "tbTotalStages" })
+                    Find<TextBox>(debug, box).Text = "1";
+                Find<Button>(debug, "bSendGeneralMessage").PerformClick();
+                PumpUntil(() => list.Items.Contains("invalid trigger watch data params for general message."));
+            }
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(context);
+        }
+    }
+
+    [Fact]
     public void DebugGetInfoPrintsTheInstrumentsFirmware()
     {
         string sim = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_debug.txt");

@@ -2053,15 +2053,18 @@ namespace QuadDraw
         private async void bSlewTest_Click(object sender, EventArgs e)
         {
             cbSlewLoopTest.Checked = true;
+            double startLoad, endLoad;
+            int waitTime;
             if (CheckPortNum("Slew Test"))
             {
-                //true when loop test is enabled || manually test is enabled
-                while (cbSlewLoopTest.Checked)
+                //true when loop test is enabled || manually test is enabled, while the boxes hold numbers
+                while (cbSlewLoopTest.Checked && double.TryParse(tbSlewStartLoad.Text, out startLoad) &&
+                    int.TryParse(tbSlewChangeWaitTime.Text, out waitTime) && double.TryParse(tbSlewEndLoad.Text, out endLoad))
                 {
                     await QMController.SetLoad(
                         (ushort)cbPortNum.SelectedIndex, 
                         false, 
-                        (ushort)(double.Parse(tbSlewStartLoad.Text)*100), 
+                        (ushort)(startLoad*100), 
                         0, 
                         0, 
                         false,
@@ -2071,11 +2074,11 @@ namespace QuadDraw
 
                     
 
-                    await Task.Delay(int.Parse(tbSlewChangeWaitTime.Text));
+                    await Task.Delay(waitTime);
                     await QMController.SetLoad(
                         (ushort)cbPortNum.SelectedIndex, 
                         false, 
-                        (ushort)(double.Parse(tbSlewEndLoad.Text)*100), 
+                        (ushort)(endLoad*100), 
                         0, 
                         0,
                         false, 
@@ -2089,16 +2092,22 @@ namespace QuadDraw
 
         private void bZeroSlewIncr_Click(object sender, EventArgs e)
         {
+            double increment;
+            if (!double.TryParse(tbSlewIncrement.Text, out increment))
+                return;
             SetSlewLimiter(0);
             tbSlewStartLoad.Text = "0";
-            tbSlewEndLoad.Text = double.Parse(tbSlewIncrement.Text).ToString();
+            tbSlewEndLoad.Text = increment.ToString();
         }
 
         private void bDoSlewIncrement_Click(object sender, EventArgs e)
         {
+            double startLoad, endLoad, increment;
+            if (!(double.TryParse(tbSlewStartLoad.Text, out startLoad) && double.TryParse(tbSlewEndLoad.Text, out endLoad) && double.TryParse(tbSlewIncrement.Text, out increment)))
+                return;
             SetSlewLimiter(0);
-            double newStart = double.Parse(tbSlewStartLoad.Text) + double.Parse(tbSlewIncrement.Text);
-            double newEnd = double.Parse(tbSlewEndLoad.Text) + double.Parse(tbSlewIncrement.Text);
+            double newStart = startLoad + increment;
+            double newEnd = endLoad + increment;
 
             tbSlewStartLoad.Text = newStart.ToString();
             tbSlewEndLoad.Text = newEnd.ToString();
@@ -2542,7 +2551,10 @@ namespace QuadDraw
                         tempParam = Convert.ToInt32(tempParam, 2).ToString();
                     }
                     catch (Exception)
-                    { }
+                    {
+                        // not a binary number: the text as typed, which the check below refuses
+                        tempParam = generalMessageParam.Text;
+                    }
                 }
             }
 
@@ -2562,6 +2574,13 @@ namespace QuadDraw
 
                 if (index == 15)
                 {
+                    // Every trigger watch data box must hold a number, or nothing is sent.
+                    if (!(int.TryParse(tbBmRequest.Text, out _) && int.TryParse(tbPortNumber.Text, out _) && int.TryParse(tbCurrentStage.Text, out _) &&
+                        int.TryParse(tbTotalStages.Text, out _) && int.TryParse(tbDataRate.Text, out _)))
+                    {
+                        QDView.DisplayResults("invalid trigger watch data params for general message.", false, false, false);
+                        return;
+                    }
                     triggerWatchDataParams = new byte[8];
 
                     triggerWatchDataParams[0] = (byte)int.Parse(tbBmRequest.Text);
@@ -2953,6 +2972,8 @@ namespace QuadDraw
 
                 await QMController.SendGeneralMessage(qmIndex, 36, _params);                
             }
+            else
+                bTypeCOnly.Text = setting == 1 ? "Set Type-C Only" : "Set PD Supported";    // nothing sent: the button keeps its state
         }
 
         private void cbSPT8_CheckedChanged(object sender, EventArgs e)
