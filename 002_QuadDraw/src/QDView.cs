@@ -257,7 +257,7 @@ namespace QuadDraw
                         if (FrmDebug != null) FrmDebug.Marshal("AddItemToListBox", result);
                         // FrmResults.Verbose is read before the null check on the next line, so a
                         // null FrmResults throws here rather than being skipped.
-                        if ((quadrawreins && ShowReignsOutput() && FrmReins.Visible) || FrmResults.Verbose.Checked || FrmResults.Prolix.Checked)
+                        if ((quadrawreins && ShowReignsOutput() && FrmReins?.Visible == true) || FrmResults.Verbose.Checked || FrmResults.Prolix.Checked)
                         {
                             if (FrmResults != null) FrmResults.Marshal("AddItemToListBox", result);
                             // Only the normal path passes isFailure through; the debug and reins
@@ -267,7 +267,7 @@ namespace QuadDraw
                     }
                     else if (quadrawreins)
                     {
-                        if ((ShowReignsOutput() && FrmReins.Visible) || FrmResults.Verbose.Checked)
+                        if ((ShowReignsOutput() && FrmReins?.Visible == true) || FrmResults.Verbose.Checked)
                         {
                             FrmResults.Marshal("AddItemToListBox", result);
                             Logger.LogResult(result, false);
@@ -343,7 +343,7 @@ namespace QuadDraw
         {
             lock (DisplayLock)
             {
-                if (ShowReignsOutput()) { FrmReins.Marshal("DisplayPort4Source", ""); }
+                if (ShowReignsOutput()) { FrmReins?.Marshal("DisplayPort4Source", ""); }
             }
         }
 
@@ -382,8 +382,8 @@ namespace QuadDraw
                     // The 3000 ms timeout bounds how long the error report can block when the
                     // address lookup service is slow.
                     req.Timeout = 3000;
-                    WebResponse resp = req.GetResponse();
-                    StreamReader sr = new StreamReader(resp.GetResponseStream());
+                    using WebResponse resp = req.GetResponse();
+                    using StreamReader sr = new StreamReader(resp.GetResponseStream());
                     String ipaddress = sr.ReadToEnd().Trim();
                     // Text from the first '<' onward is dropped, so an HTML response keeps only
                     // its leading text, which is then capped at 45 characters.
@@ -392,10 +392,11 @@ namespace QuadDraw
                 }
                 catch (System.Exception) { };
 
-                // e.TargetSite can be null for some exceptions; that throw is caught by the outer
-                // handler, so neither the log entry nor the message box appears.
-                Logger.LogException(e.Message, e.ToString(), e.Source, e.LineNumber(), e.StackTrace, Name, e.TargetSite.Name,qmDebug,version,sipaddress,sMachineName);
-                string exceptionString = "Exception: " + e.Message + Environment.NewLine + "Module: " + Name + Environment.NewLine + "Method: " + e.TargetSite.Name;
+                // e.TargetSite can be null for some exceptions; the method name is then left blank.
+                // A log that cannot be written still leaves the message box to show the error.
+                try { Logger.LogException(e.Message, e.ToString(), e.Source, e.LineNumber(), e.StackTrace, Name, e.TargetSite?.Name,qmDebug,version,sipaddress,sMachineName); }
+                catch (System.Exception) { };
+                string exceptionString = "Exception: " + e.Message + Environment.NewLine + "Module: " + Name + Environment.NewLine + "Method: " + e.TargetSite?.Name;
                 MessageBox.Show(exceptionString, "Unexpected Exception", MessageBoxButtons.OK);
             }
             catch (Exception)
