@@ -55,8 +55,8 @@ namespace QuadDraw
                     await QMController.UpdateCCG1Firmware(this.qmNum, 0x0F, 0, 10);
                     await QMController.UpdateCCG1Firmware(this.qmNum, 0x0F, 1, 10);
 
-                    // The reader is never disposed, so the file stays open until collection.
-                    StreamReader fw = new StreamReader(CYACD_FilePath);
+                    // The reader closes the file when the update leaves this block, done or failed.
+                    using StreamReader fw = new StreamReader(CYACD_FilePath);
                     //Create 640 byte fw block, 10 Bytes for row numbers
                     byte[] fw_block = new byte[128 * 5]; //5 rows per block
                     byte[] row_nums = new byte[2 * 5];

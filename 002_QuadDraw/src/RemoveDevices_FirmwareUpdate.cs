@@ -24,7 +24,19 @@ namespace QuadDraw
         {
             // QuadraMAXIndex is treated as qmNum (not an array index)
             if (QuadraMAXIndex.HasValue)
-                Task.Run(async () => await PromptUserRemoveDevices(QuadraMAXIndex.Value));
+                Task.Run(async () =>
+                {
+                    // A failed controller call ends the check as failed, as the other updates do.
+                    try
+                    {
+                        await PromptUserRemoveDevices(QuadraMAXIndex.Value);
+                    }
+                    catch (Exception e)
+                    {
+                        QDView.DisplayException(e);
+                        if (OnFirmwareUpdateFinished != null) OnFirmwareUpdateFinished(this, new FirmwareUpdateFinishedEventArgs(true, false));
+                    }
+                });
         }
 
 
