@@ -15,25 +15,21 @@ using Xunit;
 [Collection("QuadDraw windows")]
 public class QuadDrawDeviceTests
 {
-    [Fact]
-    public async Task ControllerFindsTheInstrumentAndReadsTheSourceCapabilitiesOfItsPort()
+    /// <summary>
+    /// Runs body with the controller on the instruments these lines list (found by a search, under
+    /// main windows that pump no messages), given the instruments file.
+    /// </summary>
+    private static async Task OnInstruments(string lines, Func<string, Task> body, [CallerMemberName] string name = null)
     {
-        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests.txt");
-        File.WriteAllText(file, "instrument QMDEV001\nport 2 source 5V/3A 9V/3A 20V/2.25A pps:3.3-11V/5A\n");
+        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests_" + name + ".txt");
+        File.WriteAllText(file, lines);
         Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
         try
         {
             using (new UnpumpedMainWindows())
             {
                 QMController.FindAllQuadraMAX();
-                QuadraMAX qm = QMController.AllQMs().Single();
-                Assert.Equal("QMDEV001", qm.SerialNumber);
-
-                ushort port = (ushort)(4 * qm.QMIndex + 2);
-                await QMController.GetSourceCapabilities(port);
-                Assert.Equal(new[] { "Fixed 5-5V 3A", "Fixed 9-9V 3A", "Fixed 20-20V 2.25A", "PPS 3.3-11V 5A" },
-                    QMController.GetPort(port).SourceCaps.Select(c => FormattableString.Invariant(
-                        $"{c.Type} {(c.Type == QuadraMAX.QMPort.SourceCapability.PDO_Type.PPS ? c.MinVoltage : c.Voltage)}-{(c.Type == QuadraMAX.QMPort.SourceCapability.PDO_Type.PPS ? c.MaxVoltage : c.Voltage)}V {c.MaxCurrent}A")));
+                await body(file);
             }
         }
         finally
@@ -44,142 +40,99 @@ public class QuadDrawDeviceTests
     }
 
     [Fact]
-    public async Task InitializeAskedJustAfterAPortInterruptGoesOut()
+    public Task ControllerFindsTheInstrumentAndReadsTheSourceCapabilitiesOfItsPort()
     {
-        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests2.txt");
-        File.WriteAllText(file, "instrument QMDEV002\nport 1 source 5V/3A\n");
-        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
-        try
+        return OnInstruments("instrument QMDEV001\nport 2 source 5V/3A 9V/3A 20V/2.25A pps:3.3-11V/5A\n", async file =>
         {
-            using (new UnpumpedMainWindows())
-            {
-                QMController.FindAllQuadraMAX();
-                QuadraMAX qm = QMController.AllQMs().Single();
-                // as an ADC packet marking port 1 just before a test run initializes: Initialize
-                // skips the queued status request of that port
-                qm.SetPortInterrupts(true, false, false, false, false);
-                Task initialize = QMController.Initialize(qm.QMIndex);
-                Assert.Same(initialize, await Task.WhenAny(initialize, Task.Delay(20000)));
-                Assert.True(qm.IsInitialized);
-            }
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
-            File.Delete(file);
-        }
+            QuadraMAX qm = QMController.AllQMs().Single();
+            Assert.Equal("QMDEV001", qm.SerialNumber);
+
+            ushort port = (ushort)(4 * qm.QMIndex + 2);
+            await QMController.GetSourceCapabilities(port);
+            Assert.Equal(new[] { "Fixed 5-5V 3A", "Fixed 9-9V 3A", "Fixed 20-20V 2.25A", "PPS 3.3-11V 5A" },
+                QMController.GetPort(port).SourceCaps.Select(c => FormattableString.Invariant(
+                    $"{c.Type} {(c.Type == QuadraMAX.QMPort.SourceCapability.PDO_Type.PPS ? c.MinVoltage : c.Voltage)}-{(c.Type == QuadraMAX.QMPort.SourceCapability.PDO_Type.PPS ? c.MaxVoltage : c.Voltage)}V {c.MaxCurrent}A")));
+        });
     }
 
     [Fact]
-    public async Task RequestsStillQueuedWhenInitializeIsAskedReturn()
+    public Task InitializeAskedJustAfterAPortInterruptGoesOut()
     {
-        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests3.txt");
-        File.WriteAllText(file, "instrument QMDEV003\n");
-        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
-        try
+        return OnInstruments("instrument QMDEV002\nport 1 source 5V/3A\n", async file =>
         {
-            using (new UnpumpedMainWindows())
-            {
-                QMController.FindAllQuadraMAX();
-                QuadraMAX qm = QMController.AllQMs().Single();
-                // a window's requests, the second still queued when a test run initializes
-                Task all = Task.WhenAll(qm.GetInfo(false), qm.GetInfo(false), QMController.Initialize(qm.QMIndex));
-                Assert.Same(all, await Task.WhenAny(all, Task.Delay(20000)));
-                Assert.True(qm.IsInitialized);
-            }
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
-            File.Delete(file);
-        }
+            QuadraMAX qm = QMController.AllQMs().Single();
+            // as an ADC packet marking port 1 just before a test run initializes: Initialize
+            // skips the queued status request of that port
+            qm.SetPortInterrupts(true, false, false, false, false);
+            Task initialize = QMController.Initialize(qm.QMIndex);
+            Assert.Same(initialize, await Task.WhenAny(initialize, Task.Delay(20000)));
+            Assert.True(qm.IsInitialized);
+        });
     }
 
     [Fact]
-    public async Task SetSinkCapListsTheCapabilitySentOnce()
+    public Task RequestsStillQueuedWhenInitializeIsAskedReturn()
     {
-        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests4.txt");
-        File.WriteAllText(file, "instrument QMDEV004\n");
-        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
-        try
+        return OnInstruments("instrument QMDEV003\n", async file =>
         {
-            using (new UnpumpedMainWindows())
-            {
-                QMController.FindAllQuadraMAX();
-                ushort port = (ushort)(4 * QMController.AllQMs().Single().QMIndex + 1);
-                // as Debug's Shared Sink Caps sends port 1's second object
-                await QMController.SetSinkCap(port, 2, false, 9.0f, 0.83f);
-                QuadraMAX.QMPort.SinkCapabilities cap = Assert.Single(QMController.GetPort(port).SinkCaps);
-                Assert.Equal(9.0, cap.Voltage, 3);
-                Assert.Equal(0.83, cap.MaxCurrent, 3);
-            }
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
-            File.Delete(file);
-        }
+            QuadraMAX qm = QMController.AllQMs().Single();
+            // a window's requests, the second still queued when a test run initializes
+            Task all = Task.WhenAll(qm.GetInfo(false), qm.GetInfo(false), QMController.Initialize(qm.QMIndex));
+            Assert.Same(all, await Task.WhenAny(all, Task.Delay(20000)));
+            Assert.True(qm.IsInitialized);
+        });
     }
 
     [Fact]
-    public async Task WaitingForAHardResetThatDoesNotComeTakesItsTimeout()
+    public Task SetSinkCapListsTheCapabilitySentOnce()
     {
-        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests5.txt");
-        File.WriteAllText(file, "instrument QMDEV005\nport 1 source 5V/3A\n");
-        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
-        try
+        return OnInstruments("instrument QMDEV004\n", async file =>
         {
-            using (new UnpumpedMainWindows())
-            {
-                QMController.FindAllQuadraMAX();
-                QuadraMAX.QMPort port = QMController.GetPort((ushort)(4 * QMController.AllQMs().Single().QMIndex + 1));
-                // the source tests' wait (SPT.6, SPT.7) on a port that sees no hard reset
-                var wait = typeof(QMController.SourceTests).GetMethod("WaitForHardReset", BindingFlags.NonPublic | BindingFlags.Static);
-                var watch = System.Diagnostics.Stopwatch.StartNew();
-                Assert.False(await (Task<bool>)wait.Invoke(null, new object[] { port, CancellationToken.None, 1000 }));
-                Assert.InRange(watch.ElapsedMilliseconds, 950, 10000);
-            }
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
-            File.Delete(file);
-        }
+            ushort port = (ushort)(4 * QMController.AllQMs().Single().QMIndex + 1);
+            // as Debug's Shared Sink Caps sends port 1's second object
+            await QMController.SetSinkCap(port, 2, false, 9.0f, 0.83f);
+            QuadraMAX.QMPort.SinkCapabilities cap = Assert.Single(QMController.GetPort(port).SinkCaps);
+            Assert.Equal(9.0, cap.Voltage, 3);
+            Assert.Equal(0.83, cap.MaxCurrent, 3);
+        });
     }
 
     [Fact]
-    public void AnInstrumentASearchNoLongerFindsIsLetGo()
+    public Task WaitingForAHardResetThatDoesNotComeTakesItsTimeout()
     {
-        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests6.txt");
-        File.WriteAllText(file, "instrument QMDEV006\ninstrument QMDEV007\n");
-        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
-        try
+        return OnInstruments("instrument QMDEV005\nport 1 source 5V/3A\n", async file =>
         {
-            using (new UnpumpedMainWindows())
+            QuadraMAX.QMPort port = QMController.GetPort((ushort)(4 * QMController.AllQMs().Single().QMIndex + 1));
+            // the source tests' wait (SPT.6, SPT.7) on a port that sees no hard reset
+            var wait = typeof(QMController.SourceTests).GetMethod("WaitForHardReset", BindingFlags.NonPublic | BindingFlags.Static);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.False(await (Task<bool>)wait.Invoke(null, new object[] { port, CancellationToken.None, 1000 }));
+            Assert.InRange(watch.ElapsedMilliseconds, 950, 10000);
+        });
+    }
+
+    [Fact]
+    public Task AnInstrumentASearchNoLongerFindsIsLetGo()
+    {
+        return OnInstruments("instrument QMDEV006\ninstrument QMDEV007\n", file =>
+        {
+            WeakReference removed = Listed("QMDEV007");
+            // QMDEV007 is unplugged and a search (as after a maintenance mode change) removes
+            // it while QMDEV006 stays listed
+            File.WriteAllText(file, "instrument QMDEV006\n");
+            QMController.FindAllQuadraMAX();
+            Assert.Equal("QMDEV006", QMController.AllQMs().Single().SerialNumber);
+            // its transfer loops end, so nothing holds it any more
+            for (int t = 0; t < 50 && removed.IsAlive; t++)
             {
-                QMController.FindAllQuadraMAX();
-                WeakReference removed = Listed("QMDEV007");
-                // QMDEV007 is unplugged and a search (as after a maintenance mode change) removes
-                // it while QMDEV006 stays listed
-                File.WriteAllText(file, "instrument QMDEV006\n");
-                QMController.FindAllQuadraMAX();
-                Assert.Equal("QMDEV006", QMController.AllQMs().Single().SerialNumber);
-                // its transfer loops end, so nothing holds it any more
-                for (int t = 0; t < 50 && removed.IsAlive; t++)
-                {
-                    Thread.Sleep(100);
-                    QMController.ClearAutoPoints();
-                    GC.Collect();
-                    GC.WaitForPendingFinalizers();
-                }
-                Assert.False(removed.IsAlive);
+                Thread.Sleep(100);
+                QMController.ClearAutoPoints();
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
             }
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
-            File.Delete(file);
-        }
+            Assert.False(removed.IsAlive);
+            return Task.CompletedTask;
+        });
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -11,6 +11,9 @@ namespace AutoUpdaterDotNET
 {
     public static class AutoUpdater
     {
+        // each instrument's firmware check asks from a thread of its own
+        private static readonly object claimLock = new object();
+
         /// <summary>
         /// True while another live process of this program holds the updater's claim (a file in the
         /// temp folder with its process id). Otherwise this process takes the claim and gets false.
@@ -19,10 +22,13 @@ namespace AutoUpdaterDotNET
         {
             string claim = Path.Combine(Path.GetTempPath(), (Assembly.GetEntryAssembly() ?? typeof(AutoUpdater).Assembly).GetName().Name + ".updater");
             int own = Process.GetCurrentProcess().Id, holder;
-            if (File.Exists(claim) && int.TryParse(File.ReadAllText(claim).Trim(), out holder) && holder != own && IsAlive(holder))
-                return true;
-            File.WriteAllText(claim, own.ToString());
-            return false;
+            lock (claimLock)
+            {
+                if (File.Exists(claim) && int.TryParse(File.ReadAllText(claim).Trim(), out holder) && holder != own && IsAlive(holder))
+                    return true;
+                File.WriteAllText(claim, own.ToString());
+                return false;
+            }
         }
 
         private static bool IsAlive(int processId)
