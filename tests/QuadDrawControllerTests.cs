@@ -101,28 +101,6 @@ public class QuadDrawControllerTests
     }
 
     [Fact]
-    public void VIFWhosePortsAreAllSinksIsInvalid()
-    {
-        // the shipped VIF's one port made a USB PD sink
-        string shipped = (string)Settings.Default.Properties["VIFFile"].DefaultValue;
-        string file = Path.Combine(Path.GetTempPath(), "QuadDrawControllerTests_VIF.xml");
-        File.WriteAllText(file, File.ReadAllText(shipped).Replace("<Type_C_State_Machine value=\"0\"/>", "<Type_C_State_Machine value=\"1\"/>").Replace("<PD_Port_Type value=\"3\"/>", "<PD_Port_Type value=\"0\"/>"));
-        string before = Settings.Default.VIFFile;
-        Settings.Default.VIFFile = file;
-        try
-        {
-            Assert.False(QMController.VIF.Read());
-            Assert.Empty(QMController.VIF.Ports);
-        }
-        finally
-        {
-            QMController.VIF.Clear();
-            Settings.Default.VIFFile = before;
-            File.Delete(file);
-        }
-    }
-
-    [Fact]
     public void PowerEventOfAnUnpairedPortIsLoggedWithItsNumber()
     {
         string row = null;

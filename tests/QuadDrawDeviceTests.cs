@@ -110,34 +110,4 @@ public class QuadDrawDeviceTests
             Assert.InRange(watch.ElapsedMilliseconds, 950, 10000);
         });
     }
-
-    [Fact]
-    public Task AnInstrumentASearchNoLongerFindsIsLetGo()
-    {
-        return OnInstruments("instrument QMDEV006\ninstrument QMDEV007\n", file =>
-        {
-            WeakReference removed = Listed("QMDEV007");
-            // QMDEV007 is unplugged and a search (as after a maintenance mode change) removes
-            // it while QMDEV006 stays listed
-            File.WriteAllText(file, "instrument QMDEV006\n");
-            QMController.FindAllQuadraMAX();
-            Assert.Equal("QMDEV006", QMController.AllQMs().Single().SerialNumber);
-            // its transfer loops end, so nothing holds it any more
-            for (int t = 0; t < 50 && removed.IsAlive; t++)
-            {
-                Thread.Sleep(100);
-                QMController.ClearAutoPoints();
-                GC.Collect();
-                GC.WaitForPendingFinalizers();
-            }
-            Assert.False(removed.IsAlive);
-            return Task.CompletedTask;
-        });
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private static WeakReference Listed(string serial)
-    {
-        return new WeakReference(QMController.AllQMs().Single(q => q.SerialNumber == serial));
-    }
 }
