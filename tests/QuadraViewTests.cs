@@ -266,6 +266,16 @@ public class QuadraViewTests : IDisposable
     }
 
     [Fact]
+    public void ShowsAGraphShorterThanTheNarrowestWindow()
+    {
+        // 8 samples, fewer than the 10 a window is widened to
+        File.WriteAllText(Path.Combine(folder, "1_Short1_0.json"), "{\"points_between\":10,\"num_points\":8,\"port1\":["
+            + string.Join(",", Enumerable.Repeat("[5.000,5.000,\"\",1.500,\"\"]", 8)) + "],\"port2\":[],\"port3\":[],\"port4\":[]}");
+        Assert.Equal(0, ErrorBoxes(Open));
+        Assert.Equal(8, chart.Series["Volts1"].Points.Count);
+    }
+
+    [Fact]
     public void WheelZoomsTimeAndSpaceDragPansIt()
     {
         Open();

@@ -253,7 +253,10 @@ namespace QuadraView
                     // keeps chart point indices aligned with ydex_series_location for the
                     // colouring below.
                     int ydex_series_location = 0;
-                    int[] startofblock = new int[] { 0, (int)min };
+                    // No sample before the first plotted one is folded into it: that is sample
+                    // min, or sample 0 when a graph shorter than MIN_POINTS_SHOWN was widened back
+                    // past its start.
+                    int[] startofblock = new int[] { 0, (int)Math.Max(min, 0) };
                     // Keeps only indices in [min, max] that land on the stride counted from min,
                     // so the first plotted point is always sample min.
                     foreach (var p in CurrGraphPoints[port].Where((GraphPoints.Point p, int index) => { return (index >= min && index <= max && ((index - min) % (divisor + 1)) == 0); }))
