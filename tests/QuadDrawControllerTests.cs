@@ -19,6 +19,14 @@ using Settings = QuadDraw.Properties.Settings;
 [Collection("QuadDraw windows")]
 public class QuadDrawControllerTests
 {
+    /// <summary>A port of no instrument, numbered n.</summary>
+    private static QuadraMAX.QMPort Port(ushort n)
+    {
+        var port = new QuadraMAX.QMPort(null);
+        typeof(QuadraMAX.QMPort).GetProperty("PortIndex").SetValue(port, n);
+        return port;
+    }
+
     /// <summary>Runs body with a new source result log of that name and returns the log's rows.</summary>
     private static string[][] SourceLogRows(string name, Action body)
     {
@@ -68,8 +76,7 @@ public class QuadDrawControllerTests
         while (!File.Exists(Path.Combine(vif, "stubs", "winusb", "TwoPortCharger_VIF.xml"))) vif = Path.GetDirectoryName(vif);
         string before = Settings.Default.VIFFile;
         Settings.Default.VIFFile = Path.Combine(vif, "stubs", "winusb", "TwoPortCharger_VIF.xml");
-        var port = new QuadraMAX.QMPort(null);
-        typeof(QuadraMAX.QMPort).GetProperty("PortIndex").SetValue(port, (ushort)1);
+        var port = Port(1);
         QMController.AddPort(port);
         try
         {
@@ -124,12 +131,7 @@ public class QuadDrawControllerTests
     [Fact]
     public void WatchDataPointsReachTheirPortsAndTheGraphIsLoggedOnceVerified()
     {
-        var ports = Enumerable.Range(1, 4).Select(n =>
-        {
-            var p = new QuadraMAX.QMPort(null);
-            typeof(QuadraMAX.QMPort).GetProperty("PortIndex").SetValue(p, (ushort)n);
-            return p;
-        }).ToList();
+        var ports = Enumerable.Range(1, 4).Select(n => Port((ushort)n)).ToList();
         ushort key = 32000;
         ports.ForEach(QMController.AddPort);
         QMController.StartQuadraMAXTasks();     // graphs are logged under the device tasks' token
@@ -226,6 +228,15 @@ public class QuadDrawControllerTests
         return Enumerable.Range(0, 1500).Select(i => new ushort[] { 5000, (ushort)(i >= 300 && i < 600 ? 4600 : 5000), (ushort)(i >= 900 && i < 1200 ? 4600 : 5000), 0, 1000, 1000, 1000, 0 }).ToArray();
     }
 
+    /// <summary>
+    /// Five samples of ports 1 and 2 at 5 V and 1 A: too few to smooth, so the voltages stay
+    /// without a value while the currents are there.
+    /// </summary>
+    private static ushort[][] TwoPortsForFiveSamples()
+    {
+        return Enumerable.Range(0, 5).Select(i => new ushort[] { 5000, 5000, 0, 0, 1000, 1000, 0, 0 }).ToArray();
+    }
+
     [Fact]
     public async Task LoadChangeCheckGivesEachNeighbourItsOwnTimeOutsideItsRange()
     {
@@ -236,9 +247,7 @@ public class QuadDrawControllerTests
     [Fact]
     public async Task LoadChangeCheckPassesACaptureTooShortToSmoothItsVoltages()
     {
-        // five samples: the voltages stay unsmoothed (no value), the currents are there
-        var samples = Enumerable.Range(0, 5).Select(i => new ushort[] { 5000, 5000, 0, 0, 1000, 1000, 0, 0 }).ToArray();
-        Assert.Equal(true, await CheckCapture("LoadChangeCheck", 2, samples, (ushort)1, null));
+        Assert.Equal(true, await CheckCapture("LoadChangeCheck", 2, TwoPortsForFiveSamples(), (ushort)1, null));
     }
 
     [Fact]
@@ -250,8 +259,7 @@ public class QuadDrawControllerTests
     [Fact]
     public async Task PosTransitionCheckPassesACaptureTooShortToSmoothItsVoltages()
     {
-        var samples = Enumerable.Range(0, 5).Select(i => new ushort[] { 5000, 5000, 0, 0, 1000, 1000, 0, 0 }).ToArray();
-        Assert.Equal(true, await CheckCapture("PosTransitionCheck", 2, samples, (ushort)1, null));
+        Assert.Equal(true, await CheckCapture("PosTransitionCheck", 2, TwoPortsForFiveSamples(), (ushort)1, null));
     }
 
     [Fact]
@@ -266,12 +274,7 @@ public class QuadDrawControllerTests
     [Fact]
     public void AGraphWhoseLastResponseComesTwiceIsLoggedOnce()
     {
-        var ports = Enumerable.Range(1, 4).Select(n =>
-        {
-            var p = new QuadraMAX.QMPort(null);
-            typeof(QuadraMAX.QMPort).GetProperty("PortIndex").SetValue(p, (ushort)n);
-            return p;
-        }).ToList();
+        var ports = Enumerable.Range(1, 4).Select(n => Port((ushort)n)).ToList();
         ushort key = 32001;
         ports.ForEach(QMController.AddPort);
         QMController.StartQuadraMAXTasks();

@@ -119,16 +119,17 @@ public class QuadDrawSourceTests
         Assert.EndsWith("Test Result:\nFAIL\n", run.log);
     }
 
+    // SPT.5's settings for the CC sweep only, and no operator prompt to power-cycle between objects
+    static readonly object[] CCOnly = { "overcurrentContinue", true, "OCSingleLoad", true, "OverCurrentUseCC", true };
+
     [Fact]
     public void SPT5OverCurrentPassesWhenTheSourceTripsAndFailsWithoutProtection()
     {
-        // the CC sweep only, and no operator prompt to power-cycle between objects
-        object[] ccOnly = { "overcurrentContinue", true, "OCSingleLoad", true, "OverCurrentUseCC", true };
-        var good = RunFromTestControl("port 1 source 5V/3A\n", "cbSPT.5", ccOnly);
+        var good = RunFromTestControl("port 1 source 5V/3A\n", "cbSPT.5", CCOnly);
         Assert.Contains("Port 1 triggered OC condition at 3.4 A", good.log);
         Assert.EndsWith("Test Result:\nPASS\n", good.log);
 
-        var bad = RunFromTestControl("port 1 source 5V/3A noocp\n", "cbSPT.5", ccOnly);
+        var bad = RunFromTestControl("port 1 source 5V/3A noocp\n", "cbSPT.5", CCOnly);
         Assert.Contains("FAILURE: Port 1 did not detect OverCurrent", bad.log);
         Assert.EndsWith("Test Result:\nFAIL\n", bad.log);
     }
@@ -138,8 +139,7 @@ public class QuadDrawSourceTests
     {
         // 3 A at 5 V pulls VBUS under the 15 % band of a source giving 2.5 A at most; 9 V / 2 A is
         // then requested unloaded (a 3 A load left on would trip it at once) and trips at 2.3 A
-        object[] ccOnly = { "overcurrentContinue", true, "OCSingleLoad", true, "OverCurrentUseCC", true };
-        var run = RunFromTestControl("port 1 source 5V/3A 9V/2A ilimit=2.5\n", "cbSPT.5", ccOnly);
+        var run = RunFromTestControl("port 1 source 5V/3A 9V/2A ilimit=2.5\n", "cbSPT.5", CCOnly);
         Assert.Contains("FAILURE: Port 1 Device failed to deliver requested PDO voltage\n    Target PDO: 5V 3A", run.log);
         Assert.DoesNotContain("Target PDO: 9V 2A", run.log);
         Assert.Contains("Port 1 triggered OC condition at 2.3 A", run.log);

@@ -336,16 +336,37 @@ public class QuadDrawWindowsTests
         }
     }
 
-    [Fact]
-    public void CalibrationWizardWalksItsSixPages()
+    /// <summary>
+    /// Runs body on the instruments these lines list (body gets the instruments file), with the
+    /// firmware check suppressed, as for a calibration; the synchronization context is put back
+    /// and the instruments let go after.
+    /// </summary>
+    static void OnCalibrationInstrument(string name, string lines, Action<string> body)
     {
-        string sim = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_sim.txt");
-        File.WriteAllText(sim, "instrument QMWIZ01\n");
+        string sim = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_" + name + ".txt");
+        File.WriteAllText(sim, lines);
         Environment.SetEnvironmentVariable("QUADRAMAX_SIM", sim);
         SynchronizationContext context = SynchronizationContext.Current;
         bool suppress = Settings.Default.SuppressFirmwareAutoUpdate;
         Settings.Default.SuppressFirmwareAutoUpdate = true;
         try
+        {
+            body(sim);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(context);
+            QMController.RemoveAllQMs();
+            Settings.Default.SuppressFirmwareAutoUpdate = suppress;
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(sim);
+        }
+    }
+
+    [Fact]
+    public void CalibrationWizardWalksItsSixPages()
+    {
+        OnCalibrationInstrument("sim", "instrument QMWIZ01\n", sim =>
         {
             using (var windows = new MainWindows())
             {
@@ -382,27 +403,12 @@ public class QuadDrawWindowsTests
                 PumpUntil(() => wizard.IsDisposed, 30000);
                 Assert.Equal(pages.Select(x => x.Text), walked);
             }
-        }
-        finally
-        {
-            SynchronizationContext.SetSynchronizationContext(context);
-            QMController.RemoveAllQMs();
-            Settings.Default.SuppressFirmwareAutoUpdate = suppress;
-            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
-            File.Delete(sim);
-        }
+        });
     }
 
     [Fact]
     public void CalibrationWizardStaysOnItsStartPageWithoutMaintenanceMode()
     {
-        string sim = Path.Combine(Path.GetTempPath(), "QuadDrawWindowsTests_unplug.txt");
-        // an instrument to calibrate
-        File.WriteAllText(sim, "instrument QMWIZ02 uncalibrated\n");
-        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", sim);
-        SynchronizationContext context = SynchronizationContext.Current;
-        bool suppress = Settings.Default.SuppressFirmwareAutoUpdate;
-        Settings.Default.SuppressFirmwareAutoUpdate = true;
         // answers the wizard's message box as a user would
         int answered = 0;
         var answer = new System.Windows.Forms.Timer { Interval = 100 };
@@ -414,7 +420,9 @@ public class QuadDrawWindowsTests
                 answered++;
             }
         };
-        try
+        // an instrument to calibrate
+        using (answer)
+        OnCalibrationInstrument("unplug", "instrument QMWIZ02 uncalibrated\n", sim =>
         {
             using (new MainWindows())
             {
@@ -439,15 +447,6 @@ public class QuadDrawWindowsTests
                     Assert.Same(start, pages.Single(x => x.Visible));
                 }
             }
-        }
-        finally
-        {
-            answer.Dispose();
-            SynchronizationContext.SetSynchronizationContext(context);
-            QMController.RemoveAllQMs();
-            Settings.Default.SuppressFirmwareAutoUpdate = suppress;
-            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
-            File.Delete(sim);
-        }
+        });
     }
 }
