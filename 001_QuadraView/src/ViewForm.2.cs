@@ -313,7 +313,8 @@ namespace QuadraView
 		
 		private void chart1_SelectionRangeChanged(object sender, CursorEventArgs e)
 		{
-			// Only a finished selection on the zoom area's X axis (area 1) sets a new time zoom.
+			// A finished selection on an X axis sets a new time zoom: the four port areas share the
+			// time axis, so every area's X axis has the same name and any of them will do.
 			if (e.Axis.AxisName.Equals(this.chart1.ChartAreas[1].AxisX.AxisName))
 			{ // sender's x-axis is zoom chart area's x-axis, seleciton has finished
 				changeAxisX = true;
