@@ -179,16 +179,13 @@ public class QuadDrawControllerTests
     /// </summary>
     private static async Task<object> CheckCapture(string check, int portsUnderTest, ushort[][] samples, params object[] args)
     {
-        string file = Path.Combine(Path.GetTempPath(), "QuadDrawControllerTests_" + check + ".txt");
-        File.WriteAllText(file, "instrument QMCHECK1\n");
-        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
         var fields = new[] { "underTest", "voltages", "currents" }.Select(f => typeof(QMController.SourceTests).GetField(f, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)).ToList();
         var saved = fields.Select(f => f.GetValue(null)).ToList();
+        object result = null;
         try
         {
-            using (new UnpumpedMainWindows())
+            await QuadDrawTestRuns.OnInstruments("instrument QMCHECK1\n", async file =>
             {
-                QMController.FindAllQuadraMAX();
                 QuadraMAX qm = QMController.AllQMs().Single();
                 int ports = 4 * (qm.QMIndex + 1);
                 fields[0].SetValue(null, Enumerable.Range(0, ports).Select(i => i >= 4 * qm.QMIndex && i < 4 * qm.QMIndex + portsUnderTest).ToArray());
@@ -202,21 +199,20 @@ public class QuadDrawControllerTests
                     QMController.AddWatchData(key, qm.QMIndex, 1, samples.Select((x, i) => new QuadraMAX.ADCPoint(qm, x, new QuadraMAX.TimeStamp(0, 0, 0, 0, i * 10), 0x1F)).ToArray(), 10, 0x1F);
                     var task = (Task)typeof(QMController.SourceTests).GetMethod(check, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { key }.Concat(args).ToArray());
                     await task;
-                    return task.GetType().GetProperty("Result").GetValue(task);
+                    result = task.GetType().GetProperty("Result").GetValue(task);
                 }
                 finally
                 {
                     Logger.CloseSourceResultLog();
                     QMController.TestRunning = false;
                 }
-            }
+            }, check);
         }
         finally
         {
             for (int i = 0; i < fields.Count; i++) fields[i].SetValue(null, saved[i]);
-            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
-            File.Delete(file);
         }
+        return result;
     }
 
     /// <summary>

@@ -2,11 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using QuadDraw;
 using Xunit;
+using static QuadDrawTestRuns;
 
 /// <summary>
 /// QuadDraw's controller against the instrument and WMI stand-ins (stubs/winusb, stubs/management),
@@ -15,30 +15,6 @@ using Xunit;
 [Collection("QuadDraw windows")]
 public class QuadDrawDeviceTests
 {
-    /// <summary>
-    /// Runs body with the controller on the instruments these lines list (found by a search, under
-    /// main windows that pump no messages), given the instruments file.
-    /// </summary>
-    private static async Task OnInstruments(string lines, Func<string, Task> body, [CallerMemberName] string name = null)
-    {
-        string file = Path.Combine(Path.GetTempPath(), "QuadDrawDeviceTests_" + name + ".txt");
-        File.WriteAllText(file, lines);
-        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
-        try
-        {
-            using (new UnpumpedMainWindows())
-            {
-                QMController.FindAllQuadraMAX();
-                await body(file);
-            }
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
-            File.Delete(file);
-        }
-    }
-
     [Fact]
     public Task ControllerFindsTheInstrumentAndReadsTheSourceCapabilitiesOfItsPort()
     {

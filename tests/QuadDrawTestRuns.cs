@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using QuadDraw;
 using Settings = QuadDraw.Properties.Settings;
@@ -10,7 +12,8 @@ using Xunit;
 
 /// <summary>
 /// Runs a test from the test control window, as a user would, on a new instrument of the stand-in
-/// (stubs/winusb); shared by the source, sink and cable tests.
+/// (stubs/winusb), shared by the source, sink and cable tests; and runs a body on the controller
+/// over the stand-in's instruments, shared by the device and controller tests.
 /// </summary>
 internal static class QuadDrawTestRuns
 {
@@ -27,6 +30,30 @@ internal static class QuadDrawTestRuns
             Thread.Sleep(10);
         }
         Assert.True(done());
+    }
+
+    /// <summary>
+    /// Runs body with the controller on the instruments these lines list (found by a search, under
+    /// main windows that pump no messages), given the instruments file.
+    /// </summary>
+    public static async Task OnInstruments(string lines, Func<string, Task> body, [CallerMemberName] string name = null)
+    {
+        string file = Path.Combine(Path.GetTempPath(), "QuadDrawTestRuns_" + name + ".txt");
+        File.WriteAllText(file, lines);
+        Environment.SetEnvironmentVariable("QUADRAMAX_SIM", file);
+        try
+        {
+            using (new UnpumpedMainWindows())
+            {
+                QMController.FindAllQuadraMAX();
+                await body(file);
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("QUADRAMAX_SIM", null);
+            File.Delete(file);
+        }
     }
 
     /// <summary>
