@@ -126,7 +126,7 @@ namespace QuadDraw.Properties
         [DefaultSettingValue("<SerialPortValues />")]
         public SerialPortValues SrcTestTypeALoadDict { get { return ((SerialPortValues)(this["SrcTestTypeALoadDict"])); } set { this["SrcTestTypeALoadDict"] = value; } }
 
-        // The sample product's VIF shipped in 002_QuadDraw/Data; the build puts it here
+        // The sample product's VIF shipped in QuadDraw/Data; the build puts it here
         [UserScopedSetting()]
         [DefaultSettingValue("/tmp/QuadDraw/Shipped/QuadDraw_VIF.xml")]
         public string VIFFile { get { return ((string)(this["VIFFile"])); } set { this["VIFFile"] = value; } }
@@ -191,7 +191,7 @@ namespace QuadDraw.Properties
         [DefaultSettingValue("/../../tmp/QuadDraw/vendors.json")]
         public string VendorsFile { get { return ((string)(this["VendorsFile"])); } set { this["VendorsFile"] = value; } }
 
-        // The vendor list shipped in 002_QuadDraw/Data; the build puts it here
+        // The vendor list shipped in QuadDraw/Data; the build puts it here
         [UserScopedSetting()]
         [DefaultSettingValue("file:///tmp/QuadDraw/Shipped/vendors.json")]
         public string VendorsFileURL { get { return ((string)(this["VendorsFileURL"])); } set { this["VendorsFileURL"] = value; } }
