@@ -92,23 +92,22 @@ namespace QuadraView
                                 {
                                     // Y2 zoom bounds must be set before a Shift drag, because
                                     // .Value requires a value here.
-                                    double? delta_ZOOM = ZoomDimensions.Y2_max - ZoomDimensions.Y2_min;
-                                    double delta_ZOOM2 = delta_ZOOM.Value;
+                                    double delta_ZOOM = (ZoomDimensions.Y2_max - ZoomDimensions.Y2_min).Value;
                                     double delta_MOUSE = ZoomDimensions.Y2_min.Value - (e_y2 - MOUSEDOWN_Y2);
-                                    if (delta_MOUSE + delta_ZOOM2 > GraphDimensions.Y2_max)
+                                    if (delta_MOUSE + delta_ZOOM > GraphDimensions.Y2_max)
                                     {
                                         ZoomDimensions.Y2_max = GraphDimensions.Y2_max;
-                                        ZoomDimensions.Y2_min = ZoomDimensions.Y2_max - delta_ZOOM2;
+                                        ZoomDimensions.Y2_min = ZoomDimensions.Y2_max - delta_ZOOM;
                                     }
                                     else if (delta_MOUSE < GraphDimensions.Y2_min)
                                     {
                                         ZoomDimensions.Y2_min = GraphDimensions.Y2_min;
-                                        ZoomDimensions.Y2_max = ZoomDimensions.Y2_min + delta_ZOOM2;
+                                        ZoomDimensions.Y2_max = ZoomDimensions.Y2_min + delta_ZOOM;
                                     }
                                     else
                                     {
                                         ZoomDimensions.Y2_min = delta_MOUSE;
-                                        ZoomDimensions.Y2_max = ZoomDimensions.Y2_min + delta_ZOOM2;
+                                        ZoomDimensions.Y2_max = ZoomDimensions.Y2_min + delta_ZOOM;
                                     }
 
                                     UpdateViewY2(true);
@@ -158,7 +157,7 @@ namespace QuadraView
                                 statusStripLabelCursorZ.Text = ca.AxisY2.PixelPositionToValue(e.Y).ToString("0.000") + " A";
                                 // The sample index is the time divided by OG_TIME_PER_POINT,
                                 // rounded to a whole number.
-                                statusStripLabelIndex.Text = "[" + ((double)(time / OG_TIME_PER_POINT)).ToString("0") + "]";
+                                statusStripLabelIndex.Text = "[" + (time / OG_TIME_PER_POINT).ToString("0") + "]";
 
                                 hasFoundAnyPoints = true;
                             }

@@ -554,8 +554,8 @@ namespace QuadraView
             if (len > count)
             {
                 int j = Convert.ToInt32(Math.Floor((double)count / 2));
-                double sdouble = (double)(ps.GetRange(0, count).Sum(x => x.YValues[0]) / count);
-                double fdouble = (double)(ps.GetRange(len - count, count).Sum(x => x.YValues[0]) / count);
+                double sdouble = ps.GetRange(0, count).Sum(x => x.YValues[0]) / count;
+                double fdouble = ps.GetRange(len - count, count).Sum(x => x.YValues[0]) / count;
                 for (i = 0; i < j + 1; i++)
                 {
                     // This sum is the same first-window average as sdouble, recomputed for each
@@ -594,7 +594,7 @@ namespace QuadraView
 
             for (int i = 1; i < ps.Count; i++)
             {
-                newData.Points.Add(ps[i].YValues[0] * weight + ((double)(1 - weight)) * newData.Points.Last().YValues[0]);
+                newData.Points.Add(ps[i].YValues[0] * weight + (1 - weight) * newData.Points.Last().YValues[0]);
             }
 
 

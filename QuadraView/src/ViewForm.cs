@@ -46,10 +46,7 @@ namespace QuadraView
       // RowStyles stays aligned with RowCount before rows are appended again.
       for (int count = this.tLegend.RowCount; count > 2; --count)
       {
-        TableLayoutPanel tableLayoutPanel = this.tLegend;
-        int rowCount = tableLayoutPanel.RowCount;
-        int newRowCount = rowCount - 1;
-        tableLayoutPanel.RowCount = newRowCount;
+        this.tLegend.RowCount--;
         this.tLegend.RowStyles.RemoveAt(this.tLegend.RowStyles.Count - 1);
       }
       // This is 2 header rows plus Time/Div and V/Div rows, plus the Current and A/Div rows when
@@ -66,40 +63,40 @@ namespace QuadraView
         currentColorLabel.Margin = new Padding(3, 3, 7, 4);
         currentColorLabel.Text = "";
         this.tLegend.RowStyles.Add(new RowStyle(SizeType.Absolute, 21f));
-        this.tLegend.Controls.Add((Control) new Label()
+        this.tLegend.Controls.Add(new Label()
         {
           Text = "Current",
           ForeColor = Color.WhiteSmoke
         }, 0, 2);
-        this.tLegend.Controls.Add((Control) currentColorLabel, 1, 2);
+        this.tLegend.Controls.Add(currentColorLabel, 1, 2);
         CheckBox currentCheckBox = new CheckBox();
         currentCheckBox.Name = "cbI";
         currentCheckBox.Text = "Show";
         currentCheckBox.ForeColor = Color.WhiteSmoke;
         currentCheckBox.Checked = true;
         currentCheckBox.CheckedChanged += new EventHandler(this.checkBoxCurrent_CheckedChanged);
-        this.tLegend.Controls.Add((Control) currentCheckBox, 2, 2);
+        this.tLegend.Controls.Add(currentCheckBox, 2, 2);
       }
       this.tLegend.RowStyles.Add(new RowStyle(SizeType.Absolute, 20f));
       this.tLegend.RowStyles.Add(new RowStyle(SizeType.Absolute, 20f));
-      this.tLegend.Controls.Add((Control) new Label()
+      this.tLegend.Controls.Add(new Label()
       {
         Name = "TDiv",
         Text = timePerDiv.ToString() + " us",
         ForeColor = Color.White
       }, 2, hasCurrentAxis ? 3 : 2);
-      this.tLegend.Controls.Add((Control) new Label()
+      this.tLegend.Controls.Add(new Label()
       {
         Text = "Time/Div",
         ForeColor = Color.White
       }, 0, hasCurrentAxis ? 3 : 2);
-      this.tLegend.Controls.Add((Control) new Label()
+      this.tLegend.Controls.Add(new Label()
       {
         Name = "VDiv",
         Text = voltsPerDiv.ToString("0.000") + " V",
         ForeColor = Color.White
       }, 2, hasCurrentAxis ? 4 : 3);
-      this.tLegend.Controls.Add((Control) new Label()
+      this.tLegend.Controls.Add(new Label()
       {
         Text = "V/Div",
         ForeColor = Color.White
@@ -107,13 +104,13 @@ namespace QuadraView
       if (hasCurrentAxis)
       {
         this.tLegend.RowStyles.Add(new RowStyle(SizeType.Absolute, 20f));
-        this.tLegend.Controls.Add((Control) new Label()
+        this.tLegend.Controls.Add(new Label()
         {
           Name = "IDiv",
           Text = ampsPerDiv.ToString("0.000") + " A",
           ForeColor = Color.White
         }, 2, hasCurrentAxis ? 5 : 4);
-        this.tLegend.Controls.Add((Control) new Label()
+        this.tLegend.Controls.Add(new Label()
         {
           Text = "A/Div",
           ForeColor = Color.White
@@ -135,51 +132,48 @@ namespace QuadraView
           portLabel.Name = "Port" + (index + 1).ToString();
           portLabel.Text = "Port " + (index + 1).ToString() + ":";
           portLabel.ForeColor = Color.White;
-          this.tLegend.Controls.Add((Control) portLabel, 0, this.tLegend.RowCount - 4);
+          this.tLegend.Controls.Add(portLabel, 0, this.tLegend.RowCount - 4);
           CheckBox portCheckBox = new CheckBox();
           portCheckBox.Name = "cbP" + (index + 1).ToString();
           portCheckBox.Text = "Show";
           portCheckBox.ForeColor = Color.WhiteSmoke;
           portCheckBox.Checked = true;
           portCheckBox.CheckedChanged += new EventHandler(this.portMeasurement_CheckedChanged);
-          this.tLegend.Controls.Add((Control) portCheckBox, 2, this.tLegend.RowCount - 4);
+          this.tLegend.Controls.Add(portCheckBox, 2, this.tLegend.RowCount - 4);
           // Voltage for port n comes from series n+8, and current from series 2n+1 below. Only
           // points whose Y lies inside the zoomed Y range count, with no X filtering here.
-          IEnumerable<DataPoint> dataPoints = ((IEnumerable<DataPoint>) this.chart1.Series[index + 8].Points).Where<DataPoint>((Func<DataPoint, bool>) (x => x.YValues[0] >= ViewForm.ZoomDimensions.Y_min && x.YValues[0] <= ViewForm.ZoomDimensions.Y_max));
+          IEnumerable<DataPoint> dataPoints = this.chart1.Series[index + 8].Points.Where(x => x.YValues[0] >= ViewForm.ZoomDimensions.Y_min && x.YValues[0] <= ViewForm.ZoomDimensions.Y_max);
           // An empty filtered set shows "None" instead of letting Max, Min or Average throw on no
           // elements.
-          string vMax = dataPoints.Count<DataPoint>() > 0 ? dataPoints.Max<DataPoint>((Func<DataPoint, double>) (x => x.YValues[0])).ToString("0.00") + " V" : "None";
-          string vMin = dataPoints.Count<DataPoint>() > 0 ? dataPoints.Min<DataPoint>((Func<DataPoint, double>) (x => x.YValues[0])).ToString("0.00") + " V" : "None";
-          string vAvg = dataPoints.Count<DataPoint>() > 0 ? dataPoints.Average<DataPoint>((Func<DataPoint, double>) (x => x.YValues[0])).ToString("0.00") + " V" : "None";
-          TableLayoutControlCollection controls1 = this.tLegend.Controls;
+          string vMax = dataPoints.Count() > 0 ? dataPoints.Max(x => x.YValues[0]).ToString("0.00") + " V" : "None";
+          string vMin = dataPoints.Count() > 0 ? dataPoints.Min(x => x.YValues[0]).ToString("0.00") + " V" : "None";
+          string vAvg = dataPoints.Count() > 0 ? dataPoints.Average(x => x.YValues[0]).ToString("0.00") + " V" : "None";
           Label vMaxLabel = new Label();
           vMaxLabel.Name = "v_max" + (index + 1).ToString();
           vMaxLabel.Text = vMax;
           vMaxLabel.ForeColor = Color.White;
-          controls1.Add((Control) vMaxLabel, 2, this.tLegend.RowCount - 3);
-          this.tLegend.Controls.Add((Control) new Label()
+          this.tLegend.Controls.Add(vMaxLabel, 2, this.tLegend.RowCount - 3);
+          this.tLegend.Controls.Add(new Label()
           {
             Text = "V max:",
             ForeColor = Color.White
           }, 0, this.tLegend.RowCount - 3);
-          TableLayoutControlCollection controls2 = this.tLegend.Controls;
           Label vMinLabel = new Label();
           vMinLabel.Name = "v_min" + (index + 1).ToString();
           vMinLabel.Text = vMin;
           vMinLabel.ForeColor = Color.White;
-          controls2.Add((Control) vMinLabel, 2, this.tLegend.RowCount - 2);
-          this.tLegend.Controls.Add((Control) new Label()
+          this.tLegend.Controls.Add(vMinLabel, 2, this.tLegend.RowCount - 2);
+          this.tLegend.Controls.Add(new Label()
           {
             Text = "V min:",
             ForeColor = Color.White
           }, 0, this.tLegend.RowCount - 2);
-          TableLayoutControlCollection controls3 = this.tLegend.Controls;
           Label vAvgLabel = new Label();
           vAvgLabel.Name = "v_avg" + (index + 1).ToString();
           vAvgLabel.Text = vAvg;
           vAvgLabel.ForeColor = Color.White;
-          controls3.Add((Control) vAvgLabel, 2, this.tLegend.RowCount - 1);
-          this.tLegend.Controls.Add((Control) new Label()
+          this.tLegend.Controls.Add(vAvgLabel, 2, this.tLegend.RowCount - 1);
+          this.tLegend.Controls.Add(new Label()
           {
             Text = "V avg:",
             ForeColor = Color.White
@@ -190,39 +184,36 @@ namespace QuadraView
             this.tLegend.RowStyles.Add(new RowStyle(SizeType.Absolute, 20f));
             this.tLegend.RowStyles.Add(new RowStyle(SizeType.Absolute, 20f));
             this.tLegend.RowStyles.Add(new RowStyle(SizeType.Absolute, 20f));
-            IEnumerable<DataPoint> source = ((IEnumerable<DataPoint>) this.chart1.Series[index * 2 + 1].Points).Where<DataPoint>((Func<DataPoint, bool>) (x => x.YValues[0] >= ViewForm.ZoomDimensions.Y2_min && x.YValues[0] <= ViewForm.ZoomDimensions.Y2_max));
-            string iMax = source.Count<DataPoint>() > 0 ? source.Max<DataPoint>((Func<DataPoint, double>) (x => x.YValues[0])).ToString("0.00") + " A" : "None";
-            string iMin = source.Count<DataPoint>() > 0 ? source.Min<DataPoint>((Func<DataPoint, double>) (x => x.YValues[0])).ToString("0.00") + " A" : "None";
-            string iAvg = source.Count<DataPoint>() > 0 ? source.Average<DataPoint>((Func<DataPoint, double>) (x => x.YValues[0])).ToString("0.00") + " A" : "None";
-            TableLayoutControlCollection controls4 = this.tLegend.Controls;
+            IEnumerable<DataPoint> source = this.chart1.Series[index * 2 + 1].Points.Where(x => x.YValues[0] >= ViewForm.ZoomDimensions.Y2_min && x.YValues[0] <= ViewForm.ZoomDimensions.Y2_max);
+            string iMax = source.Count() > 0 ? source.Max(x => x.YValues[0]).ToString("0.00") + " A" : "None";
+            string iMin = source.Count() > 0 ? source.Min(x => x.YValues[0]).ToString("0.00") + " A" : "None";
+            string iAvg = source.Count() > 0 ? source.Average(x => x.YValues[0]).ToString("0.00") + " A" : "None";
             Label iMaxLabel = new Label();
             iMaxLabel.Name = "i_max" + (index + 1).ToString();
             iMaxLabel.Text = iMax;
             iMaxLabel.ForeColor = Color.White;
-            controls4.Add((Control) iMaxLabel, 2, this.tLegend.RowCount - 3);
-            this.tLegend.Controls.Add((Control) new Label()
+            this.tLegend.Controls.Add(iMaxLabel, 2, this.tLegend.RowCount - 3);
+            this.tLegend.Controls.Add(new Label()
             {
               Text = "I max:",
               ForeColor = Color.White
             }, 0, this.tLegend.RowCount - 3);
-            TableLayoutControlCollection controls5 = this.tLegend.Controls;
             Label iMinLabel = new Label();
             iMinLabel.Name = "i_min" + (index + 1).ToString();
             iMinLabel.Text = iMin;
             iMinLabel.ForeColor = Color.White;
-            controls5.Add((Control) iMinLabel, 2, this.tLegend.RowCount - 2);
-            this.tLegend.Controls.Add((Control) new Label()
+            this.tLegend.Controls.Add(iMinLabel, 2, this.tLegend.RowCount - 2);
+            this.tLegend.Controls.Add(new Label()
             {
               Text = "I min:",
               ForeColor = Color.White
             }, 0, this.tLegend.RowCount - 2);
-            TableLayoutControlCollection controls6 = this.tLegend.Controls;
             Label iAvgLabel = new Label();
             iAvgLabel.Name = "i_avg" + (index + 1).ToString();
             iAvgLabel.Text = iAvg;
             iAvgLabel.ForeColor = Color.White;
-            controls6.Add((Control) iAvgLabel, 2, this.tLegend.RowCount - 1);
-            this.tLegend.Controls.Add((Control) new Label()
+            this.tLegend.Controls.Add(iAvgLabel, 2, this.tLegend.RowCount - 1);
+            this.tLegend.Controls.Add(new Label()
             {
               Text = "I avg:",
               ForeColor = Color.White
@@ -252,7 +243,7 @@ namespace QuadraView
         found = i == 0 ? this.tLegend.Controls.Find("cbI", true) : (i == 1 ? this.tLegend.Controls.Find("TDiv", true) : (i == 2 ? this.tLegend.Controls.Find("VDiv", true) : (i == 3 ? this.tLegend.Controls.Find("IDiv", true) : (i > 3 && i < 8 ? this.tLegend.Controls.Find("cbP" + (i - 3).ToString(), true) : found))));
         // A control that is missing or duplicated by name is marked -1 and skipped later, so
         // legends built without the current rows still update.
-        controlIndices[i] = found.Count<Control>() != 1 ? -1 : this.tLegend.Controls.IndexOf(found[0]);
+        controlIndices[i] = found.Count() != 1 ? -1 : this.tLegend.Controls.IndexOf(found[0]);
         ++i;
       }
       double selection_xmin = 0.0;
@@ -294,44 +285,43 @@ namespace QuadraView
         {
           // Outside selection mode, points are filtered by the zoom Y range only. Inside it, a
           // point must fall in the selected X span and the selection's Y range.
-          IEnumerable<DataPoint> dataPoints = !selection_on ? ((IEnumerable<DataPoint>) this.chart1.Series[area + 8].Points).Where<DataPoint>((Func<DataPoint, bool>) (x => x.YValues[0] >= ViewForm.ZoomDimensions.Y_min && x.YValues[0] <= ViewForm.ZoomDimensions.Y_max)) : ((IEnumerable<DataPoint>) this.chart1.Series[area + 8].Points).Where<DataPoint>((Func<DataPoint, bool>) (x =>
+          IEnumerable<DataPoint> dataPoints = !selection_on ? this.chart1.Series[area + 8].Points.Where(x => x.YValues[0] >= ViewForm.ZoomDimensions.Y_min && x.YValues[0] <= ViewForm.ZoomDimensions.Y_max) : this.chart1.Series[area + 8].Points.Where(x =>
           {
-            double xValue = x.XValue;
-            if (xValue >= selection_xmin && xValue <= selection_xmax && x.YValues[0] >= ViewForm.SelectionDimensions.Y_min)
+            if (x.XValue >= selection_xmin && x.XValue <= selection_xmax && x.YValues[0] >= ViewForm.SelectionDimensions.Y_min)
               return x.YValues[0] <= ViewForm.SelectionDimensions.Y_max;
             return false;
-          }));
-          string vMax = dataPoints.Count<DataPoint>() > 0 ? dataPoints.Max<DataPoint>((Func<DataPoint, double>) (x => x.YValues[0])).ToString("0.00") + " V" : "None";
-          string vMin = dataPoints.Count<DataPoint>() > 0 ? dataPoints.Min<DataPoint>((Func<DataPoint, double>) (x => x.YValues[0])).ToString("0.00") + " V" : "None";
-          string vAvg = dataPoints.Count<DataPoint>() > 0 ? dataPoints.Average<DataPoint>((Func<DataPoint, double>) (x => x.YValues[0])).ToString("0.00") + " V" : "None";
+          });
+          string vMax = dataPoints.Count() > 0 ? dataPoints.Max(x => x.YValues[0]).ToString("0.00") + " V" : "None";
+          string vMin = dataPoints.Count() > 0 ? dataPoints.Min(x => x.YValues[0]).ToString("0.00") + " V" : "None";
+          string vAvg = dataPoints.Count() > 0 ? dataPoints.Average(x => x.YValues[0]).ToString("0.00") + " V" : "None";
           found = this.tLegend.Controls.Find("v_max" + (area + 1).ToString(), true);
-          if (found.Count<Control>() == 1)
+          if (found.Count() == 1)
             found[0].Text = vMax;
           found = this.tLegend.Controls.Find("v_min" + (area + 1).ToString(), true);
-          if (found.Count<Control>() == 1)
+          if (found.Count() == 1)
             found[0].Text = vMin;
           found = this.tLegend.Controls.Find("v_avg" + (area + 1).ToString(), true);
-          if (found.Count<Control>() == 1)
+          if (found.Count() == 1)
             found[0].Text = vAvg;
           if (controlIndices[0] != -1 && ((CheckBox) this.tLegend.Controls[controlIndices[0]]).Checked && this.chart1.Series[area * 2 + 1].Enabled)
           {
-            IEnumerable<DataPoint> source = !selection_on ? ((IEnumerable<DataPoint>) this.chart1.Series[area * 2 + 1].Points).Where<DataPoint>((Func<DataPoint, bool>) (x => x.YValues[0] >= ViewForm.ZoomDimensions.Y2_min && x.YValues[0] <= ViewForm.ZoomDimensions.Y2_max)) : ((IEnumerable<DataPoint>) this.chart1.Series[area * 2 + 1].Points).Where<DataPoint>((Func<DataPoint, bool>) (x =>
+            IEnumerable<DataPoint> source = !selection_on ? this.chart1.Series[area * 2 + 1].Points.Where(x => x.YValues[0] >= ViewForm.ZoomDimensions.Y2_min && x.YValues[0] <= ViewForm.ZoomDimensions.Y2_max) : this.chart1.Series[area * 2 + 1].Points.Where(x =>
             {
               if (x.XValue >= selection_xmin && x.XValue <= selection_xmax)
                 return x.YValues[0] >= ViewForm.SelectionDimensions.Y2_min && x.YValues[0] <= ViewForm.SelectionDimensions.Y2_max;
               return false;
-            }));
-            string iMax = source.Count<DataPoint>() > 0 ? source.Max<DataPoint>((Func<DataPoint, double>) (x => x.YValues[0])).ToString("0.00") + " A" : "None";
-            string iMin = source.Count<DataPoint>() > 0 ? source.Min<DataPoint>((Func<DataPoint, double>) (x => x.YValues[0])).ToString("0.00") + " A" : "None";
-            string iAvg = source.Count<DataPoint>() > 0 ? source.Average<DataPoint>((Func<DataPoint, double>) (x => x.YValues[0])).ToString("0.00") + " A" : "None";
+            });
+            string iMax = source.Count() > 0 ? source.Max(x => x.YValues[0]).ToString("0.00") + " A" : "None";
+            string iMin = source.Count() > 0 ? source.Min(x => x.YValues[0]).ToString("0.00") + " A" : "None";
+            string iAvg = source.Count() > 0 ? source.Average(x => x.YValues[0]).ToString("0.00") + " A" : "None";
             found = this.tLegend.Controls.Find("i_max" + (area + 1).ToString(), true);
-            if (found.Count<Control>() == 1)
+            if (found.Count() == 1)
               found[0].Text = iMax;
             found = this.tLegend.Controls.Find("i_min" + (area + 1).ToString(), true);
-            if (found.Count<Control>() == 1)
+            if (found.Count() == 1)
               found[0].Text = iMin;
             found = this.tLegend.Controls.Find("i_avg" + (area + 1).ToString(), true);
-            if (found.Count<Control>() == 1)
+            if (found.Count() == 1)
               found[0].Text = iAvg;
           }
         }
