@@ -231,13 +231,12 @@ namespace QuadraView
                 if ((max - min) < MIN_POINTS_SHOWN)
                 {
                     if (GraphDimensions.X_max > (max + (MIN_POINTS_SHOWN - (max - min))))
-                        max = min + 10;
+                        max = min + MIN_POINTS_SHOWN;
                     else
                         min -= (MIN_POINTS_SHOWN - (max - min)) - 1;
                 }
 
                 //Condense if too many points
-                Convert.ToInt32(min);
                 decimal ln = Convert.ToDecimal((max - min)) + 1;
 
                 // Stride is divisor + 1. For example, 2500 samples with MAX_POINTS_SHOWN = 1000
