@@ -51,12 +51,12 @@ namespace QuadraView
 					{ return; }
 				}
 				
-				var voltExists = this.chart1.Series[(portNum*2)-1].Enabled;
+				var currentEnabled = this.chart1.Series[(portNum*2)-1].Enabled;
 				
 				// The extra rows are one header row for a new port, three rows for the "V"
 				// statistics and three rows for the "I" statistics. A new port with both sets
 				// needs 7.
-				var extended = ((exists)? 0 : 1) + ((!current_only)? 3 : 0) + ((voltExists)? 3 : 0);
+				var extended = ((exists)? 0 : 1) + ((!current_only)? 3 : 0) + ((currentEnabled)? 3 : 0);
 				this.tLegend.SuspendLayout();
 				this.tLegend.RowCount += extended;
 				for (int x = rowsSpan; x < rowsSpan+extended; x++)
@@ -93,8 +93,8 @@ namespace QuadraView
 				
 				// The series indices follow the chart's series order. Index portNum + 7 feeds the
 				// "V" labels and (portNum * 2) - 1 feeds the "I" labels.
-				var currentSeries = portNum + 7;
-				var voltSeries = (portNum * 2)-1;
+				var voltSeries = portNum + 7;
+				var currentSeries = (portNum * 2)-1;
 				double selection_min = 0;
 				double selection_max = 0;
 				if (selected)
@@ -110,11 +110,11 @@ namespace QuadraView
 					// With a selection, points must fall inside both the X selection and the Y
 					// selection bounds. Without one, only the zoomed Y range applies.
 					var arr = (selected)?
-						this.chart1.Series[currentSeries].Points.Where(x =>
+						this.chart1.Series[voltSeries].Points.Where(x =>
 						                                               x.XValue >= selection_min && x.XValue <= selection_max
 						                                               && x.YValues[0] >= SelectionDimensions.Y_min && x.YValues[0] <= SelectionDimensions.Y_max)
 						:
-						this.chart1.Series[currentSeries].Points.Where(x =>
+						this.chart1.Series[voltSeries].Points.Where(x =>
 						                                               x.YValues[0] >= ZoomDimensions.Y_min && x.YValues[0] <= ZoomDimensions.Y_max);
 					// When nothing matches, each value shows "None" instead of letting Max, Min or
 					// Average throw on an empty sequence.
@@ -132,14 +132,14 @@ namespace QuadraView
 					this.tLegend.Controls.Add(new Label() { Text = "V avg:", ForeColor = System.Drawing.Color.White}, 0, rowsSpan + 3);
 				}
 				
-				if (voltExists)
+				if (currentEnabled)
 				{
 					var arr = (selected)?
-						this.chart1.Series[voltSeries].Points.Where(x =>
+						this.chart1.Series[currentSeries].Points.Where(x =>
 						                                            x.XValue >= selection_min && x.XValue <= selection_max
 						                                            && x.YValues[0] >= SelectionDimensions.Y2_min && x.YValues[0] <= SelectionDimensions.Y2_max)
 						:
-						this.chart1.Series[voltSeries].Points.Where(x => x.YValues[0] >= ZoomDimensions.Y2_min && x.YValues[0] <= ZoomDimensions.Y2_max);
+						this.chart1.Series[currentSeries].Points.Where(x => x.YValues[0] >= ZoomDimensions.Y2_min && x.YValues[0] <= ZoomDimensions.Y2_max);
 					
 					string max = "None", min = "None", avg = "None";
 					if (arr.Count() > 0)
