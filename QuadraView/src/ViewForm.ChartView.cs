@@ -245,8 +245,8 @@ namespace QuadraView
 			SelectionDimensions.Y_max = ((whichY)? Y_2 : Y_1);
 			SelectionDimensions.Y_min = ((whichY)? Y_1 : Y_2);
 			
-			double curve_diff = 0;
-			double curve_min = 0;
+			double curve_1 = 0;
+			double curve_2 = 0;
 			// The result is in units of TIME_PER_POINT per selected point and is shown as
 			// microseconds.
 			double time_diff = Math.Abs(X_1 - X_2) * (this.TIME_PER_POINT);
@@ -257,15 +257,15 @@ namespace QuadraView
 				// full GraphDimensions. For example, with Y 0..10 and Y2 0..2, Y = 5 maps to 1.
 				// The .Value calls throw if a Y2 bound is null, so this only runs when an "Amps"
 				// series is enabled.
-				var mapped_Y1 = (Y_2 - GraphDimensions.Y_min) * (GraphDimensions.Y2_max - GraphDimensions.Y2_min) / (GraphDimensions.Y_max - GraphDimensions.Y_min) + GraphDimensions.Y2_min;
-				curve_min = mapped_Y1.Value;
+				var mapped_Y2 = (Y_2 - GraphDimensions.Y_min) * (GraphDimensions.Y2_max - GraphDimensions.Y2_min) / (GraphDimensions.Y_max - GraphDimensions.Y_min) + GraphDimensions.Y2_min;
+				curve_2 = mapped_Y2.Value;
 
-				var mapped_Y2 = (Y_1 - GraphDimensions.Y_min) * (GraphDimensions.Y2_max - GraphDimensions.Y2_min) / (GraphDimensions.Y_max - GraphDimensions.Y_min) + GraphDimensions.Y2_min;
-				curve_diff = mapped_Y2.Value;								
+				var mapped_Y1 = (Y_1 - GraphDimensions.Y_min) * (GraphDimensions.Y2_max - GraphDimensions.Y2_min) / (GraphDimensions.Y_max - GraphDimensions.Y_min) + GraphDimensions.Y2_min;
+				curve_1 = mapped_Y1.Value;								
 				
-				whichY2 = (curve_diff - curve_min < 0);
-				SelectionDimensions.Y2_max = ((whichY2)? curve_min : curve_diff);
-				SelectionDimensions.Y2_min = ((whichY2)? curve_diff : curve_min);
+				whichY2 = (curve_1 - curve_2 < 0);
+				SelectionDimensions.Y2_max = ((whichY2)? curve_2 : curve_1);
+				SelectionDimensions.Y2_min = ((whichY2)? curve_1 : curve_2);
 			} 
 			
 			if (this.measureToolStripMenuItem.Checked)
