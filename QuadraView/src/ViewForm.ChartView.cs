@@ -362,7 +362,7 @@ namespace QuadraView
 					double mouseY2 = double.NaN;
 					double curveAxisMin = chartArea.AxisY.ScaleView.ViewMinimum;
 					double curveAxisMax = chartArea.AxisY.ScaleView.ViewMaximum;
-					double axixXMin = chartArea.AxisX.ScaleView.ViewMinimum;
+					double axisXMin = chartArea.AxisX.ScaleView.ViewMinimum;
 					double axisXMax = chartArea.AxisX.ScaleView.ViewMaximum;
 
 					double curveAxis2Min = double.NaN;
@@ -441,18 +441,18 @@ namespace QuadraView
 						UpdateViewY(true, false);
 					}
 					/* Handle Zoom from X Axix (time) */
-					else if (mouseX > axixXMin && mouseX < axisXMax)
+					else if (mouseX > axisXMin && mouseX < axisXMax)
 					{
 						if (e.Delta < 0) // Scrolled down
 						{
 							//update new zoom axis for X
-							ZoomDimensions.X_min = ZoomDimensions.X_min + Math.Ceiling((mouseX - axixXMin)*(this.TIME_PER_POINT / this.OG_TIME_PER_POINT) / 4);
+							ZoomDimensions.X_min = ZoomDimensions.X_min + Math.Ceiling((mouseX - axisXMin)*(this.TIME_PER_POINT / this.OG_TIME_PER_POINT) / 4);
 							ZoomDimensions.X_max = ZoomDimensions.X_max - Math.Ceiling((axisXMax - mouseX)*(this.TIME_PER_POINT / this.OG_TIME_PER_POINT) / 4);
 						}
 						else if (e.Delta > 0) // Scrolled up
 						{
 							//update new zoom axis for X
-							ZoomDimensions.X_min = ZoomDimensions.X_min - Math.Ceiling((mouseX - axixXMin)*(this.TIME_PER_POINT / this.OG_TIME_PER_POINT) / 3);
+							ZoomDimensions.X_min = ZoomDimensions.X_min - Math.Ceiling((mouseX - axisXMin)*(this.TIME_PER_POINT / this.OG_TIME_PER_POINT) / 3);
 							ZoomDimensions.X_max = ZoomDimensions.X_max + Math.Ceiling((axisXMax - mouseX)*(this.TIME_PER_POINT / this.OG_TIME_PER_POINT) / 3);
 						}
 						UpdateViewX(true);
