@@ -351,14 +351,14 @@ namespace QuadraView
         // Graph Window
         private void bJumpToGraph_Click(object sender, EventArgs e)
         {
-            int treadMill = 0;
+            int graphNumber = 0;
             // Text that is not a number leaves the selection unchanged. Leading zeros are dropped,
             // so "007" searches for "7_".
-            if (int.TryParse(tbJumpToGraph.Text, out treadMill))
+            if (int.TryParse(tbJumpToGraph.Text, out graphNumber))
             {
                 // FindString returns the first item that starts with this prefix, ignoring case.
                 // The underscore keeps "7" from matching "17_" or "70_".
-                int index = lbGraphNames.FindString(treadMill.ToString() + "_");
+                int index = lbGraphNames.FindString(graphNumber.ToString() + "_");
                 if (index >= 0)
                 {
                     lbGraphNames.SelectedIndex = index;
