@@ -68,20 +68,20 @@ namespace QuadraView
                                     // Example: zoom 10..30, graph 0..100, travel +5 gives 5..25;
                                     // travel +15 gives -5, so it is pinned to 0..20.
                                     double delta_ZOOM = (ZoomDimensions.Y_max - ZoomDimensions.Y_min);
-                                    double delta_MOUSE = ZoomDimensions.Y_min - (e_y - MOUSEDOWN_Y);
-                                    if (delta_MOUSE + delta_ZOOM > GraphDimensions.Y_max)
+                                    double new_MIN = ZoomDimensions.Y_min - (e_y - MOUSEDOWN_Y);
+                                    if (new_MIN + delta_ZOOM > GraphDimensions.Y_max)
                                     {
                                         ZoomDimensions.Y_max = GraphDimensions.Y_max;
                                         ZoomDimensions.Y_min = ZoomDimensions.Y_max - delta_ZOOM;
                                     }
-                                    else if (delta_MOUSE < GraphDimensions.Y_min)
+                                    else if (new_MIN < GraphDimensions.Y_min)
                                     {
                                         ZoomDimensions.Y_min = GraphDimensions.Y_min;
                                         ZoomDimensions.Y_max = ZoomDimensions.Y_min + delta_ZOOM;
                                     }
                                     else
                                     {
-                                        ZoomDimensions.Y_min = delta_MOUSE;
+                                        ZoomDimensions.Y_min = new_MIN;
                                         ZoomDimensions.Y_max = ZoomDimensions.Y_min + delta_ZOOM;
                                     }
                                     UpdateViewY(true, false);
@@ -93,20 +93,20 @@ namespace QuadraView
                                     // Y2 zoom bounds must be set before a Shift drag, because
                                     // .Value requires a value here.
                                     double delta_ZOOM = (ZoomDimensions.Y2_max - ZoomDimensions.Y2_min).Value;
-                                    double delta_MOUSE = ZoomDimensions.Y2_min.Value - (e_y2 - MOUSEDOWN_Y2);
-                                    if (delta_MOUSE + delta_ZOOM > GraphDimensions.Y2_max)
+                                    double new_MIN = ZoomDimensions.Y2_min.Value - (e_y2 - MOUSEDOWN_Y2);
+                                    if (new_MIN + delta_ZOOM > GraphDimensions.Y2_max)
                                     {
                                         ZoomDimensions.Y2_max = GraphDimensions.Y2_max;
                                         ZoomDimensions.Y2_min = ZoomDimensions.Y2_max - delta_ZOOM;
                                     }
-                                    else if (delta_MOUSE < GraphDimensions.Y2_min)
+                                    else if (new_MIN < GraphDimensions.Y2_min)
                                     {
                                         ZoomDimensions.Y2_min = GraphDimensions.Y2_min;
                                         ZoomDimensions.Y2_max = ZoomDimensions.Y2_min + delta_ZOOM;
                                     }
                                     else
                                     {
-                                        ZoomDimensions.Y2_min = delta_MOUSE;
+                                        ZoomDimensions.Y2_min = new_MIN;
                                         ZoomDimensions.Y2_max = ZoomDimensions.Y2_min + delta_ZOOM;
                                     }
 
@@ -121,22 +121,22 @@ namespace QuadraView
                                     // The X travel is scaled by OG_TIME_PER_POINT / TIME_PER_POINT
                                     // before it is applied to the zoom bounds. The Y pans use the
                                     // raw axis difference.
-                                    double delta_MOUSE = ZoomDimensions.X_min - (e_X - MOUSEDOWN_X) * (OG_TIME_PER_POINT / TIME_PER_POINT);
+                                    double new_MIN = ZoomDimensions.X_min - (e_X - MOUSEDOWN_X) * (OG_TIME_PER_POINT / TIME_PER_POINT);
 
                                     // Set new view if it is within bounds
-                                    if (delta_MOUSE + delta_ZOOM > GraphDimensions.X_max)
+                                    if (new_MIN + delta_ZOOM > GraphDimensions.X_max)
                                     {
                                         ZoomDimensions.X_max = GraphDimensions.X_max;
                                         ZoomDimensions.X_min = ZoomDimensions.X_max - delta_ZOOM;
                                     }
-                                    else if (delta_MOUSE < GraphDimensions.X_min)
+                                    else if (new_MIN < GraphDimensions.X_min)
                                     {
                                         ZoomDimensions.X_min = GraphDimensions.X_min;
                                         ZoomDimensions.X_max = ZoomDimensions.X_min + delta_ZOOM;
                                     }
                                     else
                                     {
-                                        ZoomDimensions.X_min = delta_MOUSE;
+                                        ZoomDimensions.X_min = new_MIN;
                                         ZoomDimensions.X_max = ZoomDimensions.X_min + delta_ZOOM;
                                     }
                                     UpdateViewX(true);
