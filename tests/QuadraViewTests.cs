@@ -251,7 +251,7 @@ public class QuadraViewTests : IDisposable
         Assert.Equal(6, ViewForm.ZoomDimensions.Y_max);
         Assert.Equal(amps / volts, ViewForm.ZoomDimensions.Y2_max.Value - ViewForm.ZoomDimensions.Y2_min.Value, 9);
 
-        Field<Button>("button1").PerformClick();
+        Field<Button>("bResetZoom").PerformClick();
         Assert.Equal(834, chart.Series["Volts1"].Points.Count);
         Assert.Equal(volts, chart.ChartAreas[0].AxisY.ScaleView.Size);
     }

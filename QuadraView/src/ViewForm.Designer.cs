@@ -48,7 +48,7 @@ namespace QuadraView
             this.cbTime = new CheckBox();
             this.cbVolts = new CheckBox();
             this.cbMeasure = new CheckBox();
-            this.button1 = new Button();
+            this.bResetZoom = new Button();
             this.bOpenLog = new Button();
             this.labelJump = new Label();
             this.tbJumpToGraph = new TextBox();
@@ -134,7 +134,7 @@ namespace QuadraView
             // toolPanel
             //
             this.toolPanel.Controls.AddRange(new Control[] {
-                this.cbTime, this.cbVolts, this.cbMeasure, this.button1, this.bOpenLog, this.labelJump, this.tbJumpToGraph,
+                this.cbTime, this.cbVolts, this.cbMeasure, this.bResetZoom, this.bOpenLog, this.labelJump, this.tbJumpToGraph,
                 this.bJumpToGraph, this.checkBox3, this.checkBox4, this.checkBox5, this.checkBox6 });
             this.toolPanel.Dock = DockStyle.Top;
             this.toolPanel.Height = 32;
@@ -153,10 +153,10 @@ namespace QuadraView
             this.cbMeasure.Name = "cbMeasure";
             this.cbMeasure.Text = "Measure";
             this.cbMeasure.CheckedChanged += new System.EventHandler(this.cbMeasure_CheckedChanged);
-            this.button1.AutoSize = true;
-            this.button1.Name = "button1";
-            this.button1.Text = "Reset zoom";
-            this.button1.Click += new System.EventHandler(this.button1_Click);
+            this.bResetZoom.AutoSize = true;
+            this.bResetZoom.Name = "bResetZoom";
+            this.bResetZoom.Text = "Reset zoom";
+            this.bResetZoom.Click += new System.EventHandler(this.bResetZoom_Click);
             this.bOpenLog.AutoSize = true;
             this.bOpenLog.Name = "bOpenLog";
             this.bOpenLog.Text = "Open log";
@@ -338,7 +338,7 @@ namespace QuadraView
         private CheckBox cbTime;
         private CheckBox cbVolts;
         private CheckBox cbMeasure;
-        private Button button1;
+        private Button bResetZoom;
         private Button bOpenLog;
         private Label labelJump;
         private TextBox tbJumpToGraph;

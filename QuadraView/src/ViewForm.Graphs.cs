@@ -79,7 +79,7 @@ namespace QuadraView
                     chart1.ChartAreas[port].AxisY2.Enabled = hasCurrent ? AxisEnabled.True : AxisEnabled.False;
                 }
 
-                button1_Click(sender, e);
+                bResetZoom_Click(sender, e);
                 setupLegend();
                 LEGEND_ON = true;
             }

@@ -377,7 +377,7 @@ namespace QuadraView
         /// Resets the zoom to the full recording and rebuilds the points before the grids are
         /// resized from the new axis range.
         /// </summary>
-        private void button1_Click(object sender, EventArgs e)
+        private void bResetZoom_Click(object sender, EventArgs e)
         {
             chart1.SuspendLayout();
             ZoomDimensions.X_max = GraphDimensions.X_max;
