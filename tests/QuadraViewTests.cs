@@ -353,7 +353,7 @@ public class QuadraViewTests : IDisposable
         Assert.NotNull(Legend("v_max3"));
         Field<CheckBox>("checkBox2").Checked = false;
         Assert.False(chart.Series["Filtered3"].Enabled);
-        Field<CheckBox>("checkBox1").Checked = false;
+        Field<CheckBox>("cbShowVolts").Checked = false;
         Assert.False(chart.Series["Volts3"].Enabled);
     }
 

@@ -66,7 +66,7 @@ namespace QuadraView
             this.tLegend = new TableLayoutPanel();
             this.labelVolts = new Label();
             this.labelVoltsColor = new Label();
-            this.checkBox1 = new CheckBox();
+            this.cbShowVolts = new CheckBox();
             this.labelFiltered = new Label();
             this.labelFilteredColor = new Label();
             this.checkBox2 = new CheckBox();
@@ -215,7 +215,7 @@ namespace QuadraView
             this.tLegend.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 90F));
             this.tLegend.Controls.Add(this.labelVolts, 0, 0);
             this.tLegend.Controls.Add(this.labelVoltsColor, 1, 0);
-            this.tLegend.Controls.Add(this.checkBox1, 2, 0);
+            this.tLegend.Controls.Add(this.cbShowVolts, 2, 0);
             this.tLegend.Controls.Add(this.labelFiltered, 0, 1);
             this.tLegend.Controls.Add(this.labelFilteredColor, 1, 1);
             this.tLegend.Controls.Add(this.checkBox2, 2, 1);
@@ -232,11 +232,11 @@ namespace QuadraView
             this.labelVoltsColor.Margin = new Padding(3, 3, 7, 4);
             this.labelVoltsColor.Name = "labelVoltsColor";
             this.labelVoltsColor.Size = new Size(20, 14);
-            this.checkBox1.Checked = true;
-            this.checkBox1.ForeColor = Color.WhiteSmoke;
-            this.checkBox1.Name = "checkBox1";
-            this.checkBox1.Text = "Show";
-            this.checkBox1.CheckedChanged += new System.EventHandler(this.checkBox1_CheckedChanged);
+            this.cbShowVolts.Checked = true;
+            this.cbShowVolts.ForeColor = Color.WhiteSmoke;
+            this.cbShowVolts.Name = "cbShowVolts";
+            this.cbShowVolts.Text = "Show";
+            this.cbShowVolts.CheckedChanged += new System.EventHandler(this.cbShowVolts_CheckedChanged);
             this.labelFiltered.ForeColor = Color.WhiteSmoke;
             this.labelFiltered.Name = "labelFiltered";
             this.labelFiltered.Text = "Filtered";
@@ -356,7 +356,7 @@ namespace QuadraView
         private TableLayoutPanel tLegend;
         private Label labelVolts;
         private Label labelVoltsColor;
-        private CheckBox checkBox1;
+        private CheckBox cbShowVolts;
         private Label labelFiltered;
         private Label labelFilteredColor;
         private CheckBox checkBox2;

@@ -690,7 +690,7 @@ namespace QuadraView
         /// <summary>
         /// Enables or disables every series whose name contains "Volts", following the checkbox.
         /// </summary>
-        private void checkBox1_CheckedChanged(object sender, EventArgs e)
+        private void cbShowVolts_CheckedChanged(object sender, EventArgs e)
         {
             if (((CheckBox)sender).Checked)
             {
