@@ -351,7 +351,7 @@ public class QuadraViewTests : IDisposable
         Assert.False(chart.ChartAreas[1].Visible);
         Assert.Null(Legend("Port2"));
         Assert.NotNull(Legend("v_max3"));
-        Field<CheckBox>("checkBox2").Checked = false;
+        Field<CheckBox>("cbShowFiltered").Checked = false;
         Assert.False(chart.Series["Filtered3"].Enabled);
         Field<CheckBox>("cbShowVolts").Checked = false;
         Assert.False(chart.Series["Volts3"].Enabled);

@@ -69,7 +69,7 @@ namespace QuadraView
             this.cbShowVolts = new CheckBox();
             this.labelFiltered = new Label();
             this.labelFilteredColor = new Label();
-            this.checkBox2 = new CheckBox();
+            this.cbShowFiltered = new CheckBox();
             this.chart1 = new Chart();
             this.folderBrowserDialog1 = new FolderBrowserDialog();
             this.menuStrip1.SuspendLayout();
@@ -218,7 +218,7 @@ namespace QuadraView
             this.tLegend.Controls.Add(this.cbShowVolts, 2, 0);
             this.tLegend.Controls.Add(this.labelFiltered, 0, 1);
             this.tLegend.Controls.Add(this.labelFilteredColor, 1, 1);
-            this.tLegend.Controls.Add(this.checkBox2, 2, 1);
+            this.tLegend.Controls.Add(this.cbShowFiltered, 2, 1);
             this.tLegend.Dock = DockStyle.Right;
             this.tLegend.Name = "tLegend";
             this.tLegend.RowCount = 2;
@@ -244,11 +244,11 @@ namespace QuadraView
             this.labelFilteredColor.Margin = new Padding(3, 3, 7, 4);
             this.labelFilteredColor.Name = "labelFilteredColor";
             this.labelFilteredColor.Size = new Size(20, 14);
-            this.checkBox2.Checked = true;
-            this.checkBox2.ForeColor = Color.WhiteSmoke;
-            this.checkBox2.Name = "checkBox2";
-            this.checkBox2.Text = "Show";
-            this.checkBox2.CheckedChanged += new System.EventHandler(this.checkBox2_CheckedChanged);
+            this.cbShowFiltered.Checked = true;
+            this.cbShowFiltered.ForeColor = Color.WhiteSmoke;
+            this.cbShowFiltered.Name = "cbShowFiltered";
+            this.cbShowFiltered.Text = "Show";
+            this.cbShowFiltered.CheckedChanged += new System.EventHandler(this.cbShowFiltered_CheckedChanged);
             //
             // chart1
             //
@@ -359,7 +359,7 @@ namespace QuadraView
         private CheckBox cbShowVolts;
         private Label labelFiltered;
         private Label labelFilteredColor;
-        private CheckBox checkBox2;
+        private CheckBox cbShowFiltered;
         private Chart chart1;
         private FolderBrowserDialog folderBrowserDialog1;
     }

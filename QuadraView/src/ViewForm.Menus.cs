@@ -711,7 +711,7 @@ namespace QuadraView
         /// <summary>
         /// Same as above for series whose names contain "Filtered".
         /// </summary>
-        private void checkBox2_CheckedChanged(object sender, EventArgs e)
+        private void cbShowFiltered_CheckedChanged(object sender, EventArgs e)
         {
             if (((CheckBox)sender).Checked)
             {
