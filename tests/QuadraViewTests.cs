@@ -312,7 +312,7 @@ public class QuadraViewTests : IDisposable
     public void LeavingMeasureWithEveryPortHiddenRemovesTheSelection()
     {
         Open();
-        foreach (string box in new[] { "checkBox3", "checkBox4", "checkBox5", "checkBox6" })
+        foreach (string box in new[] { "cbPort1", "cbPort2", "cbPort3", "cbPort4" })
             Field<CheckBox>(box).Checked = false;
         var legend = Field<TableLayoutPanel>("tLegend");
         int rows = legend.RowCount;
@@ -347,7 +347,7 @@ public class QuadraViewTests : IDisposable
         ((CheckBox)Legend("cbI")).Checked = false;
         Assert.False(chart.Series["Amps1"].Enabled);
         Assert.Null(Legend("i_max2"));
-        Field<CheckBox>("checkBox4").Checked = false;
+        Field<CheckBox>("cbPort2").Checked = false;
         Assert.False(chart.ChartAreas[1].Visible);
         Assert.Null(Legend("Port2"));
         Assert.NotNull(Legend("v_max3"));
@@ -361,7 +361,7 @@ public class QuadraViewTests : IDisposable
     public void TurningCurrentOffWithAPortHiddenKeepsTheOtherPorts()
     {
         Open();
-        Field<CheckBox>("checkBox4").Checked = false;
+        Field<CheckBox>("cbPort2").Checked = false;
         ((CheckBox)Legend("cbI")).Checked = false;
         Assert.False(chart.Series["Amps1"].Enabled);
         Assert.Null(Legend("i_max1"));

@@ -53,10 +53,10 @@ namespace QuadraView
             this.labelJump = new Label();
             this.tbJumpToGraph = new TextBox();
             this.bJumpToGraph = new Button();
-            this.checkBox3 = new CheckBox();
-            this.checkBox4 = new CheckBox();
-            this.checkBox5 = new CheckBox();
-            this.checkBox6 = new CheckBox();
+            this.cbPort1 = new CheckBox();
+            this.cbPort2 = new CheckBox();
+            this.cbPort3 = new CheckBox();
+            this.cbPort4 = new CheckBox();
             this.statusStrip1 = new StatusStrip();
             this.statusStripLabelCursorX = new ToolStripStatusLabel();
             this.statusStripLabelCursorY = new ToolStripStatusLabel();
@@ -135,7 +135,7 @@ namespace QuadraView
             //
             this.toolPanel.Controls.AddRange(new Control[] {
                 this.cbTime, this.cbVolts, this.cbMeasure, this.bResetZoom, this.bOpenLog, this.labelJump, this.tbJumpToGraph,
-                this.bJumpToGraph, this.checkBox3, this.checkBox4, this.checkBox5, this.checkBox6 });
+                this.bJumpToGraph, this.cbPort1, this.cbPort2, this.cbPort3, this.cbPort4 });
             this.toolPanel.Dock = DockStyle.Top;
             this.toolPanel.Height = 32;
             this.toolPanel.Name = "toolPanel";
@@ -172,16 +172,16 @@ namespace QuadraView
             this.bJumpToGraph.Name = "bJumpToGraph";
             this.bJumpToGraph.Text = "Go";
             this.bJumpToGraph.Click += new System.EventHandler(this.bJumpToGraph_Click);
-            CheckBox[] portBoxes = { this.checkBox3, this.checkBox4, this.checkBox5, this.checkBox6 };
+            CheckBox[] portBoxes = { this.cbPort1, this.cbPort2, this.cbPort3, this.cbPort4 };
             for (int i = 0; i < 4; i++)
             {
                 portBoxes[i].AutoSize = true;
                 portBoxes[i].Checked = true;
-                portBoxes[i].Name = "checkBox" + (i + 3);
+                portBoxes[i].Name = "cbPort" + (i + 1);
                 portBoxes[i].Text = "Port" + (i + 1);
-                portBoxes[i].CheckedChanged += new System.EventHandler(this.checkBox_CheckedChanged);
+                portBoxes[i].CheckedChanged += new System.EventHandler(this.cbPort_CheckedChanged);
             }
-            this.checkBox3.Margin = new Padding(12, 3, 3, 3);
+            this.cbPort1.Margin = new Padding(12, 3, 3, 3);
             //
             // statusStrip1
             //
@@ -343,10 +343,10 @@ namespace QuadraView
         private Label labelJump;
         private TextBox tbJumpToGraph;
         private Button bJumpToGraph;
-        private CheckBox checkBox3;
-        private CheckBox checkBox4;
-        private CheckBox checkBox5;
-        private CheckBox checkBox6;
+        private CheckBox cbPort1;
+        private CheckBox cbPort2;
+        private CheckBox cbPort3;
+        private CheckBox cbPort4;
         private StatusStrip statusStrip1;
         private ToolStripStatusLabel statusStripLabelCursorX;
         private ToolStripStatusLabel statusStripLabelCursorY;

@@ -606,7 +606,7 @@ namespace QuadraView
 
 
 
-        private void checkBox_CheckedChanged(object sender, EventArgs e)
+        private void cbPort_CheckedChanged(object sender, EventArgs e)
         {
             // The port number is the text after the 't', so "Port3" gives 3. It is used 1-based
             // for the series name and 0-based for the chart area.
