@@ -371,9 +371,9 @@ namespace QuadDraw
                         stepString += "." + Convert.ToChar(stepLevel2 + 96).ToString();
                         if (stepLevel3 != 0)
                         {
-                            // Level 3 prints as a Roman numeral through Level3; values above 10
+                            // Level 3 prints as a Roman numeral through RomanNumeral; values above 10
                             // print as the plain number.
-                            stepString += "." + ((Level3)stepLevel3).ToString();
+                            stepString += "." + ((RomanNumeral)stepLevel3).ToString();
                             if (stepLevel4 != 0)
                             {
                                 stepString += "." + (stepLevel4).ToString();
@@ -422,7 +422,7 @@ namespace QuadDraw
 
             }
 
-            private enum Level3
+            private enum RomanNumeral
             {
                 i = 0x1,
                 ii = 0x2,

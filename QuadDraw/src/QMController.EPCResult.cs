@@ -383,7 +383,7 @@ namespace QuadDraw
             /// <summary>
             /// Gives the roman numeral used as the third part of a step name.
             /// </summary>
-            private enum Level3:int
+            private enum RomanNumeral:int
             {
                 i = 1,
                 ii,
@@ -450,7 +450,7 @@ namespace QuadDraw
                         stepOut += "." + Convert.ToChar(stepLevel2 + 96);
                         if (stepLevel3 != 0)
                         {
-                            stepOut += "." + ((Level3)stepLevel3).ToString();
+                            stepOut += "." + ((RomanNumeral)stepLevel3).ToString();
                             if (stepLevel4 != 0)
                             {
                                 stepOut += "." + stepLevel4.ToString();
