@@ -236,25 +236,25 @@ namespace QuadDraw
                 private bool vbusRequired;
                 private byte usbSSSupport;
 
-                public AMAVDO(byte[] _cableVDO)
+                public AMAVDO(byte[] _amaVDO)
                 {
                     try
                     {
-                        hwVersion = (byte)((_cableVDO[3] & 0xF0) >> 4);
-                        fwVersion = (byte)((_cableVDO[3] & 0xF));
+                        hwVersion = (byte)((_amaVDO[3] & 0xF0) >> 4);
+                        fwVersion = (byte)((_amaVDO[3] & 0xF));
                         // Keeps byte 1 bits 4-7 and all of byte 2 in one value; bits 0-3 of byte 1
                         // are the direction flags below.
-                        reserved = (UInt16)((_cableVDO[1] & 0xf0) + (_cableVDO[2] << 8));
-                        sstx1DirSupport = (((_cableVDO[1] & 0x8) == 0x8) ? true : false);
-                        sstx2DirSupport = (((_cableVDO[1] & 0x4) == 0x4) ? true : false);
-                        ssrx1DirSupport = (((_cableVDO[1] & 0x2) == 0x2) ? true : false);
-                        ssrx2DirSupport = (((_cableVDO[1] & 0x1) == 0x1) ? true : false);
+                        reserved = (UInt16)((_amaVDO[1] & 0xf0) + (_amaVDO[2] << 8));
+                        sstx1DirSupport = (((_amaVDO[1] & 0x8) == 0x8) ? true : false);
+                        sstx2DirSupport = (((_amaVDO[1] & 0x4) == 0x4) ? true : false);
+                        ssrx1DirSupport = (((_amaVDO[1] & 0x2) == 0x2) ? true : false);
+                        ssrx2DirSupport = (((_amaVDO[1] & 0x1) == 0x1) ? true : false);
                         // A VCONN power code of 7 is not listed in VconnPowerString and prints as
                         // empty text.
-                        vconnPower = (byte)((_cableVDO[0] & 0xe0) >> 5);
-                        vconnRequired = (((_cableVDO[0] & 0x10) == 0x10) ? true : false);
-                        vbusRequired = (((_cableVDO[0] & 0x8) == 0x8) ? true : false);
-                        usbSSSupport = (byte)(_cableVDO[0] & 0x7);
+                        vconnPower = (byte)((_amaVDO[0] & 0xe0) >> 5);
+                        vconnRequired = (((_amaVDO[0] & 0x10) == 0x10) ? true : false);
+                        vbusRequired = (((_amaVDO[0] & 0x8) == 0x8) ? true : false);
+                        usbSSSupport = (byte)(_amaVDO[0] & 0x7);
                     }
                     catch
                     {
@@ -361,7 +361,7 @@ namespace QuadDraw
                 public override string ToString()
                 {
                     string str = "";
-                    bool ledModeStepsMatched = false;
+                    bool sbuPatternCondition = false;
 
                     string stepString = "Step " + stepLevel1.ToString();
                     if (stepLevel2 != 0)
@@ -388,7 +388,7 @@ namespace QuadDraw
                             // zero.
                             if (stepLevel5AndAlt != 0)
                             {
-                                ledModeStepsMatched = true;
+                                sbuPatternCondition = true;
                             }
                         }
                     }
@@ -404,7 +404,7 @@ namespace QuadDraw
                         failMessage = "Failure Message not found.";
                     }
                     // For example, stepLevel4 = 0 shows "SBU Test Pattern 1".
-                    string condString = ((ledModeStepsMatched) ? ("Condition: SBU Test Pattern " + (stepLevel4+1).ToString() + "\n") : "");
+                    string condString = ((sbuPatternCondition) ? ("Condition: SBU Test Pattern " + (stepLevel4+1).ToString() + "\n") : "");
 
                     str += condString + stepString + ": \n" + failMessage;
                     return str;
