@@ -140,8 +140,8 @@ namespace QuadDraw
                         if (File.Exists(CableTests.VIDS_Path))
                         {
                             string searchVid = vID.ToString();
-                            Newtonsoft.Json.Linq.JArray obj = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(CableTests.VIDS_Path));
-                            vendor = (string)obj.FirstOrDefault(x => x["field_vid"].Value<string>() == searchVid)?["name"] ?? vendor;
+                            Newtonsoft.Json.Linq.JArray vendorList = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(CableTests.VIDS_Path));
+                            vendor = (string)vendorList.FirstOrDefault(x => x["field_vid"].Value<string>() == searchVid)?["name"] ?? vendor;
                         }
                     }
                     catch (Exception)
@@ -440,7 +440,7 @@ namespace QuadDraw
                 public override string ToString()
                 {
                     string tS = "";
-                    bool srcTest = false;
+                    bool sbuPatternCondition = false;
                     // Levels are listed only up to the first zero. Levels 2 and 5 are letters (1
                     // is a), level 3 is a roman numeral, and the others are numbers. For example,
                     // 8,2,3,3,1 reads "Step 8.b.iii.3.a".
@@ -471,7 +471,7 @@ namespace QuadDraw
                             // A zero level 3 with a non-zero level 5 marks an SBU pattern case.
                             // Its pattern number is level 4 plus one, and the step text stops at
                             // level 2.
-                            srcTest = true;
+                            sbuPatternCondition = true;
                         }
                     }
                     string failMessage = "";
@@ -485,7 +485,7 @@ namespace QuadDraw
                     {
                         failMessage = "Failure Message not found.";
                     }
-                    string condOut = srcTest ? "Condition: SBU Test Pattern " + (stepLevel4 + 1).ToString() + "\n" : "";
+                    string condOut = sbuPatternCondition ? "Condition: SBU Test Pattern " + (stepLevel4 + 1).ToString() + "\n" : "";
                     tS = condOut + stepOut + ": \n" + failMessage;
                     return tS;
                 }
