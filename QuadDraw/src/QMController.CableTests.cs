@@ -1088,7 +1088,7 @@ namespace QuadDraw
                         {
                             // Modes start right after the mode counts at 3*numSVIDs+1; with 2
                             // SVIDs the first mode is at byte 7.
-                            modes[i] = BitConverter.ToUInt32(_svidsInfo, (int)(3 * numSVIDs + 1 + (4 * i)));
+                            modes[i] = BitConverter.ToUInt32(_svidsInfo, 3 * numSVIDs + 1 + (4 * i));
                         }
                     }
                     catch
