@@ -412,12 +412,8 @@ namespace QuadDraw
 
                 public long FailNum()
                 {
-                    long num = 0;
-
                     // The widest value is 0xFFFFFFFFFF, which fits easily in a long.
-                    num = ((long)(stepLevel1) << 32) + ((long)(stepLevel2) << 24) + ((long)(stepLevel3) << 16) + ((long)(stepLevel4) << 8) + stepLevel5AndAlt;
-
-                    return num;
+                    return ((long)(stepLevel1) << 32) + ((long)(stepLevel2) << 24) + ((long)(stepLevel3) << 16) + ((long)(stepLevel4) << 8) + stepLevel5AndAlt;
                 }
 
             }
@@ -813,11 +809,9 @@ namespace QuadDraw
 
             public static bool IsTypeRxResponseFail(long failNum)
             {
-                bool isFail = false;
-
                 // These codes mean the device never answered, so the decoded identity data is left
                 // out by EPCResult.ToString.
-                isFail = (failNum == 0x301000000) || //no disc ID
+                return (failNum == 0x301000000) || //no disc ID
                          (failNum == 0x601000000) || //no disc SVIDs
                          (failNum == 0x703000000) || //no disc SVID Ack
                          (failNum == 0x802020000) || //no disc modes
@@ -827,8 +821,6 @@ namespace QuadDraw
                          || (failNum == 0x701000001) || (failNum == 0x701000101) //no later disc IDs
                          || (failNum == 0x701000201) || (failNum == 0x701000301)
                          ;
-
-                return isFail;
             }
 
             public static string VIDS_Path

@@ -491,9 +491,7 @@ namespace QuadDraw
                 }
                 public long FailNum()
                 {
-                    long failNum = 0;
-                    failNum = ((long)stepLevel1 << 32) + ((long)stepLevel2 << 24) + ((long)stepLevel3 << 16) + ((long)stepLevel4 << 8) + stepLevel5AndAlt;
-                    return failNum;
+                    return ((long)stepLevel1 << 32) + ((long)stepLevel2 << 24) + ((long)stepLevel3 << 16) + ((long)stepLevel4 << 8) + stepLevel5AndAlt;
                 }
             }
         }
