@@ -236,25 +236,25 @@ namespace QuadDraw
                 private bool vbusRequired;
                 private byte usbSSSupport;
 
-                public AMAVDO(byte[] _cableVDO)
+                public AMAVDO(byte[] _amaVDO)
                 {
                     try
                     {
-                        hwVersion = (byte)((_cableVDO[3] & 0xF0) >> 4);
-                        fwVersion = (byte)((_cableVDO[3] & 0xF));
+                        hwVersion = (byte)((_amaVDO[3] & 0xF0) >> 4);
+                        fwVersion = (byte)((_amaVDO[3] & 0xF));
                         // Keeps byte 1 bits 4-7 and all of byte 2 in one value; bits 0-3 of byte 1
                         // are the direction flags below.
-                        reserved = (UInt16)((_cableVDO[1] & 0xf0) + (_cableVDO[2] << 8));
-                        sstx1DirSupport = (((_cableVDO[1] & 0x8) == 0x8) ? true : false);
-                        sstx2DirSupport = (((_cableVDO[1] & 0x4) == 0x4) ? true : false);
-                        ssrx1DirSupport = (((_cableVDO[1] & 0x2) == 0x2) ? true : false);
-                        ssrx2DirSupport = (((_cableVDO[1] & 0x1) == 0x1) ? true : false);
+                        reserved = (UInt16)((_amaVDO[1] & 0xf0) + (_amaVDO[2] << 8));
+                        sstx1DirSupport = (((_amaVDO[1] & 0x8) == 0x8) ? true : false);
+                        sstx2DirSupport = (((_amaVDO[1] & 0x4) == 0x4) ? true : false);
+                        ssrx1DirSupport = (((_amaVDO[1] & 0x2) == 0x2) ? true : false);
+                        ssrx2DirSupport = (((_amaVDO[1] & 0x1) == 0x1) ? true : false);
                         // A VCONN power code of 7 is not listed in VconnPowerString and prints as
                         // empty text.
-                        vconnPower = (byte)((_cableVDO[0] & 0xe0) >> 5);
-                        vconnRequired = (((_cableVDO[0] & 0x10) == 0x10) ? true : false);
-                        vbusRequired = (((_cableVDO[0] & 0x8) == 0x8) ? true : false);
-                        usbSSSupport = (byte)(_cableVDO[0] & 0x7);
+                        vconnPower = (byte)((_amaVDO[0] & 0xe0) >> 5);
+                        vconnRequired = (((_amaVDO[0] & 0x10) == 0x10) ? true : false);
+                        vbusRequired = (((_amaVDO[0] & 0x8) == 0x8) ? true : false);
+                        usbSSSupport = (byte)(_amaVDO[0] & 0x7);
                     }
                     catch
                     {
@@ -361,7 +361,7 @@ namespace QuadDraw
                 public override string ToString()
                 {
                     string str = "";
-                    bool ledModeStepsMatched = false;
+                    bool sbuPatternCondition = false;
 
                     string stepString = "Step " + stepLevel1.ToString();
                     if (stepLevel2 != 0)
@@ -371,9 +371,9 @@ namespace QuadDraw
                         stepString += "." + Convert.ToChar(stepLevel2 + 96).ToString();
                         if (stepLevel3 != 0)
                         {
-                            // Level 3 prints as a Roman numeral through Level3; values above 10
+                            // Level 3 prints as a Roman numeral through RomanNumeral; values above 10
                             // print as the plain number.
-                            stepString += "." + ((Level3)stepLevel3).ToString();
+                            stepString += "." + ((RomanNumeral)stepLevel3).ToString();
                             if (stepLevel4 != 0)
                             {
                                 stepString += "." + (stepLevel4).ToString();
@@ -388,7 +388,7 @@ namespace QuadDraw
                             // zero.
                             if (stepLevel5AndAlt != 0)
                             {
-                                ledModeStepsMatched = true;
+                                sbuPatternCondition = true;
                             }
                         }
                     }
@@ -404,7 +404,7 @@ namespace QuadDraw
                         failMessage = "Failure Message not found.";
                     }
                     // For example, stepLevel4 = 0 shows "SBU Test Pattern 1".
-                    string condString = ((ledModeStepsMatched) ? ("Condition: SBU Test Pattern " + (stepLevel4+1).ToString() + "\n") : "");
+                    string condString = ((sbuPatternCondition) ? ("Condition: SBU Test Pattern " + (stepLevel4+1).ToString() + "\n") : "");
 
                     str += condString + stepString + ": \n" + failMessage;
                     return str;
@@ -412,17 +412,13 @@ namespace QuadDraw
 
                 public long FailNum()
                 {
-                    long num = 0;
-
                     // The widest value is 0xFFFFFFFFFF, which fits easily in a long.
-                    num = ((long)(stepLevel1) << 32) + ((long)(stepLevel2) << 24) + ((long)(stepLevel3) << 16) + ((long)(stepLevel4) << 8) + stepLevel5AndAlt;
-
-                    return num;
+                    return ((long)(stepLevel1) << 32) + ((long)(stepLevel2) << 24) + ((long)(stepLevel3) << 16) + ((long)(stepLevel4) << 8) + stepLevel5AndAlt;
                 }
 
             }
 
-            private enum Level3
+            private enum RomanNumeral
             {
                 i = 0x1,
                 ii = 0x2,
@@ -813,11 +809,9 @@ namespace QuadDraw
 
             public static bool IsTypeRxResponseFail(long failNum)
             {
-                bool isFail = false;
-
                 // These codes mean the device never answered, so the decoded identity data is left
                 // out by EPCResult.ToString.
-                isFail = (failNum == 0x301000000) || //no disc ID
+                return (failNum == 0x301000000) || //no disc ID
                          (failNum == 0x601000000) || //no disc SVIDs
                          (failNum == 0x703000000) || //no disc SVID Ack
                          (failNum == 0x802020000) || //no disc modes
@@ -827,8 +821,6 @@ namespace QuadDraw
                          || (failNum == 0x701000001) || (failNum == 0x701000101) //no later disc IDs
                          || (failNum == 0x701000201) || (failNum == 0x701000301)
                          ;
-
-                return isFail;
             }
 
             public static string VIDS_Path
@@ -1088,7 +1080,7 @@ namespace QuadDraw
                         {
                             // Modes start right after the mode counts at 3*numSVIDs+1; with 2
                             // SVIDs the first mode is at byte 7.
-                            modes[i] = BitConverter.ToUInt32(_svidsInfo, (int)(3 * numSVIDs + 1 + (4 * i)));
+                            modes[i] = BitConverter.ToUInt32(_svidsInfo, 3 * numSVIDs + 1 + (4 * i));
                         }
                     }
                     catch
