@@ -585,7 +585,7 @@ namespace QuadDraw
                 // 0xC0 means device to host, vendor type, device recipient. The same byte is used
                 // by every vendor read below.
                 aPacket.RequestType = 0xc0;
-                aPacket.Request = 0x39;
+                aPacket.Request = (byte)QuadraMAX.Requests.GetInfo;
                 aPacket.Value = 0;
                 aPacket.Index = 0;
                 aPacket.Length = 44;
@@ -618,7 +618,7 @@ namespace QuadDraw
                 // 0x40 means host to device, vendor type, device recipient. With Length 0 there is
                 // no data stage, and the arguments travel only in wValue and wIndex.
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x3A;
+                aPacket.Request = (byte)QuadraMAX.Requests.MaintenanceMode;
                 // The byte widens into wValue, so the high byte sent is always 0.
                 aPacket.Value = value;
                 aPacket.Index = 0;
@@ -652,7 +652,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x3B;
+                aPacket.Request = (byte)QuadraMAX.Requests.SetRawLoad;
                 aPacket.Value = value;
                 aPacket.Index = portNum;
                 aPacket.Length = 0;
@@ -682,7 +682,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x3C;
+                aPacket.Request = (byte)QuadraMAX.Requests.SetDroopDropMode;
                 aPacket.Value = state;
                 aPacket.Index = 0;
                 aPacket.Length = 0;
@@ -715,7 +715,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x3D;
+                aPacket.Request = (byte)QuadraMAX.Requests.TestCable;
                 aPacket.Value = testNum;
                 aPacket.Index = 0;
                 aPacket.Length = 0;
@@ -745,7 +745,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x3E;
+                aPacket.Request = (byte)QuadraMAX.Requests.IdentifyUnit;
                 aPacket.Value = 0;
                 aPacket.Index = 0;
                 aPacket.Length = 0;
@@ -776,7 +776,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x40;
+                aPacket.Request = (byte)QuadraMAX.Requests.UpdatePDControllerFW;
                 aPacket.Value = state;
                 aPacket.Index = portNum;
                 if (firmware == null)
@@ -818,7 +818,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x41;
+                aPacket.Request = (byte)QuadraMAX.Requests.SetPortConnect;
                 aPacket.Value = state;
                 aPacket.Index = portNum;
                 aPacket.Length = 2;
@@ -857,7 +857,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0xc0;
-                aPacket.Request = 0x42;
+                aPacket.Request = (byte)QuadraMAX.Requests.GetSourceCap;
                 aPacket.Value = 0;
                 aPacket.Index = portNum;
                 // 28 bytes is room for seven 4-byte objects (7 × 4 = 28). capabilities is replaced
@@ -891,7 +891,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x4C;
+                aPacket.Request = (byte)QuadraMAX.Requests.MirrorPortCaps;
                 // max sends wValue 1; otherwise wValue is 0.
                 aPacket.Value = (UInt16)(max ? 1:0);
                 aPacket.Index = portNum;
@@ -923,7 +923,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x43;
+                aPacket.Request = (byte)QuadraMAX.Requests.SendHardReset;
                 aPacket.Value = 0;
                 aPacket.Index = portNum;
                 aPacket.Length = 2;
@@ -959,7 +959,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0xc0;
-                aPacket.Request = 0x44;
+                aPacket.Request = (byte)QuadraMAX.Requests.GetStatus;
 
                 //get port status
                 if (portNum == 0)
@@ -1008,7 +1008,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x45;
+                aPacket.Request = (byte)QuadraMAX.Requests.RequestPower;
                 aPacket.Value = 0;
                 aPacket.Index = portNum;
                 // Only the first 7 bytes of powerRequest are sent, so the array must hold at least
@@ -1040,7 +1040,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0xc0;
-                aPacket.Request = 0x37;
+                aPacket.Request = (byte)QuadraMAX.Requests.GetCurrentPDO;
                 aPacket.Value = 1;
                 aPacket.Index = portNum;
                 // This reads one 4-byte object for the port, with wValue fixed at 1. pdo is
@@ -1073,7 +1073,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0xc0;
-                aPacket.Request = 0x38;
+                aPacket.Request = (byte)QuadraMAX.Requests.GetCurrentRDO;
                 aPacket.Value = 1;
                 aPacket.Index = portNum;
                 // Same shape as DoGetCurrentPDO: one 4-byte object, wValue 1. rdo is replaced on
@@ -1107,7 +1107,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x46;
+                aPacket.Request = (byte)QuadraMAX.Requests.EnableLoad;
                 aPacket.Value = 0;
                 aPacket.Index = portNum;
                 aPacket.Length = 2;
@@ -1142,7 +1142,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x47;
+                aPacket.Request = (byte)QuadraMAX.Requests.DisableLoad;
                 aPacket.Value = 0;
                 aPacket.Index = portNum;
                 aPacket.Length = 2;
@@ -1177,7 +1177,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x48;
+                aPacket.Request = (byte)QuadraMAX.Requests.SetLoad;
                 aPacket.Value = 0;
                 aPacket.Index = portNum;
                 // Only the first 5 bytes of loadData are sent, so the array must hold at least 5.
@@ -1208,7 +1208,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x49;
+                aPacket.Request = (byte)QuadraMAX.Requests.Calibrate;
                 aPacket.Value = calibrateType;
                 // The top bit of wIndex carries the useDefault flag: port 2 with useDefault gives
                 // 0x8002, without it 0x0002. portNum must stay below 0x8000. Otherwise the ushort
@@ -1241,7 +1241,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0xc0;
-                aPacket.Request = 0x4A;
+                aPacket.Request = (byte)QuadraMAX.Requests.Initialize;
                 aPacket.Value = 0;
                 aPacket.Index = 0;
                 // This reads a 64-byte calibration block into a new array. DoSetCalValues writes a
@@ -1275,7 +1275,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x4D;
+                aPacket.Request = (byte)QuadraMAX.Requests.SetSinkCap;
                 aPacket.Value = objNum;
                 aPacket.Index = portNum;
                 // Only the first 4 bytes of sinkCapObject are sent, so the array must hold at
@@ -1307,7 +1307,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x4B;
+                aPacket.Request = (byte)QuadraMAX.Requests.SetCalValues;
                 aPacket.Value = key;
                 aPacket.Index = 0;
                 // Only the first 64 bytes of calValues are sent, so the array must hold at least
@@ -1339,7 +1339,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x4F;
+                aPacket.Request = (byte)QuadraMAX.Requests.SendGeneralMessage;
                 aPacket.Value = functionParameter;
                 aPacket.Index = functionIndex;
                 // Six bytes are sent whenever an array is given, whatever its length, so a
@@ -1375,7 +1375,7 @@ namespace QuadDraw
             {
                 NativeMethods.WINUSB_SETUP_PACKET aPacket;
                 aPacket.RequestType = 0x40;
-                aPacket.Request = 0x4E;
+                aPacket.Request = (byte)QuadraMAX.Requests.SetTypeCConfig;
                 // config goes in wValue and portNum in wIndex, with no data stage.
                 aPacket.Value = config;
                 aPacket.Index = portNum;
