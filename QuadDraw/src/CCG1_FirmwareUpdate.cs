@@ -121,7 +121,7 @@ namespace QuadDraw
                     //Exit CCG1 Firmware Update Mode
                     if (OnFirmwareUpdateProgress != null) OnFirmwareUpdateProgress(this, new FirmwareUpdateProgressEventArgs(100, "Exiting CCG1 FW Update Mode"));
                     await QMController.MaintenanceMode(this.qmNum, 0, 5);
-                    await QMController.Initialize((ushort)qm.QMIndex);
+                    await QMController.Initialize(qm.QMIndex);
                     // The port address passed is 4 * (QMIndex + 1). For example, index 0 gives 4
                     // and index 1 gives 8.
                     await QMController.SetTypeCConfig((ushort)(4 * (qm.QMIndex + 1)), 0);
