@@ -73,7 +73,7 @@ namespace QuadDraw
                     }
 
                     // Check Port 4 Source connections
-                    await QMController.SetTypeCConfig((ushort)4, (ushort)1);
+                    await QMController.SetTypeCConfig(4, 1);
                     foreach (QuadraMAX.QMPort p in q.Ports)
                     {
                         if (OnFirmwareUpdateProgress != null) OnFirmwareUpdateProgress(this, new FirmwareUpdateProgressEventArgs(10, "Detecting DUTs: Port 4 Source -> Port " + p.PortIndex, false));
@@ -83,7 +83,7 @@ namespace QuadDraw
                     }
                     // The port 4 Type-C setting is restored to 0 before the prompt, so Cancel and
                     // the final exit leave it as it was before this pass.
-                    await QMController.SetTypeCConfig((ushort)4, (ushort)0);
+                    await QMController.SetTypeCConfig(4, 0);
 
                     // Prompt user if devices detected
                     if (numDevicesConnected > 0)
