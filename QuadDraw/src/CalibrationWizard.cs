@@ -250,12 +250,12 @@ namespace QuadDraw
         private async void CalibrateVoltageButton_Click(object sender, EventArgs e)
         {
             bool useDefault = this.useDefault;
-            QuadraMAX.StatusCode calibrateStatus = await QMController.Calibrate((ushort)GetOverallCurrentPort(), CurrentCalType, (byte)QMController.MessageKeys.CableCal, useDefault);
+            QuadraMAX.StatusCode calibrateStatus = await QMController.Calibrate(GetOverallCurrentPort(), CurrentCalType, (byte)QMController.MessageKeys.CableCal, useDefault);
             // After the type 2 step succeeds, an mA0 calibration runs on the same port. The port
             // only advances if that second call also succeeds.
             if (CurrentCalType == 2 && calibrateStatus == QuadraMAX.StatusCode.STATUSOK) //additional calibration required for 15v
             {
-                calibrateStatus = await QMController.Calibrate((ushort)GetOverallCurrentPort(), (ushort)CalibrationTypesEnum.mA0, (byte)QMController.MessageKeys.CableCal, useDefault);
+                calibrateStatus = await QMController.Calibrate(GetOverallCurrentPort(), (ushort)CalibrationTypesEnum.mA0, (byte)QMController.MessageKeys.CableCal, useDefault);
             }
             if (calibrateStatus == QuadraMAX.StatusCode.STATUSOK)
             {
@@ -323,7 +323,7 @@ namespace QuadDraw
         private async void calibrateCurrentButton_Click(object sender, EventArgs e)
         {
             SetAllButtonsEnabled(false);
-            var calibrateStatus = await QMController.Calibrate((ushort)GetOverallCurrentPort(), CurrentCalType, (byte)QMController.MessageKeys.CableCal, useDefault);
+            var calibrateStatus = await QMController.Calibrate(GetOverallCurrentPort(), CurrentCalType, (byte)QMController.MessageKeys.CableCal, useDefault);
             if (calibrateStatus == QuadraMAX.StatusCode.STATUSOK)
             {
                 // The port is closed before moving on, so only one port carries a load at a time.
@@ -424,7 +424,7 @@ namespace QuadDraw
             {
                 await ClosePort();
             }
-            this.CurrentPort = (ushort)oldPortValue;
+            this.CurrentPort = oldPortValue;
         }
 
         private async void wizardControl1_Finished(object sender, EventArgs e)
@@ -593,7 +593,7 @@ namespace QuadDraw
             calBuffer[8] = (byte)(cableQMDrop[4] & 0xFF);
             calBuffer[9] = (byte)(cableQMDrop[4] >> 8);
 
-            calibrateStatus = await QMController.Calibrate((ushort)GetOverallCurrentPort(), (ushort)CalibrationTypesEnum.cableQMDrop, (byte)QMController.MessageKeys.CableCal,false,calBuffer);
+            calibrateStatus = await QMController.Calibrate(GetOverallCurrentPort(), (ushort)CalibrationTypesEnum.cableQMDrop, (byte)QMController.MessageKeys.CableCal,false,calBuffer);
             if(calibrateStatus != QuadraMAX.StatusCode.STATUSOK)
             {
                 MessageBox.Show("Calibration data flash failed");
