@@ -253,7 +253,7 @@ namespace QuadDraw
             QuadraMAX.StatusCode calibrateStatus = await QMController.Calibrate(GetOverallCurrentPort(), CurrentCalType, (byte)QMController.MessageKeys.CableCal, useDefault);
             // After the type 2 step succeeds, an mA0 calibration runs on the same port. The port
             // only advances if that second call also succeeds.
-            if (CurrentCalType == 2 && calibrateStatus == QuadraMAX.StatusCode.STATUSOK) //additional calibration required for 15v
+            if (CurrentCalType == (ushort)CalibrationTypesEnum.V10 && calibrateStatus == QuadraMAX.StatusCode.STATUSOK) //additional calibration required for 15v
             {
                 calibrateStatus = await QMController.Calibrate(GetOverallCurrentPort(), (ushort)CalibrationTypesEnum.mA0, (byte)QMController.MessageKeys.CableCal, useDefault);
             }
