@@ -98,7 +98,7 @@ namespace QuadDraw
             InitializeComponent();
             wizardControl1.Cancelling += wizardControl1_Cancelling;
             wizardControl1.Finished += wizardControl1_Finished;
-            wizardPageVoltageCal.Enter += wizardPageVoltageCal_Load;
+            wizardPageVoltageCal.Enter += wizardPageVoltageCal_Enter;
             wizardPageCurrentSetup.Enter += wizardPageCurrentSetup_Enter;
             wizardPageFinished.Enter += wizardPageFinished_Enter;
             wizardPageCableTest.Enter += wizardPageCableTest_Enter;
@@ -206,7 +206,7 @@ namespace QuadDraw
 
 
 
-        private void wizardPageVoltageCal_Load(object sender, EventArgs e)
+        private void wizardPageVoltageCal_Enter(object sender, EventArgs e)
         {
         }
 
