@@ -105,7 +105,7 @@ namespace QuadDraw
             wizardPageCableTest.Commit += wizardPageCableTest_Commit;
             wizardPageStart.Commit += wizardPageStart_Commit;
             // Committing the current page closes every port before the wizard moves on.
-            wizardPageCurrentSetup.Commit += wizardPageCurrentSetup_Leave;
+            wizardPageCurrentSetup.Commit += wizardPageCurrentSetup_Commit;
             TopMost = true;
         }
 
@@ -443,7 +443,7 @@ namespace QuadDraw
             await QMController.MaintenanceMode(currentQM.QMIndex, 0, 5);
         }
 
-        private async void wizardPageCurrentSetup_Leave(object sender, EventArgs e)
+        private async void wizardPageCurrentSetup_Commit(object sender, EventArgs e)
         {
             SetAllButtonsEnabled(false);
             await CloseAllPorts();
