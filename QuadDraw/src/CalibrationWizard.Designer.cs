@@ -471,7 +471,7 @@ namespace QuadDraw
             this.tbCableTestMeasuredDrop.Name = "tbCableTestMeasuredDrop";
             this.tbCableTestMeasuredDrop.Size = new System.Drawing.Size(113, 23);
             this.tbCableTestMeasuredDrop.TabIndex = 1;
-            this.tbCableTestMeasuredDrop.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.tbCableTestMeasuredDrop_KeyUp);
+            this.tbCableTestMeasuredDrop.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.tbCableTestMeasuredDrop_KeyPress);
             // 
             // label20
             // 

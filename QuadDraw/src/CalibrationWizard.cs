@@ -684,7 +684,7 @@ namespace QuadDraw
             }
         }
 
-        private void tbCableTestMeasuredDrop_KeyUp(object sender, KeyPressEventArgs e)
+        private void tbCableTestMeasuredDrop_KeyPress(object sender, KeyPressEventArgs e)
         {
             // Pressing Enter in the drop box records the value, just like clicking the button.
             if ((e.KeyChar == (char)Keys.Enter) && (e.KeyChar != (char)Keys.Cancel)) bRecordDrop.PerformClick();
