@@ -233,10 +233,10 @@ namespace QuadDraw
 
         private void voltageUseDefaultButton_Click(object sender, EventArgs e)
         {
-            var message = MessageBox.Show("Warning: Using default calibration values will make test results inaccurate. \n Are you sure you want to use default " + calibrationTypes[CurrentCalType] + " for Port: " + CurrentPort.ToString() + " ? ", 
+            var answer = MessageBox.Show("Warning: Using default calibration values will make test results inaccurate. \n Are you sure you want to use default " + calibrationTypes[CurrentCalType] + " for Port: " + CurrentPort.ToString() + " ? ", 
                 "Use Default?", 
                 MessageBoxButtons.YesNo);  
-            if (message == System.Windows.Forms.DialogResult.Yes)
+            if (answer == System.Windows.Forms.DialogResult.Yes)
             {
                 // The handler copies the flag before it first yields, so both of its Calibrate
                 // calls receive true even though the flag is reset right after the call returns
@@ -307,10 +307,10 @@ namespace QuadDraw
 
         private void amperageUseDefaultButton_Click(object sender, EventArgs e)
         {
-            var message = MessageBox.Show("Warning: Using default calibration values will make test results inaccurate. \n Are you sure you want to use default " + calibrationTypes[CurrentCalType] + " for Port: " + CurrentPort.ToString() + " ? ",
+            var answer = MessageBox.Show("Warning: Using default calibration values will make test results inaccurate. \n Are you sure you want to use default " + calibrationTypes[CurrentCalType] + " for Port: " + CurrentPort.ToString() + " ? ",
                 "Use Default?",
                 MessageBoxButtons.YesNo);
-            if (message == System.Windows.Forms.DialogResult.Yes)
+            if (answer == System.Windows.Forms.DialogResult.Yes)
             {
                 // The same rule applies here: the single Calibrate call reads useDefault before
                 // its first await, so resetting the flag afterwards does not affect it.
