@@ -98,14 +98,14 @@ namespace QuadDraw
             InitializeComponent();
             wizardControl1.Cancelling += wizardControl1_Cancelling;
             wizardControl1.Finished += wizardControl1_Finished;
-            wizardPageVoltageCal.Enter += wizardPageVoltageCal_Load;
+            wizardPageVoltageCal.Enter += wizardPageVoltageCal_Enter;
             wizardPageCurrentSetup.Enter += wizardPageCurrentSetup_Enter;
             wizardPageFinished.Enter += wizardPageFinished_Enter;
             wizardPageCableTest.Enter += wizardPageCableTest_Enter;
             wizardPageCableTest.Commit += wizardPageCableTest_Commit;
             wizardPageStart.Commit += wizardPageStart_Commit;
             // Committing the current page closes every port before the wizard moves on.
-            wizardPageCurrentSetup.Commit += wizardPageCurrentSetup_Leave;
+            wizardPageCurrentSetup.Commit += wizardPageCurrentSetup_Commit;
             TopMost = true;
         }
 
@@ -206,7 +206,7 @@ namespace QuadDraw
 
 
 
-        private void wizardPageVoltageCal_Load(object sender, EventArgs e)
+        private void wizardPageVoltageCal_Enter(object sender, EventArgs e)
         {
         }
 
@@ -233,10 +233,10 @@ namespace QuadDraw
 
         private void voltageUseDefaultButton_Click(object sender, EventArgs e)
         {
-            var message = MessageBox.Show("Warning: Using default calibration values will make test results inaccurate. \n Are you sure you want to use default " + calibrationTypes[CurrentCalType] + " for Port: " + CurrentPort.ToString() + " ? ", 
+            var answer = MessageBox.Show("Warning: Using default calibration values will make test results inaccurate. \n Are you sure you want to use default " + calibrationTypes[CurrentCalType] + " for Port: " + CurrentPort.ToString() + " ? ", 
                 "Use Default?", 
                 MessageBoxButtons.YesNo);  
-            if (message == System.Windows.Forms.DialogResult.Yes)
+            if (answer == System.Windows.Forms.DialogResult.Yes)
             {
                 // The handler copies the flag before it first yields, so both of its Calibrate
                 // calls receive true even though the flag is reset right after the call returns
@@ -250,12 +250,12 @@ namespace QuadDraw
         private async void CalibrateVoltageButton_Click(object sender, EventArgs e)
         {
             bool useDefault = this.useDefault;
-            QuadraMAX.StatusCode calibrateStatus = await QMController.Calibrate((ushort)GetOverallCurrentPort(), CurrentCalType, (byte)QMController.MessageKeys.CableCal, useDefault);
+            QuadraMAX.StatusCode calibrateStatus = await QMController.Calibrate(GetOverallCurrentPort(), CurrentCalType, (byte)QMController.MessageKeys.CableCal, useDefault);
             // After the type 2 step succeeds, an mA0 calibration runs on the same port. The port
             // only advances if that second call also succeeds.
-            if (CurrentCalType == 2 && calibrateStatus == QuadraMAX.StatusCode.STATUSOK) //additional calibration required for 15v
+            if (CurrentCalType == (ushort)CalibrationTypesEnum.V10 && calibrateStatus == QuadraMAX.StatusCode.STATUSOK) //additional calibration required for 15v
             {
-                calibrateStatus = await QMController.Calibrate((ushort)GetOverallCurrentPort(), (ushort)CalibrationTypesEnum.mA0, (byte)QMController.MessageKeys.CableCal, useDefault);
+                calibrateStatus = await QMController.Calibrate(GetOverallCurrentPort(), (ushort)CalibrationTypesEnum.mA0, (byte)QMController.MessageKeys.CableCal, useDefault);
             }
             if (calibrateStatus == QuadraMAX.StatusCode.STATUSOK)
             {
@@ -307,10 +307,10 @@ namespace QuadDraw
 
         private void amperageUseDefaultButton_Click(object sender, EventArgs e)
         {
-            var message = MessageBox.Show("Warning: Using default calibration values will make test results inaccurate. \n Are you sure you want to use default " + calibrationTypes[CurrentCalType] + " for Port: " + CurrentPort.ToString() + " ? ",
+            var answer = MessageBox.Show("Warning: Using default calibration values will make test results inaccurate. \n Are you sure you want to use default " + calibrationTypes[CurrentCalType] + " for Port: " + CurrentPort.ToString() + " ? ",
                 "Use Default?",
                 MessageBoxButtons.YesNo);
-            if (message == System.Windows.Forms.DialogResult.Yes)
+            if (answer == System.Windows.Forms.DialogResult.Yes)
             {
                 // The same rule applies here: the single Calibrate call reads useDefault before
                 // its first await, so resetting the flag afterwards does not affect it.
@@ -323,7 +323,7 @@ namespace QuadDraw
         private async void calibrateCurrentButton_Click(object sender, EventArgs e)
         {
             SetAllButtonsEnabled(false);
-            var calibrateStatus = await QMController.Calibrate((ushort)GetOverallCurrentPort(), CurrentCalType, (byte)QMController.MessageKeys.CableCal, useDefault);
+            var calibrateStatus = await QMController.Calibrate(GetOverallCurrentPort(), CurrentCalType, (byte)QMController.MessageKeys.CableCal, useDefault);
             if (calibrateStatus == QuadraMAX.StatusCode.STATUSOK)
             {
                 // The port is closed before moving on, so only one port carries a load at a time.
@@ -424,7 +424,7 @@ namespace QuadDraw
             {
                 await ClosePort();
             }
-            this.CurrentPort = (ushort)oldPortValue;
+            this.CurrentPort = oldPortValue;
         }
 
         private async void wizardControl1_Finished(object sender, EventArgs e)
@@ -443,7 +443,7 @@ namespace QuadDraw
             await QMController.MaintenanceMode(currentQM.QMIndex, 0, 5);
         }
 
-        private async void wizardPageCurrentSetup_Leave(object sender, EventArgs e)
+        private async void wizardPageCurrentSetup_Commit(object sender, EventArgs e)
         {
             SetAllButtonsEnabled(false);
             await CloseAllPorts();
@@ -593,7 +593,7 @@ namespace QuadDraw
             calBuffer[8] = (byte)(cableQMDrop[4] & 0xFF);
             calBuffer[9] = (byte)(cableQMDrop[4] >> 8);
 
-            calibrateStatus = await QMController.Calibrate((ushort)GetOverallCurrentPort(), (ushort)CalibrationTypesEnum.cableQMDrop, (byte)QMController.MessageKeys.CableCal,false,calBuffer);
+            calibrateStatus = await QMController.Calibrate(GetOverallCurrentPort(), (ushort)CalibrationTypesEnum.cableQMDrop, (byte)QMController.MessageKeys.CableCal,false,calBuffer);
             if(calibrateStatus != QuadraMAX.StatusCode.STATUSOK)
             {
                 MessageBox.Show("Calibration data flash failed");
@@ -684,7 +684,7 @@ namespace QuadDraw
             }
         }
 
-        private void tbCableTestMeasuredDrop_KeyUp(object sender, KeyPressEventArgs e)
+        private void tbCableTestMeasuredDrop_KeyPress(object sender, KeyPressEventArgs e)
         {
             // Pressing Enter in the drop box records the value, just like clicking the button.
             if ((e.KeyChar == (char)Keys.Enter) && (e.KeyChar != (char)Keys.Cancel)) bRecordDrop.PerformClick();
