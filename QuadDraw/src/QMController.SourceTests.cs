@@ -105,7 +105,7 @@ namespace QuadDraw
                         var portNum = p.PortIndex;
                         // Each tester serves four ports, so ports 1 to 4 map to tester 0 and ports
                         // 5 to 8 to tester 1.
-                        var f = GetQuadraMAX((ushort)((portNum - 1) / 4));
+                        var qm = GetQuadraMAX((ushort)((portNum - 1) / 4));
                         // This budget drops by 10 per retry rather than by elapsed time, so it
                         // allows 200 connect attempts before giving up.
                         var timeout = 2000;
@@ -121,7 +121,7 @@ namespace QuadDraw
                             await Task.Delay(3000, ct);
                             //Check Positive Transition
                             retVal &= await PosTransitionCheck(key, portNum);
-                            while (f.InterruptExists()) { await Task.Delay(10, ct); ct.ThrowIfCancellationRequested(); }
+                            while (qm.InterruptExists()) { await Task.Delay(10, ct); ct.ThrowIfCancellationRequested(); }
                             if (timeout == 0)
                             {
                                 retVal = false;
