@@ -281,12 +281,12 @@ namespace QuadDraw
             /// The transient window widens the new-current window by 0.1 below and by the load step
             /// plus 0.5 above.
             /// </summary>
-            private static double IPpsCvClTransientMin(double current) => IPpsCLNewMin(current) + (-0.1);
-            private static double IPpsCvClTransientMax(double current, double loadStep) => IPpsCLNewMax(current) + loadStep + 0.5;
+            private static double IPpsCvClTransientMin(double current) => IPpsCLNewMin(current) + iPpsCVCLTransient_min;
+            private static double IPpsCvClTransientMax(double current, double loadStep) => IPpsCLNewMax(current) + loadStep + iPpsCVCLTransient_max;
 
-            private static double IPpsCLTransientMax(double current, double loadStep) => IPpsCLNewMax(current) + loadStep + 0.1;
+            private static double IPpsCLTransientMax(double current, double loadStep) => IPpsCLNewMax(current) + loadStep + iPpsCLTransient;
 
-            private static double IPpsCLTransientMin(double current, double loadStep) => IPpsCLNewMin(current) - (loadStep + 0.1);
+            private static double IPpsCLTransientMin(double current, double loadStep) => IPpsCLNewMin(current) - (loadStep + iPpsCLTransient);
 
             /// <summary>
             /// Above 3 A the margin is 5% of the current, so 5 A allows 4.75 to 5.25 A; at or below
@@ -304,25 +304,25 @@ namespace QuadDraw
             /// <summary>
             /// Adds 0.1 V around the 5% window, so 5 V is valid from 4.65 V to 5.35 V.
             /// </summary>
-            private static double VPpsValidMin(double voltage) => VPpsNewMin(voltage) - 0.1;
-            private static double VPpsValidMax(double voltage) => VPpsNewMax(voltage) + 0.1;
-            private static double VPpsNewMin(double voltage) => voltage - (voltage * 0.05);
+            private static double VPpsValidMin(double voltage) => VPpsNewMin(voltage) - vPpsValid;
+            private static double VPpsValidMax(double voltage) => VPpsNewMax(voltage) + vPpsValid;
+            private static double VPpsNewMin(double voltage) => voltage - (voltage * vPpsNew);
 
             /// <summary>
             /// Cutoff at 90% of the requested voltage; 11 V gives 9.9 V.
             /// </summary>
             private static double APDOVoltageMinCutoff(double voltage) => voltage - (voltage * 0.1);
 
-            private static double VPpsNewMax(double voltage) => voltage + (voltage * 0.05);
+            private static double VPpsNewMax(double voltage) => voltage + (voltage * vPpsNew);
 
 
             /// <summary>
             /// Adds 0.5 V around the 5% window, so 20 V is valid from 18.5 V to 21.5 V.
             /// </summary>
-            private static double VSrcValidMin(double voltage) => VSrcNewMin(voltage) - 0.5;
-            private static double VSrcValidMax(double voltage) => VSrcNewMax(voltage) + 0.5;
-            private static double VSrcNewMin(double voltage) => voltage - (voltage * 0.05);
-            private static double VSrcNewMax(double voltage) => voltage + (voltage * 0.05);
+            private static double VSrcValidMin(double voltage) => VSrcNewMin(voltage) - vSrcValid;
+            private static double VSrcValidMax(double voltage) => VSrcNewMax(voltage) + vSrcValid;
+            private static double VSrcNewMin(double voltage) => voltage - (voltage * vSrcNew);
+            private static double VSrcNewMax(double voltage) => voltage + (voltage * vSrcNew);
 
             /// <summary>
             /// The float cast makes the returned double slightly off 4.67, about 4.67000008, which
