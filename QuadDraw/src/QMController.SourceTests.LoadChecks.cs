@@ -47,7 +47,7 @@ namespace QuadDraw
 
                 if (is0V)
                 {
-                    vMin = -0.1;
+                    vMin = vSafe0V_min;
                     vMax = vSafe0V_max;
                     vMaxDroop = vSrcNeg;
                 }
@@ -135,7 +135,7 @@ namespace QuadDraw
                         // partition every value of vPort.
                         if (is0V)
                         {
-                            vMin = -0.1;
+                            vMin = vSafe0V_min;
                             vMax = vSafe0V_max;
                             vMaxDroop = vSrcNeg;
                         }
@@ -336,9 +336,7 @@ namespace QuadDraw
                         pd.IsFailure = true;
                     }
 
-                    // 1000 * 0.001 gives a limit of 1.0 in the same time unit that TimeBetween
-                    // returns.
-                    if (!vSafe0V_exited && tSrcRecover_time > 1000 * 0.001)
+                    if (!vSafe0V_exited && tSrcRecover_time > tSrcRecover_max)
                     {
                         tSrcRecover_observed = false;
                         pd.IsFailure = true;
