@@ -81,7 +81,7 @@ namespace QuadDraw
                 {
                     /* FROM Vol = 0V (DUT is used as a safety relay to prevent damage to an unused instrument) 
                      * TO Vol = 5.0V and OPTIONAL anti-chatter function until Voh. */
-                    v0Min = -0.1;
+                    v0Min = vSafe0V_min;
                     v0Max = vSafe0V_max;
                     v1MinNew = vSafe5V_min;
                     v1Min = vSafe5V_min;
@@ -223,7 +223,7 @@ namespace QuadDraw
                         // Slew is checked only between leaving v0High and reaching v1Min. The
                         // limit 0.03 * dt * 1e6 is 0.03 V per microsecond, or 30 mV/us. Example:
                         // at 10 us spacing a rise of more than 0.3 V between samples fails.
-                        if (v0High_passed && !v1Low_passed && (voltage - lastVoltage) > (0.03 * TimeBetween(us_between, volt_trans_us) * 1e6)) 
+                        if (v0High_passed && !v1Low_passed && (voltage - lastVoltage) > (vSrcSlewPos * TimeBetween(us_between, volt_trans_us) * 1e6)) 
                         { 
                             slew_observed = false;
                             if (message_count < message_max)
@@ -231,7 +231,7 @@ namespace QuadDraw
                                 QDView.DisplayResults("Slew breach observed: " + i, true, true, false);
                                 QDView.DisplayResults("Voltage = " + voltage.Value.ToString("0.00") +", Last Voltage = " + lastVoltage, true, true, false);
                                 QDView.DisplayResults("Slew = " + (voltage - lastVoltage).Value.ToString("0.00"), true, true, false);
-                                string maxSlewRate = ((0.03 * TimeBetween(us_between, volt_trans_us) * 1e6)).ToString();
+                                string maxSlewRate = ((vSrcSlewPos * TimeBetween(us_between, volt_trans_us) * 1e6)).ToString();
                                 QDView.DisplayResults("Max Slew = " + maxSlewRate, true, true, false);
                                 message_count++;
                             }
@@ -276,7 +276,7 @@ namespace QuadDraw
                         // the rest, but NaN would keep the previous port's limits.
                         if (is0V)
                         {
-                            v0Min = -0.1;
+                            v0Min = vSafe0V_min;
                             v0Max = vSafe0V_max;
                             vMaxDroop = vSrcNeg;
                         }
