@@ -398,7 +398,7 @@ namespace QuadDraw
                         // detected change: 0.025 s for a small step and 0.275 s otherwise. Only
                         // the first breach is printed, but every late sample outside the range is
                         // flagged.
-                        if (tVoltage_change > (bPpsSrcTransSmall ? 0.025 : 0.275))
+                        if (tVoltage_change > (bPpsSrcTransSmall ? tPpsSrcTransSmall : tPpsSrcTransLarge))
                         {
 
                             if (voltage < v1Min || voltage.Value > v1Max)
