@@ -82,7 +82,7 @@ namespace QuadDraw
 
                             // After 0.25 s has been counted, every further out-of-range sample is
                             // flagged. The detail text is shown only for the first one.
-                            if (iPpsNewRange_pass_time > 0.25)
+                            if (iPpsNewRange_pass_time > tPpsCvClTransient_max)
                             {
                                 if (tPpsCvClTransient_observed)
                                 {
@@ -211,7 +211,7 @@ namespace QuadDraw
 
                             // A sample is flagged only once more than 0.25 s of samples have been
                             // counted since current first left the new range.
-                            if (iPpsNewRange_pass_time > 0.25)
+                            if (iPpsNewRange_pass_time > tPpsCLSettle_max)
                             {
                                 if (tPpsCLSettle_observed)
                                 {
@@ -385,7 +385,7 @@ namespace QuadDraw
                         // Voltage outside the vPpsNew range is a failure only once more than 0.275
                         // s have passed since the change was detected. Earlier excursions count as
                         // normal settling.
-                        if (vPpsNewRange_pass_time > 0.275 && (voltage < v_min || voltage > v_max))
+                        if (vPpsNewRange_pass_time > tPpsClCvTransient && (voltage < v_min || voltage > v_max))
                         {
                             if (tPpsCVCLTransient_observed)
                             {
