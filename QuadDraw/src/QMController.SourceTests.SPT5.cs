@@ -39,7 +39,7 @@ namespace QuadDraw
                     await SetupMaxStaticLoads(ct);
 
                     if (Properties.Settings.Default.LoadTestIsolateP1)
-                        await SendGeneralMessage(1, 22, 1);
+                        await SendGeneralMessage(1, (ushort)GeneralMessages.EnablePort1GroundIsolation, 1);
 
                     var v_vals = new List<double>();
                     var i_vals = new List<double>();
@@ -63,9 +63,9 @@ namespace QuadDraw
                         // being loaded.
                         if (prSwapRequired[p.PortIndex - 1])
                         {
-                            await SetTypeCConfig(p.PortIndex, 1);
+                            await SetTypeCConfig(p.PortIndex, (ushort)Port_Orientation.UFP);
                             await WaitForInterrupts(p, ct);
-                            await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, 24, 4);
+                            await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, (ushort)GeneralMessages.SendPRSwap, (ushort)Power_Role.Sink);
                             await WaitForInterrupts(p, ct);
                             await WaitForContract(p, 5, ct);
                         }
@@ -94,9 +94,9 @@ namespace QuadDraw
 
                             if (prSwapRequired[p.PortIndex - 1])
                             {
-                                await SetTypeCConfig(p.PortIndex, 1);
+                                await SetTypeCConfig(p.PortIndex, (ushort)Port_Orientation.UFP);
                                 await WaitForInterrupts(p, ct);
-                                await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, 24, 4);
+                                await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, (ushort)GeneralMessages.SendPRSwap, (ushort)Power_Role.Sink);
                                 await WaitForInterrupts(p, ct);
                                 await WaitForContract(p, 5, ct);
                             }
@@ -384,7 +384,7 @@ namespace QuadDraw
                 {
                     // status and prebuffer can have been changed during SPT.5 and we need to make sure it's restored.
                     if (Properties.Settings.Default.LoadTestIsolateP1)
-                        await SendGeneralMessage(1, 22, 0);
+                        await SendGeneralMessage(1, (ushort)GeneralMessages.EnablePort1GroundIsolation, 0);
                     // Undoes the enlarged prebuffer on every unit, even if the test threw.
                     foreach (var q in AllQMs()) q.NumPrebufferSamples = 500;
                     await DisconnectAllPorts();
