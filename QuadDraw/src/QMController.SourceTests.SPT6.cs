@@ -62,7 +62,7 @@ namespace QuadDraw
                         // Port 1 is ground-isolated only while this test runs. The finally block
                         // always sends the re-enable message, even after cancellation or a
                         // failure.
-                        await SendGeneralMessage(1, 22, 1);// disable AUX port for P1
+                        await SendGeneralMessage(1, (ushort)GeneralMessages.EnablePort1GroundIsolation, 1);// disable AUX port for P1
                         QDView.DisplayResults("\nIMPORTANT: Port 1 Ground Isolated");
                     }
 
@@ -817,7 +817,7 @@ namespace QuadDraw
                 finally
                 {
                     if (Settings.Default.LoadTestIsolateP1)
-                        await SendGeneralMessage(1, 22, 0);// Enable AUX port
+                        await SendGeneralMessage(1, (ushort)GeneralMessages.EnablePort1GroundIsolation, 0);// Enable AUX port
 
                     // The result is reported on every exit path, including cancellation.
                     TestResult(retVal);
