@@ -73,7 +73,7 @@ namespace QuadDraw
                     // finally block.
                     if (QuadDraw.Properties.Settings.Default.LoadTestIsolateP1)
                     {
-                        await QMController.SendGeneralMessage(1, 22, 1);
+                        await QMController.SendGeneralMessage(1, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundIsolation, 1);
                         QDView.DisplayResults("\nIMPORTANT: Port 1 Ground Isolated");
                     }
 
@@ -1782,7 +1782,7 @@ namespace QuadDraw
                 finally
                 {
                     if (QuadDraw.Properties.Settings.Default.LoadTestIsolateP1)
-                        await QMController.SendGeneralMessage(1, 22, 0);
+                        await QMController.SendGeneralMessage(1, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundIsolation, 0);
 
                     // The default load rate is restored and the result is recorded, even on
                     // cancellation or error.
