@@ -169,7 +169,7 @@ namespace QuadDraw
                             // turn it into a 1-based position in the full capability list.
                             // Example: four Fixed PDOs and a setting of 1 selects the object whose
                             // IndexOf + 1 equals 5.
-                            if ( (QuadDraw.Properties.Settings.Default.PpsTestSingleAPDO && (decimal)testSourceCaps[port.PortIndex - 1].IndexOf(apdo) + 1 != (decimal)QuadDraw.Properties.Settings.Default.PpsSingleApdoIndex + testSourceCaps[port.PortIndex - 1].Count(x => x.Type == QuadraMAX.QMPort.SourceCapability.PDO_Type.Fixed) + testSourceCaps[port.PortIndex - 1].Count(x => x.Type == QuadraMAX.QMPort.SourceCapability.PDO_Type.AVS_SPR)) )
+                            if ( (QuadDraw.Properties.Settings.Default.PpsTestSingleAPDO && (decimal)testSourceCaps[port.PortIndex - 1].IndexOf(apdo) + 1 != QuadDraw.Properties.Settings.Default.PpsSingleApdoIndex + testSourceCaps[port.PortIndex - 1].Count(x => x.Type == QuadraMAX.QMPort.SourceCapability.PDO_Type.Fixed) + testSourceCaps[port.PortIndex - 1].Count(x => x.Type == QuadraMAX.QMPort.SourceCapability.PDO_Type.AVS_SPR)) )
                                 continue;
 
 
@@ -204,7 +204,7 @@ namespace QuadDraw
                             {
 
                                 // description #5 Set RDO Voltage to each value
-                                if (QuadDraw.Properties.Settings.Default.PpsTestSingleVoltage && v_index != (decimal)QuadDraw.Properties.Settings.Default.PpsSingleVoltageIndex-1)
+                                if (QuadDraw.Properties.Settings.Default.PpsTestSingleVoltage && v_index != QuadDraw.Properties.Settings.Default.PpsSingleVoltageIndex-1)
                                     continue;
 
 
@@ -355,7 +355,7 @@ namespace QuadDraw
                                             {
                                                 if (Key < UInt16.MaxValue && VoltageRange(port.Status.Voltage, 0))
                                                 {
-                                                    PrintFailure((ushort)7, port.PortIndex, 0x005A1000, 0, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(currents[port.PortIndex - 1][1]), null, Key, false);
+                                                    PrintFailure(7, port.PortIndex, 0x005A1000, 0, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(currents[port.PortIndex - 1][1]), null, Key, false);
                                                     retVal = false;
                                                 }
 
@@ -430,7 +430,7 @@ namespace QuadDraw
                                         int request_time = 0;
                                         bool current_chance = false;
 
-                                        if (VoltageRange(port.Status.Current, (float)op_current - (float)0.350))
+                                        if (VoltageRange(port.Status.Current, op_current - (float)0.350))
                                             current_chance = false;
                                         else
                                             current_chance = true;
@@ -1111,7 +1111,7 @@ namespace QuadDraw
                                         ct.ThrowIfCancellationRequested();
                                         
 
-                                        float l_curr = (float)op_current - (float)0.350;
+                                        float l_curr = op_current - (float)0.350;
                                         bool last_omf = false;
 
                                         if (v_curr != Convert.ToSingle(voltages[port.PortIndex - 1][1]))
@@ -1429,7 +1429,7 @@ namespace QuadDraw
 
                                         ct.ThrowIfCancellationRequested();
                                         
-                                        float l_curr = (float)op_current - (float)0.350;
+                                        float l_curr = op_current - (float)0.350;
                                         bool last_omf = false;
                                         if (v_curr != Convert.ToSingle(voltages[port.PortIndex - 1][1]))
                                         {
