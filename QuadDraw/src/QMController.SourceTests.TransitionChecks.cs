@@ -441,7 +441,7 @@ namespace QuadDraw
                         // The allowed step per sample is vPpsSlewPos scaled by the sample
                         // interval. The same positive-slew limit applies to falling voltage,
                         // because v_diff is an absolute value.
-                        if (v_diff > vPpsSlewPos * TimeBetween((ushort)us_between, volt_trans_us) * 1000000)
+                        if (v_diff > vPpsSlewPos * TimeBetween(us_between, volt_trans_us) * 1000000)
                         {
                             if (slew_observed)
                             {
@@ -450,7 +450,7 @@ namespace QuadDraw
                                 QDView.DisplayResults("Slew breach observed: " + i, true, true, false);
                                 QDView.DisplayResults("Voltage = " + (voltage)?.ToString("0.00") + ", Last Voltage = " + (lastVoltage), true, true, false);
                                 QDView.DisplayResults("Slew = " + v_diff, true, true, false);
-                                QDView.DisplayResults("Max Slew = " + vPpsSlewPos * TimeBetween((ushort)us_between, volt_trans_us) * 1000000, true, true, false);
+                                QDView.DisplayResults("Max Slew = " + vPpsSlewPos * TimeBetween(us_between, volt_trans_us) * 1000000, true, true, false);
                             }
                             pd.IsFailure = true;
                         }
