@@ -22,7 +22,6 @@ namespace QuadDraw
             {
                 bool retVal = true; // failed if 'false', otherwise passing
                 bool valCheck = false; // result check in subcall
-                UInt16 k;
 
                 ct.ThrowIfCancellationRequested();
 
@@ -389,8 +388,7 @@ namespace QuadDraw
                                             // point 2, point 4 in loop
                                             Key = await RequestPower(port.PortIndex, true, testSourceCaps[port.PortIndex - 1].IndexOf(apdo) + 1, op_current, op_current, false, v_curr);
 
-                                            k = Key;
-                                            valCheck = await TransitionToAPDOCheck(k, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00531000, 0x00532000, 0x00533000 }));
+                                            valCheck = await TransitionToAPDOCheck(Key, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00531000, 0x00532000, 0x00533000 }));
                                             retVal &= valCheck;
 
                                             currents[port.PortIndex - 1][0] = currents[port.PortIndex - 1][1];
@@ -778,8 +776,7 @@ namespace QuadDraw
                                                         bPointCurrent = Convert.ToDecimal(i_avg[1]);
                                                         if (!ePointFound)
                                                         {
-                                                            string message = "";
-                                                            PrintFailure(7, port.PortIndex, 0x00626600, 0, Convert.ToSingle(voltages[port.PortIndex - 1][1]), new_resistance, port.PPS_Status.OMF, Key, true, message, true);
+                                                            PrintFailure(7, port.PortIndex, 0x00626600, 0, Convert.ToSingle(voltages[port.PortIndex - 1][1]), new_resistance, port.PPS_Status.OMF, Key, true, "", true);
                                                             retVal = false;
                                                         }
                                                     }
@@ -836,8 +833,7 @@ namespace QuadDraw
                                                 // Load Transition Check
                                                 if (i_avg[1] < IPpsCLNewMin(max_load))
                                                 {
-                                                    k = Key;
-                                                    valCheck = await PpsLoadTransitionCheck(k, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00624100 }));
+                                                    valCheck = await PpsLoadTransitionCheck(Key, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00624100 }));
                                                     retVal &= valCheck;
 
                                                     if (port.PPS_Status.OMF)
@@ -849,8 +845,7 @@ namespace QuadDraw
                                                 else if (i_avg[1] >= IPpsCLNewMin(max_load) && (v_avg[1] + cableIRDrop) >= VPpsNewMin(v_curr))
                                                 {
                                                     if (!last_omf && !port.PPS_Status.OMF) {
-                                                        k = Key;
-                                                        valCheck = await PpsLoadTransitionCheck(k, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00625300 }));
+                                                        valCheck = await PpsLoadTransitionCheck(Key, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00625300 }));
                                                         retVal &= valCheck;
                                                     }
                                                     // When the source enters current limit, the next
@@ -858,22 +853,19 @@ namespace QuadDraw
                                                     // the end of this loop).
                                                     if (!last_omf && port.PPS_Status.OMF)
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsCvClTransitionCheck(k, max_load, max_load, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00625410, 0x00625420 }));
+                                                        valCheck = await PpsCvClTransitionCheck(Key, max_load, max_load, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00625410, 0x00625420 }));
                                                         retVal &= valCheck;
                                                         first_cl_step = true;
                                                     }
 
                                                     if (last_omf && port.PPS_Status.OMF)
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsCLModeCheck(k, max_load, max_load, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00625500 }));
+                                                        valCheck = await PpsCLModeCheck(Key, max_load, max_load, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00625500 }));
                                                         retVal &= valCheck;
                                                     }
                                                     if (last_omf && !port.PPS_Status.OMF)
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsCLCVTransitionCheck(k, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00625610, 0x00625620 }));
+                                                        valCheck = await PpsCLCVTransitionCheck(Key, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00625610, 0x00625620 }));
                                                         retVal &= valCheck;
                                                     }
                                                 }
@@ -881,14 +873,12 @@ namespace QuadDraw
                                                 {
                                                     if (last_omf)
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsCLModeCheck(k, max_load, max_load, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00626200 }));
+                                                        valCheck = await PpsCLModeCheck(Key, max_load, max_load, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00626200 }));
                                                         retVal &= valCheck;
                                                     }
                                                     else
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsCvClTransitionCheck(k, max_load, max_load, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00626110, 0x00626120 }));
+                                                        valCheck = await PpsCvClTransitionCheck(Key, max_load, max_load, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00626110, 0x00626120 }));
                                                         retVal &= valCheck;
                                                         
                                                         first_cl_step = true;
@@ -1015,8 +1005,7 @@ namespace QuadDraw
                                             // Load Transition Check
                                             if ((v_avg[1] + cableIRDrop) < VPpsNewMin(v_curr))
                                             {
-                                                k = Key;
-                                                valCheck = await PpsCLModeCheck(k, max_load, max_load, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00634100 }));
+                                                valCheck = await PpsCLModeCheck(Key, max_load, max_load, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00634100 }));
                                                 retVal &= valCheck;
                                                 if (!port.PPS_Status.OMF)
                                                 {
@@ -1028,26 +1017,22 @@ namespace QuadDraw
                                             {
                                                 if (last_omf && port.PPS_Status.OMF)
                                                 {
-                                                    k = Key;
-                                                    valCheck = await PpsCLModeCheck(k, max_load, max_load, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00635300 }));
+                                                    valCheck = await PpsCLModeCheck(Key, max_load, max_load, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00635300 }));
                                                     retVal &= valCheck;
                                                 }
                                                 if (last_omf && !port.PPS_Status.OMF)
                                                 {
-                                                    k = Key;
-                                                    valCheck = await PpsCLCVTransitionCheck(k, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00635410, 0x00635420 }));
+                                                    valCheck = await PpsCLCVTransitionCheck(Key, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00635410, 0x00635420 }));
                                                     retVal &= valCheck;
                                                 }
                                                 if (!last_omf && port.PPS_Status.OMF)
                                                 {
-                                                    k = Key;
-                                                    valCheck = await PpsCvClTransitionCheck(k, max_load, max_load, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00635510, 0x00635520 }));
+                                                    valCheck = await PpsCvClTransitionCheck(Key, max_load, max_load, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00635510, 0x00635520 }));
                                                     retVal &= valCheck;
                                                 }
                                                 if (!last_omf && !port.PPS_Status.OMF)
                                                 {
-                                                    k = Key;
-                                                    valCheck = await PpsLoadTransitionCheck(k, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00635610 }));
+                                                    valCheck = await PpsLoadTransitionCheck(Key, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00635610 }));
                                                     retVal &= valCheck;
                                                 }
                                             }
@@ -1055,14 +1040,12 @@ namespace QuadDraw
                                             {
                                                 if (last_omf)
                                                 {
-                                                    k = Key;
-                                                    valCheck = await PpsCLCVTransitionCheck(k, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00636210, 0x00636220 }));
+                                                    valCheck = await PpsCLCVTransitionCheck(Key, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00636210, 0x00636220 }));
                                                     retVal &= valCheck;
                                                 }
                                                 else
                                                 {
-                                                    k = Key;
-                                                    valCheck = await PpsLoadTransitionCheck(k, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00636100 }));
+                                                    valCheck = await PpsLoadTransitionCheck(Key, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00636100 }));
                                                     retVal &= valCheck;
                                                 }
 
@@ -1230,8 +1213,7 @@ namespace QuadDraw
                                                 // Load Transition Check
                                                 if (i_avg[1] < IPpsCLNewMin(new_op_current))
                                                 {
-                                                    k = Key;
-                                                    valCheck = await PpsCVTransitionCheck(k, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00665110, 0x00665120, 0x00665130, 0x00665140, 0x00665150 }));
+                                                    valCheck = await PpsCVTransitionCheck(Key, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00665110, 0x00665120, 0x00665130, 0x00665140, 0x00665150 }));
                                                     retVal &= valCheck;
 
                                                     // description #28 loop
@@ -1246,25 +1228,22 @@ namespace QuadDraw
                                                 {
                                                     if (!last_omf && !port.PPS_Status.OMF)
                                                     {
-                                                        k = Key; valCheck = await PpsCVTransitionCheck(k, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00666310, 0x00666320, 0x00666330, 0x00666340, 0x00666350 }));
+                                                        valCheck = await PpsCVTransitionCheck(Key, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00666310, 0x00666320, 0x00666330, 0x00666340, 0x00666350 }));
                                                         retVal &= valCheck;
                                                     }
                                                     if (!last_omf && port.PPS_Status.OMF)
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsCvClTransitionCheck(k, new_op_current, last_op_current, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00666410, 0x00666420 }));
+                                                        valCheck = await PpsCvClTransitionCheck(Key, new_op_current, last_op_current, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00666410, 0x00666420 }));
                                                         retVal &= valCheck;
                                                     }
                                                     if (last_omf && port.PPS_Status.OMF)
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsCLModeCheck(k, new_op_current, last_op_current, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00666500 }));
+                                                        valCheck = await PpsCLModeCheck(Key, new_op_current, last_op_current, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00666500 }));
                                                         retVal &= valCheck;
                                                     }
                                                     if (last_omf && !port.PPS_Status.OMF)
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsCLCVTransitionCheck(k, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00666610, 0x00666620 }));
+                                                        valCheck = await PpsCLCVTransitionCheck(Key, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00666610, 0x00666620 }));
                                                         retVal &= valCheck;
                                                     }
                                                 }
@@ -1273,14 +1252,12 @@ namespace QuadDraw
                                                 {
                                                     if (last_omf)
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsCLModeCheck(k, new_op_current, last_op_current, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00667200 }));
+                                                        valCheck = await PpsCLModeCheck(Key, new_op_current, last_op_current, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00667200 }));
                                                         retVal &= valCheck;
                                                     }
                                                     else
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsCvClTransitionCheck(k, new_op_current, last_op_current, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00667110, 0x00667120 }));
+                                                        valCheck = await PpsCvClTransitionCheck(Key, new_op_current, last_op_current, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00667110, 0x00667120 }));
                                                         retVal &= valCheck;
                                                     }
 
@@ -1346,8 +1323,7 @@ namespace QuadDraw
                                             // description #32 loop
                                             if ((v_avg[1] + cableIRDrop) < VPpsNewMin(v_curr))
                                             {
-                                                k = Key;
-                                                valCheck = await PpsCLModeCheck(k, new_op_current, last_op_current, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00675100 }));
+                                                valCheck = await PpsCLModeCheck(Key, new_op_current, last_op_current, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00675100 }));
                                                 retVal &= valCheck;
                                                 
                                                 if (!port.PPS_Status.OMF)
@@ -1361,26 +1337,22 @@ namespace QuadDraw
                                             {
                                                 if (last_omf && port.PPS_Status.OMF)
                                                 {
-                                                    k = Key;
-                                                    valCheck = await PpsCLModeCheck(k, new_op_current, last_op_current, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00676310 }));
+                                                    valCheck = await PpsCLModeCheck(Key, new_op_current, last_op_current, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00676310 }));
                                                     retVal &= valCheck;
                                                 }
                                                 if (last_omf && !port.PPS_Status.OMF)
                                                 {
-                                                    k = Key;
-                                                    valCheck = await PpsCLCVTransitionCheck(k, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00676410, 0x00676420 }));
+                                                    valCheck = await PpsCLCVTransitionCheck(Key, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00676410, 0x00676420 }));
                                                     retVal &= valCheck;
                                                 }
                                                 if (!last_omf && port.PPS_Status.OMF)
                                                 {
-                                                    k = Key;
-                                                    valCheck = await PpsCvClTransitionCheck(k, new_op_current, last_op_current, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00676510, 0x00676520 }));
+                                                    valCheck = await PpsCvClTransitionCheck(Key, new_op_current, last_op_current, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00676510, 0x00676520 }));
                                                     retVal &= valCheck;
                                                 }
                                                 if (!last_omf && !port.PPS_Status.OMF)
                                                 {
-                                                    k = Key;
-                                                    valCheck = await PpsCVTransitionCheck(k, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00676610, 0x00676620, 0x00676630, 0x00676640, 0x00676650 }));
+                                                    valCheck = await PpsCVTransitionCheck(Key, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00676610, 0x00676620, 0x00676630, 0x00676640, 0x00676650 }));
                                                     retVal &= valCheck;
                                                 }
                                             }
@@ -1389,13 +1361,12 @@ namespace QuadDraw
                                             {
                                                 if (last_omf)
                                                 {
-                                                    k = Key;
-                                                    valCheck = await PpsCLCVTransitionCheck(k, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00677210, 0x00677220 }));
+                                                    valCheck = await PpsCLCVTransitionCheck(Key, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00677210, 0x00677220 }));
                                                     retVal &= valCheck;
                                                 }
                                                 else
                                                 {
-                                                    k = Key; valCheck = await PpsCVTransitionCheck(k, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00677110, 0x00677120, 0x00677130, 0x00677140, 0x00677150 }));
+                                                    valCheck = await PpsCVTransitionCheck(Key, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x00677110, 0x00677120, 0x00677130, 0x00677140, 0x00677150 }));
                                                     retVal &= valCheck;
                                                 }
                                                 
@@ -1570,8 +1541,7 @@ namespace QuadDraw
                                                     // Load Transition Check
                                                     if (i_avg[1] < IPpsCLNewMin(current_limit))
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsLoadTransitionCheck(k, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006A5100 }));
+                                                        valCheck = await PpsLoadTransitionCheck(Key, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006A5100 }));
                                                         retVal &= valCheck;
 
                                                         // description #28 loop
@@ -1587,30 +1557,26 @@ namespace QuadDraw
                                                         // CV <=> IL
                                                         if (!last_omf && !port.PPS_Status.OMF)
                                                         {
-                                                            k = Key;
-                                                            valCheck = await PpsLoadTransitionCheck(k, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006A6300 }));
+                                                            valCheck = await PpsLoadTransitionCheck(Key, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006A6300 }));
                                                             retVal &= valCheck;
                                                         }
                                                         if (!last_omf && port.PPS_Status.OMF)
                                                         {
-                                                            k = Key;
-                                                            valCheck = await PpsCvClTransitionCheck(k, current_limit, current_limit + iLoadStep, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006A6410, 0x006A6420 }));
+                                                            valCheck = await PpsCvClTransitionCheck(Key, current_limit, current_limit + iLoadStep, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006A6410, 0x006A6420 }));
                                                             retVal &= valCheck;    
                                                         }
 
                                                         // CL mode check
                                                         if (last_omf && port.PPS_Status.OMF)
                                                         {
-                                                            k = Key;
-                                                            valCheck = await PpsCLModeCheck(k, current_limit, current_limit + iLoadStep, 0, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006A6500 }));
+                                                            valCheck = await PpsCLModeCheck(Key, current_limit, current_limit + iLoadStep, 0, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006A6500 }));
                                                             retVal &= valCheck;
                                                         }
 
                                                         // CL <=> CV
                                                         if (last_omf && !port.PPS_Status.OMF)
                                                         {
-                                                            k = Key;
-                                                            valCheck = await PpsCLCVTransitionCheck(k, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006A6610, 0x006A6620 }));
+                                                            valCheck = await PpsCLCVTransitionCheck(Key, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006A6610, 0x006A6620 }));
                                                             retVal &= valCheck;
                                                         }
                                                     }
@@ -1619,14 +1585,12 @@ namespace QuadDraw
                                                     {
                                                         if (last_omf)
                                                         {
-                                                            k = Key;
-                                                            valCheck = await PpsCLModeCheck(k, current_limit, current_limit + iLoadStep, 0, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006A7200 }));
+                                                            valCheck = await PpsCLModeCheck(Key, current_limit, current_limit + iLoadStep, 0, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006A7200 }));
                                                             retVal &= valCheck;
                                                         }
                                                         else
                                                         {
-                                                            k = Key;
-                                                            valCheck = await PpsCvClTransitionCheck(k, current_limit, current_limit + iLoadStep, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006A7110, 0x006A7120 }));
+                                                            valCheck = await PpsCvClTransitionCheck(Key, current_limit, current_limit + iLoadStep, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006A7110, 0x006A7120 }));
                                                             retVal &= valCheck;
                                                         }
 
@@ -1690,8 +1654,7 @@ namespace QuadDraw
                                                 // Load Transition Check
                                                 if ((v_avg[1] + cableIRDrop) < VPpsNewMin(v_curr))
                                                 {
-                                                    k = Key;
-                                                    valCheck = await PpsCLModeCheck(k, current_limit, current_limit - iLoadStep, 0, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006B5100 }));
+                                                    valCheck = await PpsCLModeCheck(Key, current_limit, current_limit - iLoadStep, 0, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006B5100 }));
                                                     retVal &= valCheck;
                                                     if (!port.PPS_Status.OMF)
                                                     {
@@ -1704,26 +1667,22 @@ namespace QuadDraw
                                                 {
                                                     if (last_omf && port.PPS_Status.OMF)
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsCLModeCheck(k, current_limit, current_limit - iLoadStep, 0, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006B6300 }));
+                                                        valCheck = await PpsCLModeCheck(Key, current_limit, current_limit - iLoadStep, 0, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006B6300 }));
                                                         retVal &= valCheck;
                                                     }
                                                     if (last_omf && !port.PPS_Status.OMF)
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsCLCVTransitionCheck(k, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006B6410, 0x006B6420 }));
+                                                        valCheck = await PpsCLCVTransitionCheck(Key, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006B6410, 0x006B6420 }));
                                                         retVal &= valCheck;
                                                     }
                                                     if (!last_omf && port.PPS_Status.OMF)
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsCvClTransitionCheck(k, current_limit, current_limit - iLoadStep, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006B6510, 0x006B6520 }));
+                                                        valCheck = await PpsCvClTransitionCheck(Key, current_limit, current_limit - iLoadStep, iLoadStep, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006B6510, 0x006B6520 }));
                                                         retVal &= valCheck;
                                                     }
                                                     if (!last_omf && !port.PPS_Status.OMF)
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsLoadTransitionCheck(k, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006B6610 }));
+                                                        valCheck = await PpsLoadTransitionCheck(Key, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006B6610 }));
                                                         retVal &= valCheck;
                                                     }
                                                 }
@@ -1733,14 +1692,12 @@ namespace QuadDraw
 
                                                     if (last_omf)
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsCLCVTransitionCheck(k, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006B7210, 0x006B7220 }));
+                                                        valCheck = await PpsCLCVTransitionCheck(Key, Convert.ToDouble(voltages[port.PortIndex - 1][1]), Convert.ToDouble(voltages[port.PortIndex - 1][0]), port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006B7210, 0x006B7220 }));
                                                         retVal &= valCheck;
                                                     }
                                                     else
                                                     {
-                                                        k = Key;
-                                                        valCheck = await PpsLoadTransitionCheck(k, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006B7100 }));
+                                                        valCheck = await PpsLoadTransitionCheck(Key, port.PortIndex, new KeyValuePair<int, List<int>>(7, new List<int>() { 0x006B7100 }));
                                                         retVal &= valCheck;
                                                     }
 
