@@ -159,7 +159,7 @@ namespace QuadDraw
                         itxTimestamp = new TimeStamp(ts);
                     }
                     Interrupt = (InterruptCode)data[0];
-                    if (interrupt != InterruptCode.None) _ = dyn();
+                    if (interrupt != InterruptCode.None) _ = RequestPortStatus();
                 }
             }
 

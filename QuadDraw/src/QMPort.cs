@@ -229,7 +229,7 @@ namespace QuadDraw
                 }
                 
                 /* this is just here to keep the IDE from complaining about the aysnc getportstatus call not being awaited */
-                private async Task dyn()
+                private async Task RequestPortStatus()
                 {
                     // The task returned by GetPortStatus is awaited here so that it is not left
                     // unobserved.
