@@ -550,7 +550,7 @@ namespace QuadDraw
                 {
                     private UInt16 vendorid;
                     private byte connectorType;
-                    private byte productType1;
+                    private byte productTypeUFP;
                     private Boolean alternateModeSupport;
                     private byte productType2;
                     private Boolean usbCommsAsDevice;
@@ -568,7 +568,7 @@ namespace QuadDraw
                             alternateModeSupport = (vdo[3] & 0x04) > 0;
                             // The UFP or cable product type is bits 27-29. It is compared against
                             // PortProductType values in the DIResponse constructor.
-                            productType1 = Convert.ToByte((vdo[3] >> 3) & 0x07);
+                            productTypeUFP = Convert.ToByte((vdo[3] >> 3) & 0x07);
                             usbCommsAsDevice = (vdo[3] & 0x40) > 0;
                             usbCommsAsHost = (vdo[3] & 0x80) > 0;
                         }
@@ -577,18 +577,18 @@ namespace QuadDraw
                             // Unlike the other decoders in this file, this one reports the
                             // exception to the user before falling back to zeros.
                             QDView.DisplayException(e);
-                            vendorid = connectorType = productType1 = productType2 = 0;
+                            vendorid = connectorType = productTypeUFP = productType2 = 0;
                             usbCommsAsDevice = alternateModeSupport = usbCommsAsHost = false;
                         }
                     }
-                    public byte ProductType1 { get { return productType1; } }
+                    public byte ProductTypeUFP { get { return productTypeUFP; } }
                     public byte ProductType2 { get { return productType2; } }
                     public override string ToString()
                     {
                         string str = "ID Header VDO:\n";
                         str += "VendorID: 0x" + vendorid.ToString("X4") + "\n" +
                             "Connector Type: " + connectorType.ToString() + "\n" +
-                            "Product Type UFP/eMarker: " + Convert.ToString(productType1, 2) + "\n" +
+                            "Product Type UFP/eMarker: " + Convert.ToString(productTypeUFP, 2) + "\n" +
                             "Alt Mode Support: " + alternateModeSupport.ToString() + "\n" +
                             "Product Type DFP: " + Convert.ToString(productType2, 2) + "\n" +
                             "USB Comms as a Device: " + usbCommsAsDevice.ToString() + "\n" +
@@ -627,7 +627,7 @@ namespace QuadDraw
                         // When a partner that reports both a UFP type and a DFP type has 28 bytes,
                         // it is treated as DRD. Its DFP VDO is read from offset 24, which skips
                         // the 4 bytes at offset 20.
-                        if (header.ProductType1 == (byte)PortProductType.UFP || header.ProductType1 == (byte)PortProductType.Hub)
+                        if (header.ProductTypeUFP == (byte)PortProductType.UFP || header.ProductTypeUFP == (byte)PortProductType.Hub)
                         {
                             temp = new byte[4];
                             Array.Copy(response, 16, temp, 0, 4);
@@ -654,21 +654,21 @@ namespace QuadDraw
                     /* this is a cable */
                     else
                     {
-                        if (header.ProductType1 == (byte)PortProductType.Passive_Cable)
+                        if (header.ProductTypeUFP == (byte)PortProductType.Passive_Cable)
                         {
                             temp = new byte[4];
                             Array.Copy(response, 16, temp, 0, 4);
                             vdo1 = new PassiveVDO(temp);
                             type = PortProductType.Passive_Cable;
                         }
-                        else if (header.ProductType1 == (byte)PortProductType.Active_Cable && response.Length >= 24)
+                        else if (header.ProductTypeUFP == (byte)PortProductType.Active_Cable && response.Length >= 24)
                         {
                             temp = new byte[8];
                             Array.Copy(response, 16, temp, 0, 8);
                             vdo1 = new ActiveVDO(temp);
                             type = PortProductType.Active_Cable;
                         }
-                        else if (header.ProductType1 == (byte)PortProductType.VPD)
+                        else if (header.ProductTypeUFP == (byte)PortProductType.VPD)
                         {
                             temp = new byte[4];
                             Array.Copy(response, 16, temp, 0, 4);
