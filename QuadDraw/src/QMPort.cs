@@ -552,7 +552,7 @@ namespace QuadDraw
                     private byte connectorType;
                     private byte productTypeUFP;
                     private Boolean alternateModeSupport;
-                    private byte productType2;
+                    private byte productTypeDFP;
                     private Boolean usbCommsAsDevice;
                     private Boolean usbCommsAsHost;
 
@@ -564,7 +564,7 @@ namespace QuadDraw
                             // the DFP product type is bits 23-25, which straddle bytes 2 and 3.
                             vendorid = Convert.ToUInt16(vdo[0] + (vdo[1] << 8));
                             connectorType = Convert.ToByte((vdo[2] >> 5) & 0x03);
-                            productType2 = Convert.ToByte(((vdo[2] >> 7) & 0x01) + ((vdo[3] & 0x03) << 1));
+                            productTypeDFP = Convert.ToByte(((vdo[2] >> 7) & 0x01) + ((vdo[3] & 0x03) << 1));
                             alternateModeSupport = (vdo[3] & 0x04) > 0;
                             // The UFP or cable product type is bits 27-29. It is compared against
                             // PortProductType values in the DIResponse constructor.
@@ -577,12 +577,12 @@ namespace QuadDraw
                             // Unlike the other decoders in this file, this one reports the
                             // exception to the user before falling back to zeros.
                             QDView.DisplayException(e);
-                            vendorid = connectorType = productTypeUFP = productType2 = 0;
+                            vendorid = connectorType = productTypeUFP = productTypeDFP = 0;
                             usbCommsAsDevice = alternateModeSupport = usbCommsAsHost = false;
                         }
                     }
                     public byte ProductTypeUFP { get { return productTypeUFP; } }
-                    public byte ProductType2 { get { return productType2; } }
+                    public byte ProductTypeDFP { get { return productTypeDFP; } }
                     public override string ToString()
                     {
                         string str = "ID Header VDO:\n";
@@ -590,7 +590,7 @@ namespace QuadDraw
                             "Connector Type: " + connectorType.ToString() + "\n" +
                             "Product Type UFP/eMarker: " + Convert.ToString(productTypeUFP, 2) + "\n" +
                             "Alt Mode Support: " + alternateModeSupport.ToString() + "\n" +
-                            "Product Type DFP: " + Convert.ToString(productType2, 2) + "\n" +
+                            "Product Type DFP: " + Convert.ToString(productTypeDFP, 2) + "\n" +
                             "USB Comms as a Device: " + usbCommsAsDevice.ToString() + "\n" +
                             "USB Comms as a Host: " + usbCommsAsHost.ToString();
                         return str;
@@ -634,7 +634,7 @@ namespace QuadDraw
                             vdo1 = new UFPvdo(temp);
                             // If the DFP VDO is absent or the response is too short, the partner
                             // is reported as a plain UFP.
-                            if (header.ProductType2 != (byte)PortProductType.None && response.Length >= 28)
+                            if (header.ProductTypeDFP != (byte)PortProductType.None && response.Length >= 28)
                             {
                                 temp = new byte[4];
                                 Array.Copy(response, 24, temp, 0, 4);
@@ -643,7 +643,7 @@ namespace QuadDraw
                             }
                             else type = PortProductType.UFP;
                         }
-                        else if (header.ProductType2 != (byte)PortProductType.None)
+                        else if (header.ProductTypeDFP != (byte)PortProductType.None)
                         {
                             temp = new byte[4];
                             Array.Copy(response, 16, temp, 0, 4);
