@@ -442,7 +442,7 @@ namespace QuadDraw
                 public byte BootMajorVersion { get { return blMajorVer; } }
                 public byte BootMinorVersion { get { return blMinorVer; } }
                 public string BootAppInitials { get { return blAppInitials; } }
-                public byte BootPatchVersion { get { return blExternalCircuitSpecVersion; } }
+                public byte BootExtCircuitVersion { get { return blExternalCircuitSpecVersion; } }
 
                 public override string ToString()
                 {
