@@ -606,12 +606,12 @@ namespace QuadDraw
                     if (response.Length < 20)
                         return;
 
-                    byte[] temp;
+                    byte[] vdoBytes;
 
-                    temp = new byte[4];
+                    vdoBytes = new byte[4];
                     // The ID header VDO starts at offset 4. Bytes 0-3 are skipped here.
-                    Array.Copy(response, 4, temp, 0, 4);
-                    header = new IDHeader(temp);
+                    Array.Copy(response, 4, vdoBytes, 0, 4);
+                    header = new IDHeader(vdoBytes);
 
                     // The cert stat, bcdDevice and product ID are read little-endian by
                     // BitConverter on this platform.
@@ -629,25 +629,25 @@ namespace QuadDraw
                         // the 4 bytes at offset 20.
                         if (header.ProductTypeUFP == (byte)PortProductType.UFP || header.ProductTypeUFP == (byte)PortProductType.Hub)
                         {
-                            temp = new byte[4];
-                            Array.Copy(response, 16, temp, 0, 4);
-                            vdo1 = new UFPvdo(temp);
+                            vdoBytes = new byte[4];
+                            Array.Copy(response, 16, vdoBytes, 0, 4);
+                            vdo1 = new UFPvdo(vdoBytes);
                             // If the DFP VDO is absent or the response is too short, the partner
                             // is reported as a plain UFP.
                             if (header.ProductTypeDFP != (byte)PortProductType.None && response.Length >= 28)
                             {
-                                temp = new byte[4];
-                                Array.Copy(response, 24, temp, 0, 4);
-                                vdo2 = new DFPvdo(temp);
+                                vdoBytes = new byte[4];
+                                Array.Copy(response, 24, vdoBytes, 0, 4);
+                                vdo2 = new DFPvdo(vdoBytes);
                                 type = PortProductType.DRD;
                             }
                             else type = PortProductType.UFP;
                         }
                         else if (header.ProductTypeDFP != (byte)PortProductType.None)
                         {
-                            temp = new byte[4];
-                            Array.Copy(response, 16, temp, 0, 4);
-                            vdo2 = new DFPvdo(temp);
+                            vdoBytes = new byte[4];
+                            Array.Copy(response, 16, vdoBytes, 0, 4);
+                            vdo2 = new DFPvdo(vdoBytes);
                             type = PortProductType.DFP;
                         }
                     }
@@ -656,23 +656,23 @@ namespace QuadDraw
                     {
                         if (header.ProductTypeUFP == (byte)PortProductType.Passive_Cable)
                         {
-                            temp = new byte[4];
-                            Array.Copy(response, 16, temp, 0, 4);
-                            vdo1 = new PassiveVDO(temp);
+                            vdoBytes = new byte[4];
+                            Array.Copy(response, 16, vdoBytes, 0, 4);
+                            vdo1 = new PassiveVDO(vdoBytes);
                             type = PortProductType.Passive_Cable;
                         }
                         else if (header.ProductTypeUFP == (byte)PortProductType.Active_Cable && response.Length >= 24)
                         {
-                            temp = new byte[8];
-                            Array.Copy(response, 16, temp, 0, 8);
-                            vdo1 = new ActiveVDO(temp);
+                            vdoBytes = new byte[8];
+                            Array.Copy(response, 16, vdoBytes, 0, 8);
+                            vdo1 = new ActiveVDO(vdoBytes);
                             type = PortProductType.Active_Cable;
                         }
                         else if (header.ProductTypeUFP == (byte)PortProductType.VPD)
                         {
-                            temp = new byte[4];
-                            Array.Copy(response, 16, temp, 0, 4);
-                            vdo1 = new VPDvdo(temp);
+                            vdoBytes = new byte[4];
+                            Array.Copy(response, 16, vdoBytes, 0, 4);
+                            vdo1 = new VPDvdo(vdoBytes);
                             type = PortProductType.VPD;
                         }
                     }
