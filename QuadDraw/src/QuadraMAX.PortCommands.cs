@@ -185,7 +185,7 @@ namespace QuadDraw
                 int objPos = _objPos << 4;
                 int giveBack = (_giveBack ? 1 : 0) << 3;
                 int misMatch = (_misMatch ? 1 : 0) << 2;
-                byte obj = (byte)(objPos + giveBack + misMatch + 1);
+                byte objPosByte = (byte)(objPos + giveBack + misMatch + 1);
                 int powerValues = 0;
                 // A zero voltage selects the current-only layout: operating current in 10 mA units
                 // shifted left by 10, plus maximum current in 10 mA units. For example, 1.5 A op
@@ -212,7 +212,7 @@ namespace QuadDraw
                 powerRequest[6] = (byte)(powerValues & 0xFF);
                 powerRequest[7] = (byte)(powerValues >> 8 & 0xFF);
                 powerRequest[8] = (byte)(powerValues >> 16 & 0xFF);
-                powerRequest[9] = obj;
+                powerRequest[9] = objPosByte;
                 powerRequest[10] = last;
                 // Watch bytes are copied only when watching is on, and only the first six, so
                 // bytes 6-10 built above are never overwritten. watchBytes must hold at least six
