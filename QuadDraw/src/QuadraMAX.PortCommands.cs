@@ -206,14 +206,13 @@ namespace QuadDraw
                     int opVoltage = Convert.ToInt32((_voltage * 100) / 2) << 9;
                     powerValues = opCurrent + opVoltage;
                 }
-                byte last = peakBits;
                 // The 24-bit power value is stored little-endian in bytes 6-8. Bytes 0-5 are left
                 // for the watch bytes.
                 powerRequest[6] = (byte)(powerValues & 0xFF);
                 powerRequest[7] = (byte)(powerValues >> 8 & 0xFF);
                 powerRequest[8] = (byte)(powerValues >> 16 & 0xFF);
                 powerRequest[9] = objPosByte;
-                powerRequest[10] = last;
+                powerRequest[10] = peakBits;
                 // Watch bytes are copied only when watching is on, and only the first six, so
                 // bytes 6-10 built above are never overwritten. watchBytes must hold at least six
                 // bytes whenever wflags is nonzero.
