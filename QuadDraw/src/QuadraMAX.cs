@@ -159,7 +159,7 @@ namespace QuadDraw
                                     {
                                         // Copying starts at offset 4, so adcData begins with the
                                         // packing header that AddAutoData parses from index 0.
-                                        Array.Copy((Array)rxBuffer, 4, (Array)adcData, 0, adcLength);
+                                        Array.Copy(rxBuffer, 4, adcData, 0, adcLength);
                                         // Byte 1 is a port activity mask: bits 0-3 are ports 1-4
                                         // and bit 4 is the system side.
                                         bool p1 = ((rxBuffer[1] & 1) > 0);
@@ -190,7 +190,7 @@ namespace QuadDraw
                                 case RequestType.GET_WATCH_DATA:
                                     status = BitConverter.ToInt32(rxBuffer, 17);
                                     timeStamp = new byte[10];
-                                    Array.Copy((Array)rxBuffer, 7, (Array)timeStamp, 0, 10);
+                                    Array.Copy(rxBuffer, 7, timeStamp, 0, 10);
 
                                     // The start index counts 16-byte units and marks where the
                                     // circular sample data begins inside the payload at offset 38.
@@ -224,10 +224,10 @@ namespace QuadDraw
                                         }
                                         else if (startOfWatchDataIndex >= 0 && startOfWatchDataIndex * 16 <= adcLengthNoHeader) //its a complete packet - put together data buffer and process sample values
                                         {
-                                            Array.Copy((Array)rxBuffer, 25, (Array)watchData, 0, 13);
+                                            Array.Copy(rxBuffer, 25, watchData, 0, 13);
                                             int bytesToCopy = adcLengthNoHeader - (startOfWatchDataIndex * 16);
-                                            Array.Copy((Array)rxBuffer, 38 + (startOfWatchDataIndex * 16), (Array)watchData, 13, bytesToCopy);
-                                            Array.Copy((Array)rxBuffer, 38, (Array)watchData, 13 + bytesToCopy, adcLengthNoHeader - bytesToCopy);
+                                            Array.Copy(rxBuffer, 38 + (startOfWatchDataIndex * 16), watchData, 13, bytesToCopy);
+                                            Array.Copy(rxBuffer, 38, watchData, 13 + bytesToCopy, adcLengthNoHeader - bytesToCopy);
 
                                             lock (LastRequestLock)
                                             {
@@ -268,7 +268,7 @@ namespace QuadDraw
                                     // keep their sign when compared with StatusCode.
                                     status = (short)BitConverter.ToInt32(rxBuffer, 14);
                                     timeStamp = new byte[10];
-                                    Array.Copy((Array)rxBuffer, 4, (Array)timeStamp, 0, 10);
+                                    Array.Copy(rxBuffer, 4, timeStamp, 0, 10);
 
                                     uniquetoken = BitConverter.ToUInt32(rxBuffer, 18);
 
@@ -283,7 +283,7 @@ namespace QuadDraw
                                     }
 
                                     data = new byte[dataLength];
-                                    Array.Copy((Array)rxBuffer, 26, (Array)data, 0, dataLength);
+                                    Array.Copy(rxBuffer, 26, data, 0, dataLength);
                                     lock (LastRequestLock)
                                     {
                                         LastResponse = new QuadraMAXResponse((Requests)rxBuffer[1], rxBuffer[2],
@@ -302,7 +302,7 @@ namespace QuadDraw
                                     if (adcLength >= 0 && adcLength < rxBuffer.Length - 49)
                                     {
                                         byte[] epcResponse = new byte[48 + adcLength];
-                                        Array.Copy((Array)rxBuffer, 1, (Array)epcResponse, 0, 48 + adcLength);
+                                        Array.Copy(rxBuffer, 1, epcResponse, 0, 48 + adcLength);
                                         QMController.CableTests.SaveResult(epcResponse);
                                         QDView.DisplayResults(QMController.CableTests.LastTestResult.ToString(), true, false, false);
                                     }
@@ -314,7 +314,7 @@ namespace QuadDraw
                                     if (adcLength >= 0 && adcLength < rxBuffer.Length - 49)
                                     {
                                         byte[] snkResponse = new byte[48 + adcLength];
-                                        Array.Copy((Array)rxBuffer, 1, (Array)snkResponse, 0, 48 + adcLength);
+                                        Array.Copy(rxBuffer, 1, snkResponse, 0, 48 + adcLength);
                                         QMController.SinkTests.SaveResult(snkResponse);
                                         QDView.DisplayResults(QMController.SinkTests.LastTestResult.ToString(), true, false, false);
                                     }
@@ -751,7 +751,7 @@ namespace QuadDraw
             string s = "";
             // The string is built from 128 down to 1, so a byte gives its eight bits.
             int place = 128;
-            int test = (int)wflags;
+            int test = wflags;
             while (Math.Floor((decimal)place) > 0)
             {
                 if (test - place >= 0)
