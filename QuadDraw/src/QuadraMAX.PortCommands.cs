@@ -476,7 +476,7 @@ namespace QuadDraw
                 peakData[6] = (byte)(amps1 & 0xFF);
                 peakData[7] = (byte)(((amps1 >> 8) & 0x03) + ((wflags & 1) << 2) + ((peakTime & 3) << 3) + ((amps2 & 7) << 5));
                 peakData[8] = (byte)((amps2 >> 3) & 0xFF);
-                peakData[9] = (byte)(0);
+                peakData[9] = 0;
                 // The custom trigger levels follow as little-endian 16-bit values in bytes 10-11
                 // and 12-13.
                 peakData[10] = (byte)(customTriggerLow&0xFF);
@@ -504,7 +504,7 @@ namespace QuadDraw
                         {
                             // amps1 is in hundredths of an amp, so 150 is stored as 1.5 A. The
                             // debug text shows the same value as 1500 mA.
-                            p.Load = (float)amps1 / 100.0f;
+                            p.Load = amps1 / 100.0f;
                             QDView.DisplayResults(reinsText, false, true);
                         }
                     }
