@@ -267,7 +267,7 @@ namespace QuadDraw
                             // objPos 0 makes ElementAt(-1) throw and the catch below zeroes every
                             // field. The mask 0x7A also keeps bits 1 and 3, but the shift by 4
                             // drops them.
-                            objPos = (UInt16)((int)(request[3] & 0x7A) >> 4);
+                            objPos = (UInt16)((request[3] & 0x7A) >> 4);
                             // The layout of the rest of the request depends on the type of the
                             // source capability it points at, so SourceCaps must already be filled
                             // before a request is decoded.
