@@ -81,7 +81,7 @@ namespace QuadDraw
                 if (Ready)
                 {
                     UInt32 bytesRead = 0;
-                    UInt32 bytesToRead = Convert.ToUInt32(127000);
+                    UInt32 bytesToRead = Convert.ToUInt32(BulkBufferSize);
 
                     if (rxBuffer == null) throw new ArgumentNullException("rxBuffer");
                     //read it in another thread
