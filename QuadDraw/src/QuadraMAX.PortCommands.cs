@@ -30,13 +30,13 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0 && qmct.BytesReturned != 0)
+                        if (qmct.Status >= StatusCode.STATUSOK && qmct.BytesReturned != 0)
                         {
                             // The first two bytes of the returned buffer hold the instrument's own
                             // status code. Cached capabilities are replaced only when that code is
                             // non-negative, yet the cached list is still displayed either way.
                             StatusCode status_fw = (StatusCode)BitConverter.ToInt16(qmct.Buffer, 0);
-                            if (status_fw >= 0)
+                            if (status_fw >= StatusCode.STATUSOK)
                             {
                                 p.UpdateSourceCapabilities(qmct.BytesReturned, qmct.Buffer);
                             }
@@ -242,7 +242,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             // The last request is recorded only when the device accepts it, so it
                             // reflects what was sent, not what was intended.
@@ -280,7 +280,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             p.CurrentPDO = new QMPort.SourceCapability(qmct.Buffer);
                             QDView.DisplayResults(p.CurrentPDO.ToString() + "\n", true, true);
@@ -314,7 +314,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             p.CurrentRDO = new QMPort.PowerRequest(p, qmct.Buffer);
                             QDView.DisplayResults(p.CurrentRDO.ToString() + "\n", true, true);
@@ -352,7 +352,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             p.DiscoverID = new QMPort.DIResponse(qmct.Buffer,sopType==1?true:false);
                             QDView.DisplayResults(p.DiscoverID.ToString(),false, false);
@@ -384,7 +384,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             // The local load flag changes only on a non-negative status, so a
                             // failed command leaves the cached state as it was.
@@ -418,7 +418,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             p.LoadEnabled = false;
                         }
@@ -500,7 +500,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             // amps1 is in hundredths of an amp, so 150 is stored as 1.5 A. The
                             // debug text shows the same value as 1500 mA.
@@ -538,7 +538,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             // Old state and auto points are cleared only after the device accepts
                             // initialization. The calibration values are then taken from the same
@@ -608,7 +608,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             // A successful response adds the capability, once.
                             p.SinkCaps.Add(new QMPort.SinkCapabilities(sinkCapRequest, objPos));
@@ -641,7 +641,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             // The port's position within a group of four is computed, so ports 4,
                             // 8 and so on switch the display to the port-4 source view when config
