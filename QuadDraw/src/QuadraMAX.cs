@@ -775,7 +775,7 @@ namespace QuadDraw
             else
             {
                 // Negative status codes mean the device answered but did not finish the request.
-                if (status < 0)
+                if (status < StatusCode.STATUSOK)
                 {
                     text = text + "returned successfully but did not \ncomplete: Status = " + status.ToString();
                 }
