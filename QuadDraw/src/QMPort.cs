@@ -229,7 +229,7 @@ namespace QuadDraw
                 }
                 
                 /* this is just here to keep the IDE from complaining about the aysnc getportstatus call not being awaited */
-                private async Task dyn()
+                private async Task RequestPortStatus()
                 {
                     // The task returned by GetPortStatus is awaited here so that it is not left
                     // unobserved.
@@ -267,7 +267,7 @@ namespace QuadDraw
                             // objPos 0 makes ElementAt(-1) throw and the catch below zeroes every
                             // field. The mask 0x7A also keeps bits 1 and 3, but the shift by 4
                             // drops them.
-                            objPos = (UInt16)((int)(request[3] & 0x7A) >> 4);
+                            objPos = (UInt16)((request[3] & 0x7A) >> 4);
                             // The layout of the rest of the request depends on the type of the
                             // source capability it points at, so SourceCaps must already be filled
                             // before a request is decoded.
@@ -442,7 +442,7 @@ namespace QuadDraw
                 public byte BootMajorVersion { get { return blMajorVer; } }
                 public byte BootMinorVersion { get { return blMinorVer; } }
                 public string BootAppInitials { get { return blAppInitials; } }
-                public byte BootPatchVersion { get { return blExternalCircuitSpecVersion; } }
+                public byte BootExtCircuitVersion { get { return blExternalCircuitSpecVersion; } }
 
                 public override string ToString()
                 {
@@ -550,9 +550,9 @@ namespace QuadDraw
                 {
                     private UInt16 vendorid;
                     private byte connectorType;
-                    private byte productType1;
+                    private byte productTypeUFP;
                     private Boolean alternateModeSupport;
-                    private byte productType2;
+                    private byte productTypeDFP;
                     private Boolean usbCommsAsDevice;
                     private Boolean usbCommsAsHost;
 
@@ -564,11 +564,11 @@ namespace QuadDraw
                             // the DFP product type is bits 23-25, which straddle bytes 2 and 3.
                             vendorid = Convert.ToUInt16(vdo[0] + (vdo[1] << 8));
                             connectorType = Convert.ToByte((vdo[2] >> 5) & 0x03);
-                            productType2 = Convert.ToByte(((vdo[2] >> 7) & 0x01) + ((vdo[3] & 0x03) << 1));
+                            productTypeDFP = Convert.ToByte(((vdo[2] >> 7) & 0x01) + ((vdo[3] & 0x03) << 1));
                             alternateModeSupport = (vdo[3] & 0x04) > 0;
                             // The UFP or cable product type is bits 27-29. It is compared against
                             // PortProductType values in the DIResponse constructor.
-                            productType1 = Convert.ToByte((vdo[3] >> 3) & 0x07);
+                            productTypeUFP = Convert.ToByte((vdo[3] >> 3) & 0x07);
                             usbCommsAsDevice = (vdo[3] & 0x40) > 0;
                             usbCommsAsHost = (vdo[3] & 0x80) > 0;
                         }
@@ -577,20 +577,20 @@ namespace QuadDraw
                             // Unlike the other decoders in this file, this one reports the
                             // exception to the user before falling back to zeros.
                             QDView.DisplayException(e);
-                            vendorid = connectorType = productType1 = productType2 = 0;
+                            vendorid = connectorType = productTypeUFP = productTypeDFP = 0;
                             usbCommsAsDevice = alternateModeSupport = usbCommsAsHost = false;
                         }
                     }
-                    public byte ProductType1 { get { return productType1; } }
-                    public byte ProductType2 { get { return productType2; } }
+                    public byte ProductTypeUFP { get { return productTypeUFP; } }
+                    public byte ProductTypeDFP { get { return productTypeDFP; } }
                     public override string ToString()
                     {
                         string str = "ID Header VDO:\n";
                         str += "VendorID: 0x" + vendorid.ToString("X4") + "\n" +
                             "Connector Type: " + connectorType.ToString() + "\n" +
-                            "Product Type UFP/eMarker: " + Convert.ToString(productType1, 2) + "\n" +
+                            "Product Type UFP/eMarker: " + Convert.ToString(productTypeUFP, 2) + "\n" +
                             "Alt Mode Support: " + alternateModeSupport.ToString() + "\n" +
-                            "Product Type DFP: " + Convert.ToString(productType2, 2) + "\n" +
+                            "Product Type DFP: " + Convert.ToString(productTypeDFP, 2) + "\n" +
                             "USB Comms as a Device: " + usbCommsAsDevice.ToString() + "\n" +
                             "USB Comms as a Host: " + usbCommsAsHost.ToString();
                         return str;
@@ -606,12 +606,12 @@ namespace QuadDraw
                     if (response.Length < 20)
                         return;
 
-                    byte[] temp;
+                    byte[] vdoBytes;
 
-                    temp = new byte[4];
+                    vdoBytes = new byte[4];
                     // The ID header VDO starts at offset 4. Bytes 0-3 are skipped here.
-                    Array.Copy(response, 4, temp, 0, 4);
-                    header = new IDHeader(temp);
+                    Array.Copy(response, 4, vdoBytes, 0, 4);
+                    header = new IDHeader(vdoBytes);
 
                     // The cert stat, bcdDevice and product ID are read little-endian by
                     // BitConverter on this platform.
@@ -627,52 +627,52 @@ namespace QuadDraw
                         // When a partner that reports both a UFP type and a DFP type has 28 bytes,
                         // it is treated as DRD. Its DFP VDO is read from offset 24, which skips
                         // the 4 bytes at offset 20.
-                        if (header.ProductType1 == (byte)PortProductType.UFP || header.ProductType1 == (byte)PortProductType.Hub)
+                        if (header.ProductTypeUFP == (byte)PortProductType.UFP || header.ProductTypeUFP == (byte)PortProductType.Hub)
                         {
-                            temp = new byte[4];
-                            Array.Copy(response, 16, temp, 0, 4);
-                            vdo1 = new UFPvdo(temp);
+                            vdoBytes = new byte[4];
+                            Array.Copy(response, 16, vdoBytes, 0, 4);
+                            vdo1 = new UFPvdo(vdoBytes);
                             // If the DFP VDO is absent or the response is too short, the partner
                             // is reported as a plain UFP.
-                            if (header.ProductType2 != (byte)PortProductType.None && response.Length >= 28)
+                            if (header.ProductTypeDFP != (byte)PortProductType.None && response.Length >= 28)
                             {
-                                temp = new byte[4];
-                                Array.Copy(response, 24, temp, 0, 4);
-                                vdo2 = new DFPvdo(temp);
+                                vdoBytes = new byte[4];
+                                Array.Copy(response, 24, vdoBytes, 0, 4);
+                                vdo2 = new DFPvdo(vdoBytes);
                                 type = PortProductType.DRD;
                             }
                             else type = PortProductType.UFP;
                         }
-                        else if (header.ProductType2 != (byte)PortProductType.None)
+                        else if (header.ProductTypeDFP != (byte)PortProductType.None)
                         {
-                            temp = new byte[4];
-                            Array.Copy(response, 16, temp, 0, 4);
-                            vdo2 = new DFPvdo(temp);
+                            vdoBytes = new byte[4];
+                            Array.Copy(response, 16, vdoBytes, 0, 4);
+                            vdo2 = new DFPvdo(vdoBytes);
                             type = PortProductType.DFP;
                         }
                     }
                     /* this is a cable */
                     else
                     {
-                        if (header.ProductType1 == (byte)PortProductType.Passive_Cable)
+                        if (header.ProductTypeUFP == (byte)PortProductType.Passive_Cable)
                         {
-                            temp = new byte[4];
-                            Array.Copy(response, 16, temp, 0, 4);
-                            vdo1 = new PassiveVDO(temp);
+                            vdoBytes = new byte[4];
+                            Array.Copy(response, 16, vdoBytes, 0, 4);
+                            vdo1 = new PassiveVDO(vdoBytes);
                             type = PortProductType.Passive_Cable;
                         }
-                        else if (header.ProductType1 == (byte)PortProductType.Active_Cable && response.Length >= 24)
+                        else if (header.ProductTypeUFP == (byte)PortProductType.Active_Cable && response.Length >= 24)
                         {
-                            temp = new byte[8];
-                            Array.Copy(response, 16, temp, 0, 8);
-                            vdo1 = new ActiveVDO(temp);
+                            vdoBytes = new byte[8];
+                            Array.Copy(response, 16, vdoBytes, 0, 8);
+                            vdo1 = new ActiveVDO(vdoBytes);
                             type = PortProductType.Active_Cable;
                         }
-                        else if (header.ProductType1 == (byte)PortProductType.VPD)
+                        else if (header.ProductTypeUFP == (byte)PortProductType.VPD)
                         {
-                            temp = new byte[4];
-                            Array.Copy(response, 16, temp, 0, 4);
-                            vdo1 = new VPDvdo(temp);
+                            vdoBytes = new byte[4];
+                            Array.Copy(response, 16, vdoBytes, 0, 4);
+                            vdo1 = new VPDvdo(vdoBytes);
                             type = PortProductType.VPD;
                         }
                     }

@@ -30,13 +30,13 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0 && qmct.BytesReturned != 0)
+                        if (qmct.Status >= StatusCode.STATUSOK && qmct.BytesReturned != 0)
                         {
                             // The first two bytes of the returned buffer hold the instrument's own
                             // status code. Cached capabilities are replaced only when that code is
                             // non-negative, yet the cached list is still displayed either way.
                             StatusCode status_fw = (StatusCode)BitConverter.ToInt16(qmct.Buffer, 0);
-                            if (status_fw >= 0)
+                            if (status_fw >= StatusCode.STATUSOK)
                             {
                                 p.UpdateSourceCapabilities(qmct.BytesReturned, qmct.Buffer);
                             }
@@ -185,7 +185,7 @@ namespace QuadDraw
                 int objPos = _objPos << 4;
                 int giveBack = (_giveBack ? 1 : 0) << 3;
                 int misMatch = (_misMatch ? 1 : 0) << 2;
-                byte obj = (byte)(objPos + giveBack + misMatch + 1);
+                byte objPosByte = (byte)(objPos + giveBack + misMatch + 1);
                 int powerValues = 0;
                 // A zero voltage selects the current-only layout: operating current in 10 mA units
                 // shifted left by 10, plus maximum current in 10 mA units. For example, 1.5 A op
@@ -206,14 +206,13 @@ namespace QuadDraw
                     int opVoltage = Convert.ToInt32((_voltage * 100) / 2) << 9;
                     powerValues = opCurrent + opVoltage;
                 }
-                byte last = peakBits;
                 // The 24-bit power value is stored little-endian in bytes 6-8. Bytes 0-5 are left
                 // for the watch bytes.
                 powerRequest[6] = (byte)(powerValues & 0xFF);
                 powerRequest[7] = (byte)(powerValues >> 8 & 0xFF);
                 powerRequest[8] = (byte)(powerValues >> 16 & 0xFF);
-                powerRequest[9] = obj;
-                powerRequest[10] = last;
+                powerRequest[9] = objPosByte;
+                powerRequest[10] = peakBits;
                 // Watch bytes are copied only when watching is on, and only the first six, so
                 // bytes 6-10 built above are never overwritten. watchBytes must hold at least six
                 // bytes whenever wflags is nonzero.
@@ -243,7 +242,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             // The last request is recorded only when the device accepts it, so it
                             // reflects what was sent, not what was intended.
@@ -281,7 +280,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             p.CurrentPDO = new QMPort.SourceCapability(qmct.Buffer);
                             QDView.DisplayResults(p.CurrentPDO.ToString() + "\n", true, true);
@@ -315,7 +314,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             p.CurrentRDO = new QMPort.PowerRequest(p, qmct.Buffer);
                             QDView.DisplayResults(p.CurrentRDO.ToString() + "\n", true, true);
@@ -353,7 +352,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             p.DiscoverID = new QMPort.DIResponse(qmct.Buffer,sopType==1?true:false);
                             QDView.DisplayResults(p.DiscoverID.ToString(),false, false);
@@ -385,7 +384,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             // The local load flag changes only on a non-negative status, so a
                             // failed command leaves the cached state as it was.
@@ -419,7 +418,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             p.LoadEnabled = false;
                         }
@@ -477,7 +476,7 @@ namespace QuadDraw
                 peakData[6] = (byte)(amps1 & 0xFF);
                 peakData[7] = (byte)(((amps1 >> 8) & 0x03) + ((wflags & 1) << 2) + ((peakTime & 3) << 3) + ((amps2 & 7) << 5));
                 peakData[8] = (byte)((amps2 >> 3) & 0xFF);
-                peakData[9] = (byte)(0);
+                peakData[9] = 0;
                 // The custom trigger levels follow as little-endian 16-bit values in bytes 10-11
                 // and 12-13.
                 peakData[10] = (byte)(customTriggerLow&0xFF);
@@ -501,11 +500,11 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             // amps1 is in hundredths of an amp, so 150 is stored as 1.5 A. The
                             // debug text shows the same value as 1500 mA.
-                            p.Load = (float)amps1 / 100.0f;
+                            p.Load = amps1 / 100.0f;
                             QDView.DisplayResults(reinsText, false, true);
                         }
                     }
@@ -539,7 +538,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             // Old state and auto points are cleared only after the device accepts
                             // initialization. The calibration values are then taken from the same
@@ -609,7 +608,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             // A successful response adds the capability, once.
                             p.SinkCaps.Add(new QMPort.SinkCapabilities(sinkCapRequest, objPos));
@@ -642,7 +641,7 @@ namespace QuadDraw
                     {
                         await GetCTResponse(qmct);
                         DisplayStatus(qmct, debugText);
-                        if (qmct.Status >= 0)
+                        if (qmct.Status >= StatusCode.STATUSOK)
                         {
                             // The port's position within a group of four is computed, so ports 4,
                             // 8 and so on switch the display to the port-4 source view when config
