@@ -43,27 +43,27 @@ namespace QuadDraw
             {
                 // Each pass reads one 4-bit nibble of failNum from the top down: shifts 20, 16,
                 // 12, 8, 4, 0 for i = 0..5, so the code covers six nibbles (24 bits).
-                int digit = 20 - (i * 4);
-                int num = ((failNum >> digit) & 0xf);
+                int shift = 20 - (i * 4);
+                int nibble = ((failNum >> shift) & 0xf);
                 // A zero nibble ends the step path, so nothing after the first zero nibble is
                 // printed even if later nibbles are non-zero.
-                if (num == 0) break;                // Complete
+                if (nibble == 0) break;                // Complete
                 if (i != 0) failStep += ".";
                 // Levels alternate by depth: i = 0 and 2 print as numbers, i = 1 and 3 as letters
                 // (1 -> 'a'), i = 4 as a Level5 name, and i = 5 as a number.
                 if (i == 4)
-                    failStep += ((Level5)num).ToString();
+                    failStep += ((Level5)nibble).ToString();
                 else if (i % 2 == 0 || i == 5)
-                    failStep += num.ToString();
+                    failStep += nibble.ToString();
                 else
                 {
                     // In test 6 the letter 'o' (nibble 15) is shown as 'p' instead; every other
                     // test and letter maps directly. For example failNum 0x1F2000 in test 6 gives
                     // "Step 1.p.2".
-                    if (testNum == 6 && Convert.ToChar(num + 0x60).Equals('o'))
+                    if (testNum == 6 && Convert.ToChar(nibble + 0x60).Equals('o'))
                         failStep += "p";
                     else
-                        failStep += Convert.ToChar(num + 0x60).ToString();
+                        failStep += Convert.ToChar(nibble + 0x60).ToString();
                 }
             }
 
@@ -606,14 +606,14 @@ namespace QuadDraw
             // |, & and _ leaves "VID" and "PID" as separate tokens, each followed by its value.
             string data = instance["Dependent"].ToString();
 
-            string[] temp = data.Split(new char[] { '\\', '|', '&', '_' });
+            string[] tokens = data.Split(new char[] { '\\', '|', '&', '_' });
 
-            int _VID = Array.IndexOf(temp, "VID");
-            int _PID = Array.IndexOf(temp, "PID");
+            int _VID = Array.IndexOf(tokens, "VID");
+            int _PID = Array.IndexOf(tokens, "PID");
 
-            // If "VID" or "PID" is missing, IndexOf returns -1, so temp[0] is compared and the
+            // If "VID" or "PID" is missing, IndexOf returns -1, so tokens[0] is compared and the
             // check fails without throwing.
-            if (temp[_VID + 1] == VendorID && temp[_PID + 1] == ProductID)
+            if (tokens[_VID + 1] == VendorID && tokens[_PID + 1] == ProductID)
                 return true;
             else
                 return false;
@@ -704,23 +704,23 @@ namespace QuadDraw
 
                     foreach (ManagementObject obj in objCollection)
                     {
-                        string str = obj["PNPDeviceID"].ToString();
+                        string deviceID = obj["PNPDeviceID"].ToString();
                         // The match on the VID/PID string is the same one IsQuadraMAXEvent checks,
                         // now applied to every PnP entity.
-                        if (str.Contains(@"USB\" + "VID_2887&PID_0061"))
+                        if (deviceID.Contains(@"USB\" + "VID_2887&PID_0061"))
                         {
                             foundQMs = true;
                             // QM found, but is it already in our list?
 
-                            str = str.Substring(str.LastIndexOf("\\") + 1);
+                            deviceID = deviceID.Substring(deviceID.LastIndexOf("\\") + 1);
 
                             existsInList = false;
                             foreach (var kmp in _QMs)
                             {
-                                if (kmp.Value != null && kmp.Value.Identifier.Split('\\').Last().Equals(str))
+                                if (kmp.Value != null && kmp.Value.Identifier.Split('\\').Last().Equals(deviceID))
                                 {
                                     // Each value holds {present now, already listed}.
-                                    validQMs[str] = new List<bool>() { true, true };
+                                    validQMs[deviceID] = new List<bool>() { true, true };
                                     existsInList = true;
                                     break;
                                 }
@@ -734,7 +734,7 @@ namespace QuadDraw
                                 {
                                     firstQM = true;
                                 }
-                                validQMs.Add(str, new List<bool>() { true, false });
+                                validQMs.Add(deviceID, new List<bool>() { true, false });
                             }
 
                             if (display)
