@@ -817,7 +817,7 @@ namespace QuadDraw
             QMNotificationsStop();              // Hot-Plug Notifications
             if (rebootFirmware)
             {
-                await SendGeneralMessage(null, 12, 0, null);
+                await SendGeneralMessage(null, (ushort)QuadraMAX.GeneralMessages.ResetSTFirmware, 0, null);
                 // Thread.Sleep blocks the calling thread for the whole 5 s.
                 Thread.Sleep(5000);     // Firmware Reset to System P0 takes around 2 seconds. Restart timer needs 3s.
             }
