@@ -63,7 +63,7 @@ public class QuadDrawControllerTests
     [Fact]
     public void PrintFailureSpellsEveryLevelOfTheStep()
     {
-        // nibbles 4, 2, 1, 1, 3, 1: number, letter, number, letter, Level5 name, number
+        // nibbles 4, 2, 1, 1, 3, 1: number, letter, number, letter, RomanNumeral name, number
         var row = SourceLogRows("CtrlSteps", () => QMController.PrintFailure(1, 2, 0x421131, 0, 9.0, 2.0, null, 7)).Single();
         Assert.Equal(new[] { "4.b.1.a.iii.1", "2", "7", "The Source voltage droop exceeded vSave5VTransition" }, new[] { row[0], row[2], row[3], row[4] });
     }

@@ -586,7 +586,7 @@ namespace QuadDraw
 
         #region Private Enums
 
-        private enum Level5
+        private enum RomanNumeral
         {
             i = 1,
             ii,

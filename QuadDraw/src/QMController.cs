@@ -50,9 +50,9 @@ namespace QuadDraw
                 if (nibble == 0) break;                // Complete
                 if (i != 0) failStep += ".";
                 // Levels alternate by depth: i = 0 and 2 print as numbers, i = 1 and 3 as letters
-                // (1 -> 'a'), i = 4 as a Level5 name, and i = 5 as a number.
+                // (1 -> 'a'), i = 4 as a RomanNumeral name, and i = 5 as a number.
                 if (i == 4)
-                    failStep += ((Level5)nibble).ToString();
+                    failStep += ((RomanNumeral)nibble).ToString();
                 else if (i % 2 == 0 || i == 5)
                     failStep += nibble.ToString();
                 else
