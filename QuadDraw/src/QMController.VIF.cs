@@ -18,7 +18,7 @@ namespace QuadDraw
         public static Stopwatch TestStopwatch { get { return testStopwatch; } set { testStopwatch = value; } }
         public static bool DebugLogRunning { private get { return debugLogRunning; } set { debugLogRunning = value; } }
         public static bool CollectPowerData { get { return collectPowerData; } set { collectPowerData = value; } }
-        public static bool CheckSharedCaps { get { return checkSourceCaps; } set { checkSourceCaps = value; } }
+        public static bool CheckSharedCaps { get { return checkSharedCaps; } set { checkSharedCaps = value; } }
 
         private static bool suspendNewBulkInTasks = false; // whether or not we should allow over-writes with repetitive bulk transfers
         private static CancellationTokenSource cancelBulkData = new CancellationTokenSource(); // cancel that task

@@ -31,7 +31,7 @@ namespace QuadDraw
         private static Stopwatch testStopwatch;
         private static bool debugLogRunning = false;
         private static bool collectPowerData = false;
-        private static bool checkSourceCaps = true;
+        private static bool checkSharedCaps = true;
 
         public static void PrintFailure(int testNum, ushort portNum, int failNum, int messageIndex, double voltage = 0, double current_or_resistance = 0, bool? omf = null, ushort? key = null, bool printKey = false, string misc_message = "", bool isResistance = false, bool showOCP = false)
         {
