@@ -344,7 +344,7 @@ namespace QuadDraw
 
             public Requests bRequest;
 
-            public Dictionary<ushort, List<bool>> wData = new Dictionary<ushort, List<bool>>();
+            public Dictionary<ushort, List<bool>> responsesReceived = new Dictionary<ushort, List<bool>>();
 
             public bool completed = false;
 
@@ -369,10 +369,10 @@ namespace QuadDraw
                 {
                     // Each QM gets one flag per expected response, all false until AddResponse
                     // marks them.
-                    wData.Add(qm.QMIndex, new List<bool>(rNumAll));
+                    responsesReceived.Add(qm.QMIndex, new List<bool>(rNumAll));
 
                     for (int i = 0; i < rNumAll; i++)
-                        wData[qm.QMIndex].Add(false);
+                        responsesReceived[qm.QMIndex].Add(false);
                 }
             }
 
@@ -400,11 +400,11 @@ namespace QuadDraw
                     masterdescription = ctDescription;
                 }
 
-                if (!wData.ContainsKey(q))
+                if (!responsesReceived.ContainsKey(q))
                 {
-                    wData.Add(q, new List<bool>(rNumAll));
-                    while (wData[q].Count < rNumAll)
-                        wData[q].Add(false);
+                    responsesReceived.Add(q, new List<bool>(rNumAll));
+                    while (responsesReceived[q].Count < rNumAll)
+                        responsesReceived[q].Add(false);
                 }
             }
 
@@ -412,10 +412,10 @@ namespace QuadDraw
             {
                 // Responses numbered beyond the expected count grow the list, so the transfer
                 // still completes once they are marked.
-                while (wData[q].Count < rNum)
-                    wData[q].Add(false);
+                while (responsesReceived[q].Count < rNum)
+                    responsesReceived[q].Add(false);
 
-                wData[q][rNum - 1] = true;
+                responsesReceived[q][rNum - 1] = true;
             }
 
             public bool Completed
@@ -424,7 +424,7 @@ namespace QuadDraw
                 {
                     // Complete means the completed field is set or every response from every QM is
                     // marked.
-                    if ((completed ? completed : wData.All(q => q.Value.All(x => x))) == true)
+                    if ((completed ? completed : responsesReceived.All(q => q.Value.All(x => x))) == true)
                         return true;
                     else
                         return false;

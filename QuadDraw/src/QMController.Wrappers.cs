@@ -345,10 +345,10 @@ namespace QuadDraw
                 QMTransfer t = _QMTransfers.Find(x => x.dataNum == dataNum);
                 if (t == null)
                     _QMTransfers.Add(t = new QMTransfer(dataNum, qmIndex, 0, 0, rCount, "", true));
-                if (!t.wData.ContainsKey(qmIndex))
+                if (!t.responsesReceived.ContainsKey(qmIndex))
                     t.Update(dataNum, qmIndex, 0, 0, rCount, "", true);
-                while (t.wData[qmIndex].Count < rCount)
-                    t.wData[qmIndex].Add(false);
+                while (t.responsesReceived[qmIndex].Count < rCount)
+                    t.responsesReceived[qmIndex].Add(false);
             }
             w.AddData(qmIndex, rNum, points, usBetween, flags);
         }
