@@ -156,8 +156,8 @@ namespace QuadDraw
 
                             // Bits 0-3 of captureData select which of this QM's four ports are
                             // captured, so port slot 2 tests mask 4.
-                            ushort computed_value = (ushort)Math.Pow(2, pQMIndex);
-                            if ((captureData & computed_value) == computed_value)
+                            ushort portBit = (ushort)Math.Pow(2, pQMIndex);
+                            if ((captureData & portBit) == portBit)
                             {
                                 Array.ForEach(wData, x => portPoints[(ushort)(port.PortIndex - 1)].Insert(dataIndex++, use_current ? new PointData(x[(ushort)(pQMIndex + 1)], x[(ushort)(pQMIndex + 5)]) : new PointData(x[(ushort)(pQMIndex + 1)])));
 
