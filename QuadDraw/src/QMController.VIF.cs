@@ -192,7 +192,7 @@ namespace QuadDraw
                 Clear(); // clear out the last VIF
                 XmlDocument vDoc;
                 XmlElement root;
-                XmlNodeList vPorts;
+                XmlNodeList vProductType;
                 XmlNodeList vComponents;
 
                 // make sure we have loaded an XML file from the user
@@ -210,9 +210,9 @@ namespace QuadDraw
                     root = vDoc.DocumentElement;
 
                     // Validate required product field VIF_Product_Type
-                    vPorts = root.GetElementsByTagName("VIF_Product_Type", "http://usb.org/VendorInfoFile.xsd");
+                    vProductType = root.GetElementsByTagName("VIF_Product_Type", "http://usb.org/VendorInfoFile.xsd");
                     // A missing value attribute throws here instead of returning false.
-                    if (vPorts.Count == 0 || vPorts[0].Attributes["value"].Value != "0")
+                    if (vProductType.Count == 0 || vProductType[0].Attributes["value"].Value != "0")
                     {
                         QDView.DisplayErrorCode("VIF field VIF_Product_Type is not set to 0 (Port Product)");
                         return false;
