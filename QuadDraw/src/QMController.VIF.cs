@@ -372,11 +372,9 @@ namespace QuadDraw
             /// <returns>the port</returns>
             public static Port GetPort(string name)
             {
-                Port retVal = null;
                 // The indexer throws KeyNotFoundException for an unknown name. It does not return
                 // null.
-                retVal = Ports[name];
-                return retVal;
+                return Ports[name];
             }
 
             /// <summary>
