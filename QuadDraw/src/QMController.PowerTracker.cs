@@ -245,7 +245,7 @@ namespace QuadDraw
                 {
                     // Matches on the QuadraMAX port index, not on the VIF key.
                     kvp = QMController.VIF.Ports.FirstOrDefault(x => x.Value != null && x.Value.PairedQMPort != null && x.Value.PairedQMPort.PortIndex == pe.PortNumber);
-                    VIF.Port vif = kvp.Value == null ? null : kvp.Value;
+                    VIF.Port vif = kvp.Value;
 
                     AssociatedGang = vif == null ? null : Gangs.Find(x => x.Name == vif.Port_Source_Power_Gang);
                     // Throws if the gang exists but this port was never added to it.
