@@ -608,12 +608,12 @@ namespace QuadDraw
 
             string[] tokens = data.Split(new char[] { '\\', '|', '&', '_' });
 
-            int _VID = Array.IndexOf(tokens, "VID");
-            int _PID = Array.IndexOf(tokens, "PID");
+            int vidIndex = Array.IndexOf(tokens, "VID");
+            int pidIndex = Array.IndexOf(tokens, "PID");
 
             // If "VID" or "PID" is missing, IndexOf returns -1, so tokens[0] is compared and the
             // check fails without throwing.
-            if (tokens[_VID + 1] == VendorID && tokens[_PID + 1] == ProductID)
+            if (tokens[vidIndex + 1] == VendorID && tokens[pidIndex + 1] == ProductID)
                 return true;
             else
                 return false;
