@@ -126,19 +126,19 @@ namespace QuadDraw
                         QuadraMAX.QMPort port = QMController.VIF.Ports[kvp.Key].PairedQMPort;                        
                         if (port == null) return false;
 
-                        Gang tempGang;
+                        Gang portGang;
                         // Gangs are matched by name, so ports sharing a VIF gang name share one
                         // budget.
                         if (!Gangs.Any(x => x.Name == gang_name)) // gang doesn't already exist
                         {
-                            tempGang = new Gang(gang_name); // create a new gang
+                            portGang = new Gang(gang_name); // create a new gang
                         }
                         else
                         {
-                            tempGang = PowerTracker.Gangs.FirstOrDefault(x => x.Name == gang_name); // find the existing gang
+                            portGang = PowerTracker.Gangs.FirstOrDefault(x => x.Name == gang_name); // find the existing gang
                         }
 
-                        tempGang.AddPort(port.PortIndex);
+                        portGang.AddPort(port.PortIndex);
                     }
 
                     // Set even when no shared ports exist. In that case tracking starts, but every
