@@ -707,7 +707,7 @@ namespace QuadDraw
                         string deviceID = obj["PNPDeviceID"].ToString();
                         // The match on the VID/PID string is the same one IsQuadraMAXEvent checks,
                         // now applied to every PnP entity.
-                        if (deviceID.Contains(@"USB\" + "VID_2887&PID_0061"))
+                        if (deviceID.Contains(@"USB\" + "VID_" + VendorID + "&PID_" + ProductID))
                         {
                             foundQMs = true;
                             // QM found, but is it already in our list?
@@ -786,7 +786,7 @@ namespace QuadDraw
                     {
                         // The constructor is expected to register the device itself; the returned
                         // object is not kept here.
-                        new QuadraMAX(@"USB\" + "VID_2887&PID_0061\\" + newQM.Key);
+                        new QuadraMAX(@"USB\" + "VID_" + VendorID + "&PID_" + ProductID + "\\" + newQM.Key);
                     }
                     // With no devices left the tasks are cancelled, so the next arrival starts
                     // again with a new token.
