@@ -126,19 +126,19 @@ namespace QuadDraw
                         QuadraMAX.QMPort port = QMController.VIF.Ports[kvp.Key].PairedQMPort;                        
                         if (port == null) return false;
 
-                        Gang tempGang;
+                        Gang portGang;
                         // Gangs are matched by name, so ports sharing a VIF gang name share one
                         // budget.
                         if (!Gangs.Any(x => x.Name == gang_name)) // gang doesn't already exist
                         {
-                            tempGang = new Gang(gang_name); // create a new gang
+                            portGang = new Gang(gang_name); // create a new gang
                         }
                         else
                         {
-                            tempGang = PowerTracker.Gangs.FirstOrDefault(x => x.Name == gang_name); // find the existing gang
+                            portGang = PowerTracker.Gangs.FirstOrDefault(x => x.Name == gang_name); // find the existing gang
                         }
 
-                        tempGang.AddPort(port.PortIndex);
+                        portGang.AddPort(port.PortIndex);
                     }
 
                     // Set even when no shared ports exist. In that case tracking starts, but every
@@ -245,7 +245,7 @@ namespace QuadDraw
                 {
                     // Matches on the QuadraMAX port index, not on the VIF key.
                     kvp = QMController.VIF.Ports.FirstOrDefault(x => x.Value != null && x.Value.PairedQMPort != null && x.Value.PairedQMPort.PortIndex == pe.PortNumber);
-                    VIF.Port vif = kvp.Value == null ? null : kvp.Value;
+                    VIF.Port vif = kvp.Value;
 
                     AssociatedGang = vif == null ? null : Gangs.Find(x => x.Name == vif.Port_Source_Power_Gang);
                     // Throws if the gang exists but this port was never added to it.

@@ -18,7 +18,7 @@ namespace QuadDraw
         public static Stopwatch TestStopwatch { get { return testStopwatch; } set { testStopwatch = value; } }
         public static bool DebugLogRunning { private get { return debugLogRunning; } set { debugLogRunning = value; } }
         public static bool CollectPowerData { get { return collectPowerData; } set { collectPowerData = value; } }
-        public static bool CheckSharedCaps { get { return checkSourceCaps; } set { checkSourceCaps = value; } }
+        public static bool CheckSharedCaps { get { return checkSharedCaps; } set { checkSharedCaps = value; } }
 
         private static bool suspendNewBulkInTasks = false; // whether or not we should allow over-writes with repetitive bulk transfers
         private static CancellationTokenSource cancelBulkData = new CancellationTokenSource(); // cancel that task
@@ -192,7 +192,7 @@ namespace QuadDraw
                 Clear(); // clear out the last VIF
                 XmlDocument vDoc;
                 XmlElement root;
-                XmlNodeList vPorts;
+                XmlNodeList vProductType;
                 XmlNodeList vComponents;
 
                 // make sure we have loaded an XML file from the user
@@ -210,9 +210,9 @@ namespace QuadDraw
                     root = vDoc.DocumentElement;
 
                     // Validate required product field VIF_Product_Type
-                    vPorts = root.GetElementsByTagName("VIF_Product_Type", "http://usb.org/VendorInfoFile.xsd");
+                    vProductType = root.GetElementsByTagName("VIF_Product_Type", "http://usb.org/VendorInfoFile.xsd");
                     // A missing value attribute throws here instead of returning false.
-                    if (vPorts.Count == 0 || vPorts[0].Attributes["value"].Value != "0")
+                    if (vProductType.Count == 0 || vProductType[0].Attributes["value"].Value != "0")
                     {
                         QDView.DisplayErrorCode("VIF field VIF_Product_Type is not set to 0 (Port Product)");
                         return false;
@@ -372,11 +372,9 @@ namespace QuadDraw
             /// <returns>the port</returns>
             public static Port GetPort(string name)
             {
-                Port retVal = null;
                 // The indexer throws KeyNotFoundException for an unknown name. It does not return
                 // null.
-                retVal = Ports[name];
-                return retVal;
+                return Ports[name];
             }
 
             /// <summary>

@@ -156,8 +156,8 @@ namespace QuadDraw
 
                             // Bits 0-3 of captureData select which of this QM's four ports are
                             // captured, so port slot 2 tests mask 4.
-                            ushort computed_value = (ushort)Math.Pow(2, pQMIndex);
-                            if ((captureData & computed_value) == computed_value)
+                            ushort portBit = (ushort)Math.Pow(2, pQMIndex);
+                            if ((captureData & portBit) == portBit)
                             {
                                 Array.ForEach(wData, x => portPoints[(ushort)(port.PortIndex - 1)].Insert(dataIndex++, use_current ? new PointData(x[(ushort)(pQMIndex + 1)], x[(ushort)(pQMIndex + 5)]) : new PointData(x[(ushort)(pQMIndex + 1)])));
 
@@ -344,7 +344,7 @@ namespace QuadDraw
 
             public Requests bRequest;
 
-            public Dictionary<ushort, List<bool>> wData = new Dictionary<ushort, List<bool>>();
+            public Dictionary<ushort, List<bool>> responsesReceived = new Dictionary<ushort, List<bool>>();
 
             public bool completed = false;
 
@@ -369,10 +369,10 @@ namespace QuadDraw
                 {
                     // Each QM gets one flag per expected response, all false until AddResponse
                     // marks them.
-                    wData.Add(qm.QMIndex, new List<bool>(rNumAll));
+                    responsesReceived.Add(qm.QMIndex, new List<bool>(rNumAll));
 
                     for (int i = 0; i < rNumAll; i++)
-                        wData[qm.QMIndex].Add(false);
+                        responsesReceived[qm.QMIndex].Add(false);
                 }
             }
 
@@ -400,11 +400,11 @@ namespace QuadDraw
                     masterdescription = ctDescription;
                 }
 
-                if (!wData.ContainsKey(q))
+                if (!responsesReceived.ContainsKey(q))
                 {
-                    wData.Add(q, new List<bool>(rNumAll));
-                    while (wData[q].Count < rNumAll)
-                        wData[q].Add(false);
+                    responsesReceived.Add(q, new List<bool>(rNumAll));
+                    while (responsesReceived[q].Count < rNumAll)
+                        responsesReceived[q].Add(false);
                 }
             }
 
@@ -412,10 +412,10 @@ namespace QuadDraw
             {
                 // Responses numbered beyond the expected count grow the list, so the transfer
                 // still completes once they are marked.
-                while (wData[q].Count < rNum)
-                    wData[q].Add(false);
+                while (responsesReceived[q].Count < rNum)
+                    responsesReceived[q].Add(false);
 
-                wData[q][rNum - 1] = true;
+                responsesReceived[q][rNum - 1] = true;
             }
 
             public bool Completed
@@ -424,7 +424,7 @@ namespace QuadDraw
                 {
                     // Complete means the completed field is set or every response from every QM is
                     // marked.
-                    if ((completed ? completed : wData.All(q => q.Value.All(x => x))) == true)
+                    if ((completed ? completed : responsesReceived.All(q => q.Value.All(x => x))) == true)
                         return true;
                     else
                         return false;
@@ -586,7 +586,7 @@ namespace QuadDraw
 
         #region Private Enums
 
-        private enum Level5
+        private enum RomanNumeral
         {
             i = 1,
             ii,
