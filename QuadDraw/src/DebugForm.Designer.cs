@@ -2037,7 +2037,7 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 17, (ushort)hSlewScrub.Value);                
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetInrushSlewLimiter, (ushort)hSlewScrub.Value);                
             }
 
         }
@@ -2343,7 +2343,7 @@ namespace QuadDraw
             if (qmIndex != null)
             {
                 port1GroundIsolated = !port1GroundIsolated;
-                await QMController.SendGeneralMessage(qmIndex, 22, (ushort)(port1GroundIsolated ? 1 : 0));
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundIsolation, (ushort)(port1GroundIsolated ? 1 : 0));
             }
         }
 
@@ -2362,7 +2362,7 @@ namespace QuadDraw
             if (qmIndex != null)
             {
                 port1GroundMeasuring = !port1GroundMeasuring;
-                await QMController.SendGeneralMessage(qmIndex, 23, (ushort)(port1GroundMeasuring ? 1 : 0));
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundMeasurement, (ushort)(port1GroundMeasuring ? 1 : 0));
             }
         }
 
@@ -2448,7 +2448,7 @@ namespace QuadDraw
         {
             ushort portNum = (ushort)cbPortNum.SelectedIndex;
             ushort type = (ushort)cbCalibrate_type.SelectedIndex;
-            byte key = (numKey.Enabled) ? (byte)numKey.Value : (byte)0b1101;
+            byte key = (numKey.Enabled) ? (byte)numKey.Value : (byte)QMController.MessageKeys.CableCal;
             bool useDefault = cbCalibrateUseDefault.Checked;
 
             if (CheckPortNum("Calibrate(portNum,type)"))
@@ -2572,7 +2572,7 @@ namespace QuadDraw
 
                 
 
-                if (index == 15)
+                if (index == (int)QuadraMAX.GeneralMessages.SetupTrigger)
                 {
                     // Every trigger watch data box must hold a number, or nothing is sent.
                     if (!(int.TryParse(tbBmRequest.Text, out _) && int.TryParse(tbPortNumber.Text, out _) && int.TryParse(tbCurrentStage.Text, out _) &&
@@ -2605,7 +2605,7 @@ namespace QuadDraw
         private static bool fanManualOn = false;
         private async void bFanToggleManual_Click(object sender, EventArgs e)
         {
-            int index = 8;
+            int index = (int)QuadraMAX.GeneralMessages.EnableManualFanSpeed;
             fanManualOn = !fanManualOn;
             int param = fanManualOn ? 1 : 0;
             int selectedQM = -1;
@@ -2648,7 +2648,7 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 9, 63);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetManualFanSpeed, 63);
             }
         }
 
@@ -2666,7 +2666,7 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 9, 0);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetManualFanSpeed, 0);
             }
         }
 
@@ -2688,7 +2688,7 @@ namespace QuadDraw
                 await QMController.SetTypeCConfig(4, 1);
                 await QMController.MirrorSourceCapabilities(1, false);
                 port1GroundIsolated = true;
-                await QMController.SendGeneralMessage(qmIndex, 22, 1);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundIsolation, 1);
             }
         }
 
@@ -2707,7 +2707,7 @@ namespace QuadDraw
 
             if (qmIndex != null && ushort.TryParse(tbCableTestLoad.Text, out load))
             {
-                await QMController.SendGeneralMessage(qmIndex, 25, load);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetCableIRDropTestLoad, load);
             }
         }
 
@@ -2724,9 +2724,9 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 23, 1);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundMeasurement, 1);
                 await QMController.GetPortStatus(1, false, false, false);
-                await QMController.SendGeneralMessage(qmIndex, 23, 0);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundMeasurement, 0);
 
             }
         }
@@ -2755,7 +2755,7 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 28, 0);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetCurrentADC, 0);
                 QMController.GetQuadraMAX((ushort)qmIndex).CalValues.CurrentReadADCIndex = 0;
             }
 
@@ -2774,7 +2774,7 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 28, 3);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetCurrentADC, 3);
                 QMController.GetQuadraMAX((ushort)qmIndex).CalValues.CurrentReadADCIndex = 3;
             }
         }
@@ -2792,7 +2792,7 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 28, 1);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetCurrentADC, 1);
                 QMController.GetQuadraMAX((ushort)qmIndex).CalValues.CurrentReadADCIndex = 1;
             }
         }
@@ -2810,7 +2810,7 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 28, 2);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetCurrentADC, 2);
                 QMController.GetQuadraMAX((ushort)qmIndex).CalValues.CurrentReadADCIndex = 2;
             }
         }
@@ -2970,7 +2970,7 @@ namespace QuadDraw
                 ushort _params = (ushort)((portNum - 1) & 0b0000011);
                 _params += (ushort)(setting << 2);
 
-                await QMController.SendGeneralMessage(qmIndex, 36, _params);                
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.TogglePDSupported, _params);                
             }
             else
                 bTypeCOnly.Text = setting == 1 ? "Set Type-C Only" : "Set PD Supported";    // nothing sent: the button keeps its state
