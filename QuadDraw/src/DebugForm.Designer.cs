@@ -755,7 +755,7 @@ namespace QuadDraw
             SetCalVals.TabIndex = 42;
             SetCalVals.Text = "SetCalVals FromFIle";
             SetCalVals.UseVisualStyleBackColor = true;
-            SetCalVals.Click += new EventHandler(button1_Click);
+            SetCalVals.Click += new EventHandler(SetCalVals_Click);
             // 
             // cbCalibrateUseDefault
             // 
@@ -2525,7 +2525,7 @@ namespace QuadDraw
             }
         }
 
-        private async void button1_Click(object sender, EventArgs e)
+        private async void SetCalVals_Click(object sender, EventArgs e)
         {
             await QMController.SetCalValues(0, 0b1101);
         }
