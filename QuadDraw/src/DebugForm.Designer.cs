@@ -975,7 +975,7 @@ namespace QuadDraw
             cmdSetNumSinkCap.TabIndex = 17;
             cmdSetNumSinkCap.Text = "Set Type-C Config";
             cmdSetNumSinkCap.UseVisualStyleBackColor = true;
-            cmdSetNumSinkCap.Click += new EventHandler(cmdSetTableConfig_Click);
+            cmdSetNumSinkCap.Click += new EventHandler(cmdSetTypeCConfig_Click);
             // 
             // groupBox2
             // 
@@ -2476,7 +2476,7 @@ namespace QuadDraw
             }
         }
 
-        private async void cmdSetTableConfig_Click(object sender, EventArgs e)
+        private async void cmdSetTypeCConfig_Click(object sender, EventArgs e)
         {
             ushort portNum = (ushort)cbPortNum.SelectedIndex;
             ushort config = (ushort)cbNumSinkCap_NumCaps.SelectedIndex;
