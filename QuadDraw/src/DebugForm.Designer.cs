@@ -99,7 +99,7 @@ namespace QuadDraw
             cbNumSinkCap_NumCaps = new ComboBox();
             label28 = new Label();
             label29 = new Label();
-            cmdSetNumSinkCap = new Button();
+            cmdSetTypeCConfig = new Button();
             groupBox2 = new GroupBox();
             label43 = new Label();
             cbMaintMode = new ComboBox();
@@ -926,7 +926,7 @@ namespace QuadDraw
             grpSetNumSinkCap.Controls.Add(cbNumSinkCap_NumCaps);
             grpSetNumSinkCap.Controls.Add(label28);
             grpSetNumSinkCap.Controls.Add(label29);
-            grpSetNumSinkCap.Controls.Add(cmdSetNumSinkCap);
+            grpSetNumSinkCap.Controls.Add(cmdSetTypeCConfig);
             grpSetNumSinkCap.Font = new Font("Arial", 9.75f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
             grpSetNumSinkCap.ForeColor = SystemColors.ControlText;
             grpSetNumSinkCap.Location = new Point(335, 110);
@@ -967,15 +967,15 @@ namespace QuadDraw
             label29.TabIndex = 21;
             label29.Text = "Uses Port Number";
             // 
-            // cmdSetNumSinkCap
+            // cmdSetTypeCConfig
             // 
-            cmdSetNumSinkCap.Location = new Point(6, 79);
-            cmdSetNumSinkCap.Name = "cmdSetNumSinkCap";
-            cmdSetNumSinkCap.Size = new Size(168, 35);
-            cmdSetNumSinkCap.TabIndex = 17;
-            cmdSetNumSinkCap.Text = "Set Type-C Config";
-            cmdSetNumSinkCap.UseVisualStyleBackColor = true;
-            cmdSetNumSinkCap.Click += new EventHandler(cmdSetTypeCConfig_Click);
+            cmdSetTypeCConfig.Location = new Point(6, 79);
+            cmdSetTypeCConfig.Name = "cmdSetTypeCConfig";
+            cmdSetTypeCConfig.Size = new Size(168, 35);
+            cmdSetTypeCConfig.TabIndex = 17;
+            cmdSetTypeCConfig.Text = "Set Type-C Config";
+            cmdSetTypeCConfig.UseVisualStyleBackColor = true;
+            cmdSetTypeCConfig.Click += new EventHandler(cmdSetTypeCConfig_Click);
             // 
             // groupBox2
             // 
@@ -3028,7 +3028,7 @@ namespace QuadDraw
         private ComboBox cbNumSinkCap_NumCaps;
         private Label label28;
         private Label label29;
-        private Button cmdSetNumSinkCap;
+        private Button cmdSetTypeCConfig;
         private ComboBox cbPeakTime;
         private Label label26;
         private Label label25;
