@@ -96,7 +96,7 @@ namespace QuadDraw
             label27 = new Label();
             cmdSetSinkCap = new Button();
             grpSetNumSinkCap = new GroupBox();
-            cbNumSinkCap_NumCaps = new ComboBox();
+            cbTypeCConfig = new ComboBox();
             label28 = new Label();
             label29 = new Label();
             cmdSetTypeCConfig = new Button();
@@ -923,7 +923,7 @@ namespace QuadDraw
             // grpSetNumSinkCap
             // 
             grpSetNumSinkCap.BackColor = SystemColors.Control;
-            grpSetNumSinkCap.Controls.Add(cbNumSinkCap_NumCaps);
+            grpSetNumSinkCap.Controls.Add(cbTypeCConfig);
             grpSetNumSinkCap.Controls.Add(label28);
             grpSetNumSinkCap.Controls.Add(label29);
             grpSetNumSinkCap.Controls.Add(cmdSetTypeCConfig);
@@ -937,15 +937,15 @@ namespace QuadDraw
             grpSetNumSinkCap.TabStop = false;
             grpSetNumSinkCap.Text = "Set Type-C Config";
             // 
-            // cbNumSinkCap_NumCaps
+            // cbTypeCConfig
             // 
-            cbNumSinkCap_NumCaps.FormattingEnabled = true;
-            cbNumSinkCap_NumCaps.Items.AddRange(new object[] { "SNK", "SRC", "DRP" });
-            cbNumSinkCap_NumCaps.Location = new Point(9, 48);
-            cbNumSinkCap_NumCaps.Name = "cbNumSinkCap_NumCaps";
-            cbNumSinkCap_NumCaps.Size = new Size(121, 24);
-            cbNumSinkCap_NumCaps.TabIndex = 25;
-            cbNumSinkCap_NumCaps.Text = "SNK";
+            cbTypeCConfig.FormattingEnabled = true;
+            cbTypeCConfig.Items.AddRange(new object[] { "SNK", "SRC", "DRP" });
+            cbTypeCConfig.Location = new Point(9, 48);
+            cbTypeCConfig.Name = "cbTypeCConfig";
+            cbTypeCConfig.Size = new Size(121, 24);
+            cbTypeCConfig.TabIndex = 25;
+            cbTypeCConfig.Text = "SNK";
             // 
             // label28
             // 
@@ -2479,7 +2479,7 @@ namespace QuadDraw
         private async void cmdSetTypeCConfig_Click(object sender, EventArgs e)
         {
             ushort portNum = (ushort)cbPortNum.SelectedIndex;
-            ushort config = (ushort)cbNumSinkCap_NumCaps.SelectedIndex;
+            ushort config = (ushort)cbTypeCConfig.SelectedIndex;
 
             if (CheckPortNum("SetTypeCConfig(portNum, config)"))
             {
@@ -3025,7 +3025,7 @@ namespace QuadDraw
         private Label label27;
         private Button cmdSetSinkCap;
         public GroupBox grpSetNumSinkCap;
-        private ComboBox cbNumSinkCap_NumCaps;
+        private ComboBox cbTypeCConfig;
         private Label label28;
         private Label label29;
         private Button cmdSetTypeCConfig;
