@@ -95,7 +95,7 @@ namespace QuadDraw
             label24 = new Label();
             label27 = new Label();
             cmdSetSinkCap = new Button();
-            grpSetNumSinkCap = new GroupBox();
+            grpSetTypeCConfig = new GroupBox();
             cbTypeCConfig = new ComboBox();
             label28 = new Label();
             label29 = new Label();
@@ -203,7 +203,7 @@ namespace QuadDraw
             grpSetSinkCap.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)numSinkCap_MaxCurrent).BeginInit();
             ((System.ComponentModel.ISupportInitialize)numSinkCap_VoltageCap).BeginInit();
-            grpSetNumSinkCap.SuspendLayout();
+            grpSetTypeCConfig.SuspendLayout();
             groupBox2.SuspendLayout();
             groupBox3.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)numRawLoad).BeginInit();
@@ -920,22 +920,22 @@ namespace QuadDraw
             cmdSetSinkCap.UseVisualStyleBackColor = true;
             cmdSetSinkCap.Click += new EventHandler(cmdSetSinkCap_Click);
             // 
-            // grpSetNumSinkCap
+            // grpSetTypeCConfig
             // 
-            grpSetNumSinkCap.BackColor = SystemColors.Control;
-            grpSetNumSinkCap.Controls.Add(cbTypeCConfig);
-            grpSetNumSinkCap.Controls.Add(label28);
-            grpSetNumSinkCap.Controls.Add(label29);
-            grpSetNumSinkCap.Controls.Add(cmdSetTypeCConfig);
-            grpSetNumSinkCap.Font = new Font("Arial", 9.75f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
-            grpSetNumSinkCap.ForeColor = SystemColors.ControlText;
-            grpSetNumSinkCap.Location = new Point(335, 110);
-            grpSetNumSinkCap.Name = "grpSetNumSinkCap";
-            grpSetNumSinkCap.RightToLeft = RightToLeft.No;
-            grpSetNumSinkCap.Size = new Size(180, 123);
-            grpSetNumSinkCap.TabIndex = 33;
-            grpSetNumSinkCap.TabStop = false;
-            grpSetNumSinkCap.Text = "Set Type-C Config";
+            grpSetTypeCConfig.BackColor = SystemColors.Control;
+            grpSetTypeCConfig.Controls.Add(cbTypeCConfig);
+            grpSetTypeCConfig.Controls.Add(label28);
+            grpSetTypeCConfig.Controls.Add(label29);
+            grpSetTypeCConfig.Controls.Add(cmdSetTypeCConfig);
+            grpSetTypeCConfig.Font = new Font("Arial", 9.75f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
+            grpSetTypeCConfig.ForeColor = SystemColors.ControlText;
+            grpSetTypeCConfig.Location = new Point(335, 110);
+            grpSetTypeCConfig.Name = "grpSetTypeCConfig";
+            grpSetTypeCConfig.RightToLeft = RightToLeft.No;
+            grpSetTypeCConfig.Size = new Size(180, 123);
+            grpSetTypeCConfig.TabIndex = 33;
+            grpSetTypeCConfig.TabStop = false;
+            grpSetTypeCConfig.Text = "Set Type-C Config";
             // 
             // cbTypeCConfig
             // 
@@ -1139,7 +1139,7 @@ namespace QuadDraw
             panel1.Controls.Add(groupBox11);
             panel1.Controls.Add(groupBox2);
             panel1.Controls.Add(groupBox3);
-            panel1.Controls.Add(grpSetNumSinkCap);
+            panel1.Controls.Add(grpSetTypeCConfig);
             panel1.Controls.Add(grpCalibrate);
             panel1.Controls.Add(grpP1MeasureGround);
             panel1.Controls.Add(grpSetLoad);
@@ -1974,8 +1974,8 @@ namespace QuadDraw
             grpSetSinkCap.PerformLayout();
             ((System.ComponentModel.ISupportInitialize)numSinkCap_MaxCurrent).EndInit();
             ((System.ComponentModel.ISupportInitialize)numSinkCap_VoltageCap).EndInit();
-            grpSetNumSinkCap.ResumeLayout(false);
-            grpSetNumSinkCap.PerformLayout();
+            grpSetTypeCConfig.ResumeLayout(false);
+            grpSetTypeCConfig.PerformLayout();
             groupBox2.ResumeLayout(false);
             groupBox2.PerformLayout();
             groupBox3.ResumeLayout(false);
@@ -3024,7 +3024,7 @@ namespace QuadDraw
         private Label label24;
         private Label label27;
         private Button cmdSetSinkCap;
-        public GroupBox grpSetNumSinkCap;
+        public GroupBox grpSetTypeCConfig;
         private ComboBox cbTypeCConfig;
         private Label label28;
         private Label label29;
