@@ -36,7 +36,7 @@ namespace QuadDraw
         {
             LstResults = new ListBox();
             CmdFindDevice = new Button();
-            CmdEnableLoad = new Button();
+            CmdToggleGndLift = new Button();
             CmdDisableLoad = new Button();
             CmdSetLoad = new Button();
             CmdCalibrate = new Button();
@@ -247,15 +247,15 @@ namespace QuadDraw
             CmdFindDevice.Text = "Find My Device";
             CmdFindDevice.Click += new EventHandler(cmdFindDevice_Click);
             // 
-            // CmdEnableLoad
+            // CmdToggleGndLift
             // 
-            CmdEnableLoad.Location = new Point(9, 46);
-            CmdEnableLoad.Name = "CmdEnableLoad";
-            CmdEnableLoad.Size = new Size(123, 35);
-            CmdEnableLoad.TabIndex = 18;
-            CmdEnableLoad.Text = "Toggle Gnd Lift";
-            CmdEnableLoad.UseVisualStyleBackColor = true;
-            CmdEnableLoad.Click += new EventHandler(CmdToggleP1GroundIsolation);
+            CmdToggleGndLift.Location = new Point(9, 46);
+            CmdToggleGndLift.Name = "CmdToggleGndLift";
+            CmdToggleGndLift.Size = new Size(123, 35);
+            CmdToggleGndLift.TabIndex = 18;
+            CmdToggleGndLift.Text = "Toggle Gnd Lift";
+            CmdToggleGndLift.UseVisualStyleBackColor = true;
+            CmdToggleGndLift.Click += new EventHandler(CmdToggleP1GroundIsolation);
             // 
             // CmdDisableLoad
             // 
@@ -333,7 +333,7 @@ namespace QuadDraw
             // 
             grpP1LiftGround.BackColor = SystemColors.Control;
             grpP1LiftGround.Controls.Add(label5);
-            grpP1LiftGround.Controls.Add(CmdEnableLoad);
+            grpP1LiftGround.Controls.Add(CmdToggleGndLift);
             grpP1LiftGround.Controls.Add(label2);
             grpP1LiftGround.Font = new Font("Arial", 9.75f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
             grpP1LiftGround.ForeColor = SystemColors.ControlText;
@@ -2992,7 +2992,7 @@ namespace QuadDraw
         internal Button CmdFindDevice;
         public ListBox LstResults;
 
-        private Button CmdEnableLoad;
+        private Button CmdToggleGndLift;
         private Button CmdDisableLoad;
         private Button CmdSetLoad;
         private Button CmdCalibrate;
