@@ -37,7 +37,7 @@ namespace QuadDraw
             LstResults = new ListBox();
             CmdFindDevice = new Button();
             CmdToggleGndLift = new Button();
-            CmdDisableLoad = new Button();
+            CmdToggleGndRead = new Button();
             CmdSetLoad = new Button();
             CmdCalibrate = new Button();
             CmdClearTimestamp = new Button();
@@ -257,15 +257,15 @@ namespace QuadDraw
             CmdToggleGndLift.UseVisualStyleBackColor = true;
             CmdToggleGndLift.Click += new EventHandler(CmdToggleP1GroundIsolation);
             // 
-            // CmdDisableLoad
+            // CmdToggleGndRead
             // 
-            CmdDisableLoad.Location = new Point(9, 44);
-            CmdDisableLoad.Name = "CmdDisableLoad";
-            CmdDisableLoad.Size = new Size(123, 33);
-            CmdDisableLoad.TabIndex = 19;
-            CmdDisableLoad.Text = "Toggle Gnd Read";
-            CmdDisableLoad.UseVisualStyleBackColor = true;
-            CmdDisableLoad.Click += new EventHandler(CmdToggleP1GroundMeasure);
+            CmdToggleGndRead.Location = new Point(9, 44);
+            CmdToggleGndRead.Name = "CmdToggleGndRead";
+            CmdToggleGndRead.Size = new Size(123, 33);
+            CmdToggleGndRead.TabIndex = 19;
+            CmdToggleGndRead.Text = "Toggle Gnd Read";
+            CmdToggleGndRead.UseVisualStyleBackColor = true;
+            CmdToggleGndRead.Click += new EventHandler(CmdToggleP1GroundMeasure);
             // 
             // CmdSetLoad
             // 
@@ -429,7 +429,7 @@ namespace QuadDraw
             grpP1MeasureGround.Controls.Add(label59);
             grpP1MeasureGround.Controls.Add(bAutoGndRead);
             grpP1MeasureGround.Controls.Add(label8);
-            grpP1MeasureGround.Controls.Add(CmdDisableLoad);
+            grpP1MeasureGround.Controls.Add(CmdToggleGndRead);
             grpP1MeasureGround.Controls.Add(label9);
             grpP1MeasureGround.Font = new Font("Arial", 9.75f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
             grpP1MeasureGround.ForeColor = SystemColors.ControlText;
@@ -2993,7 +2993,7 @@ namespace QuadDraw
         public ListBox LstResults;
 
         private Button CmdToggleGndLift;
-        private Button CmdDisableLoad;
+        private Button CmdToggleGndRead;
         private Button CmdSetLoad;
         private Button CmdCalibrate;
         private Button CmdClearTimestamp;
