@@ -40,7 +40,7 @@ namespace QuadDraw
             CmdToggleGndRead = new Button();
             CmdSetLoad = new Button();
             CmdCalibrate = new Button();
-            CmdClearTimestamp = new Button();
+            CmdInitializeDevice = new Button();
             cbShowBulk = new CheckBox();
             cbWatch = new CheckBox();
             cbPortNum = new ComboBox();
@@ -287,16 +287,16 @@ namespace QuadDraw
             CmdCalibrate.UseVisualStyleBackColor = true;
             CmdCalibrate.Click += new EventHandler(CmdCalibrate_Click);
             // 
-            // CmdClearTimestamp
+            // CmdInitializeDevice
             // 
-            CmdClearTimestamp.Font = new Font("Arial", 9.75f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
-            CmdClearTimestamp.Location = new Point(21, 119);
-            CmdClearTimestamp.Name = "CmdClearTimestamp";
-            CmdClearTimestamp.Size = new Size(163, 36);
-            CmdClearTimestamp.TabIndex = 22;
-            CmdClearTimestamp.Text = "Initialize Device";
-            CmdClearTimestamp.UseVisualStyleBackColor = true;
-            CmdClearTimestamp.Click += new EventHandler(CmdInitialize_Click);
+            CmdInitializeDevice.Font = new Font("Arial", 9.75f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
+            CmdInitializeDevice.Location = new Point(21, 119);
+            CmdInitializeDevice.Name = "CmdInitializeDevice";
+            CmdInitializeDevice.Size = new Size(163, 36);
+            CmdInitializeDevice.TabIndex = 22;
+            CmdInitializeDevice.Text = "Initialize Device";
+            CmdInitializeDevice.UseVisualStyleBackColor = true;
+            CmdInitializeDevice.Click += new EventHandler(CmdInitialize_Click);
             // 
             // cbShowBulk
             // 
@@ -1940,7 +1940,7 @@ namespace QuadDraw
             Controls.Add(cbShowBulk);
             Controls.Add(bGetInfo);
             Controls.Add(cmdIdentifyUnit);
-            Controls.Add(CmdClearTimestamp);
+            Controls.Add(CmdInitializeDevice);
             Controls.Add(grpCommon);
             Controls.Add(CmdFindDevice);
             Controls.Add(LstResults);
@@ -2996,7 +2996,7 @@ namespace QuadDraw
         private Button CmdToggleGndRead;
         private Button CmdSetLoad;
         private Button CmdCalibrate;
-        private Button CmdClearTimestamp;
+        private Button CmdInitializeDevice;
         private CheckBox cbWatch;
         private ComboBox cbPortNum;
         public GroupBox grpP1LiftGround;
