@@ -147,7 +147,7 @@ namespace QuadDraw
             bFanSetMax = new Button();
             bFanToggleManual = new Button();
             groupBox13 = new GroupBox();
-            checkBox1 = new CheckBox();
+            cbSuppressFWAutoUpdate = new CheckBox();
             cbLogger = new CheckBox();
             groupBox8 = new GroupBox();
             cbQuadraMAX = new ComboBox();
@@ -1488,7 +1488,7 @@ namespace QuadDraw
             // 
             // groupBox13
             // 
-            groupBox13.Controls.Add(checkBox1);
+            groupBox13.Controls.Add(cbSuppressFWAutoUpdate);
             groupBox13.Location = new Point(190, 205);
             groupBox13.Name = "groupBox13";
             groupBox13.Size = new Size(159, 44);
@@ -1496,17 +1496,17 @@ namespace QuadDraw
             groupBox13.TabStop = false;
             groupBox13.Text = "Firmware Auto Update";
             // 
-            // checkBox1
+            // cbSuppressFWAutoUpdate
             // 
-            checkBox1.AutoSize = true;
-            checkBox1.Checked = Properties.Settings.Default.SuppressFirmwareAutoUpdate;
-            checkBox1.DataBindings.Add(new Binding("Checked", Properties.Settings.Default, "SuppressFirmwareAutoUpdate", true, DataSourceUpdateMode.OnPropertyChanged));
-            checkBox1.Location = new Point(10, 19);
-            checkBox1.Name = "checkBox1";
-            checkBox1.Size = new Size(154, 18);
-            checkBox1.TabIndex = 0;
-            checkBox1.Text = "Suppress FW Auto Update";
-            checkBox1.UseVisualStyleBackColor = true;
+            cbSuppressFWAutoUpdate.AutoSize = true;
+            cbSuppressFWAutoUpdate.Checked = Properties.Settings.Default.SuppressFirmwareAutoUpdate;
+            cbSuppressFWAutoUpdate.DataBindings.Add(new Binding("Checked", Properties.Settings.Default, "SuppressFirmwareAutoUpdate", true, DataSourceUpdateMode.OnPropertyChanged));
+            cbSuppressFWAutoUpdate.Location = new Point(10, 19);
+            cbSuppressFWAutoUpdate.Name = "cbSuppressFWAutoUpdate";
+            cbSuppressFWAutoUpdate.Size = new Size(154, 18);
+            cbSuppressFWAutoUpdate.TabIndex = 0;
+            cbSuppressFWAutoUpdate.Text = "Suppress FW Auto Update";
+            cbSuppressFWAutoUpdate.UseVisualStyleBackColor = true;
             // 
             // cbLogger
             // 
@@ -3110,7 +3110,7 @@ namespace QuadDraw
         private Button bAutoGndRead;
         private Label label59;
         private GroupBox groupBox13;
-        private CheckBox checkBox1;
+        private CheckBox cbSuppressFWAutoUpdate;
         private GroupBox gbLabelPrinter;
         private Label label60;
         private Button bPrintLabel;
