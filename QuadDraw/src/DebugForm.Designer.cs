@@ -2981,8 +2981,7 @@ namespace QuadDraw
             Properties.Settings.Default.ShowSPT8 = cbSPT8.Checked;
             if (QDView.FrmTestControl != null)
             {                
-                var frm = QDView.FrmTestControl;
-                frm.RefreshSPT8Visible();
+                QDView.FrmTestControl.RefreshSPT8Visible();
             }
         }
 
