@@ -36,11 +36,11 @@ namespace QuadDraw
         {
             LstResults = new ListBox();
             CmdFindDevice = new Button();
-            CmdEnableLoad = new Button();
-            CmdDisableLoad = new Button();
+            CmdToggleGndLift = new Button();
+            CmdToggleGndRead = new Button();
             CmdSetLoad = new Button();
             CmdCalibrate = new Button();
-            CmdClearTimestamp = new Button();
+            CmdInitializeDevice = new Button();
             cbShowBulk = new CheckBox();
             cbWatch = new CheckBox();
             cbPortNum = new ComboBox();
@@ -95,11 +95,11 @@ namespace QuadDraw
             label24 = new Label();
             label27 = new Label();
             cmdSetSinkCap = new Button();
-            grpSetNumSinkCap = new GroupBox();
-            cbNumSinkCap_NumCaps = new ComboBox();
+            grpSetTypeCConfig = new GroupBox();
+            cbTypeCConfig = new ComboBox();
             label28 = new Label();
             label29 = new Label();
-            cmdSetNumSinkCap = new Button();
+            cmdSetTypeCConfig = new Button();
             groupBox2 = new GroupBox();
             label43 = new Label();
             cbMaintMode = new ComboBox();
@@ -147,7 +147,7 @@ namespace QuadDraw
             bFanSetMax = new Button();
             bFanToggleManual = new Button();
             groupBox13 = new GroupBox();
-            checkBox1 = new CheckBox();
+            cbSuppressFWAutoUpdate = new CheckBox();
             cbLogger = new CheckBox();
             groupBox8 = new GroupBox();
             cbQuadraMAX = new ComboBox();
@@ -203,7 +203,7 @@ namespace QuadDraw
             grpSetSinkCap.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)numSinkCap_MaxCurrent).BeginInit();
             ((System.ComponentModel.ISupportInitialize)numSinkCap_VoltageCap).BeginInit();
-            grpSetNumSinkCap.SuspendLayout();
+            grpSetTypeCConfig.SuspendLayout();
             groupBox2.SuspendLayout();
             groupBox3.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)numRawLoad).BeginInit();
@@ -247,25 +247,25 @@ namespace QuadDraw
             CmdFindDevice.Text = "Find My Device";
             CmdFindDevice.Click += new EventHandler(cmdFindDevice_Click);
             // 
-            // CmdEnableLoad
+            // CmdToggleGndLift
             // 
-            CmdEnableLoad.Location = new Point(9, 46);
-            CmdEnableLoad.Name = "CmdEnableLoad";
-            CmdEnableLoad.Size = new Size(123, 35);
-            CmdEnableLoad.TabIndex = 18;
-            CmdEnableLoad.Text = "Toggle Gnd Lift";
-            CmdEnableLoad.UseVisualStyleBackColor = true;
-            CmdEnableLoad.Click += new EventHandler(CmdToggleP1GroundIsolation);
+            CmdToggleGndLift.Location = new Point(9, 46);
+            CmdToggleGndLift.Name = "CmdToggleGndLift";
+            CmdToggleGndLift.Size = new Size(123, 35);
+            CmdToggleGndLift.TabIndex = 18;
+            CmdToggleGndLift.Text = "Toggle Gnd Lift";
+            CmdToggleGndLift.UseVisualStyleBackColor = true;
+            CmdToggleGndLift.Click += new EventHandler(CmdToggleP1GroundIsolation);
             // 
-            // CmdDisableLoad
+            // CmdToggleGndRead
             // 
-            CmdDisableLoad.Location = new Point(9, 44);
-            CmdDisableLoad.Name = "CmdDisableLoad";
-            CmdDisableLoad.Size = new Size(123, 33);
-            CmdDisableLoad.TabIndex = 19;
-            CmdDisableLoad.Text = "Toggle Gnd Read";
-            CmdDisableLoad.UseVisualStyleBackColor = true;
-            CmdDisableLoad.Click += new EventHandler(CmdToggleP1GroundMeasure);
+            CmdToggleGndRead.Location = new Point(9, 44);
+            CmdToggleGndRead.Name = "CmdToggleGndRead";
+            CmdToggleGndRead.Size = new Size(123, 33);
+            CmdToggleGndRead.TabIndex = 19;
+            CmdToggleGndRead.Text = "Toggle Gnd Read";
+            CmdToggleGndRead.UseVisualStyleBackColor = true;
+            CmdToggleGndRead.Click += new EventHandler(CmdToggleP1GroundMeasure);
             // 
             // CmdSetLoad
             // 
@@ -287,16 +287,16 @@ namespace QuadDraw
             CmdCalibrate.UseVisualStyleBackColor = true;
             CmdCalibrate.Click += new EventHandler(CmdCalibrate_Click);
             // 
-            // CmdClearTimestamp
+            // CmdInitializeDevice
             // 
-            CmdClearTimestamp.Font = new Font("Arial", 9.75f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
-            CmdClearTimestamp.Location = new Point(21, 119);
-            CmdClearTimestamp.Name = "CmdClearTimestamp";
-            CmdClearTimestamp.Size = new Size(163, 36);
-            CmdClearTimestamp.TabIndex = 22;
-            CmdClearTimestamp.Text = "Initialize Device";
-            CmdClearTimestamp.UseVisualStyleBackColor = true;
-            CmdClearTimestamp.Click += new EventHandler(CmdInitialize_Click);
+            CmdInitializeDevice.Font = new Font("Arial", 9.75f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
+            CmdInitializeDevice.Location = new Point(21, 119);
+            CmdInitializeDevice.Name = "CmdInitializeDevice";
+            CmdInitializeDevice.Size = new Size(163, 36);
+            CmdInitializeDevice.TabIndex = 22;
+            CmdInitializeDevice.Text = "Initialize Device";
+            CmdInitializeDevice.UseVisualStyleBackColor = true;
+            CmdInitializeDevice.Click += new EventHandler(CmdInitialize_Click);
             // 
             // cbShowBulk
             // 
@@ -333,7 +333,7 @@ namespace QuadDraw
             // 
             grpP1LiftGround.BackColor = SystemColors.Control;
             grpP1LiftGround.Controls.Add(label5);
-            grpP1LiftGround.Controls.Add(CmdEnableLoad);
+            grpP1LiftGround.Controls.Add(CmdToggleGndLift);
             grpP1LiftGround.Controls.Add(label2);
             grpP1LiftGround.Font = new Font("Arial", 9.75f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
             grpP1LiftGround.ForeColor = SystemColors.ControlText;
@@ -429,7 +429,7 @@ namespace QuadDraw
             grpP1MeasureGround.Controls.Add(label59);
             grpP1MeasureGround.Controls.Add(bAutoGndRead);
             grpP1MeasureGround.Controls.Add(label8);
-            grpP1MeasureGround.Controls.Add(CmdDisableLoad);
+            grpP1MeasureGround.Controls.Add(CmdToggleGndRead);
             grpP1MeasureGround.Controls.Add(label9);
             grpP1MeasureGround.Font = new Font("Arial", 9.75f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
             grpP1MeasureGround.ForeColor = SystemColors.ControlText;
@@ -755,7 +755,7 @@ namespace QuadDraw
             SetCalVals.TabIndex = 42;
             SetCalVals.Text = "SetCalVals FromFIle";
             SetCalVals.UseVisualStyleBackColor = true;
-            SetCalVals.Click += new EventHandler(button1_Click);
+            SetCalVals.Click += new EventHandler(SetCalVals_Click);
             // 
             // cbCalibrateUseDefault
             // 
@@ -920,32 +920,32 @@ namespace QuadDraw
             cmdSetSinkCap.UseVisualStyleBackColor = true;
             cmdSetSinkCap.Click += new EventHandler(cmdSetSinkCap_Click);
             // 
-            // grpSetNumSinkCap
+            // grpSetTypeCConfig
             // 
-            grpSetNumSinkCap.BackColor = SystemColors.Control;
-            grpSetNumSinkCap.Controls.Add(cbNumSinkCap_NumCaps);
-            grpSetNumSinkCap.Controls.Add(label28);
-            grpSetNumSinkCap.Controls.Add(label29);
-            grpSetNumSinkCap.Controls.Add(cmdSetNumSinkCap);
-            grpSetNumSinkCap.Font = new Font("Arial", 9.75f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
-            grpSetNumSinkCap.ForeColor = SystemColors.ControlText;
-            grpSetNumSinkCap.Location = new Point(335, 110);
-            grpSetNumSinkCap.Name = "grpSetNumSinkCap";
-            grpSetNumSinkCap.RightToLeft = RightToLeft.No;
-            grpSetNumSinkCap.Size = new Size(180, 123);
-            grpSetNumSinkCap.TabIndex = 33;
-            grpSetNumSinkCap.TabStop = false;
-            grpSetNumSinkCap.Text = "Set Type-C Config";
+            grpSetTypeCConfig.BackColor = SystemColors.Control;
+            grpSetTypeCConfig.Controls.Add(cbTypeCConfig);
+            grpSetTypeCConfig.Controls.Add(label28);
+            grpSetTypeCConfig.Controls.Add(label29);
+            grpSetTypeCConfig.Controls.Add(cmdSetTypeCConfig);
+            grpSetTypeCConfig.Font = new Font("Arial", 9.75f, FontStyle.Regular, GraphicsUnit.Point, (byte)0);
+            grpSetTypeCConfig.ForeColor = SystemColors.ControlText;
+            grpSetTypeCConfig.Location = new Point(335, 110);
+            grpSetTypeCConfig.Name = "grpSetTypeCConfig";
+            grpSetTypeCConfig.RightToLeft = RightToLeft.No;
+            grpSetTypeCConfig.Size = new Size(180, 123);
+            grpSetTypeCConfig.TabIndex = 33;
+            grpSetTypeCConfig.TabStop = false;
+            grpSetTypeCConfig.Text = "Set Type-C Config";
             // 
-            // cbNumSinkCap_NumCaps
+            // cbTypeCConfig
             // 
-            cbNumSinkCap_NumCaps.FormattingEnabled = true;
-            cbNumSinkCap_NumCaps.Items.AddRange(new object[] { "SNK", "SRC", "DRP" });
-            cbNumSinkCap_NumCaps.Location = new Point(9, 48);
-            cbNumSinkCap_NumCaps.Name = "cbNumSinkCap_NumCaps";
-            cbNumSinkCap_NumCaps.Size = new Size(121, 24);
-            cbNumSinkCap_NumCaps.TabIndex = 25;
-            cbNumSinkCap_NumCaps.Text = "SNK";
+            cbTypeCConfig.FormattingEnabled = true;
+            cbTypeCConfig.Items.AddRange(new object[] { "SNK", "SRC", "DRP" });
+            cbTypeCConfig.Location = new Point(9, 48);
+            cbTypeCConfig.Name = "cbTypeCConfig";
+            cbTypeCConfig.Size = new Size(121, 24);
+            cbTypeCConfig.TabIndex = 25;
+            cbTypeCConfig.Text = "SNK";
             // 
             // label28
             // 
@@ -967,15 +967,15 @@ namespace QuadDraw
             label29.TabIndex = 21;
             label29.Text = "Uses Port Number";
             // 
-            // cmdSetNumSinkCap
+            // cmdSetTypeCConfig
             // 
-            cmdSetNumSinkCap.Location = new Point(6, 79);
-            cmdSetNumSinkCap.Name = "cmdSetNumSinkCap";
-            cmdSetNumSinkCap.Size = new Size(168, 35);
-            cmdSetNumSinkCap.TabIndex = 17;
-            cmdSetNumSinkCap.Text = "Set Type-C Config";
-            cmdSetNumSinkCap.UseVisualStyleBackColor = true;
-            cmdSetNumSinkCap.Click += new EventHandler(cmdSetTableConfig_Click);
+            cmdSetTypeCConfig.Location = new Point(6, 79);
+            cmdSetTypeCConfig.Name = "cmdSetTypeCConfig";
+            cmdSetTypeCConfig.Size = new Size(168, 35);
+            cmdSetTypeCConfig.TabIndex = 17;
+            cmdSetTypeCConfig.Text = "Set Type-C Config";
+            cmdSetTypeCConfig.UseVisualStyleBackColor = true;
+            cmdSetTypeCConfig.Click += new EventHandler(cmdSetTypeCConfig_Click);
             // 
             // groupBox2
             // 
@@ -1139,7 +1139,7 @@ namespace QuadDraw
             panel1.Controls.Add(groupBox11);
             panel1.Controls.Add(groupBox2);
             panel1.Controls.Add(groupBox3);
-            panel1.Controls.Add(grpSetNumSinkCap);
+            panel1.Controls.Add(grpSetTypeCConfig);
             panel1.Controls.Add(grpCalibrate);
             panel1.Controls.Add(grpP1MeasureGround);
             panel1.Controls.Add(grpSetLoad);
@@ -1488,7 +1488,7 @@ namespace QuadDraw
             // 
             // groupBox13
             // 
-            groupBox13.Controls.Add(checkBox1);
+            groupBox13.Controls.Add(cbSuppressFWAutoUpdate);
             groupBox13.Location = new Point(190, 205);
             groupBox13.Name = "groupBox13";
             groupBox13.Size = new Size(159, 44);
@@ -1496,17 +1496,17 @@ namespace QuadDraw
             groupBox13.TabStop = false;
             groupBox13.Text = "Firmware Auto Update";
             // 
-            // checkBox1
+            // cbSuppressFWAutoUpdate
             // 
-            checkBox1.AutoSize = true;
-            checkBox1.Checked = Properties.Settings.Default.SuppressFirmwareAutoUpdate;
-            checkBox1.DataBindings.Add(new Binding("Checked", Properties.Settings.Default, "SuppressFirmwareAutoUpdate", true, DataSourceUpdateMode.OnPropertyChanged));
-            checkBox1.Location = new Point(10, 19);
-            checkBox1.Name = "checkBox1";
-            checkBox1.Size = new Size(154, 18);
-            checkBox1.TabIndex = 0;
-            checkBox1.Text = "Suppress FW Auto Update";
-            checkBox1.UseVisualStyleBackColor = true;
+            cbSuppressFWAutoUpdate.AutoSize = true;
+            cbSuppressFWAutoUpdate.Checked = Properties.Settings.Default.SuppressFirmwareAutoUpdate;
+            cbSuppressFWAutoUpdate.DataBindings.Add(new Binding("Checked", Properties.Settings.Default, "SuppressFirmwareAutoUpdate", true, DataSourceUpdateMode.OnPropertyChanged));
+            cbSuppressFWAutoUpdate.Location = new Point(10, 19);
+            cbSuppressFWAutoUpdate.Name = "cbSuppressFWAutoUpdate";
+            cbSuppressFWAutoUpdate.Size = new Size(154, 18);
+            cbSuppressFWAutoUpdate.TabIndex = 0;
+            cbSuppressFWAutoUpdate.Text = "Suppress FW Auto Update";
+            cbSuppressFWAutoUpdate.UseVisualStyleBackColor = true;
             // 
             // cbLogger
             // 
@@ -1940,7 +1940,7 @@ namespace QuadDraw
             Controls.Add(cbShowBulk);
             Controls.Add(bGetInfo);
             Controls.Add(cmdIdentifyUnit);
-            Controls.Add(CmdClearTimestamp);
+            Controls.Add(CmdInitializeDevice);
             Controls.Add(grpCommon);
             Controls.Add(CmdFindDevice);
             Controls.Add(LstResults);
@@ -1974,8 +1974,8 @@ namespace QuadDraw
             grpSetSinkCap.PerformLayout();
             ((System.ComponentModel.ISupportInitialize)numSinkCap_MaxCurrent).EndInit();
             ((System.ComponentModel.ISupportInitialize)numSinkCap_VoltageCap).EndInit();
-            grpSetNumSinkCap.ResumeLayout(false);
-            grpSetNumSinkCap.PerformLayout();
+            grpSetTypeCConfig.ResumeLayout(false);
+            grpSetTypeCConfig.PerformLayout();
             groupBox2.ResumeLayout(false);
             groupBox2.PerformLayout();
             groupBox3.ResumeLayout(false);
@@ -2037,7 +2037,7 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 17, (ushort)hSlewScrub.Value);                
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetInrushSlewLimiter, (ushort)hSlewScrub.Value);                
             }
 
         }
@@ -2343,7 +2343,7 @@ namespace QuadDraw
             if (qmIndex != null)
             {
                 port1GroundIsolated = !port1GroundIsolated;
-                await QMController.SendGeneralMessage(qmIndex, 22, (ushort)(port1GroundIsolated ? 1 : 0));
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundIsolation, (ushort)(port1GroundIsolated ? 1 : 0));
             }
         }
 
@@ -2362,7 +2362,7 @@ namespace QuadDraw
             if (qmIndex != null)
             {
                 port1GroundMeasuring = !port1GroundMeasuring;
-                await QMController.SendGeneralMessage(qmIndex, 23, (ushort)(port1GroundMeasuring ? 1 : 0));
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundMeasurement, (ushort)(port1GroundMeasuring ? 1 : 0));
             }
         }
 
@@ -2448,7 +2448,7 @@ namespace QuadDraw
         {
             ushort portNum = (ushort)cbPortNum.SelectedIndex;
             ushort type = (ushort)cbCalibrate_type.SelectedIndex;
-            byte key = (numKey.Enabled) ? (byte)numKey.Value : (byte)0b1101;
+            byte key = (numKey.Enabled) ? (byte)numKey.Value : (byte)QMController.MessageKeys.CableCal;
             bool useDefault = cbCalibrateUseDefault.Checked;
 
             if (CheckPortNum("Calibrate(portNum,type)"))
@@ -2476,10 +2476,10 @@ namespace QuadDraw
             }
         }
 
-        private async void cmdSetTableConfig_Click(object sender, EventArgs e)
+        private async void cmdSetTypeCConfig_Click(object sender, EventArgs e)
         {
             ushort portNum = (ushort)cbPortNum.SelectedIndex;
-            ushort config = (ushort)cbNumSinkCap_NumCaps.SelectedIndex;
+            ushort config = (ushort)cbTypeCConfig.SelectedIndex;
 
             if (CheckPortNum("SetTypeCConfig(portNum, config)"))
             {
@@ -2525,7 +2525,7 @@ namespace QuadDraw
             }
         }
 
-        private async void button1_Click(object sender, EventArgs e)
+        private async void SetCalVals_Click(object sender, EventArgs e)
         {
             await QMController.SetCalValues(0, 0b1101);
         }
@@ -2572,7 +2572,7 @@ namespace QuadDraw
 
                 
 
-                if (index == 15)
+                if (index == (int)QuadraMAX.GeneralMessages.SetupTrigger)
                 {
                     // Every trigger watch data box must hold a number, or nothing is sent.
                     if (!(int.TryParse(tbBmRequest.Text, out _) && int.TryParse(tbPortNumber.Text, out _) && int.TryParse(tbCurrentStage.Text, out _) &&
@@ -2605,7 +2605,7 @@ namespace QuadDraw
         private static bool fanManualOn = false;
         private async void bFanToggleManual_Click(object sender, EventArgs e)
         {
-            int index = 8;
+            int index = (int)QuadraMAX.GeneralMessages.EnableManualFanSpeed;
             fanManualOn = !fanManualOn;
             int param = fanManualOn ? 1 : 0;
             int selectedQM = -1;
@@ -2648,7 +2648,7 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 9, 63);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetManualFanSpeed, 63);
             }
         }
 
@@ -2666,7 +2666,7 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 9, 0);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetManualFanSpeed, 0);
             }
         }
 
@@ -2688,7 +2688,7 @@ namespace QuadDraw
                 await QMController.SetTypeCConfig(4, 1);
                 await QMController.MirrorSourceCapabilities(1, false);
                 port1GroundIsolated = true;
-                await QMController.SendGeneralMessage(qmIndex, 22, 1);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundIsolation, 1);
             }
         }
 
@@ -2707,7 +2707,7 @@ namespace QuadDraw
 
             if (qmIndex != null && ushort.TryParse(tbCableTestLoad.Text, out load))
             {
-                await QMController.SendGeneralMessage(qmIndex, 25, load);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetCableIRDropTestLoad, load);
             }
         }
 
@@ -2724,9 +2724,9 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 23, 1);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundMeasurement, 1);
                 await QMController.GetPortStatus(1, false, false, false);
-                await QMController.SendGeneralMessage(qmIndex, 23, 0);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundMeasurement, 0);
 
             }
         }
@@ -2755,7 +2755,7 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 28, 0);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetCurrentADC, 0);
                 QMController.GetQuadraMAX((ushort)qmIndex).CalValues.CurrentReadADCIndex = 0;
             }
 
@@ -2774,7 +2774,7 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 28, 3);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetCurrentADC, 3);
                 QMController.GetQuadraMAX((ushort)qmIndex).CalValues.CurrentReadADCIndex = 3;
             }
         }
@@ -2792,7 +2792,7 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 28, 1);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetCurrentADC, 1);
                 QMController.GetQuadraMAX((ushort)qmIndex).CalValues.CurrentReadADCIndex = 1;
             }
         }
@@ -2810,7 +2810,7 @@ namespace QuadDraw
 
             if (qmIndex != null)
             {
-                await QMController.SendGeneralMessage(qmIndex, 28, 2);
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.SetCurrentADC, 2);
                 QMController.GetQuadraMAX((ushort)qmIndex).CalValues.CurrentReadADCIndex = 2;
             }
         }
@@ -2970,7 +2970,7 @@ namespace QuadDraw
                 ushort _params = (ushort)((portNum - 1) & 0b0000011);
                 _params += (ushort)(setting << 2);
 
-                await QMController.SendGeneralMessage(qmIndex, 36, _params);                
+                await QMController.SendGeneralMessage(qmIndex, (ushort)QuadraMAX.GeneralMessages.TogglePDSupported, _params);                
             }
             else
                 bTypeCOnly.Text = setting == 1 ? "Set Type-C Only" : "Set PD Supported";    // nothing sent: the button keeps its state
@@ -2981,8 +2981,7 @@ namespace QuadDraw
             Properties.Settings.Default.ShowSPT8 = cbSPT8.Checked;
             if (QDView.FrmTestControl != null)
             {                
-                var frm = QDView.FrmTestControl;
-                frm.RefreshSPT8Visible();
+                QDView.FrmTestControl.RefreshSPT8Visible();
             }
         }
 
@@ -2992,11 +2991,11 @@ namespace QuadDraw
         internal Button CmdFindDevice;
         public ListBox LstResults;
 
-        private Button CmdEnableLoad;
-        private Button CmdDisableLoad;
+        private Button CmdToggleGndLift;
+        private Button CmdToggleGndRead;
         private Button CmdSetLoad;
         private Button CmdCalibrate;
-        private Button CmdClearTimestamp;
+        private Button CmdInitializeDevice;
         private CheckBox cbWatch;
         private ComboBox cbPortNum;
         public GroupBox grpP1LiftGround;
@@ -3024,11 +3023,11 @@ namespace QuadDraw
         private Label label24;
         private Label label27;
         private Button cmdSetSinkCap;
-        public GroupBox grpSetNumSinkCap;
-        private ComboBox cbNumSinkCap_NumCaps;
+        public GroupBox grpSetTypeCConfig;
+        private ComboBox cbTypeCConfig;
         private Label label28;
         private Label label29;
-        private Button cmdSetNumSinkCap;
+        private Button cmdSetTypeCConfig;
         private ComboBox cbPeakTime;
         private Label label26;
         private Label label25;
@@ -3110,7 +3109,7 @@ namespace QuadDraw
         private Button bAutoGndRead;
         private Label label59;
         private GroupBox groupBox13;
-        private CheckBox checkBox1;
+        private CheckBox cbSuppressFWAutoUpdate;
         private GroupBox gbLabelPrinter;
         private Label label60;
         private Button bPrintLabel;
