@@ -193,9 +193,9 @@ namespace QuadDraw
             }
         }
 
-        public static bool ShowReignsOutput()
+        public static bool ShowReinsOutput()
         {
-            return FrmReins != null && FrmReins.ShowReignsOutputChecked();
+            return FrmReins != null && FrmReins.ShowReinsOutputChecked();
         }
 
         /// <summary>
@@ -257,7 +257,7 @@ namespace QuadDraw
                         if (FrmDebug != null) FrmDebug.Marshal("AddItemToListBox", result);
                         // FrmResults.Verbose is read before the null check on the next line, so a
                         // null FrmResults throws here rather than being skipped.
-                        if ((quadrawreins && ShowReignsOutput() && FrmReins?.Visible == true) || FrmResults.Verbose.Checked || FrmResults.Prolix.Checked)
+                        if ((quadrawreins && ShowReinsOutput() && FrmReins?.Visible == true) || FrmResults.Verbose.Checked || FrmResults.Prolix.Checked)
                         {
                             if (FrmResults != null) FrmResults.Marshal("AddItemToListBox", result);
                             // Only the normal path passes isFailure through; the debug and reins
@@ -267,7 +267,7 @@ namespace QuadDraw
                     }
                     else if (quadrawreins)
                     {
-                        if ((ShowReignsOutput() && FrmReins?.Visible == true) || FrmResults.Verbose.Checked)
+                        if ((ShowReinsOutput() && FrmReins?.Visible == true) || FrmResults.Verbose.Checked)
                         {
                             FrmResults.Marshal("AddItemToListBox", result);
                             Logger.LogResult(result, false);
@@ -343,7 +343,7 @@ namespace QuadDraw
         {
             lock (DisplayLock)
             {
-                if (ShowReignsOutput()) { FrmReins?.Marshal("DisplayPort4Source", ""); }
+                if (ShowReinsOutput()) { FrmReins?.Marshal("DisplayPort4Source", ""); }
             }
         }
 

@@ -466,7 +466,7 @@ namespace QuadDraw
                     _QMs.AddOrUpdate(q.SerialNumber, q, (k, v) => q);
                     ControlTransfersTask(q, cancelBulkData.Token);
                     BulkEP1Task(q, cancelBulkData.Token);
-                    if (QDView.ShowReignsOutput())
+                    if (QDView.ShowReinsOutput())
                         QDView.FrmReins.Marshal("RefreshQuadraMAXList", "");
                 }
             }
@@ -628,7 +628,7 @@ namespace QuadDraw
                     // newOnly limits the printed device details to devices that were just found.
                     FindAllQuadraMAX(true, true);
                     // QuadraMAX Added
-                    if (QDView.ShowReignsOutput())
+                    if (QDView.ShowReinsOutput())
                         QDView.FrmReins.Marshal("RefreshQuadraMAXList", "");
                 }
             }
@@ -649,7 +649,7 @@ namespace QuadDraw
                     // restarts the tasks.
                     await ReEnumerateAllQM();
                     // QuadraMAX Removed
-                    if (QDView.ShowReignsOutput())
+                    if (QDView.ShowReinsOutput())
                         QDView.FrmReins.Marshal("RefreshQuadraMAXList", "");
                 }
             }

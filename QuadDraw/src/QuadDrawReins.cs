@@ -56,7 +56,7 @@ namespace QuadDraw
             return number;
         }
 
-        public bool ShowReignsOutputChecked()
+        public bool ShowReinsOutputChecked()
         {
             return cbShowOutput.Checked;
         }
