@@ -51,7 +51,7 @@ namespace QuadDraw
                     await SetupMaxStaticLoads(ct);
 
                     if (Properties.Settings.Default.LoadTestIsolateP1)
-                        await SendGeneralMessage(1, 0x0016, 1);
+                        await SendGeneralMessage(1, (ushort)GeneralMessages.EnablePort1GroundIsolation, 1);
 
                     //Configuration Checks
 
@@ -861,7 +861,7 @@ namespace QuadDraw
                     // This runs even on cancel or error, so the P1 isolation set at the start is
                     // always undone.
                     if (Properties.Settings.Default.LoadTestIsolateP1)
-                        await SendGeneralMessage(1, 0x0016, 0);
+                        await SendGeneralMessage(1, (ushort)GeneralMessages.EnablePort1GroundIsolation, 0);
 
                     TestResult(retVal);
                 }

@@ -30,7 +30,7 @@ namespace QuadDraw
                     await SetupMaxStaticLoads(ct);
                     if (Properties.Settings.Default.LoadTestIsolateP1)
                     {
-                        await SendGeneralMessage(1, 22, 1);
+                        await SendGeneralMessage(1, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundIsolation, 1);
                     }
                     foreach (QuadraMAX.QMPort p in AllPorts().Where(x => underTest[x.PortIndex - 1]))
                     {
@@ -203,7 +203,7 @@ namespace QuadDraw
                     // Runs on success, failure and cancellation so the port 1 isolation set at the
                     // start is always undone.
                     if (Properties.Settings.Default.LoadTestIsolateP1)
-                        await SendGeneralMessage(1, 22, 0);
+                        await SendGeneralMessage(1, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundIsolation, 0);
                     await DisconnectAllPorts();
                     TestResult(retVal);
                 }
@@ -228,7 +228,7 @@ namespace QuadDraw
                     await DisconnectAllPorts();
                     await SetupMaxStaticLoads(ct);
                     if (Properties.Settings.Default.LoadTestIsolateP1)
-                        await SendGeneralMessage(1, 22, 1);
+                        await SendGeneralMessage(1, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundIsolation, 1);
 
                     bool pdPortFound = false;
 
@@ -367,7 +367,7 @@ namespace QuadDraw
                 finally
                 {
                     if (Properties.Settings.Default.LoadTestIsolateP1)
-                        await SendGeneralMessage(1, 22, 0);
+                        await SendGeneralMessage(1, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundIsolation, 0);
                     await DisconnectAllPorts();
                     TestResult(retVal);
                 }

@@ -40,7 +40,7 @@ namespace QuadDraw
                     {
                         // Paired with the same message sent with 0 in the finally block, so the
                         // setting is always restored, even after cancellation or an error.
-                        await QMController.SendGeneralMessage(1, 0x16, 1);
+                        await QMController.SendGeneralMessage(1, (ushort)GeneralMessages.EnablePort1GroundIsolation, 1);
                     }
 
                     //"2. Start Test on Ports 2 thru 5"
@@ -393,7 +393,7 @@ namespace QuadDraw
                 {
                     //"13) Put the load black in safe mode"
                     if (QuadDraw.Properties.Settings.Default.LoadTestIsolateP1)
-                        await QMController.SendGeneralMessage(1, 0x16, 0);
+                        await QMController.SendGeneralMessage(1, (ushort)GeneralMessages.EnablePort1GroundIsolation, 0);
                     // Runs on every path so the ports are never left attached after the test.
                     await DisconnectAllPorts();
                     TestResult(retVal);
