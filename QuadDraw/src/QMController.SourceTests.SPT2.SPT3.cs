@@ -51,9 +51,9 @@ namespace QuadDraw
                         {
                             ushort dummy = 0;
                             //Swap to sink
-                            await SetTypeCConfig(p.PortIndex, 1);
+                            await SetTypeCConfig(p.PortIndex, (int)Port_Orientation.UFP);
                             await WaitForInterrupts(p, ct);
-                            await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, 24, 4);
+                            await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, (ushort)QuadraMAX.GeneralMessages.SendPRSwap, (int)Power_Role.Sink);
                             await WaitForInterrupts(p, ct);
                             await WaitForContract(p, 5, ct, 3500);
                         }
@@ -246,10 +246,10 @@ namespace QuadDraw
                         if (prSwapRequired[p.PortIndex - 1])
                         {
                             //Swap to sink
-                            await SetTypeCConfig(p.PortIndex, 1);
+                            await SetTypeCConfig(p.PortIndex, (int)Port_Orientation.UFP);
                             await WaitForInterrupts(p, ct);
                             ushort dummy;
-                            await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, 24, 4);
+                            await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, (ushort)QuadraMAX.GeneralMessages.SendPRSwap, (int)Power_Role.Sink);
                             await WaitForInterrupts(p, ct);
                             await WaitForContract(p, 5, ct, 3500);
                         }
@@ -272,10 +272,10 @@ namespace QuadDraw
                             if (prSwapRequired[p.PortIndex - 1])
                             {
                                 //Swap to sink
-                                await SetTypeCConfig(p.PortIndex, 1);
+                                await SetTypeCConfig(p.PortIndex, (int)Port_Orientation.UFP);
                                 await WaitForInterrupts(p, ct);
                                 ushort dummy;
-                                await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, 24, 4);
+                                await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, (ushort)QuadraMAX.GeneralMessages.SendPRSwap, (int)Power_Role.Sink);
                                 await WaitForInterrupts(p, ct);
                                 await WaitForContract(p, 5, ct, 3500);
                             }

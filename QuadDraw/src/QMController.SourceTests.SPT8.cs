@@ -110,9 +110,9 @@ namespace QuadDraw
 							// waiting up to 3500 for the new contract.
 							if(prSwapRequired[p.PortIndex-1])
 							{
-								await SetTypeCConfig(p.PortIndex, 1);
+								await SetTypeCConfig(p.PortIndex, (int)Port_Orientation.UFP);
 								await WaitForInterrupts(p, ct);
-								await SendGeneralMessage(GetQMPortNum(p.PortIndex, out ushort dummy).QMIndex, 0x18, 0x04);
+								await SendGeneralMessage(GetQMPortNum(p.PortIndex, out ushort dummy).QMIndex, (ushort)GeneralMessages.SendPRSwap, (int)Power_Role.Sink);
 								await Task.Delay(4000);
 								await QMController.WaitForContract(p, 5f, ct, 3500);
 							}

@@ -35,14 +35,14 @@ namespace QuadDraw
                 // if port is receptacle on side B of quadraMAX, inserter may be flipped, try orientation
                 if ( (qmPort - 1) % 4 == 3 && p.Status.AttachState != QMPort.AttachedCode.DFP )
                 {
-                    await QMController.SetTypeCConfig(qmPort, 1);
+                    await QMController.SetTypeCConfig(qmPort, (int)Port_Orientation.UFP);
                     await WaitForInterrupts(p, ct);
 
                     await QMController.GetPortStatus(p.PortIndex);
                     // if instead now connected, quadrmax expects host, send UFP Attached (LS) and wait for contract
                     if (p.Status.AttachState == QMPort.AttachedCode.UFP)
                     {
-                        await QMController.SendGeneralMessage(currentQM.QMIndex, 24, 4);
+                        await QMController.SendGeneralMessage(currentQM.QMIndex, (ushort)GeneralMessages.SendPRSwap, (int)Power_Role.Sink);
                         await WaitForInterrupts(p, ct);
                     }
 
