@@ -309,7 +309,7 @@ namespace QuadDraw
                                 ushort _params = (ushort)(((qmport - 1) & 0x03) + 0x04); // setting up params for hardreset, with sel for PortSelect
                                                                                          // qmport is getting 1 added to it internally, but since we subtract 1 before the & 0x03, we need to count for that
 
-                                await SendGeneralMessage(port.ParentQM.QMIndex, 0x0024, _params);
+                                await SendGeneralMessage(port.ParentQM.QMIndex, (ushort)GeneralMessages.TogglePDSupported, _params);
                                 key = await SetPortConnect(port.PortIndex, 1, true, 0);
                                 SetVerified(key);
                             }
@@ -420,7 +420,7 @@ namespace QuadDraw
                                 ushort _params = (ushort)(((qmport - 1) & 0x03)); // setting up params for hardreset
                                                                                   // qmport is getting 1 added to it internally, but since we subtract 1 before the & 0x03, we need to count for that
 
-                                await SendGeneralMessage(port.ParentQM.QMIndex, 0x0024, _params);
+                                await SendGeneralMessage(port.ParentQM.QMIndex, (ushort)GeneralMessages.TogglePDSupported, _params);
                                 key = await SetPortConnect(port.PortIndex, 1, true, 0);
                                 SetVerified(key);
 
@@ -728,7 +728,7 @@ namespace QuadDraw
                             ushort _params = (ushort)(((qmport - 1) & 0x03) + 0x04); // setting up params for hardreset, with sel for PortSelect
                                                                                      // qmport is getting 1 added to it internally, but since we subtract 1 before the & 0x03, we need to count for that
 
-                            await SendGeneralMessage(p.ParentQM.QMIndex, 0x0024, _params);
+                            await SendGeneralMessage(p.ParentQM.QMIndex, (ushort)GeneralMessages.TogglePDSupported, _params);
                         }
                     }
 
@@ -842,7 +842,7 @@ namespace QuadDraw
                             ushort _params = (ushort)(((qmport - 1) & 0x03)); // setting up params for hardreset
                                                                               // qmport is getting 1 added to it internally, but since we subtract 1 before the & 0x03, we need to count for that
 
-                            await SendGeneralMessage(p.ParentQM.QMIndex, 0x0024, _params);
+                            await SendGeneralMessage(p.ParentQM.QMIndex, (ushort)GeneralMessages.TogglePDSupported, _params);
                         }
                     }
                 }

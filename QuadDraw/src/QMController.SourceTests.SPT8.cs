@@ -95,7 +95,7 @@ namespace QuadDraw
 							qmportnumber += 4;									//enable chipbassed PR swap.
 							// Sent before connecting in loop 1. The matching message without bit 2
 							// is sent after the disconnect at the end of the loop.
-							await SendGeneralMessage(p.ParentQM.QMIndex, 0x24, qmportnumber);
+							await SendGeneralMessage(p.ParentQM.QMIndex, (ushort)GeneralMessages.TogglePDSupported, qmportnumber);
 						}
 						SetVerified(await SetPortConnect(p.PortIndex, 0x01, true, 0));
 						// PD negotiation gets 3 s to settle and a Type-C-only attach gets 1 s.
@@ -178,7 +178,7 @@ namespace QuadDraw
 							ushort qmportnum;
 							GetQMPortNum(p.PortIndex, out qmportnum);
 							var qmportnumber = (ushort)((qmportnum - 1) & 3);   //send QuadraMAX port 0-3
-							await SendGeneralMessage(p.ParentQM.QMIndex, 0x24, qmportnumber);
+							await SendGeneralMessage(p.ParentQM.QMIndex, (ushort)GeneralMessages.TogglePDSupported, qmportnumber);
 						}
 					}
 					PDO = null;
@@ -362,7 +362,7 @@ namespace QuadDraw
 					GetQMPortNum(p.PortIndex, out qmportnum);
 					var qmportnumber = (ushort)((qmportnum - 1) & 3);   //send QuadraMAX port 0-3
 					qmportnumber += 4;                                  //enable chipbassed PR swap.
-					await SendGeneralMessage(p.ParentQM.QMIndex, 0x24, qmportnumber);
+					await SendGeneralMessage(p.ParentQM.QMIndex, (ushort)GeneralMessages.TogglePDSupported, qmportnumber);
 					SetVerified(await SetPortConnect(p.PortIndex, 0x01, true, 0));
 					await Task.Delay(1500);
 				}
@@ -414,7 +414,7 @@ namespace QuadDraw
 						ushort qmportnum;
 						GetQMPortNum(p.PortIndex, out qmportnum);
 						var qmportnumber = (ushort)((qmportnum - 1) & 3);   //send QuadraMAX port 0-3
-						await SendGeneralMessage(p.ParentQM.QMIndex, 0x24, qmportnumber);
+						await SendGeneralMessage(p.ParentQM.QMIndex, (ushort)GeneralMessages.TogglePDSupported, qmportnumber);
 						voltages[p.PortIndex - 1][0] = voltages[p.PortIndex - 1][1];
 						voltages[p.PortIndex - 1][1] = 0m;
 						p.Status.ContractExists = false;
@@ -533,7 +533,7 @@ namespace QuadDraw
 					GetQMPortNum(p.PortIndex, out qmportnum);
 					var qmportnumber = (ushort)((qmportnum - 1) & 3);   //send QuadraMAX port 0-3
 					qmportnumber += 4;                                  //enable chipbassed PR swap.
-					await SendGeneralMessage(p.ParentQM.QMIndex, 0x24, qmportnumber);
+					await SendGeneralMessage(p.ParentQM.QMIndex, (ushort)GeneralMessages.TogglePDSupported, qmportnumber);
 				}
 				QDView.DisplayResults("Step 13: Connect Ports");
 				SetVerified(await SetPortsConnect(portsToConnect));
@@ -583,7 +583,7 @@ namespace QuadDraw
 					ushort qmportnum;
 					GetQMPortNum(p.PortIndex, out qmportnum);
 					var qmportnumber = (ushort)((qmportnum - 1) & 3);   //send QuadraMAX port 0-3
-					await SendGeneralMessage(p.ParentQM.QMIndex, 0x24, qmportnumber);
+					await SendGeneralMessage(p.ParentQM.QMIndex, (ushort)GeneralMessages.TogglePDSupported, qmportnumber);
 					voltages[p.PortIndex - 1][0] = 0m;
 					voltages[p.PortIndex - 1][1] = 0m;
 					p.Status.ContractExists = false;
