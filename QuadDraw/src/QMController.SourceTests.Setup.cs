@@ -86,7 +86,7 @@ namespace QuadDraw
                         {
                             // The value is 2304 plus the 0-based port index, which addresses this
                             // port. The teardown uses 2560 plus the index with the same message.
-                            await QMController.SendGeneralMessage(currentQM.QMIndex, 13, (ushort)(2304 + (p.PortIndex - 1)));
+                            await QMController.SendGeneralMessage(currentQM.QMIndex, (ushort)GeneralMessages.SetBistMode, (ushort)(2304 + (p.PortIndex - 1)));
                             await WaitForInterrupts(p, ct);
                             await QMController.SetPortConnect(p.PortIndex, 0);
 
@@ -250,7 +250,7 @@ namespace QuadDraw
                                 var qmNum = GetQMPortNum(portIndex, out dummy).QMIndex;
                                 // i is 0-based, so 2560 + i addresses the same port as portIndex -
                                 // 1.
-                                await SendGeneralMessage(qmNum, 13, (ushort)(2560 + i));
+                                await SendGeneralMessage(qmNum, (ushort)GeneralMessages.SetBistMode, (ushort)(2560 + i));
                             }
                         }
 
