@@ -379,7 +379,7 @@ namespace QuadDraw
             {
                 int rem = 0;
                 List<Task> mirrorSourceCaps = new List<Task>();
-                foreach (QMPort p in AllPorts().Where(x => Math.DivRem((int)(x.PortIndex -1), 4, out rem) == qmNum
+                foreach (QMPort p in AllPorts().Where(x => Math.DivRem(x.PortIndex -1, 4, out rem) == qmNum
                     && underTest[x.PortIndex -1] && testSourceCaps[x.PortIndex -1].Count > 0))
                 {
                     ct.ThrowIfCancellationRequested();
