@@ -265,7 +265,7 @@ namespace QuadDraw
                             ct.ThrowIfCancellationRequested();
                             voltages[p.PortIndex - 1][0] = 0;
                             voltages[p.PortIndex - 1][1] = 5;
-                            currents[p.PortIndex - 1][0] = currents[p.PortIndex - 1][1] = (decimal)0;
+                            currents[p.PortIndex - 1][0] = currents[p.PortIndex - 1][1] = 0;
                             p.Status.ContractExists = false;
                             await SetPortConnect(p.PortIndex, 1);
                             await WaitForContract(p, 5, ct, 3500);
