@@ -270,10 +270,8 @@ namespace QuadDraw
                         List<Task> init = new List<Task>();
                         for (int i = 1; i <= QMController.GetPortCount(); i++)
                         {
-                            // Copies the loop variable so each task keeps its own port number.
-                            int tempIndex = i;
                             ct.ThrowIfCancellationRequested();
-                            init.Add(PortTestSetup(tempIndex, ct));
+                            init.Add(PortTestSetup(i, ct));
                         }
                         await Task.WhenAll(init);
 
@@ -342,10 +340,9 @@ namespace QuadDraw
                             // through MirrorCapabilities.
                             for (ushort z = 0; z < useQuadraMAX.Length; z++ )
                             { 
-                                ushort tempZ = z;
                                 ct.ThrowIfCancellationRequested();
-                                if (useQuadraMAX[tempZ])
-                                    mirrorCaps.Add(MirrorCapabilities(tempZ, ct));
+                                if (useQuadraMAX[z])
+                                    mirrorCaps.Add(MirrorCapabilities(z, ct));
                                 
                            }
                             await Task.WhenAll(mirrorCaps);
@@ -383,8 +380,7 @@ namespace QuadDraw
                     && underTest[x.PortIndex -1] && testSourceCaps[x.PortIndex -1].Count > 0))
                 {
                     ct.ThrowIfCancellationRequested();
-                    ushort portIndex = p.PortIndex;
-                    mirrorSourceCaps.Add(MirrorPortForTestInit(portIndex));
+                    mirrorSourceCaps.Add(MirrorPortForTestInit(p.PortIndex));
 
                 }
                 await Task.WhenAll(mirrorSourceCaps);
