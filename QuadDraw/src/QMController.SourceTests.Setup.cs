@@ -12,9 +12,9 @@ namespace QuadDraw
         public static partial class SourceTests
         {
             // Retrieves DUT caps and marks attached ports as under test
-            private static async Task PortTestSetup(int i, System.Threading.CancellationToken ct)
+            private static async Task PortTestSetup(int portNum, System.Threading.CancellationToken ct)
             {
-                var p = QMController.GetPort((ushort)i);
+                var p = QMController.GetPort((ushort)portNum);
                 ushort qmPort = 0;
                 ushort qmNum = 0;
                 int pIndex = p.PortIndex - 1;
@@ -79,7 +79,7 @@ namespace QuadDraw
 
                         ct.ThrowIfCancellationRequested();
 
-                        List<QMPort.SourceCapability> temp = new List<QMPort.SourceCapability>();
+                        List<QMPort.SourceCapability> receivedCaps = new List<QMPort.SourceCapability>();
 
                         // if an explicit contract exists, reset and reconnect the port, then read SRCAP
                         if (p.Status.ContractExists) 
@@ -112,7 +112,7 @@ namespace QuadDraw
                                     // Each capability is rebuilt from its raw value into a
                                     // separate list, so what is saved does not depend on later
                                     // reads of p.SourceCaps.
-                                    temp.Add(new QMPort.SourceCapability(tempsc.Raw));
+                                    receivedCaps.Add(new QMPort.SourceCapability(tempsc.Raw));
                                 }
 
                                 // for srcap tests: check vif pairing based on received SRCAP
@@ -168,10 +168,10 @@ namespace QuadDraw
                                         // This count check and the per-PDO check can both report
                                         // the same mismatch, so a single difference may appear
                                         // more than once.
-                                        if (port.SourceCaps.Count != temp.Count)
+                                        if (port.SourceCaps.Count != receivedCaps.Count)
                                             QDView.DisplayResults("Failure: VIF PDOs list does not match Source Capabilities received.", false);
 
-                                        foreach (var tsc in temp)
+                                        foreach (var tsc in receivedCaps)
                                            if (!port.SourceCaps.Any(x => x.Type == tsc.Type && x.Voltage == tsc.Voltage && x.MaxVoltage == tsc.MaxVoltage && x.MaxCurrent == tsc.MaxCurrent && x.Current9Vto15V == tsc.Current9Vto15V && x.Current15Vto20V == tsc.Current15Vto20V))
                                                 QDView.DisplayResults("Failure: VIF PDOs list does not match Source Capabilities received.", false);
                                     }
@@ -218,7 +218,7 @@ namespace QuadDraw
                         }
 
                         // save source caps for use later
-                        testSourceCaps[pIndex] = temp;
+                        testSourceCaps[pIndex] = receivedCaps;
                         
                     }
                 }
@@ -352,22 +352,22 @@ namespace QuadDraw
             // port first converted to qmPortNum to access result from dict, split on comma, convert to value
             private static double GetCableResistanceForPort(int portNum)
             {
-                ushort dummy;
+                ushort qmPortNum;
                 // The dictionary is keyed by serial number and holds one comma-separated value per
-                // tester port. dummy is the 1-based port on that tester, hence the -1. The value
+                // tester port. qmPortNum is the 1-based port on that tester, hence the -1. The value
                 // is divided by 1000, so a stored 50 becomes 0.05.
-                return (Convert.ToDouble(((string)Properties.Settings.Default.SrcTestCableIRDropDict[GetQMPortNum(portNum, out dummy).SerialNumber]).Split(',')[dummy - 1])) / 1000;
+                return (Convert.ToDouble(((string)Properties.Settings.Default.SrcTestCableIRDropDict[GetQMPortNum(portNum, out qmPortNum).SerialNumber]).Split(',')[qmPortNum - 1])) / 1000;
             }
 
             // gets typeA custom load setting based on serial number of qm mapped to port and port_index of qm
             // port first converted to qmPortNum to access result from dict, split on comma, convert to value
             public static int GetTypeACustomLoadForPort(int portNum)
             {
-                ushort dummy;
+                ushort qmPortNum;
                 // This uses the same layout as the resistance dictionary, but the entry is
                 // returned as a whole integer with no scaling. A serial with no entry reads as 0
                 // on every port; a short list throws.
-                return Convert.ToInt32(((string)Properties.Settings.Default.SrcTestTypeALoadDict[GetQMPortNum(portNum, out dummy).SerialNumber]).Split(',')[dummy - 1]);
+                return Convert.ToInt32(((string)Properties.Settings.Default.SrcTestTypeALoadDict[GetQMPortNum(portNum, out qmPortNum).SerialNumber]).Split(',')[qmPortNum - 1]);
             }
 
             // provdes workflow for generating an increasing or descending load in 25% increments, w/ verify checks each load change, returns false if a check failed
