@@ -205,7 +205,7 @@ namespace QuadDraw
                     if (pdPortFound && px == null)
                     {
                         retVal = false;
-                        QMController.PrintFailure(4, 0, (int)Log.Failures.SPT_4.GiveBack_GotoNXReceiveProblem, 0);
+                        QMController.PrintFailure(4, 0, (int)Log.Failures.SPT_4.GiveBack_GotoMinReceiveProblem, 0);
                     }
                     else if (pdPortFound)
                     {
@@ -237,7 +237,7 @@ namespace QuadDraw
                         else
                         {
                             retVal = false;
-                            QMController.PrintFailure(4, 0, (int)Log.Failures.SPT_4.GiveBack_GotoNXReceiveProblem, 0);
+                            QMController.PrintFailure(4, 0, (int)Log.Failures.SPT_4.GiveBack_GotoMinReceiveProblem, 0);
                         }
                         //Port that Rx'd GTM sends PS_RDY
                         if (py != null && !py.PS_RDY_Received)

@@ -78,7 +78,7 @@ namespace QuadDraw
                 GiveBack_SourceCapsSetVoltageIncorrect = 0x310000,
                 GiveBack_AfterProceedNothingHappened = 0x330000,
                 GiveBack_WaitRxFailure = 0x410000,
-                GiveBack_GotoNXReceiveProblem = 0x420000,
+                GiveBack_GotoMinReceiveProblem = 0x420000,
                 GiveBack_PsRdyNotReceived = 0x610000,
                 GiveBack_NoSourceCaps = 0x620000,
                 GiveBack_MaxCapContractNotEstablished = 0x800000,
