@@ -30,7 +30,7 @@ namespace QuadDraw
                     await SetupMaxStaticLoads(ct);
                     if (Properties.Settings.Default.LoadTestIsolateP1)
                     {
-                        await SendGeneralMessage(1, 22, 1);
+                        await SendGeneralMessage(1, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundIsolation, 1);
                     }
                     foreach (QuadraMAX.QMPort p in AllPorts().Where(x => underTest[x.PortIndex - 1]))
                     {
@@ -51,9 +51,9 @@ namespace QuadDraw
                         {
                             ushort dummy = 0;
                             //Swap to sink
-                            await SetTypeCConfig(p.PortIndex, 1);
+                            await SetTypeCConfig(p.PortIndex, (int)Port_Orientation.UFP);
                             await WaitForInterrupts(p, ct);
-                            await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, 24, 4);
+                            await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, (ushort)QuadraMAX.GeneralMessages.SendPRSwap, (int)Power_Role.Sink);
                             await WaitForInterrupts(p, ct);
                             await WaitForContract(p, 5, ct, 3500);
                         }
@@ -203,7 +203,7 @@ namespace QuadDraw
                     // Runs on success, failure and cancellation so the port 1 isolation set at the
                     // start is always undone.
                     if (Properties.Settings.Default.LoadTestIsolateP1)
-                        await SendGeneralMessage(1, 22, 0);
+                        await SendGeneralMessage(1, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundIsolation, 0);
                     await DisconnectAllPorts();
                     TestResult(retVal);
                 }
@@ -228,7 +228,7 @@ namespace QuadDraw
                     await DisconnectAllPorts();
                     await SetupMaxStaticLoads(ct);
                     if (Properties.Settings.Default.LoadTestIsolateP1)
-                        await SendGeneralMessage(1, 22, 1);
+                        await SendGeneralMessage(1, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundIsolation, 1);
 
                     bool pdPortFound = false;
 
@@ -246,10 +246,10 @@ namespace QuadDraw
                         if (prSwapRequired[p.PortIndex - 1])
                         {
                             //Swap to sink
-                            await SetTypeCConfig(p.PortIndex, 1);
+                            await SetTypeCConfig(p.PortIndex, (int)Port_Orientation.UFP);
                             await WaitForInterrupts(p, ct);
                             ushort dummy;
-                            await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, 24, 4);
+                            await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, (ushort)QuadraMAX.GeneralMessages.SendPRSwap, (int)Power_Role.Sink);
                             await WaitForInterrupts(p, ct);
                             await WaitForContract(p, 5, ct, 3500);
                         }
@@ -265,17 +265,17 @@ namespace QuadDraw
                             ct.ThrowIfCancellationRequested();
                             voltages[p.PortIndex - 1][0] = 0;
                             voltages[p.PortIndex - 1][1] = 5;
-                            currents[p.PortIndex - 1][0] = currents[p.PortIndex - 1][1] = (decimal)0;
+                            currents[p.PortIndex - 1][0] = currents[p.PortIndex - 1][1] = 0;
                             p.Status.ContractExists = false;
                             await SetPortConnect(p.PortIndex, 1);
                             await WaitForContract(p, 5, ct, 3500);
                             if (prSwapRequired[p.PortIndex - 1])
                             {
                                 //Swap to sink
-                                await SetTypeCConfig(p.PortIndex, 1);
+                                await SetTypeCConfig(p.PortIndex, (int)Port_Orientation.UFP);
                                 await WaitForInterrupts(p, ct);
                                 ushort dummy;
-                                await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, 24, 4);
+                                await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, (ushort)QuadraMAX.GeneralMessages.SendPRSwap, (int)Power_Role.Sink);
                                 await WaitForInterrupts(p, ct);
                                 await WaitForContract(p, 5, ct, 3500);
                             }
@@ -367,7 +367,7 @@ namespace QuadDraw
                 finally
                 {
                     if (Properties.Settings.Default.LoadTestIsolateP1)
-                        await SendGeneralMessage(1, 22, 0);
+                        await SendGeneralMessage(1, (ushort)QuadraMAX.GeneralMessages.EnablePort1GroundIsolation, 0);
                     await DisconnectAllPorts();
                     TestResult(retVal);
                 }
