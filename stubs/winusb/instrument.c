@@ -1,6 +1,6 @@
 /* Stand-in for the QuadraMAX instrument (the unit behind winusb.dll, see winusb_sim.c): how a
  * simulated unit answers QuadDraw's vendor requests, DFU requests and bulk IN stream, with the
- * layouts QuadDraw's classes parse (QuadraMax.cs ReceiveEP1BulkData, QuadraMAX.Model.cs,
+ * layouts QuadDraw's classes parse (QuadraMAX.cs ReceiveEP1BulkData, QuadraMAX.Model.cs,
  * QMPort.Model.cs). Each port holds what the instrument file plugs into it: a PD source (the
  * unit under test, with its PDOs and faults), a Type-C-only source, a cable, a sink, or nothing.
  * All multi-byte fields are little-endian. Called with the library lock held. */
