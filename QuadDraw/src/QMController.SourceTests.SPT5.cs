@@ -63,9 +63,9 @@ namespace QuadDraw
                         // being loaded.
                         if (prSwapRequired[p.PortIndex - 1])
                         {
-                            await SetTypeCConfig(p.PortIndex, (ushort)Port_Orientation.UFP);
+                            await SetTypeCConfig(p.PortIndex, (int)Port_Orientation.UFP);
                             await WaitForInterrupts(p, ct);
-                            await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, (ushort)GeneralMessages.SendPRSwap, (ushort)Power_Role.Sink);
+                            await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, (ushort)GeneralMessages.SendPRSwap, (int)Power_Role.Sink);
                             await WaitForInterrupts(p, ct);
                             await WaitForContract(p, 5, ct);
                         }
@@ -94,9 +94,9 @@ namespace QuadDraw
 
                             if (prSwapRequired[p.PortIndex - 1])
                             {
-                                await SetTypeCConfig(p.PortIndex, (ushort)Port_Orientation.UFP);
+                                await SetTypeCConfig(p.PortIndex, (int)Port_Orientation.UFP);
                                 await WaitForInterrupts(p, ct);
-                                await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, (ushort)GeneralMessages.SendPRSwap, (ushort)Power_Role.Sink);
+                                await SendGeneralMessage(GetQMPortNum(p.PortIndex, out dummy).QMIndex, (ushort)GeneralMessages.SendPRSwap, (int)Power_Role.Sink);
                                 await WaitForInterrupts(p, ct);
                                 await WaitForContract(p, 5, ct);
                             }
