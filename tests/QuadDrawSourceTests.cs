@@ -94,6 +94,9 @@ public class QuadDrawSourceTests
         // each object is loaded, then hard reset: VBUS must reach vSafe0V and come back in time
         var good = RunFromTestControl("port 1 source 5V/3A 9V/3A\n", "cbSPT.3");
         Assert.EndsWith("Test Result:\nPASS\n", good.log);
+        // a second unit captures under the same trigger, at the same point spacing
+        var twoUnits = RunFromTestControl("port 1 source 5V/3A 9V/3A\ninstrument QMSECOND\nport 2 sink 5V/3A\n", "cbSPT.3");
+        Assert.EndsWith("Test Result:\nPASS\n", twoUnits.log);
 
         var bad = RunFromTestControl("port 1 source 5V/3A nodischarge\n", "cbSPT.3");
         Assert.Contains("Message: The Source voltage did not remain within vSafe0V for tSrcRecover", bad.log);

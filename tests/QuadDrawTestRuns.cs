@@ -57,9 +57,10 @@ internal static class QuadDrawTestRuns
     }
 
     /// <summary>
-    /// Starts an instrument with the given port lines, ticks the test control window's box and
-    /// presses Start, with the settings given in pairs; returns the text of the result log of that
-    /// kind ("SourceTests", "SinkTests", "CableTests") and the number of graphs saved.
+    /// Starts an instrument with the given port lines (and any further instruments they list),
+    /// ticks the test control window's box and presses Start, with the settings given in pairs;
+    /// returns the text of the result log of that kind ("SourceTests", "SinkTests", "CableTests")
+    /// and the number of graphs saved.
     /// </summary>
     public static (string log, int graphs) RunFromTestControl(string ports, string box, string logKind, int timeoutMs, params object[] settings)
     {
@@ -86,9 +87,9 @@ internal static class QuadDrawTestRuns
                 main.Show();
                 testControl.Show();
                 QMController.FindAllQuadraMAX();
-                QuadraMAX qm = QMController.AllQMs().Single();
-                // as a user would: start once the instrument has been initialized and read
-                PumpUntil(() => qm.IsInitialized && qm.SysInfo.SystemFirmware != null);
+                Assert.Equal(ports.Split('\n').Count(l => l.StartsWith("instrument ")) + 1, QMController.AllQMs().Count());
+                // as a user would: start once the instruments have been initialized and read
+                PumpUntil(() => QMController.AllQMs().All(qm => qm.IsInitialized && qm.SysInfo.SystemFirmware != null));
                 ((CheckBox)testControl.Controls.Find(box, true).Single()).Checked = true;
                 var start = (Button)testControl.Controls.Find("bStart", true).Single();
                 start.PerformClick();

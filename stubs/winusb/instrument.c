@@ -381,8 +381,9 @@ static void capture(struct device *d, SETUP s, uint32_t token, int triggered, co
 {
     uint32_t pre = get16(wb + 2), us = POINT_US, post = POST_POINTS;
     if (pre > 4000) pre = 4000;
-    for (int i = 0; i < 4; i++)
-        if (d->p[i].off_until) us = OFF_POINT_US, post = OFF_POST_POINTS;   /* long enough to see VBUS back */
+    for (int k = 0; k < MAX_DEV; k++)  /* the units share the trigger, so all take one spacing: */
+        for (int i = 0; i < 4; i++)    /* long enough to see VBUS back when any port goes off */
+            if (devices[k].present && devices[k].p[i].off_until) us = OFF_POINT_US, post = OFF_POST_POINTS;
     uint32_t n = pre + post, len = 38 + 16 * n;
     uint8_t *pkt = calloc(1, len);
     if (!pkt) return;
