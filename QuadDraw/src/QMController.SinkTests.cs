@@ -326,12 +326,7 @@ namespace QuadDraw
                     || failNum == 0x703000000L
                     || failNum == 0x802020000L
                     || failNum == 0x802030301L
-                    || failNum == 0x802030401L
-                    || failNum == 0x400000000L
-                    || failNum == 0x701000001L
-                    || failNum == 0x701000101L
-                    || failNum == 0x701000201L
-                    || failNum == 0x701000301L) retVal = true;
+                    || failNum == 0x400000000L) retVal = true;
 
                 return retVal;
             }
