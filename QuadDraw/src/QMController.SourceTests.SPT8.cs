@@ -469,11 +469,12 @@ namespace QuadDraw
 							// Requests position 1 at half the first source capability's max
 							// current, rounded to 3 places. For example, 3 A gives 1.5 A. The load
 							// that follows ramps to that current at 5 V.
+							double halfCurrent = Math.Round(p.SourceCaps[0].MaxCurrent / 2f, 3, MidpointRounding.AwayFromZero);
 							SetVerified(await RequestPower(p.PortIndex, true, 1,
-								 Convert.ToSingle(Math.Round(p.SourceCaps[0].MaxCurrent / 2f, 3, MidpointRounding.AwayFromZero)),
-								 Convert.ToSingle(Math.Round(p.SourceCaps[0].MaxCurrent / 2f, 3, MidpointRounding.AwayFromZero))));
+								 Convert.ToSingle(halfCurrent),
+								 Convert.ToSingle(halfCurrent)));
 							await Task.Delay(3500);
-							currI = System.Convert.ToDecimal(Math.Round(p.SourceCaps[0].MaxCurrent / 2f, 3, MidpointRounding.AwayFromZero));
+							currI = System.Convert.ToDecimal(halfCurrent);
 							voltages[p.PortIndex - 1][0] = voltages[p.PortIndex - 1][1];
 							voltages[p.PortIndex - 1][1] = 5m;
 							await EnableLoad(p.PortIndex);
