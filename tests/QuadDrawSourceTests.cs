@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using QuadDraw;
 using Settings = QuadDraw.Properties.Settings;
 using Xunit;
@@ -21,22 +20,10 @@ public class QuadDrawSourceTests
     /// </summary>
     private static (string log, int graphs) RunFromTestControl(string ports, string box, params object[] settings)
     {
-        bool shown = false;
-        using (var closer = new Timer { Interval = 500 })
-        {
-            closer.Tick += (s, e) =>
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Text == "Unexpected Exception").ToList())
-                {
-                    shown = true;
-                    f.Close();
-                }
-            };
-            closer.Start();
-            var run = QuadDrawTestRuns.RunFromTestControl(ports, box, "SourceTests", 240000, new object[] { "noOCVIF", true }.Concat(settings).ToArray());
-            Assert.False(shown, "The test showed an unexpected exception (its details are in DevLog.txt).");
-            return run;
-        }
+        (string log, int graphs) run = default;
+        int shown = QuadDrawTestRuns.ErrorBoxes(() => run = QuadDrawTestRuns.RunFromTestControl(ports, box, "SourceTests", 240000, new object[] { "noOCVIF", true }.Concat(settings).ToArray()));
+        Assert.False(shown > 0, "The test showed an unexpected exception (its details are in DevLog.txt).");
+        return run;
     }
 
     [Fact]

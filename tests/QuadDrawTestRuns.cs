@@ -13,7 +13,8 @@ using Xunit;
 /// <summary>
 /// Runs a test from the test control window, as a user would, on a new instrument of the stand-in
 /// (stubs/winusb), shared by the source, sink and cable tests; and runs a body on the controller
-/// over the stand-in's instruments, shared by the device and controller tests.
+/// over the stand-in's instruments, shared by the device and controller tests; and closes the error
+/// boxes either program shows while a step runs.
 /// </summary>
 internal static class QuadDrawTestRuns
 {
@@ -30,6 +31,24 @@ internal static class QuadDrawTestRuns
             Thread.Sleep(10);
         }
         Assert.True(done());
+    }
+
+    // Runs a step, closing each error box (DisplayException's message box) it shows; answers how many it showed.
+    public static int ErrorBoxes(Action step)
+    {
+        int shown = 0;
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (s, e) =>
+        {
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Text == "Unexpected Exception").ToList())
+            {
+                shown++;
+                box.Close();
+            }
+        };
+        timer.Start();
+        try { step(); } finally { timer.Dispose(); }
+        return shown;
     }
 
     /// <summary>

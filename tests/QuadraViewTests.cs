@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
 using QuadraView;
 using Xunit;
+using static QuadDrawTestRuns;
 
 /// <summary>
 /// QuadraView's jobs, run through ViewForm's own handlers on a test folder in QuadDraw's format:
@@ -84,24 +85,6 @@ public class QuadraViewTests : IDisposable
     }
 
     Control Legend(string name) { return Field<TableLayoutPanel>("tLegend").Controls.Find(name, true).SingleOrDefault(); }
-
-    // Runs a step, closing each error box (DisplayException's message box) it shows; answers how many it showed.
-    static int ErrorBoxes(Action step)
-    {
-        int shown = 0;
-        var timer = new Timer { Interval = 100 };
-        timer.Tick += (s, e) =>
-        {
-            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.Text == "Unexpected Exception").ToList())
-            {
-                shown++;
-                box.Close();
-            }
-        };
-        timer.Start();
-        try { step(); } finally { timer.Dispose(); }
-        return shown;
-    }
 
     Point AreaCentre(int area)
     {
